@@ -1,0 +1,4 @@
+using System.Text.RegularExpressions;
+using System.Text.Json;
+using Ralbevia.Foundation;
+namespace Ralbevia.Documents; public sealed record DocumentProcessingProfile(string ScannerImage,string ParserImage,int DatabaseMaxAgeDays,int ScanTimeoutSeconds=120,int ParseTimeoutSeconds=30,int LeaseSeconds=240){public string Hash(){Validate();return CanonicalJson.Hash(JsonSerializer.SerializeToNode(this,PolicyVerifier.JsonOptions));}public void Validate(){if(!Regex.IsMatch(ScannerImage,"\\Asha256:[0-9a-f]{64}\\z")||!Regex.IsMatch(ParserImage,"\\Asha256:[0-9a-f]{64}\\z")||DatabaseMaxAgeDays<1||DatabaseMaxAgeDays>7||ScanTimeoutSeconds<1||ScanTimeoutSeconds>120||ParseTimeoutSeconds<1||ParseTimeoutSeconds>30||LeaseSeconds<60||LeaseSeconds>300||ScanTimeoutSeconds+ParseTimeoutSeconds+60>LeaseSeconds)throw new ContractException("document_processing_profile");}}

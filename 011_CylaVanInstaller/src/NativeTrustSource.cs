@@ -1,0 +1,20 @@
+using System.IO;
+using System.Security.AccessControl;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using Windows.Win32;
+using Windows.Win32.Foundation;
+using Windows.Win32.Security;
+using Windows.Win32.Storage.FileSystem;
+using Windows.Win32.System.IO;
+using Ralbevia.Foundation;
+
+namespace CylaVan.Installer;
+
+/// <summary>
+/// Pairs an inventory file with its kind and the source scopes it covers.
+/// </summary>
+internal sealed record NativeTrustSource(
+    NativeInventoryFile File,
+    string Kind,
+    Ralbevia.Foundation.SourceScope[] Scopes);
