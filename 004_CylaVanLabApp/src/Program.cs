@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Controls;
 
 namespace CylaVan.LabApp;
@@ -35,6 +36,8 @@ public static class Program
         var status = new TextBlock { Text = "MembershipDiscoveryAgent će pratiti ovaj lokalni klik.", Margin = new Thickness(0, 16, 0, 0) };
         ((StackPanel)window.Content).Children.Add(status);
         ((Button)((StackPanel)window.Content).Children[1]).Click += (_, _) => status.Text = "Klik opažen u laboratoriju; narudžba NIJE spremljena.";
+        // The capture host's gate passes only this automation id.
+        AutomationProperties.SetAutomationId((Button)((StackPanel)window.Content).Children[1], "Lab.Save");
         // Run blocks until the window closes, then Main returns.
         app.Run(window);
     }
