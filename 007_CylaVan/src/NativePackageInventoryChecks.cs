@@ -245,8 +245,8 @@ internal static class NativePackageInventoryChecks
                     using var inventory = zip.CreateEntry("inventory.json").Open();
                     inventory.Write(JsonSerializer.SerializeToUtf8Bytes(new
                     {
-                        schema = "cylavan.package.v1",
-                        files = names.Select(path => new { path, length = bytes.Length,
+                        protocol = "cylavan.package.v1",
+                        files = names.Select(path => new { path, bytes = bytes.Length,
                             sha256 = Hash(bytes) })
                     }));
                 }

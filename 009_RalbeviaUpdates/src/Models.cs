@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using Ralbevia.Common.Wire;
 
 namespace Ralbevia.Updates;
 
@@ -14,6 +13,18 @@ public sealed record ValidatedPackageFile(
     string Path,
     IReadOnlyList<PackageInventoryFile> Files,
     long ExpandedBytes,
+    string Status,
+    string InstallAuthorization,
+    string FileLease);
+
+/// <summary>
+/// A downloaded package spooled to Path and checked against the signed size and hash; no file
+/// lease is held and installation is not granted.
+/// </summary>
+public sealed record VerifiedPackageFile(
+    string Protocol,
+    VerifiedUpdate Update,
+    string Path,
     string Status,
     string InstallAuthorization,
     string FileLease);

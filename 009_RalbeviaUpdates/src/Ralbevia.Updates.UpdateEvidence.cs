@@ -16,6 +16,17 @@ public sealed record InitializedUpdateJournal(string Protocol, string AnchorSha2
 /// </summary>
 public sealed record UpdateAcceptance(string Protocol, Guid UpdateId, string ManifestSha256, VerifiedUpdate Update, DateTimeOffset AcceptedAt, string Status, string InstallAuthorization);
 
+/// <summary>
+/// A package decoded and published under Directory, named by its hash; installation is not granted.
+/// </summary>
+public sealed record StagedPackage(
+    string Protocol,
+    Guid UpdateId,
+    string PackageSha256,
+    string Directory,
+    string Status,
+    string InstallAuthorization);
+
 public sealed record HistoricalStagedPackage(
     string Protocol,
     HistoricalUpdateAcceptance Acceptance,

@@ -12,7 +12,7 @@ public static class UpdateAcceptanceJournal {
  /// <summary>
  /// Example: changing only CurrentVersion or swapping the trusted key yields a different anchor.
  /// </summary>
- static string Anchor(UpdateContext c,ECDsa key)=>Hash(SerializeToUtf8Bytes(new{c.TenantId,c.ProjectId,c.CampaignId,c.SourceId,c.PolicySha256,c.CurrentPackageSha256,c.CurrentVersion,c.Ring,c.TrustedKeyId,PublicKey=Hash(key.ExportSubjectPublicKeyInfo())}));
+ static string Anchor(UpdateContext c,ECDsa key)=>Hash(SerializeToUtf8Bytes(new{c.TenantId,c.ProjectId,c.CampaignId,c.SourceId,c.PolicySha256,c.CurrentPackageSha256,c.CurrentVersion,c.Ring,c.TrustedKeyId,PublicKeySha256=Hash(key.ExportSubjectPublicKeyInfo())}));
  /// <summary>
  /// Opening never creates a file, so a missing journal is an error; FULL sync and a one-second busy
  /// timeout apply to every connection.
