@@ -83,7 +83,7 @@ public sealed class BrowserAuthorityClient
             clock.GetUtcNow());
         // The authority must echo the identical serialized policy and the locally computed
         // binding; any difference counts as a change.
-        if (returned.SerializedPolicy != observed.SerializedPolicy ||
+        if (returned.PolicyHash != observed.PolicyHash ||
             decoded.Binding != binding || decoded.CampaignVersion < 1)
             throw new ContractException("browser_authority_changed");
         return new BrowserAuthorityObservation(binding, decoded.CampaignVersion);

@@ -1,4 +1,4 @@
-using RALBEVIA.BusinessLog;
+using Ralbevia.BusinessLog;
 using System.Text.Json;
 
 namespace Ralbevia.Foundation;

@@ -9,10 +9,12 @@ namespace Ralbevia.Foundation;
 /// receives engine credentials, raw network credentials, spend authority, browser
 /// identity, or the ability to submit physical or release evidence.
 /// </summary>
-public interface IAnalystModelTransport
+public interface IAnalystModelTransport : IAsyncDisposable
 {
     /// <summary>
     /// Returns the raw response bytes; parsing and checking are left to the caller.
     /// </summary>
-    Task<ReadOnlyMemory<byte>> CompleteAsync(AnalystModelRequest request, CancellationToken cancellationToken);
+    Task<ReadOnlyMemory<byte>> PostAsync(AnalystModelProfile profile, string json, CancellationToken cancellationToken);
+    /// <summary>Why the last PostAsync failed, or Success.</summary>
+    AnalystModelFailureCode LastFailure { get; }
 }

@@ -6,8 +6,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
-using Ralbevia.BusinessLog.ActionDefinition;
-using Ralbevia.Foundation.ContractValidation;
 
 namespace Ralbevia.Foundation;
 

@@ -6,8 +6,8 @@ namespace Ralbevia.Foundation;
 public enum PolicyPollStatus
 {
     Current = 0,
-    Changed = 1,
-    Denied = 2,
-    Invalid = 3,
-    Unavailable = 4,
+    Renewed = 1,
+    Revoked = 2,
+    Blocked = 3,
+    Unreachable = 4,
 }

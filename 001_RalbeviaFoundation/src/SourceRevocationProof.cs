@@ -34,12 +34,12 @@ public static class SourceRevocationProof
     static bool Pin(string? value) => value?.Length == 64 && value.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
     public static void Validate(SourceRevocationRequest request)
     {
-        Require(request is { Protocol: "cylavan.source-revocation-request.v1", UninstallId: not System.Guid.Empty, InstallationId: not System.Guid.Empty, Scope: not null },
+        Require(request is { Protocol: "cylavan.source-revocation-request.v1", Scope: not null } && request.UninstallId != System.Guid.Empty && request.InstallationId != System.Guid.Empty,
             "source_revocation_request");
         request.Scope.Validate();
         // All four digests must be pinned, and the key id starts with a letter and is 1 to 96
         // characters.
-        Require([request.CatalogSha256, request.PolicySha256, request.ClientCertificateSha256, request.CleanupManifestSha256].All(Pin)
+        Require(new[] { request.CatalogSha256, request.PolicySha256, request.ClientCertificateSha256, request.CleanupManifestSha256 }.All(Pin)
             && request.SourceKeyId is { Length: > 0 and <= 96 }
             && Regex.IsMatch(request.SourceKeyId, @"\A[A-Za-z][A-Za-z0-9_.:-]{0,95}\z"),
             "source_revocation_request");
@@ -47,8 +47,7 @@ public static class SourceRevocationProof
     public static byte[] Encode(SourceRevocationReceipt receipt)
     {
         Require(receipt is { Protocol: "cylavan.source-revocation-receipt.v1",
-            RevocationAuditId: not System.Guid.Empty,
-            Status: "REMOTE_SOURCE_REVOKED_LOCAL_CLEANUP_NOT_GRANTED" }, "source_revocation_receipt");
+            Status: "REMOTE_SOURCE_REVOKED_LOCAL_CLEANUP_NOT_GRANTED" } && receipt.RevocationAuditId != System.Guid.Empty, "source_revocation_receipt");
         Validate(receipt.Request);
         // All times must be UTC, revocation cannot follow issue, and validity lasts at most one
         // hour, e.g. issued 10:00 expires no later than 11:00.

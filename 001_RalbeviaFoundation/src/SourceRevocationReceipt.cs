@@ -1,4 +1,4 @@
-using RALBEVIA.BusinessLog;
+using Ralbevia.BusinessLog;
 
 namespace Ralbevia.Foundation;
 

@@ -59,7 +59,7 @@ internal static class PolicyUpdateClient
             // The current version is passed along; a candidate with the same version must have the
             // same digest, otherwise it is a conflict.
             var candidate = PolicyVerifier.VerifyDocument(downloaded, issuer, profile.Scope, current.Policy.Version);
-            if (candidate.Policy.Version == current.Policy.Version && candidate.Digest != current.Digest)
+            if (candidate.Policy.Version == current.Policy.Version && candidate.PolicySha256 != current.PolicySha256)
                 throw new ContractException("policy_conflict");
             var queueFile = Path.Combine(directory, "queue.db");
             var userKey = UserStorage.LoadOrCreateKey(directory, profile.Scope);

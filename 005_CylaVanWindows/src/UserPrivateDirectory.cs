@@ -65,8 +65,9 @@ public static class UserPrivateDirectory
     /// <summary>
     /// Creates or descriptor-repairs one absolute C:-style directory. It refuses drive-relative/extended/UNC
     /// shapes and any reparse-point ancestor or target. The protected ACL/owner is read back before return.
+    /// create refuses an existing directory; overwrite (the default) re-secures one left from an earlier run.
     /// </summary>
-    public static string CreateWindows(string path, bool requireNew = false)
+    public static string CreateWindows(string path, bool create = false, bool overwrite = false)
     {
         if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("storage_directory_windows_only");
         // Only plain drive-letter paths pass: UNC and extended prefixes start with two
@@ -75,7 +76,7 @@ public static class UserPrivateDirectory
             path.StartsWith(@"\\", StringComparison.Ordinal) || path.Length < 3 || path[1] != ':' ||
             path.AsSpan(2).Contains(':'))
             throw new ContractException("storage_directory_path");
-        if (requireNew && Path.Exists(path))
+        if (create && !overwrite && Path.Exists(path))
             throw new ContractException("storage_directory_exists");
         // Checked before creation so nothing is made under a redirected ancestor, and again after
         // creation in case an ancestor was swapped meanwhile.

@@ -47,9 +47,9 @@ internal static class ControlCrashBoundaryChecks
                 foreach (var (state, stage) in new[] { (created, "created"), (armed, "armed"), (outcome, "outcome") })
                     foreach (var boundary in Enum.GetValues<ControlResumeBoundary>())
                     {
-                        var stepsKnown = (stage == "created" && boundary == ControlResumeBoundary.BeforeStep)
-                            || (stage == "armed" && (boundary == ControlResumeBoundary.AfterArmBeforeMutationVerification || boundary == ControlResumeBoundary.AfterOutcomeVerification))
-                            || (stage == "outcome" && boundary == ControlResumeBoundary.AfterStep);
+                        var stepsKnown = (stage == "created" && boundary == ControlResumeBoundary.Created)
+                            || (stage == "armed" && (boundary == ControlResumeBoundary.KernelConfirmed || boundary == ControlResumeBoundary.Armed))
+                            || (stage == "outcome" && boundary == ControlResumeBoundary.OutcomeRecorded);
                         var label = "actual journal readback " + stage + " versus " + boundary;
                         if (stepsKnown) { NativeControlResumeIO.BoundaryCore(plan, state, step, boundary); Check(true, label + " metadata matches; no native authority"); }
                         else Deny(() => NativeControlResumeIO.BoundaryCore(plan, state, step, boundary), label + " denied");
@@ -60,23 +60,23 @@ internal static class ControlCrashBoundaryChecks
                 // A changed inventory is never accepted merely because one
                 // derived digest still agrees; all original tuple fields count.
                 foreach (var file in new[] { step.Control.File with { Path = step.Control.File.Path + ".foreign" }, step.Control.File with { Volume = "foreign" }, step.Control.File with { FileId = "foreign" }, step.Control.File with { Bytes = step.Control.File.Bytes + 1 }, step.Control.File with { Sha256 = new string('d', 64) } })
-                    Deny(() => NativeControlResumeIO.BoundaryCore(plan, armed, step with { Control = step.Control with { File = file } }, ControlResumeBoundary.AfterOutcomeVerification), "changed complete original step tuple denied " + checks.Count);
+                    Deny(() => NativeControlResumeIO.BoundaryCore(plan, armed, step with { Control = step.Control with { File = file } }, ControlResumeBoundary.Armed), "changed complete original step tuple denied " + checks.Count);
 
                 // The manual ordinal and struct-visible exposure state are
                 // independent escape hatches; both fail before classification.
                 foreach (var ordinal in new[] { 0, -1, plan.Steps.Length + 1 })
-                    Deny(() => NativeControlResumeIO.BoundaryCore(plan, armed, step with { Sequence = ordinal }, ControlResumeBoundary.AfterOutcomeVerification), "outside original ordinal denied " + ordinal);
-                Deny(() => NativeControlResumeIO.BoundaryCore(plan, armed with { Progress = armed.Progress with { RemovalAuthorization = "GRANTED" } }, step, ControlResumeBoundary.AfterOutcomeVerification), "caller metadata grant denied before checkpoint");
-                Deny(() => NativeControlResumeIO.BoundaryCore(plan, armed with { Progress = armed.Progress with { PlanSha256 = new string('a', 64) } }, step, ControlResumeBoundary.AfterOutcomeVerification), "foreign plan digest denied before checkpoint");
+                    Deny(() => NativeControlResumeIO.BoundaryCore(plan, armed, step with { Sequence = ordinal }, ControlResumeBoundary.Armed), "outside original ordinal denied " + ordinal);
+                Deny(() => NativeControlResumeIO.BoundaryCore(plan, armed with { Progress = armed.Progress with { RemovalAuthorization = "GRANTED" } }, step, ControlResumeBoundary.Armed), "caller metadata grant denied before checkpoint");
+                Deny(() => NativeControlResumeIO.BoundaryCore(plan, armed with { Progress = armed.Progress with { PlanSha256 = new string('a', 64) } }, step, ControlResumeBoundary.Armed), "foreign plan digest denied before checkpoint");
 
                 Check(originalPlanBytes.SequenceEqual(File.ReadAllBytes(Path.Combine(jobRoot, "control-plan.json"))) && armedBytes.SequenceEqual(File.ReadAllBytes(Path.Combine(stepDirectory, "armed.json"))), "checkpoint classification preserves actual immutable original plan and ARM bytes");
 
                 // Legacy wire is byte-for-byte the old descriptor. The optional
                 // member defaults to pre-verification only when absent.
-                var descriptor = new NativeControlCrashInput("ralbevia.synthetic-native-control-crash.v1", "r", "p", "q", "m", "j", "s", "k", "i", ControlResumeBoundary.AfterArmBeforeMutationVerification);
+                var descriptor = new NativeControlCrashInput("ralbevia.synthetic-native-control-crash.v1", "r", "p", "q", "m", "j", "s", "k", "i", ControlResumeBoundary.KernelConfirmed);
                 var legacy = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(descriptor);
                 Check(!System.Text.Json.JsonDocument.Parse(legacy).RootElement.TryGetProperty(nameof(NativeControlCrashInput.Boundary), out _), "legacy kernel crash descriptor omits new default boundary and preserves old protocol");
-                foreach (var boundary in new[] { ControlResumeBoundary.BeforeStep, ControlResumeBoundary.AfterOutcomeVerification, ControlResumeBoundary.AfterStep })
+                foreach (var boundary in new[] { ControlResumeBoundary.Created, ControlResumeBoundary.Armed, ControlResumeBoundary.OutcomeRecorded })
                 {
                     var value = System.Text.Json.JsonSerializer.Deserialize<NativeControlCrashInput>(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(descriptor with { Boundary = boundary }))!;
                     Check(value.Boundary == boundary, "typed added crash descriptor roundtrip " + boundary);

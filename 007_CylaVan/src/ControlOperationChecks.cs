@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using CylaVan.Installer;
-using CylaVan.Updates;
 
 internal static class ControlOperationChecks {
     internal static object Run() {

@@ -65,7 +65,7 @@ static class CopiedControlReplayChecks {
             Reject(() => CopiedControlReplay.ProfileCore(new byte[32 * 1024 + 1], profilePath), "oversized copied profile denied");
             var policy = new P1Policy(scope, "1.0.0", now.AddDays(-4), now.AddDays(-4), now.AddDays(-3), now.AddDays(-3), "UTC", 0, 24, Enum.GetValues<DayOfWeek>().ToImmutableArray(), "ralbevia.lab", ["order.save"], Guid.NewGuid(), new string('b', 64), "P1");
             SignedPolicy signedPolicy = PolicyVerifier.Sign(policy, signer);
-            string issuer = PolicyVerifier.VerifyDocument(signedPolicy, signer, scope, "0.0.0").SignerFingerprintSha256;
+            string issuer = PolicyVerifier.VerifyDocument(signedPolicy, signer, scope, "0.0.0").PolicySha256;
             var ctx = new InstalledCollectorContext(profilePath, Path.Combine(original, "state.sqlite"), secureRoot, Path.Combine(original, "package.zip"), "S-1-5-21-101-102-103-1001", new string('b', 64), Path.Combine(original, "config.sqlite"));
             var catalog = new InstallationProfileCatalog("cylavan.installation-profiles.v1", Guid.NewGuid(), secureRoot, "S-1-5-21-101-102-103-1001", [new RegisteredInstallationProfile(scope, profilePath, profile.PolicyPath, Hex(profileBytes))]);
             var request = new UninstallDraftRequest("cylavan.uninstall-draft-request.v1", Guid.NewGuid(), catalog.InstallationId, secureRoot, "S-1-5-21-101-102-103-1001", InstallationActiveAttemptStore.CatalogPin(catalog), [ctx]);

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
 using CylaVan.Installer;
-using CylaVan.Updates;
 
 internal static class InstallationSetCompletionChecks
 {

@@ -10,10 +10,10 @@ static class LateControlBoundaryFixtureChecks
  {
   var checks=new System.Collections.Generic.List<string>();
   (ControlResumeBoundary Boundary,int Exit,int Prior,int Missing,int Live,int Reconcile,string[] Files)[] cases={
-   (ControlResumeBoundary.AfterKernelRecord,86,0,0,3,0,Array.Empty<string>()),
-   (ControlResumeBoundary.AfterRootPublish,87,0,0,3,0,new[]{"armed.json"}),
-   (ControlResumeBoundary.AfterRecordDirectoryFlag,79,0,1,2,1,new[]{"armed.json"}),
-   (ControlResumeBoundary.AfterOutcomeChildDelete,88,1,1,2,0,new[]{"armed.json","outcome.json"})};
+   (ControlResumeBoundary.Created,86,0,0,3,0,Array.Empty<string>()),
+   (ControlResumeBoundary.Armed,87,0,0,3,0,new[]{"armed.json"}),
+   (ControlResumeBoundary.KernelConfirmed,79,0,1,2,1,new[]{"armed.json"}),
+   (ControlResumeBoundary.OutcomeRecorded,88,1,1,2,0,new[]{"armed.json","outcome.json"})};
   foreach(var c in cases)
   {
    string name=c.Boundary.ToString();
@@ -38,7 +38,7 @@ static class LateControlBoundaryFixtureChecks
   // shape.
   Denied(()=>NativeLateControlCrashWindowsChecks.BoundaryCore((ControlResumeBoundary)99),"undefined late crash boundary denied");
   Denied(()=>NativeLateControlCrashWindowsChecks.StatusCore((ControlResumeBoundary)99,false,false),"undefined boundary cannot publish successful fixture status");
-  Ok(NativeLateControlCrashWindowsChecks.StatusCore(ControlResumeBoundary.AfterRecordDirectoryFlag,false,false)==
+  Ok(NativeLateControlCrashWindowsChecks.StatusCore(ControlResumeBoundary.KernelConfirmed,false,false)==
    "NATIVE_LATE_CONTROL_KERNEL_CRASH_EXPIRED_DENIAL_FRESH_REAPPROVAL_AND_RETRY",
    "existing kernel fixture status preserved");
   return new{result="LATE_CONTROL_BOUNDARY_FIXTURE_COMPONENT_PASS",checks,c="ORIGINAL_AND_CAPTURED_RENEWED_CREATED_ARMED_KERNEL_OUTCOME_REAL_EXPIRY_REAPPROVAL_RETRIES_IMPLEMENTED_WINDOWS_NOT_RUN",e="NOT_RUN",h="NOT_RUN"};

@@ -29,13 +29,13 @@ static class LateControlCrashFixtureChecks
   Denied(()=>NativeLateControlCrashWindowsChecks.DeadlineCore(new[]{now.ToOffset(TimeSpan.FromHours(1))},now),
    "non UTC evidence expiry denied");
 
-  // First-session receipt at AfterRecordDirectoryFlag: two live removals plus one reconciliation
+  // First-session receipt at KernelConfirmed: two live removals plus one reconciliation
   // make the plan of three.
   var receipt=new ControlRecoveryReceipt("cylavan.control-recovery-receipt.v1",new string('a',64),0,0,2,1,3,2,true,"ORIGINAL_PLAN_RESUMED_LOCAL_OUTCOMES_NO_WHOLE_COMPLETION","NOT_RECREATED","NOT_GRANTED","NOT_CONFIRMED","NOT_GRANTED");
-  NativeLateControlCrashWindowsChecks.ReceiptCore(receipt,3,2,false,ControlResumeBoundary.AfterRecordDirectoryFlag);
+  NativeLateControlCrashWindowsChecks.ReceiptCore(receipt,3,2,false,ControlResumeBoundary.KernelConfirmed);
   Ok(true,"metadata receipt separates two live removals from one interrupted absence reconciliation");
   var retry=receipt with{PriorLocalOutcomes=3,PriorReconciledOutcomes=1,RemovedInSession=0,ReconciledInSession=0};
-  NativeLateControlCrashWindowsChecks.ReceiptCore(retry,3,2,true,ControlResumeBoundary.AfterRecordDirectoryFlag);
+  NativeLateControlCrashWindowsChecks.ReceiptCore(retry,3,2,true,ControlResumeBoundary.KernelConfirmed);
   Ok(true,"completed metadata retry expects no further original-object mutation");
   // Each variant changes one field from the valid receipt, so every denial can be traced to that
   // field alone.
@@ -48,14 +48,14 @@ static class LateControlCrashFixtureChecks
   for(int i=0;i<corruptReceipts.Length;i++)
   {
    var bad=corruptReceipts[i];
-   Denied(()=>NativeLateControlCrashWindowsChecks.ReceiptCore(bad,3,2,false,ControlResumeBoundary.AfterRecordDirectoryFlag),
+   Denied(()=>NativeLateControlCrashWindowsChecks.ReceiptCore(bad,3,2,false,ControlResumeBoundary.KernelConfirmed),
     "incorrect count scope or grant denied "+checks.Count);
   }
-  Denied(()=>NativeLateControlCrashWindowsChecks.ReceiptCore(receipt,3,2,true,ControlResumeBoundary.AfterRecordDirectoryFlag),
+  Denied(()=>NativeLateControlCrashWindowsChecks.ReceiptCore(receipt,3,2,true,ControlResumeBoundary.KernelConfirmed),
    "first session cannot masquerade as completed retry");
-  Denied(()=>NativeLateControlCrashWindowsChecks.ReceiptCore(retry,3,2,false,ControlResumeBoundary.AfterRecordDirectoryFlag),
+  Denied(()=>NativeLateControlCrashWindowsChecks.ReceiptCore(retry,3,2,false,ControlResumeBoundary.KernelConfirmed),
    "completed metadata cannot masquerade as first session");
-  Denied(()=>NativeLateControlCrashWindowsChecks.ReceiptCore(receipt,0,2,false,ControlResumeBoundary.AfterRecordDirectoryFlag),
+  Denied(()=>NativeLateControlCrashWindowsChecks.ReceiptCore(receipt,0,2,false,ControlResumeBoundary.KernelConfirmed),
    "zero original selected plan rejected");
 
   // A GUID-named temp folder keeps runs from colliding. The finally block removes it even when a
@@ -83,7 +83,7 @@ static class LateControlCrashFixtureChecks
 
   using(var childDescriptor=System.Text.Json.JsonDocument.Parse(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new NativeControlCrashInput(
       "ralbevia.synthetic-native-control-crash.v1","r","p","q","m","j","s","k","t",
-      ControlResumeBoundary.AfterRecordDirectoryFlag))))
+      ControlResumeBoundary.KernelConfirmed))))
   {
    // The serialized input must have no "Boundary" property. The check relies on the serializer
    // leaving out a field at its default value.

@@ -9,9 +9,9 @@ static class LateControlPrepareFixtureChecks
  internal static object Run()
  {
   var checks=new System.Collections.Generic.List<string>();
-  foreach(var (raw,expected) in new[]{("created",ControlResumeBoundary.AfterKernelRecord),
-   ("armed",ControlResumeBoundary.AfterRootPublish),("kernel",ControlResumeBoundary.AfterRecordDirectoryFlag),
-   ("outcome",ControlResumeBoundary.AfterOutcomeChildDelete)})
+  foreach(var (raw,expected) in new[]{("created",ControlResumeBoundary.Created),
+   ("armed",ControlResumeBoundary.Armed),("kernel",ControlResumeBoundary.KernelConfirmed),
+   ("outcome",ControlResumeBoundary.OutcomeRecorded)})
   {
    Ok(NativeLateControlCrashWindowsChecks.ParseBoundaryCore(raw)==expected,raw+" strict boundary selection");
    // Prepared status is built from the boundary name in upper case and must always end in

@@ -15,11 +15,11 @@ internal static class LateControlResumeExpiryFixtureChecks
         // returns normally fails under this check's name.
         void Throws(Action action,string name){try{action();}catch(InvalidDataException){checks.Add(name);return;}throw new InvalidDataException(name);}
         foreach(var(boundary,completedPrefix,priorReconciled,remaining)in new[]{
-            (ControlResumeBoundary.BeforeRemoval,1,0,3),(ControlResumeBoundary.AfterOriginalRemoval,1,0,3),
-            (ControlResumeBoundary.AfterReconciliationOutcome,1,1,3),(ControlResumeBoundary.AfterOutcome,2,0,2)})
+            (ControlResumeBoundary.Created,1,0,3),(ControlResumeBoundary.Armed,1,0,3),
+            (ControlResumeBoundary.KernelConfirmed,1,1,3),(ControlResumeBoundary.OutcomeRecorded,2,0,2)})
         {
-            // Expected split of 4 selected controls. AfterReconciliationOutcome keeps 1 reconciled
-            // on top of the prefix, and AfterOutcome has two finished steps, leaving 2.
+            // Expected split of 4 selected controls. KernelConfirmed keeps 1 reconciled
+            // on top of the prefix, and OutcomeRecorded has two finished steps, leaving 2.
             var name=boundary.ToString();var expected=NativeLateControlResumeExpiryWindowsChecks.ExpectedCore(boundary,4);
             Require(expected.CompletedPrefix==completedPrefix&&expected.PriorReconciled==priorReconciled&&expected.Remaining==remaining
                 &&NativeLateControlCrashWindowsChecks.StatusCore(boundary,false,true)==$"NATIVE_LATE_CONTROL_{name.ToUpperInvariant()}_MID_RESUME_REAL_EXPIRY_DENIAL_REAPPROVAL_AND_RETRY",
@@ -45,8 +45,8 @@ internal static class LateControlResumeExpiryFixtureChecks
             Throws(()=>NativeLateControlResumeExpiryWindowsChecks.ExpectedCore(boundary,completedPrefix),$"{name} expiry scenario requires genuinely remaining original controls");
         }
         Throws(()=>NativeLateControlResumeExpiryWindowsChecks.ExpectedCore((ControlResumeBoundary)99,4),"undefined original boundary denied");
-        Throws(()=>NativeLateControlResumeExpiryWindowsChecks.ExpectedCore(ControlResumeBoundary.BeforeRemoval,4097),"unbounded selected count denied");
-        Throws(()=>NativeLateControlCrashWindowsChecks.StatusCore(ControlResumeBoundary.BeforeRemoval,true,true),
+        Throws(()=>NativeLateControlResumeExpiryWindowsChecks.ExpectedCore(ControlResumeBoundary.Created,4097),"unbounded selected count denied");
+        Throws(()=>NativeLateControlCrashWindowsChecks.StatusCore(ControlResumeBoundary.Created,true,true),
             "prepare-only and in-session expiry modes cannot be combined");
         // Off Windows, the native fixture must refuse with PlatformNotSupportedException before it
         // touches any of its null arguments.

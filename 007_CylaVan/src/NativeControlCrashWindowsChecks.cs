@@ -8,14 +8,14 @@ using Ralbevia.Updates;
 
 /// <summary>
 /// Descriptor passed to the crash child. Boundary is left out of the JSON when it has its default
-/// value, AfterReconciliationOutcome, so the child's re-serialization still matches the bytes on
+/// value, KernelConfirmed, so the child's re-serialization still matches the bytes on
 /// disk.
 /// </summary>
 internal sealed record NativeControlCrashInput(
     string Protocol,string Recovery,string Publisher,string RequestPin,string ManifestPin,
     string Journal,string Store,string PublicKeyBase64,string SignerPin,
     [property:JsonIgnore(Condition=JsonIgnoreCondition.WhenWritingDefault)]
-    ControlResumeBoundary Boundary=ControlResumeBoundary.AfterReconciliationOutcome);
+    ControlResumeBoundary Boundary=ControlResumeBoundary.KernelConfirmed);
 
 internal static class NativeControlCrashWindowsChecks
 {
@@ -62,29 +62,29 @@ internal static class NativeControlCrashWindowsChecks
         // finishing, fails here.
         Require(child.ExitCode==ExitCode(input.Boundary),"fixture_actual_control_boundary_crash_exit_required");
         var dir=UninstallControlOperation.StepDirectory(input.Journal,1);
-        // Step 1 must hold exactly these entries, in ordinal order. BeforeRemoval has none,
-        // AfterOutcome has armed and outcome, and the removal boundaries have armed only.
+        // Step 1 must hold exactly these entries, in ordinal order. Created has none,
+        // OutcomeRecorded has armed and outcome, and the removal boundaries have armed only.
         var names=input.Boundary switch{
-            ControlResumeBoundary.BeforeRemoval=>Array.Empty<string>(),
-            ControlResumeBoundary.AfterOutcome=>new[]{"armed.json","outcome.json"},
+            ControlResumeBoundary.Created=>Array.Empty<string>(),
+            ControlResumeBoundary.OutcomeRecorded=>new[]{"armed.json","outcome.json"},
             _=>new[]{"armed.json"}};
         Require(Directory.GetFileSystemEntries(dir).Select(Path.GetFileName).Order(StringComparer.Ordinal).SequenceEqual(names),
             "fixture_control_exact_crash_boundary_namespace");
         var armedBeforeResume=File.Exists(Path.Combine(dir,"armed.json"))?File.ReadAllBytes(Path.Combine(dir,"armed.json")):null;
         var outcomeBeforeResume=File.Exists(Path.Combine(dir,"outcome.json"))?File.ReadAllBytes(Path.Combine(dir,"outcome.json")):null;
-        var priorLocal=input.Boundary==ControlResumeBoundary.AfterOutcome?1:0;
-        var removalStarted=input.Boundary==ControlResumeBoundary.AfterReconciliationOutcome||input.Boundary==ControlResumeBoundary.AfterOutcome;
-        var priorReconciled=input.Boundary==ControlResumeBoundary.AfterReconciliationOutcome?1:0;
+        var priorLocal=input.Boundary==ControlResumeBoundary.OutcomeRecorded?1:0;
+        var removalStarted=input.Boundary==ControlResumeBoundary.KernelConfirmed||input.Boundary==ControlResumeBoundary.OutcomeRecorded;
+        var priorReconciled=input.Boundary==ControlResumeBoundary.KernelConfirmed?1:0;
         var residual=InstallationUninstallResidualRecoveredControls.InspectWindows(input.Recovery,input.Publisher,input.RequestPin,input.ManifestPin,input.Journal,input.Store,publicKey,input.SignerPin);
-        // Example with selected=4 and deferred=2 at AfterReconciliationOutcome: no local absences
+        // Example with selected=4 and deferred=2 at KernelConfirmed: no local absences
         // yet, the interrupted original is absent, and 4-1+2=5 originals are still held.
         Require(residual.CurrentAbsencesAfterLocalOutcomes==priorLocal
-            &&residual.InterruptedOriginalAbsent==(input.Boundary==ControlResumeBoundary.AfterReconciliationOutcome)
+            &&residual.InterruptedOriginalAbsent==(input.Boundary==ControlResumeBoundary.KernelConfirmed)
             &&residual.HeldRemainingOriginals==selected-(removalStarted?1:0)+deferred
             &&residual.UninstallCompletion=="NOT_CONFIRMED",
             "fixture_actual_original_parent_absence_after_control_kernel_child_crash");
         var reconciled=UninstallControlOperation.ResumeSignedWindows(input.Recovery,input.Publisher,input.RequestPin,input.ManifestPin,input.Journal,input.Store,publicKey,input.SignerPin);
-        // The absence found at AfterReconciliationOutcome is counted as reconciled in this
+        // The absence found at KernelConfirmed is counted as reconciled in this
         // session, never as a prior outcome. Every other selected control is removed here, e.g.
         // 4-0-1=3.
         Require(reconciled.PriorLocalOutcomes==priorLocal
@@ -134,10 +134,10 @@ internal static class NativeControlCrashWindowsChecks
     /// Shared by the parent and the child so that both agree on which boundary an exit code means.
     /// </summary>
     private static int ExitCode(ControlResumeBoundary boundary)=>boundary switch{
-        ControlResumeBoundary.BeforeRemoval=>86,
-        ControlResumeBoundary.AfterOriginalRemoval=>87,
-        ControlResumeBoundary.AfterReconciliationOutcome=>79,
-        ControlResumeBoundary.AfterOutcome=>88,
+        ControlResumeBoundary.Created=>86,
+        ControlResumeBoundary.Armed=>87,
+        ControlResumeBoundary.KernelConfirmed=>79,
+        ControlResumeBoundary.OutcomeRecorded=>88,
         _=>throw new InvalidDataException("fixture_control_boundary_defined")};
 
     /// <summary>

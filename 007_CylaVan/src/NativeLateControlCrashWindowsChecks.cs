@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using CylaVan.Enroll;
 using CylaVan.Installer;
-using CylaVan.Updates;
 using Ralbevia.Foundation;
 
 internal static class NativeLateControlCrashWindowsChecks {
@@ -45,16 +44,16 @@ internal static class NativeLateControlCrashWindowsChecks {
     /// <summary>
     /// Each resume boundary maps to a fixed expected shape, and the last argument lists the files
     /// expected to exist at that point: none after Created, armed.json from Armed on, and
-    /// outcome.json added at Outcome.
+    /// outcome.json added at OutcomeRecorded.
     /// </summary>
     internal static LateControlBoundaryShape BoundaryCore(ControlResumeBoundary boundary) => boundary switch {
         ControlResumeBoundary.Created => new LateControlBoundaryShape(
             86, 0, 0, 0, []),
         ControlResumeBoundary.Armed => new LateControlBoundaryShape(
             87, 0, 0, 0, ["armed.json"]),
-        ControlResumeBoundary.Kernel => new LateControlBoundaryShape(
+        ControlResumeBoundary.KernelConfirmed => new LateControlBoundaryShape(
             79, 0, 1, 1, ["armed.json"]),
-        ControlResumeBoundary.Outcome => new LateControlBoundaryShape(
+        ControlResumeBoundary.OutcomeRecorded => new LateControlBoundaryShape(
             88, 1, 1, 0, ["armed.json", "outcome.json"]),
         _ => throw new InvalidDataException("fixture_late_control_boundary_defined")
     };
@@ -62,8 +61,8 @@ internal static class NativeLateControlCrashWindowsChecks {
     internal static ControlResumeBoundary ParseBoundaryCore(string value) => value switch {
         "created" => ControlResumeBoundary.Created,
         "armed" => ControlResumeBoundary.Armed,
-        "kernel" => ControlResumeBoundary.Kernel,
-        "outcome" => ControlResumeBoundary.Outcome,
+        "kernel" => ControlResumeBoundary.KernelConfirmed,
+        "outcome" => ControlResumeBoundary.OutcomeRecorded,
         _ => throw new InvalidDataException("fixture_late_prepare_boundary")
     };
 
@@ -84,17 +83,15 @@ internal static class NativeLateControlCrashWindowsChecks {
         Require(
             !(prepareForSetup && expiryDuringResume),
             "fixture_late_modes_exclusive");
-        // The status stage is the upper-cased boundary name, so Created gives CREATED and Kernel
-        // gives KERNEL.
-        var stage = boundary != ControlResumeBoundary.Kernel
-            ? boundary.ToString().ToUpperInvariant()
-            : "KERNEL";
+        // The status stage is the upper-cased boundary name, so Created gives CREATED; the
+        // fixture checks build the expected status the same way.
+        var stage = boundary.ToString().ToUpperInvariant();
         if (expiryDuringResume) {
             return $"NATIVE_LATE_CONTROL_{stage}_MID_RESUME_REAL_EXPIRY_DENIAL_REAPPROVAL_AND_RETRY";
         }
         return prepareForSetup
             ? $"NATIVE_LATE_CONTROL_{stage}_PREPARED_PUBLIC_SETUP_RESUME_NOT_RUN"
-            : (boundary == ControlResumeBoundary.Kernel
+            : (boundary == ControlResumeBoundary.KernelConfirmed
                 ? "NATIVE_LATE_CONTROL_KERNEL_CRASH_EXPIRED_DENIAL_FRESH_REAPPROVAL_AND_RETRY"
                 : $"NATIVE_LATE_CONTROL_{stage}_CRASH_EXPIRED_DENIAL_FRESH_REAPPROVAL_AND_RETRY");
     }
@@ -102,7 +99,7 @@ internal static class NativeLateControlCrashWindowsChecks {
     /// <summary>
     /// When completed is true, every selected outcome must already be recorded before the session
     /// and nothing is removed in it. Otherwise removals equal selected minus the boundary's missing
-    /// originals; for example, selected 5 at the Kernel boundary expects 4 removed and 1
+    /// originals; for example, selected 5 at the KernelConfirmed boundary expects 4 removed and 1
     /// reconciled.
     /// </summary>
     internal static void ReceiptCore(
@@ -110,7 +107,7 @@ internal static class NativeLateControlCrashWindowsChecks {
         int selected,
         int deferred,
         bool completed,
-        ControlResumeBoundary boundary = ControlResumeBoundary.Kernel) {
+        ControlResumeBoundary boundary = ControlResumeBoundary.KernelConfirmed) {
         var expected = BoundaryCore(boundary);
         // Receipt fields must match exactly, and every authorization and completion field must
         // stay in its not-granted or not-confirmed state whatever the counts are.

@@ -156,12 +156,12 @@ internal static class NativeLateControlResumeExpiryWindowsChecks
                 input.SignerPin,
                 shortBundle.InputPath,
                 shortBundle.InputSha256);
-            // The callback runs at checkpoints, but it acts only on the first SentCommitted one.
+            // The callback runs at checkpoints, but it acts only on the first OutcomeRecorded one.
             // It blocks there until the real deadline passes, so the next step must see an expired
             // renewal.
             gate.ApplyWindows(null, (boundary, sentStep) =>
             {
-                if (boundary != ControlResumeBoundary.SentCommitted
+                if (boundary != ControlResumeBoundary.OutcomeRecorded
                     || observedCheckpoint != 0)
                 {
                     return;

@@ -1,4 +1,6 @@
 using System.Linq;
+using Probe;
+using Ralbevia.Probe;
 
 internal static class NativeRecoveryIdentityWindowsChecks
 {
@@ -31,7 +33,7 @@ internal static class NativeRecoveryIdentityWindowsChecks
         bool packageResume = false,
         bool controlCrash = false,
         CylaVan.Installer.ControlResumeBoundary controlBoundary =
-            CylaVan.Installer.ControlResumeBoundary.BeforePublish,
+            CylaVan.Installer.ControlResumeBoundary.KernelConfirmed,
         bool controlLateExpiry = false,
         bool prepareForSetup = false,
         bool expiryDuringResume = false)

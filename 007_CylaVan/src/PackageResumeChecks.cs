@@ -112,9 +112,9 @@ internal static class PackageResumeChecks
             };
             foreach (var row in new[]
             {
-                (initial, empty, PackageJournalTransition.Admit),
-                (empty, armed, PackageJournalTransition.Arm),
-                (armed, outcome, PackageJournalTransition.Outcome)
+                (initial, empty, PackageJournalTransition.CreateStep),
+                (empty, armed, PackageJournalTransition.ArmStep),
+                (armed, outcome, PackageJournalTransition.NativeOutcome)
             })
             {
                 // Each row is a legal single step: admit, then arm, then outcome. The same row is
@@ -131,11 +131,11 @@ internal static class PackageResumeChecks
                     row.Item1, row.Item2 with { ReconciledAbsences = 1 }, row.Item3, 1),
                     "unrelated absence count denied at transition " + row.Item3);
             }
-            Refuse(() => UninstallPackageResume.TransitionCore(armed, empty, PackageJournalTransition.Admit, 1),
+            Refuse(() => UninstallPackageResume.TransitionCore(armed, empty, PackageJournalTransition.CreateStep, 1),
                 "existing ARM cannot be recreated");
-            Refuse(() => UninstallPackageResume.TransitionCore(initial, armed, PackageJournalTransition.Arm, 1),
+            Refuse(() => UninstallPackageResume.TransitionCore(initial, armed, PackageJournalTransition.ArmStep, 1),
                 "ARM cannot skip empty step admission");
-            Refuse(() => UninstallPackageResume.TransitionCore(empty, outcome, PackageJournalTransition.Outcome, 1),
+            Refuse(() => UninstallPackageResume.TransitionCore(empty, outcome, PackageJournalTransition.NativeOutcome, 1),
                 "outcome cannot skip durable ARM");
             Refuse(() => UninstallPackageResume.TransitionCore(initial, empty, (PackageJournalTransition)99, 1),
                 "unknown journal transition refused");
@@ -148,9 +148,9 @@ internal static class PackageResumeChecks
             // After a reconciled prefix, the native outcome for step 2 keeps ReconciledAbsences at
             // 1 and counts its own outcome separately.
             var nextOutcome = reconciled with { RecordedOutcomes = 1 };
-            UninstallPackageResume.TransitionCore(reconciled, nextEmpty, PackageJournalTransition.Admit, 2);
-            UninstallPackageResume.TransitionCore(nextEmpty, nextArmed, PackageJournalTransition.Arm, 2);
-            UninstallPackageResume.TransitionCore(nextArmed, nextOutcome, PackageJournalTransition.Outcome, 2);
+            UninstallPackageResume.TransitionCore(reconciled, nextEmpty, PackageJournalTransition.CreateStep, 2);
+            UninstallPackageResume.TransitionCore(nextEmpty, nextArmed, PackageJournalTransition.ArmStep, 2);
+            UninstallPackageResume.TransitionCore(nextArmed, nextOutcome, PackageJournalTransition.NativeOutcome, 2);
             checks.Add("next native outcome preserves separate prior reconciled count");
             var root = Path.Combine(Path.GetTempPath(), "ralbevia-package-resume-codec-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
@@ -164,7 +164,7 @@ internal static class PackageResumeChecks
                 // transition from the prepared state can be checked on real disk state.
                 Directory.CreateDirectory(UninstallPackageOperation.StepDirectory(root, 1));
                 expected = Inspect();
-                UninstallPackageResume.TransitionCore(prepared, expected, PackageJournalTransition.Admit, 1);
+                UninstallPackageResume.TransitionCore(prepared, expected, PackageJournalTransition.CreateStep, 1);
                 var calls = 0;
                 var written = false;
                 void Refresh()
@@ -178,7 +178,7 @@ internal static class PackageResumeChecks
                 UninstallPackageOperation.ArmExistingCore(root, raw, packages, 1, Refresh, () =>
                 {
                     var current = Inspect();
-                    UninstallPackageResume.TransitionCore(expected, current, PackageJournalTransition.Arm, 1);
+                    UninstallPackageResume.TransitionCore(expected, current, PackageJournalTransition.ArmStep, 1);
                     // Once the arm write is validated, it becomes the baseline for later refresh
                     // checks.
                     expected = current;

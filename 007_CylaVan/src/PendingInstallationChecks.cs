@@ -32,7 +32,7 @@ internal static class PendingInstallationChecks
         var scope = new SourceScope(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
         var now = DateTimeOffset.UtcNow;
         var policy = PolicyVerifier.Sign(new P1Policy(scope, "1.0.0", now.AddMinutes(-1), now.AddMinutes(-1), now.AddHours(1), now.AddHours(1), "Europe/Zagreb", 0, 24, ImmutableCollectionsMarshal.AsImmutableArray(new[] { DayOfWeek.Monday }), "ralbevia.lab", ImmutableCollectionsMarshal.AsImmutableArray(new[] { "order.save" }), Guid.NewGuid(), new('a', 64), "P1"), issuer);
-        string pSha = PolicyVerifier.VerifyDocument(policy, issuer, scope, "0.0.0").Sha256Hex;
+        string pSha = PolicyVerifier.VerifyDocument(policy, issuer, scope, "0.0.0").PolicySha256;
         var profile = new CollectorProfile("ralbevia.synthetic-lab.v1", scope, Path.Combine(root, "policy.json"), Path.Combine(root, "issuer.pem"), new('a', 64), "lab.key", "https://localhost/v1/ingest/batches");
         var payload = "SYNTHETIC PAYLOAD NEVER INSTALLED"u8.ToArray();
         var ctx = new UpdateContext(scope.TenantId, scope.ProjectId, scope.CampaignId, scope.SourceId, pSha, new('b', 64), new(1, 0, 0), 10, "lab", "memory-only-release-key");

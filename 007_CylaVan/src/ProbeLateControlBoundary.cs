@@ -1,5 +1,4 @@
 using CylaVan.Installer;
-using CylaVan.Updates;
 using CylaVan.Windows;
 using Ralbevia.Foundation;
 using System.Formats.Tar;

@@ -7,6 +7,7 @@ using System.Text.Json;
 using Ralbevia.Foundation;
 using CylaVan.Windows;
 using CylaVan.Installer;
+using CylaVan.Probe;
 
 // Each Windows fixture mode checks its argument count first and then the platform, so a wrong
 // argument list always exits with code 2, even off Windows, and code 3 is reserved for a valid
@@ -44,9 +45,9 @@ if (args.Length==1 && args[0]=="--late-control-prepare-fixture-only") { Console.
 if (args.Length!=0 && args[0] is "--native-recovery-control-late-created-windows" or "--native-recovery-control-late-created-renewed-windows" or "--native-recovery-control-late-armed-windows" or "--native-recovery-control-late-armed-renewed-windows" or "--native-recovery-control-late-outcome-windows" or "--native-recovery-control-late-outcome-renewed-windows") {
     if (args.Length != 6) { Console.Error.WriteLine("Native late boundary fixture: previous-zip previous-sha256 target-zip target-sha256 publisher-sha256"); Environment.ExitCode = 2; return; }
     if (!OperatingSystem.IsWindows()) { Console.Error.WriteLine("Native late boundary fixture requires Windows; no files or identities created"); Environment.ExitCode = 3; return; }
-    // A name with neither "-created-" nor "-armed-" falls to AfterOutcome, so only the outcome
+    // A name with neither "-created-" nor "-armed-" falls to OutcomeRecorded, so only the outcome
     // names should reach this default.
-    var lateBoundary = args[0].Contains("-created-",StringComparison.Ordinal) ? ControlResumeBoundary.AfterCreated : args[0].Contains("-armed-",StringComparison.Ordinal) ? ControlResumeBoundary.AfterArmed : ControlResumeBoundary.AfterOutcome;
+    var lateBoundary = args[0].Contains("-created-",StringComparison.Ordinal) ? ControlResumeBoundary.Created : args[0].Contains("-armed-",StringComparison.Ordinal) ? ControlResumeBoundary.Armed : ControlResumeBoundary.OutcomeRecorded;
     // The renewed flag is true exactly for the three "-renewed-" names listed in the branch
     // condition.
     Console.WriteLine(JsonSerializer.Serialize(NativeRecoveryInstallationWindowsChecks.Run(
@@ -56,10 +57,10 @@ if (args.Length!=0 && args[0] is "--native-recovery-control-late-created-windows
 if (args.Length!=0 && args[0] is "--native-recovery-control-late-expiry-windows" or "--native-recovery-control-late-expiry-renewed-windows") {
     if (args.Length != 6) { Console.Error.WriteLine("Native late control fixture: previous-zip previous-sha256 target-zip target-sha256 publisher-sha256"); Environment.ExitCode = 2; return; }
     if (!OperatingSystem.IsWindows()) { Console.Error.WriteLine("Native late control fixture requires Windows; no files or identities created"); Environment.ExitCode = 3; return; }
-    // The late expiry modes always use the AfterResume boundary; only the renewed flag varies with
+    // The late expiry modes always use the KernelConfirmed boundary; only the renewed flag varies with
     // the mode name.
     Console.WriteLine(JsonSerializer.Serialize(NativeRecoveryInstallationWindowsChecks.Run(
-        args[1],args[2],args[3],args[4],args[5],args[0]=="--native-recovery-control-late-expiry-renewed-windows",false,true,false,false,true,ControlResumeBoundary.AfterResume,true,false,false)));
+        args[1],args[2],args[3],args[4],args[5],args[0]=="--native-recovery-control-late-expiry-renewed-windows",false,true,false,false,true,ControlResumeBoundary.KernelConfirmed,true,false,false)));
     return;
 }
 if (args.Length!=0 && args[0] is "--native-recovery-control-created-windows" or "--native-recovery-control-created-renewed-windows" or "--native-recovery-control-armed-windows" or "--native-recovery-control-armed-renewed-windows" or "--native-recovery-control-outcome-windows" or "--native-recovery-control-outcome-renewed-windows") {
@@ -67,7 +68,7 @@ if (args.Length!=0 && args[0] is "--native-recovery-control-created-windows" or 
     if (!OperatingSystem.IsWindows()) { Console.Error.WriteLine("Native control boundary fixture requires Windows; no files or identities created"); Environment.ExitCode = 3; return; }
     // The boundary choice mirrors the late branch above; the difference is the late flag passed to
     // Run, which is false here.
-    var boundary = args[0].Contains("-created-",StringComparison.Ordinal) ? ControlResumeBoundary.AfterCreated : args[0].Contains("-armed-",StringComparison.Ordinal) ? ControlResumeBoundary.AfterArmed : ControlResumeBoundary.AfterOutcome;
+    var boundary = args[0].Contains("-created-",StringComparison.Ordinal) ? ControlResumeBoundary.Created : args[0].Contains("-armed-",StringComparison.Ordinal) ? ControlResumeBoundary.Armed : ControlResumeBoundary.OutcomeRecorded;
     Console.WriteLine(JsonSerializer.Serialize(NativeRecoveryInstallationWindowsChecks.Run(
         args[1],args[2],args[3],args[4],args[5],args[0].Contains("-renewed-",StringComparison.Ordinal),false,true,false,false,true,boundary,false,false,false)));
     return;

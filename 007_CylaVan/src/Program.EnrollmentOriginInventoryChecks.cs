@@ -11,7 +11,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using CylaVan.Enroll;
 using CylaVan.Installer;
-using CylaVan.Updates;
 using CylaVan.Windows;
 using Ralbevia.Foundation;
 internal static class EnrollmentOriginInventoryChecks

@@ -5,6 +5,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using CylaVan.Installer;
 using Ralbevia.Foundation;
+using Ralbevia.Probe;
 
 internal static class NativeRecoveryExpiredWindowsChecks
 {

@@ -204,6 +204,16 @@ internal static partial class SignedProfileHistoryChecks
     /// Throws with the label on failure; otherwise records the label as a passed check.
     /// </summary>
     private static void Expect(bool ok, string label, ref System.Collections.Generic.List<string> c) { if (!ok) throw new Exception(label); c.Add(label); }
+    /// <summary>
+    /// Only InvalidDataException, JsonException or ContractException count as a refusal, with the
+    /// exact code when one is given; returning normally throws with the label.
+    /// </summary>
+    private static void Rejects(Action body, string label, string? expectedCode, ref System.Collections.Generic.List<string> c)
+    {
+        try { body(); }
+        catch (Exception ex) when ((ex is InvalidDataException or JsonException or ContractException) && (expectedCode is null || ex.Message == expectedCode)) { c.Add(label); return; }
+        throw new Exception(label);
+    }
     internal static string Sha(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
     /// <summary>
     /// Appends a literal Z without converting, so callers must pass a zero-offset time. Every

@@ -168,6 +168,22 @@ internal static partial class UpdateJournalClosureChecks
         checks.Add(label);
     }
 
+    /// <summary>
+    /// Only data, JSON and SQLite errors count as a refusal, and when a code is given the message
+    /// must be exactly that code; success throws with the label.
+    /// </summary>
+    private static void ExpectRefusal(Action action, string label, List<string> checks, string? code = null)
+    {
+        try { action(); }
+        catch (Exception error) when ((error is InvalidDataException || error is JsonException || error is SqliteException)
+            && (code is null || error.Message == code))
+        {
+            checks.Add(label);
+            return;
+        }
+        throw new Exception(label);
+    }
+
     private static void Execute(string path, string text, string? json = null, string? id = null)
     {
         var builder = new SqliteConnectionStringBuilder

@@ -20,7 +20,7 @@ internal static class ControlOperationRootBindings
         value is not null && value.Length == length && value.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
 
     /// <summary>Validates a separately trusted package or grant digest pin.</summary>
-    internal static void PinCore(string pin) => Require(Hex(pin, 64), "control_root_separately_trusted_pin_required");
+    internal static string PinCore(string pin) { Require(Hex(pin, 64), "control_root_separately_trusted_pin_required"); return pin; }
 
     /// <summary>Encodes verified hashes, current volume/file identities, owner, descriptor, and unavailable authority witnesses.</summary>
     internal static byte[] EncodeCore(string requestPin, string manifestPin, byte[] intents, InventoryControlDirectoryIdentity directory, string owner, string descriptor)

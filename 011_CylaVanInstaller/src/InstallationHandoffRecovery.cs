@@ -246,7 +246,7 @@ public static class InstallationHandoffRecovery
                 BoundedFileReadback.RequireHeld(document, raw, 1_048_576);
                 foreach (var directory in directoryLeases) directory.RequireCurrentWindows();
                 InstallationSetupHandoff.RequireActivated(InstallationSetAttemptJournal.RequireWindows(request.SetAttemptJournal,
-                    recovery.SetBindingSha256, installation, runtimeHandleHeld: true));
+                    recovery.SetBindingSha256, installation, requireActive: true));
                 foreach (var state in states)
                 {
                     var currentConfiguration = ProfileConfigurationStore.ReadRecovery(state.Request.ConfigurationPath,
@@ -332,7 +332,7 @@ public static class InstallationHandoffRecovery
                 completedMembers.Add(new(state.Bound.Profile.ProfilePath, state.Request.ConfigurationPath, configuration));
             }
             var completedRecorded = InstallationSetAttemptJournal.RequireWindows(request.SetAttemptJournal,
-                recovery.SetBindingSha256, installation, runtimeHandleHeld: true);
+                recovery.SetBindingSha256, installation, requireActive: true);
             var completed = new InstallationSetHandoffReceipt("cylavan.installation-set-handoff.v1",
                 recovery.SetBindingSha256, completedRecorded, completedMembers.ToArray(), "HANDOFF_RECORDED_CAPTURE_PAUSED", "NOT_GRANTED");
             InstallationSetupHandoff.WriteOrRecover(recovery.Handoff.ReceiptPath, completed, crash);

@@ -26,7 +26,7 @@ public static class InstallationProfileCatalogStore
     /// unchanged. On Windows it must also be a drive-letter path, not UNC, with no further colon,
     /// which rules out alternate data streams.
     /// </summary>
-    internal static void PathValue(string path){Require(path is{Length:>0 and <=32760}&&Path.IsPathFullyQualified(path)&&Path.GetFullPath(path)==path,"installation_catalog_path");if(OperatingSystem.IsWindows()){Require(path.Length>=3&&path[1]==':'&&!path.StartsWith(@"\\",StringComparison.Ordinal)&&!path.AsSpan(2).Contains(':'),"installation_catalog_path");}}
+    internal static string PathValue(string path){Require(path is{Length:>0 and <=32760}&&Path.IsPathFullyQualified(path)&&Path.GetFullPath(path)==path,"installation_catalog_path");if(OperatingSystem.IsWindows()){Require(path.Length>=3&&path[1]==':'&&!path.StartsWith(@"\\",StringComparison.Ordinal)&&!path.AsSpan(2).Contains(':'),"installation_catalog_path");}return path;}
     public static string PathFor(string versionsRoot){PathValue(versionsRoot);return Path.Combine(versionsRoot,"profiles.catalog.json");}
     internal static string LockPath(string versionsRoot)=>PathFor(versionsRoot)+".use.lock";
     /// <summary>

@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
 using System.Text.Json;
-using CylaVan.Updates;
 using CylaVan.Windows;
 namespace CylaVan.Installer;
 public sealed record InstallationRollbackApprovalInput(string ProfilePath, string ApprovalPath, string ApprovalSha256, string SignaturePath);

@@ -1,4 +1,3 @@
-using CylaVan.Updates;
 
 namespace CylaVan.Installer;
 

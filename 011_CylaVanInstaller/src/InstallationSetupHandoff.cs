@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Win32.SafeHandles;
-using CylaVan.Updates;
 using CylaVan.Windows;
 
 namespace CylaVan.Installer;

@@ -61,7 +61,7 @@ public static class InstallationUninstallEvidence
         // evidence file.
         foreach (var path in request.Members.SelectMany(m => new[] { m.ApprovalPath, m.SignaturePath, m.CleanupManifestPath, m.RevocationReceiptPath }).Concat(request.Inventory is null ? [] : [request.Inventory.Path]).Append(documentPath))
             InstallationProfileCatalogStore.Require(fence.Add(path), "uninstall_evidence_alias");
-        if (request.Inventory is { } inventory) InstallationUninstallIdentityInventory.RequireInputSeparation(new(inventory.Path), new(
+        if (request.Inventory is { } inventory) InstallationUninstallIdentityInventory.RequireInputSeparation([inventory.Path], new(
             "cylavan.uninstall-draft-request.v1", request.UninstallId, request.InstallationId, request.VersionsRoot, request.OwnerSid, request.CatalogSha256,
             request.Members.Select(m => m.Runtime).ToArray()), profiles, configurations);
     }

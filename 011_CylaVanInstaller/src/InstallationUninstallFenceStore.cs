@@ -1,4 +1,3 @@
-using CylaVan.Updates;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.Json;

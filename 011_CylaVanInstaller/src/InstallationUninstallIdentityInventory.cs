@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using CylaVan.Updates;
 using Ralbevia.Foundation;
 using Ralbevia.Updates;
 

@@ -277,8 +277,8 @@ internal sealed class NativeRecoveredControlJournal : IDisposable
             "SIGNED_BOUND_LOCAL_PROGRESS_NOT_NATIVE_CONFIRMATION", "NOT_ADMITTED", "NOT_GRANTED",
             "NOT_CONFIRMED", "NOT_GRANTED");
     }
-    internal (NativeRecoveredTrustInputs trust, NativeRecoveredControlInputs copies,
-        ControlRemovalIntents intents, ControlOperationPlan plan, ControlOperationObservation progress)
+    internal (NativeRecoveredTrustInputs Trust, NativeRecoveredControlInputs Copies,
+        ControlRemovalIntents Controls, ControlOperationPlan Plan, ControlOperationObservation CleanupResult)
         ControlMaterialWindows(string expectedRecovery, string expectedRequestPin, string expectedManifestPin)
     {
         RequireCurrentWindows();

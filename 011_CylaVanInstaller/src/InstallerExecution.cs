@@ -15,7 +15,13 @@ public sealed record UninstallCleanupAttemptBinding(
     string InventorySha256,
     string FenceSha256,
     string OwnerSid,
-    int Profiles);
+    int Profiles)
+{
+    /// <summary>
+    /// Profile count of an attempt that grants cleanup for a single registered profile.
+    /// </summary>
+    internal const int PermissionGrant = 1;
+}
 
 /// <summary>
 /// Outcome record for an attempt; it carries the full binding alongside its hash.

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using CylaVan.Updates;
 using CylaVan.Windows;
 using Microsoft.Data.Sqlite;
 using CylaVan;

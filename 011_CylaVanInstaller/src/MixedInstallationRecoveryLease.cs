@@ -23,7 +23,7 @@ internal static MixedInstallationRecoveryLease AcquireCompletionWindows(Installa
 private static MixedInstallationRecoveryLease AcquireCoreWindows(InstallationResolutionRecoveryRequest request,InstallationSetHandoffReceipt handoff,IReadOnlyList<PendingProfileInstallation> inputs,CompletionRecoveryEvidence? evidence,RollbackRecoveryMode? mode)
 {if(!OperatingSystem.IsWindows())throw new PlatformNotSupportedException("resolution_recovery_requires_native_windows");
 InstallationResolutionRecovery.RequireHandoff(request,handoff,mode);
-InstallationSetupRequest setup=request.Handoff.Update;InstallationCatalogLease catalog=InstallationCatalogLease.OpenWindows(setup.VersionsRoot,setup.OwnerSid,intendedSetOpen:true);
+InstallationSetupRequest setup=request.Handoff.Update;InstallationCatalogLease catalog=InstallationCatalogLease.OpenWindows(setup.VersionsRoot,setup.OwnerSid,exclusive:true);
 MixedInstallationRecoveryLease lease=new(request,handoff,catalog);
 try{InstallationSetLease.ValidateInputs(catalog.Value,inputs);
 lease.completionEvidence=evidence;

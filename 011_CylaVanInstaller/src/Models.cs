@@ -1,5 +1,4 @@
 using System;
-using CylaVan.Updates.Protocol;
 namespace CylaVan.Installer;
 public sealed record InstallationMemberAttemptPointer(string ProfilePath, string AttemptJournal, string AttemptSha256);
 public sealed record InstallationSetAttemptMember(RegisteredInstallationProfile Profile, InstallationAttemptBinding Attempt, string AttemptJournal, string AttemptSha256);

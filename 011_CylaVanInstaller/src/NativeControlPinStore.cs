@@ -1,7 +1,6 @@
 using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
-using CylaVan.Updates;
 using CylaVan.Windows;
 using Ralbevia.Updates;
 

@@ -1,4 +1,3 @@
-using CylaVan.Database;
 using CylaVan.Windows;
 using Ralbevia.Updates;
 using System.Data;

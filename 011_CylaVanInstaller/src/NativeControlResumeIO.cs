@@ -1,12 +1,6 @@
 using System.IO;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using Windows.Win32;
-using Windows.Win32.Foundation;
-using Windows.Win32.Security;
-using Windows.Win32.Storage.FileSystem;
-using Windows.Win32.System.IO;
-using Windows.Win32.System.Threading;
 
 namespace CylaVan.Installer;
 

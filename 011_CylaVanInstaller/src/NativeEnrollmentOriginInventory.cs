@@ -27,7 +27,7 @@ sealed class NativeEnrollmentOriginInventory : IDisposable
     [SupportedOSPlatform("windows")]
     internal static NativeEnrollmentOriginInventory OpenWindows(UninstallDraftRequest draft,
         IReadOnlyList<Windows.CollectorProfile> profiles,
-        Foundation.SourceIdentityRoster[] rosters)
+        Ralbevia.Foundation.SourceIdentityRoster[] rosters)
       {
         if(!OperatingSystem.IsWindows())
           throw new PlatformNotSupportedException("enrollment_origin_requires_native_windows");

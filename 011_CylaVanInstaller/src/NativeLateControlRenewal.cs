@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using Ralbevia.Foundation;
 using Ralbevia.Updates;
-using CylaVan.Updates;
 
 namespace CylaVan.Installer;
 

@@ -510,6 +510,80 @@ internal sealed class NativePackageResidualJournal : IDisposable
             "NOT_CONFIRMED",
             "NOT_GRANTED");
     }
+    /// <summary>
+    /// Opens the package operation journal after the identity terminal. The identity phase file
+    /// must equal a fresh derivation from the terminal identity progress, and the package intents
+    /// file must be exactly the encoding bound to that phase file; both are held, together with
+    /// the journal directory, its plan and every step directory and record already present.
+    /// </summary>
+    internal static NativePackageResidualJournal OpenWindows(NativeUninstallInventoryContext context, UninstallCombinedInventory approved,
+        IdentityRemovalIntents identities, IdentityOperationObservation progress, string dataDirectory, string identityDirectory,
+        string phase, string packageIntents, string directory, Action current)
+    {
+        if (!OperatingSystem.IsWindows()) { throw new PlatformNotSupportedException("package_residual_requires_native_windows"); }
+        context.RequireIdentityInputPaths([phase, packageIntents, Path.Combine(directory, "package-plan.json")]);
+        UninstallCleanupAttemptJournal.RequireOutsideObservedRoots(directory,
+            approved.Identity.Controls.Namespaces.Select(n => n.Directory.Path).Append(dataDirectory).Append(identityDirectory));
+        foreach (var path in new[] { phase, packageIntents })
+            UninstallCleanupAttemptJournal.RequireOutsideObservedRoots(path,
+                approved.Identity.Controls.Namespaces.Select(n => n.Directory.Path).Append(dataDirectory).Append(identityDirectory).Append(directory));
+        var owner = identities.Binding.OwnerSid;
+        var owned = new List<IDisposable>(); var leases = new List<NativeDirectoryLease>();
+        var files = new List<NativeInventoryFile>(); var privateDirectories = new List<string>();
+        NativePackageResidualJournal? journal = null;
+        try
+        {
+            void Lease(string path)
+            {
+                var lease = NativeDirectoryLease.AcquireWindows([path]);
+                owned.Add(lease); leases.Add(lease); privateDirectories.Add(path);
+                Ralbevia.Updates.WindowsPrivateDirectory.Validate(path, owner);
+            }
+            NativeInventoryFile Hold(string path)
+            {
+                var file = NativeInventoryFile.OpenWindows(path, 1048576L, false);
+                owned.Add(file); files.Add(file);
+                NativeRotationOriginInventory.CheckOwnerWindows(file, owner);
+                return file;
+            }
+            foreach (var parent in new[] { Path.GetDirectoryName(phase)!, Path.GetDirectoryName(packageIntents)!, directory }.Distinct(InstallationProfileCatalogStore.Paths))
+                Lease(parent);
+            var phaseFile = Hold(phase);
+            var intentsFile = Hold(packageIntents);
+            var phaseBytes = Read(phaseFile);
+            var intentsBytes = Read(intentsFile);
+            if (!phaseBytes.AsSpan().SequenceEqual(UninstallIdentityPhase.ExpectedCore(identityDirectory, identities, progress, current)))
+            { throw new InvalidDataException("package_residual_identity_phase_changed"); }
+            var scopes = approved.IdentityPlan!.Inputs.Rosters.Select(r => r.Scope).ToArray();
+            if (!intentsBytes.AsSpan().SequenceEqual(UninstallPackageIntents.EncodeCore(identities.Binding, phaseFile.Sha256, approved.Identity.Packages, scopes)))
+            { throw new InvalidDataException("package_residual_intents_changed"); }
+            Hold(Path.Combine(directory, "package-plan.json"));
+            foreach (var step in UninstallPackageOperation.PlanCore(intentsBytes, approved.Identity.Packages).Steps)
+            {
+                var child = UninstallPackageOperation.StepDirectory(directory, step.Sequence);
+                if (!System.IO.Directory.Exists(child)) { break; }
+                Lease(child);
+                foreach (var name in new[] { "armed.json", "outcome.json", "absence.json" })
+                {
+                    var path = Path.Combine(child, name);
+                    if (File.Exists(path)) { context.RequireIdentityInputPaths([path]); Hold(path); }
+                }
+            }
+            journal = new NativePackageResidualJournal(context, approved, identities, progress, identityDirectory, dataDirectory,
+                phase, directory, phaseBytes, intentsBytes, current);
+            journal.owned.AddRange(owned); journal.leases.AddRange(leases); journal.files.AddRange(files);
+            journal.privateDirectories.AddRange(privateDirectories);
+            journal.RequireCurrentWindows();
+            return journal;
+        }
+        catch
+        {
+            if (journal is not null) { journal.Dispose(); }
+            else { for (var i = owned.Count - 1; i >= 0; i--) { owned[i].Dispose(); } }
+            throw;
+        }
+    }
+
     public void Dispose()
     {
         if (disposed) { return; } disposed = true;

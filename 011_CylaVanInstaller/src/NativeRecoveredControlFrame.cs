@@ -169,13 +169,13 @@ internal sealed partial class NativeRecoveredControlFrame : IDisposable
     {
         var request=trust.Request;var fencePath=InstallationUninstallFenceStore.PathFor(request.VersionsRoot);
         // If no held file sits at the fence path, SingleOrDefault returns a default tuple whose
-        // Holder is null, and the next check fails.
+        // File is null, and the next check fails.
         var fence=files.SingleOrDefault(f=>InstallationProfileCatalogStore.Paths.Equals(f.Row.File.Path,fencePath));
-        Require(fence.Holder!=null&&fence.Row.Role=="INSTALLATION_UNINSTALL_FENCE"&&fence.Holder.Sha256==document.Binding.FenceSha256,"current_controls_installation_fence_required");
+        Require(fence.File!=null&&fence.Row.Role=="INSTALLATION_UNINSTALL_FENCE"&&fence.File.Sha256==document.Binding.FenceSha256,"current_controls_installation_fence_required");
         var catalog=InstallationProfileCatalogStore.Decode(copies.ReadWindows(InstallationProfileCatalogStore.PathFor(request.VersionsRoot)),request.VersionsRoot,request.OwnerSid);
         // The fence on disk must hash to a fence re-encoded from the request and the copied
         // catalog, which binds it to the current installation.
-        Require(UninstallPackagePhase.Hash(InstallationUninstallFenceStore.Encode(InstallationUninstallFenceStore.Binding(request,catalog),request,catalog))==fence.Holder.Sha256,"current_controls_installation_fence_binding");
+        Require(UninstallPackagePhase.Hash(InstallationUninstallFenceStore.Encode(InstallationUninstallFenceStore.Binding(request,catalog),request,catalog))==fence.File.Sha256,"current_controls_installation_fence_binding");
         foreach(var member in request.Members)
         {
             CollectorProfile profile=CopiedControlReplay.ProfileCore(copies.ReadWindows(member.Runtime.ProfilePath),member.Runtime.ProfilePath);
@@ -183,7 +183,7 @@ internal sealed partial class NativeRecoveredControlFrame : IDisposable
             // Each member profile needs an empty marker at its policy path plus
             // ".uninstall-pending", scoped to that profile alone; its hash must be that of zero
             // bytes.
-            Require(marker.Holder!=null&&marker.Row.Role=="PROFILE_LIFECYCLE_MARKER"&&marker.Row.Scopes.SequenceEqual([profile.Scope])&&marker.Holder.Observation.Bytes==0&&marker.Holder.Sha256==UninstallPackagePhase.Hash([]),"current_controls_profile_stop_fence_required");
+            Require(marker.File!=null&&marker.Row.Role=="PROFILE_LIFECYCLE_MARKER"&&marker.Row.Scopes.SequenceEqual([profile.Scope])&&marker.File.Observation.Bytes==0&&marker.File.Sha256==UninstallPackagePhase.Hash([]),"current_controls_profile_stop_fence_required");
             // Each profile's use lock is counted once, whether it is still held or already
             // recorded as absent by an earlier removal.
             Require(files.Count(f=>f.Row.Role=="P1_USE_LOCK"&&f.Row.Scopes.SequenceEqual([profile.Scope]))+absentOriginals.Count(f=>f.Role=="P1_USE_LOCK"&&f.Scopes.SequenceEqual([profile.Scope]))==1,"current_controls_profile_use_lease_required");

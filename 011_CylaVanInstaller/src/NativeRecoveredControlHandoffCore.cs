@@ -143,14 +143,14 @@ sealed class NativeRecoveredControlHandoff : IDisposable
         }
         catch { outer?.Dispose(); journal?.Dispose(); throw; }
     }
-    internal (InstallationUninstallRequest Request, ControlRemovalIntents Document)
+    internal (InstallationUninstallRequest Request, ControlRemovalIntents Controls)
         OperationMaterialWindows()
     {
         RequireCurrentWindows();
         return frame.ControlFrame.OperationMaterialWindows();
     }
-    internal (InstallationUninstallRequest Request, UninstallCombinedInventory Combined,
-        byte[] ControlBytes, bool Changed) PackageMaterialWindows()
+    internal (InstallationUninstallRequest Request, UninstallCombinedInventory Inventory,
+        byte[] ControlBytes, bool LaterProofRenewed) PackageMaterialWindows()
     {
         RequireCurrentWindows();
         return frame.ControlFrame.PackageMaterialWindows();

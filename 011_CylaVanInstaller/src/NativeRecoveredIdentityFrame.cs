@@ -81,7 +81,7 @@ internal sealed class NativeRecoveredIdentityFrame : IDisposable
         RequireIdentitiesWindows(); data.RequireCurrentWindows(); RequireIdentitiesWindows();
     }
 
-    internal (InstallationUninstallRequest, UninstallCombinedInventory, byte[], bool)
+    internal (InstallationUninstallRequest Request, UninstallCombinedInventory Inventory, byte[] Intent, bool Renewed)
         PackageMaterialWindows()
     {
         RequireCurrentWindows();

@@ -2,11 +2,6 @@ using System.IO;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
-using Windows.Win32;
-using Windows.Win32.Foundation;
-using Windows.Win32.Security;
-using Windows.Win32.Storage.FileSystem;
-using Windows.Win32.System.IO;
 using Ralbevia.Foundation;
 
 namespace CylaVan.Installer;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using CylaVan.Updates;
 using Ralbevia.Foundation;
 
 namespace CylaVan.Installer;
@@ -525,7 +524,7 @@ internal sealed class NativeUninstallCurrentInventory : IDisposable
         var start = UninstallPackageResume.StartCore(
             journal.Plan,
             journal.Progress,
-            counts.Decision);
+            counts.OriginalPresent);
         var owners = packages.RemainingRemovalHoldersWindows(
             journal,
             start);
@@ -974,7 +973,7 @@ internal sealed class NativeUninstallCurrentInventory : IDisposable
         return result;
     }
 
-    internal (int Completed, int Recorded, int? Interrupted, bool? Decision, int FinalPostCommitAssessment)
+    internal (int OriginalFiles, int Recorded, int? Interrupted, bool? Decision, int PublisherCopies)
         PackageResidualCountsWindows()
     {
         RequireCurrentWindows();
@@ -995,9 +994,9 @@ internal sealed class NativeUninstallCurrentInventory : IDisposable
             journal.Approved.Identity.Packages,
             journal.Progress);
         var counts = PackageResidualCountsWindows();
-        // Controls are observed only once every planned package has a recorded outcome, none is
-        // still counted as completed-but-unrecorded, and no step is interrupted.
-        if (counts.Completed != 0 ||
+        // Controls are observed only once every planned package has a recorded outcome, no
+        // original package file is still held unremoved, and no step is interrupted.
+        if (counts.OriginalFiles != 0 ||
             counts.Recorded != journal.Plan.Steps.Length ||
             counts.Interrupted.HasValue)
         {

@@ -315,7 +315,7 @@ internal sealed class NativeUninstallInventoryContext
         RequireCurrent();
         return verified;
     }
-    internal void RequireIdentityInputPaths(string[] paths)
+    internal void RequireIdentityInputPaths(params string[] paths)
     {
         RequireCurrent();
         InstallationUninstallIdentityInventory.RequireInputSeparation(

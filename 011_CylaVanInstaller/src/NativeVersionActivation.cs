@@ -35,7 +35,7 @@ public static class NativeVersionActivation
         {
             installation.RequireMember(session, versionsRoot, ownerSid);
             var receipt = InstallationSetAttemptJournal.RequireWindows(
-                setAttemptJournal, setAttemptPin, installation, requireSettled: true);
+                setAttemptJournal, setAttemptPin, installation, requireActive: true);
             InstallationSetupHandoff.RequireActivated(receipt);
             InstallationSetAttemptJournal.RequirePointer(
                 receipt, session.DescribeAttempt().Scope, attemptJournal, attemptPin);
@@ -59,7 +59,7 @@ public static class NativeVersionActivation
         {
             installation.RequireMember(session, versionsRoot, ownerSid);
             var receipt = InstallationSetAttemptJournal.RequireWindows(
-                setAttemptJournal, setAttemptPin, installation, requireSettled: true);
+                setAttemptJournal, setAttemptPin, installation, requireActive: true);
             InstallationSetupHandoff.RequireActivated(receipt);
             InstallationSetAttemptJournal.RequirePointer(
                 receipt, session.DescribeAttempt().Scope, attemptJournal, attemptPin);
@@ -263,7 +263,7 @@ public static class NativeVersionActivation
         {
             installation.RequireMember(session, versionsRoot, ownerSid);
             var receipt = InstallationSetAttemptJournal.RequireWindows(
-                setAttemptJournal, setAttemptPin, installation, requireSettled: true);
+                setAttemptJournal, setAttemptPin, installation, requireActive: true);
             InstallationSetAttemptJournal.RequirePointer(
                 receipt, session.DescribeAttempt().Scope, attemptJournal, attemptPin);
         }

@@ -62,9 +62,9 @@ public static class NativeVersionPublisher
         // Confirms that the session belongs to the installation set and that the set journal
         // points at this attempt journal. It runs before copying and again inside each
         // revalidation.
-        void RequireSet()=>installation.RequireMember(session,versionsRoot,ownerSid,
+        void RequireSet(){installation.RequireMember(session,versionsRoot,ownerSid);
             InstallationSetAttemptJournal.RequirePointer(InstallationSetAttemptJournal.RequireWindows(setAttemptJournal,setAttemptPin,
-                installation,requireNone:false),session.DescribeAttempt().Scope,attemptJournal,attemptPin));
+                installation,requireActive:false),session.DescribeAttempt().Scope,attemptJournal,attemptPin);}
         RequireSet();
         var published=PublishCoreWindows(session,attemptJournal,attemptPin,stageStorage,versionsRoot,ownerSid,
             publisherCertificateSha256,RequireSet);
@@ -72,7 +72,7 @@ public static class NativeVersionPublisher
             // The set journal is recorded only after publication succeeds. beforeWrite re-checks
             // the lease just before the write, so a stale version is never recorded.
             InstallationSetAttemptJournal.RecordWindows(
-                setAttemptJournal,setAttemptPin,installation,requireNone:null,activateNext:null,
+                setAttemptJournal,setAttemptPin,installation,scope:null,activation:null,
                 beforeWrite:published.RequireCurrent);
             return published;
         } catch {
@@ -94,11 +94,11 @@ public static class NativeVersionPublisher
         // the stage.
         if(binding.Action!="rollback")throw new InvalidDataException("version_rollback_required");
         InstallationSetAttemptJournal.RequirePointer(InstallationSetAttemptJournal.RequireWindows(
-            setAttemptJournal,setAttemptPin,installation,requireNone:false),binding.Scope,attemptJournal,attemptPin);
+            setAttemptJournal,setAttemptPin,installation,requireActive:false),binding.Scope,attemptJournal,attemptPin);
         var published=ReadPublishedWindows(session,attemptJournal,attemptPin,versionsRoot,ownerSid,publisherPin);
         try {
             InstallationSetAttemptJournal.RecordWindows(setAttemptJournal,setAttemptPin,installation,
-                requireNone:null,activateNext:null,beforeWrite:published.RequireCurrent);
+                scope:null,activation:null,beforeWrite:published.RequireCurrent);
             return published;
         } catch {
             published.Dispose();
@@ -130,7 +130,7 @@ public static class NativeVersionPublisher
             var destination=Path.Combine(versionsRoot,binding.TargetPackageSha256);
             // Runs immediately before the copied files become visible. Every binding is checked
             // again here because the copy can take long enough for state to change.
-            VersionFiles.CopyNew(staged.Directory,destination,inventory,beforePublishedRevalidate:()=>{
+            VersionFiles.CopyNew(staged.Directory,destination,inventory,beforePublish:()=>{
                 requireSet();roots.RequireCurrentWindows();source.RequireCurrentWindows();WindowsPrivateDirectory.Validate(versionsRoot,ownerSid);
                 session.RequireCurrent();
                 if(InstallationAttemptJournal.InspectRecovery(attemptJournal,attemptPin,binding.Scope).Binding!=binding)throw new InvalidDataException("version_attempt_binding");

@@ -1,9 +1,6 @@
 using System.Buffers;
 using System.Security.Cryptography;
 using Microsoft.Win32.SafeHandles;
-using CylaVan.Inventory;
-using CylaVan.Security;
-using CylaVan.Updates;
 
 namespace CylaVan.Installer;
 

@@ -39,6 +39,7 @@ static SqliteConnection Open(string path,SqliteOpenMode mode)
  try{db.Open();using(var c=db.CreateCommand()){c.CommandText="PRAGMA synchronous=FULL; PRAGMA trusted_schema=OFF;";c.ExecuteNonQuery();}return db;}catch{db.Dispose();throw;}}
 static SqliteCommand Command(SqliteConnection db,SqliteTransaction? tx,string sql)
 {var c=db.CreateCommand();c.Transaction=tx;c.CommandText=sql;return c;}
+static void Shape(SqliteConnection db,SqliteTransaction tx)=>SqliteSchema.RequireExact(db,tx,Ddl,"configuration_schema");
 static ProfileUpdateConfiguration Current(SqliteConnection db,SqliteTransaction tx)
 {using(var b=Command(db,tx,"SELECT singleton,typeof(value_json),length(CAST(value_json AS BLOB)) FROM current_configuration;"))using(var r=b.ExecuteReader())
  Require(r.Read()&&r.GetInt64(0)==1&&r.GetString(1)=="text"&&r.GetInt64(2) is>0 and<=32768&&!r.Read(),"configuration_bound");

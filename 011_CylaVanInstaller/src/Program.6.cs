@@ -7,7 +7,6 @@ using System.Text.Json;
 using Microsoft.Win32.SafeHandles;
 using Ralbevia.Updates;
 namespace CylaVan.Installer;
-using static Interop;
 
 /// <summary>
 /// Values are ordered by how far a resumed control step has progressed.

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Security.Principal;
-using CylaVan.Updates;
 using CylaVan.Windows;
 using Ralbevia.Foundation;
 using Ralbevia.Updates;

@@ -81,7 +81,7 @@ public static class NativeCollectorLauncher
         using NativeDirectoryLease roots_ = NativeDirectoryLease.AcquireWindows(roots.ToArray());
         WindowsPrivateDirectory.Validate(Path.GetDirectoryName(statePath)!, ownerSid);
         WindowsPrivateDirectory.Validate(versionsRoot, ownerSid);
-        using InstallationProfileAdmission admission = InstallationProfileAdmission.AcquireRuntimeWindows(versionsRoot, ownerSid, Path.GetFullPath(profilePath));
+        using IDisposable admission = InstallationProfileAdmission.AcquireRuntimeWindows(versionsRoot, ownerSid, Path.GetFullPath(profilePath));
         var profile = CollectorProfile.Load(profilePath);
         using NativeDirectoryLease profileDirectories = NativeDirectoryLease.AcquireWindows(Path.GetDirectoryName(profile.PolicyPath)!, Path.GetDirectoryName(profile.IssuerPublicKeyPath)!);
         // The update barrier is checked before any work and again once the binaries are held.

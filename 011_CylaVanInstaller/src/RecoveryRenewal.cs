@@ -2,7 +2,6 @@ namespace CylaVan.Installer;
 
 using System.Security.Cryptography;
 using System.Text.Json;
-using CylaVan.Updates;
 using CylaVan.Windows;
 using Ralbevia.Foundation;
 

@@ -114,6 +114,50 @@ public static class UninstallControlIntents
     }
 
     /// <summary>
+    /// Builds the canonical control intents after the package phase: eligible rows become
+    /// candidates, the package archives already handled by the phase become completed archives,
+    /// and every other row is deferred. The observed inventory must belong to this attempt, list
+    /// exactly the current package archives as deferred packages, and hold the full core set (the
+    /// catalog rows once, and each source's profile, policy, issuer, state and configuration) as
+    /// candidates.
+    /// </summary>
+    internal static byte[] EncodeCore(
+        UninstallCleanupAttemptBinding binding, string phasePin, PackagePhaseRecord phase,
+        UninstallControlInventoryObservation controls,
+        UninstallPackageInventoryObservation packages, SourceScope[] scopes)
+    {
+        RequirePackagePhaseCore(binding, phasePin, phase, packages, scopes);
+        Require(controls is { Protocol: "cylavan.uninstall-control-inventory-observation.v1", RemovalAuthorization: "NOT_GRANTED" } &&
+            controls.InstallationId == binding.InstallationId && controls.UninstallId == binding.UninstallId &&
+            controls.CatalogSha256 == binding.CatalogSha256 && controls.Files.All(r => r.RemovalAuthorization == "NOT_GRANTED"),
+            "control_intents_inventory_binding");
+        var completed = controls.Files.Where(r => r.Role == "REGISTERED_PACKAGE_NOT_VERIFIED")
+            .OrderBy(r => r.File.Path, InstallationProfileCatalogStore.Paths).ToArray();
+        var archives = packages.CurrentPackages.SelectMany(p => p.Archives).ToArray();
+        Require(completed.Length == archives.Length && completed.All(r => archives.Contains(r.File)) &&
+            completed.Select(r => r.File.Path).ToHashSet(InstallationProfileCatalogStore.Paths).SetEquals(controls.DeferredPackagePaths),
+            "control_intents_package_archives");
+        var candidates = controls.Files.Where(Eligible).OrderBy(r => r.File.Path, InstallationProfileCatalogStore.Paths).ToArray();
+        var deferred = controls.Files.Where(r => !Eligible(r) && !completed.Contains(r))
+            .OrderBy(r => r.File.Path, InstallationProfileCatalogStore.Paths).ToArray();
+        Require(new[] { "INSTALLATION_CATALOG", "INSTALLATION_CATALOG_LOCK", "INSTALLATION_REGISTRY" }
+                .All(role => candidates.Count(c => c.Role == role) == 1) &&
+            scopes.All(s => new[] { "REGISTERED_PROFILE", "P1_POLICY", "P1_ISSUER", "PROFILE_VERSION_STATE", "PROFILE_CONFIGURATION" }
+                .All(role => candidates.Count(c => c.Role == role && c.Scopes.Contains(s)) == 1)),
+            "control_intents_core_membership");
+        var document = new ControlRemovalIntents("cylavan.control-removal-intents.v1", binding, phasePin,
+            UninstallPackagePhase.Hash(JsonSerializer.SerializeToUtf8Bytes(controls)),
+            candidates, deferred, completed, controls.Namespaces, controls.ChildDirectories,
+            "CONTROL_CANDIDATES_RECORDED_NATIVE_REMOVAL_NOT_GRANTED", "NOT_GRANTED", "NOT_CONFIRMED", "NOT_GRANTED");
+        // The readers' own partition check runs on the result, so nothing is written that a later
+        // recovery would refuse.
+        NativeRecoveredControlHandoff.SelectedCore(document);
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(document);
+        Require(bytes.Length <= 1048576, "control_intents_bound");
+        return bytes;
+    }
+
+    /// <summary>
     /// Checks the platform before any file is read, so a non-Windows host fails with
     /// PlatformNotSupportedException and no intents are written.
     /// </summary>

@@ -1,18 +1,20 @@
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using CylaVan.Updates;
 using CylaVan.Windows;
 using Ralbevia.Foundation;
 
 namespace CylaVan.Installer;
 
+// Duplicate of CopiedControlProfile.cs, whose member names the callers use; kept out of the build.
+#if false
 /// <summary>
 /// One entry per registered member, carrying the profile as decoded from copied bytes with its
 /// configuration, history and handoff receipts; the counts record how many resume, pause, rotation
 /// and enrollment-origin files were checked for it.
 /// </summary>
 internal sealed record CopiedControlProfile(string OriginalProfilePath, CollectorProfile Profile, ProfileUpdateConfiguration Configuration, ProfileActivationReceipt[] History, ConfigurationHandoffReceipt[] ConfigurationHistory, int Resumes, int Pauses, int Rotations, int EnrollmentOrigins);
+#endif
 internal static class CopiedControlReplay
 {
     /// <summary>

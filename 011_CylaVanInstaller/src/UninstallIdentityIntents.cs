@@ -2,7 +2,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using Microsoft.Win32.SafeHandles;
 namespace CylaVan.Installer;
-using CylaVan.Updates;
 using Ralbevia.Foundation;
 using System.Runtime.Versioning;
 using System.Runtime.InteropServices;

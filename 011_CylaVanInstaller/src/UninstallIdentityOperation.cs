@@ -384,8 +384,8 @@ public static class UninstallIdentityOperation
             {
                 // Files are disposed before the folder leases, each in reverse order of
                 // acquisition.
-                for (var i = files.Count - 1; i >= default; i--) files[i].Dispose();
-                for (var i = dirs.Count - 1; i >= default; i--) dirs[i].Lease.Dispose();
+                for (var i = files.Count - 1; i >= 0; i--) files[i].Dispose();
+                for (var i = dirs.Count - 1; i >= 0; i--) dirs[i].Lease.Dispose();
             }
         });
     }
@@ -463,7 +463,7 @@ public static class UninstallIdentityOperation
                 } finally {
                     // Handles are released in reverse order of acquisition, so files go before the
                     // leases of their folders.
-                    for (var i = children.Count - 1; i >= default; i--) children[i].Dispose();
+                    for (var i = children.Count - 1; i >= 0; i--) children[i].Dispose();
                 }
             } finally { plan.Dispose(); }
         });

@@ -2,8 +2,6 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using CylaVan.Foundation;
-using CylaVan.Updates;
 using CylaVan.Windows;
 namespace CylaVan.Installer;
 /// <summary>

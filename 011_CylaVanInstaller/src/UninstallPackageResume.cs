@@ -16,7 +16,7 @@ public static class UninstallPackageResume {
     /// reports whether the interrupted step's file still exists.
     /// </summary>
     internal static int StartCore(
-        PackageOperationPlan plan, PackageOperationObservation progress, bool? pendingPresent) {
+        PackageOperationPlan plan, PackageOperationObservation progress, bool? pendingPresent = null) {
         // The plan hash is recomputed from its JSON serialization, so any change to the plan
         // rejects the journal.
         Require(

@@ -3,7 +3,6 @@ using System.Text.Json;
 using Microsoft.Win32.SafeHandles;
 using Ralbevia.Updates;
 namespace CylaVan.Installer;
-using static Interop;
 
 static class VersionFiles {
  static void Require(bool ok,string code){if(!ok) throw new InvalidDataException(code);}

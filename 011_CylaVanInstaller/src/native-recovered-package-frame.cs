@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using CylaVan.Windows;
-using CylaVan.Updates;
 namespace CylaVan.Installer;
 /// <summary>Holds the current package directories and preserved version trees open while they are checked against the recovered inventory.</summary>
 internal sealed class NativeRecoveredPackageFrame:IDisposable

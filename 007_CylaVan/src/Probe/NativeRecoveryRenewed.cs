@@ -1,5 +1,6 @@
 using CylaVan.Installer;
 using Ralbevia.Foundation;
+using Ralbevia.Probe;
 using System.Security.Cryptography;
 using System.Text.Json;
 

@@ -1,0 +1,3 @@
+namespace Ralbevia.Foundation;
+
+public sealed record HeartbeatReceipt(Guid ReportId, DateTimeOffset ReceivedAt);
