@@ -61,6 +61,8 @@ public sealed record CollectorProfile(
     public ECDsa OpenIssuer()
     {
         var pem = Encoding.UTF8.GetString(Read(IssuerPublicKeyPath, 16 * 1024, "issuer_size"));
+        // Only a public issuer key belongs on the device, as Enroll requires at enrolment.
+        if (pem.Contains("PRIVATE KEY", StringComparison.Ordinal)) throw new ContractException("issuer_private");
         var issuer = ECDsa.Create();
         try { issuer.ImportFromPem(pem); return issuer; }
         catch { issuer.Dispose(); throw; }

@@ -229,14 +229,14 @@ public static class UninstallIdentityIntents
         using var phaseFile = NativeInventoryFile.OpenWindows(
             Path.Combine(dataDirectory, "data-phase.json"),
             1_048_576,
-            allowMissing: false);
+            exclusive: false);
         NativeRotationOriginInventory.CheckOwnerWindows(phaseFile, batch.Binding.OwnerSid);
         // The data phase is read again here, and its bytes are hashed into the expected document,
         // so a changed phase file no longer matches the stored intents.
         var current = UninstallDataPhase.ReadCore(dataDirectory, batch, progress);
         var expected = CreateCore(approved, batch.Binding, current);
         // The intents file must already exist. This path only verifies it and never creates it.
-        using var file = NativeInventoryFile.OpenWindows(output, 1_048_576, allowMissing: false);
+        using var file = NativeInventoryFile.OpenWindows(output, 1_048_576, exclusive: false);
         NativeRotationOriginInventory.CheckOwnerWindows(file, batch.Binding.OwnerSid);
         // Current re-verifies the outer evidence, the directory lease and privacy, the phase
         // file's handle and owner and content, and the intents file's handle, owner and bytes. It
@@ -275,7 +275,7 @@ public static class UninstallIdentityIntents
             UninstallCleanupAttemptJournal.RequireOutsideObservedRoots(output, approved.Identity.Controls.Namespaces.Select(n => n.Directory.Path).Append(dataDirectory));
             using var parent = NativeDirectoryLease.AcquireWindows(Path.GetDirectoryName(output)!);
             Ralbevia.Updates.WindowsPrivateDirectory.Validate(Path.GetDirectoryName(output)!, batch.Binding.OwnerSid);
-            using var phaseFile = NativeInventoryFile.OpenWindows(Path.Combine(dataDirectory, "data-phase.json"), 1_048_576, allowMissing: false);
+            using var phaseFile = NativeInventoryFile.OpenWindows(Path.Combine(dataDirectory, "data-phase.json"), 1_048_576, exclusive: false);
             NativeRotationOriginInventory.CheckOwnerWindows(phaseFile, batch.Binding.OwnerSid);
             var current = UninstallDataPhase.ReadCore(dataDirectory, batch, progress);
             var document = CreateCore(approved, batch.Binding, current);
@@ -310,7 +310,7 @@ public static class UninstallIdentityIntents
                 if (create) WriteCore(output, document, Current);
                 // The file is opened after a possible write, so the handle refers to the file that
                 // was just saved.
-                using var file = NativeInventoryFile.OpenWindows(output, 1_048_576, allowMissing: false);
+                using var file = NativeInventoryFile.OpenWindows(output, 1_048_576, exclusive: false);
                 NativeRotationOriginInventory.CheckOwnerWindows(file, batch.Binding.OwnerSid);
                 var bytes = ReadCore(output, document);
                 // FileCurrent adds the intents file's handle, owner and exact bytes to the broader
