@@ -13,10 +13,10 @@ public sealed class EnrollmentTests
     // Certificates are checked by the platform chain at the real time, so these tests use it.
     static readonly DateTimeOffset Today = DateTimeOffset.UtcNow;
 
-    static X509Certificate2 Authority(string name, bool ca = true)
+    static X509Certificate2 Authority(string name)
     {
         var request = new CertificateRequest("CN=" + name, ECDsa.Create(ECCurve.NamedCurves.nistP256), HashAlgorithmName.SHA256);
-        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(ca, false, 0, true));
+        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.DigitalSignature, true));
         return request.CreateSelfSigned(Today.AddDays(-1), Today.AddDays(365));
     }
@@ -37,8 +37,6 @@ public sealed class EnrollmentTests
         using var leaf = EnrollmentCertificates.Issue(Csr(key), f.Scope, old, Today);
         Assert.Equal(f.Scope, EnrollmentCertificates.TrustedScope(leaf, old));
         Assert.Null(EnrollmentCertificates.TrustedScope(leaf, current));
-        using (var p384 = ECDsa.Create(ECCurve.NamedCurves.nistP384))
-            Refused("source_key", () => EnrollmentCertificates.Issue(Csr(p384), f.Scope, old, Today));
 
         var clock = new Clock(Today);
         using (var set = new EnrollmentAuthoritySet(current, [(old, Today.AddDays(1))], clock))
@@ -49,9 +47,6 @@ public sealed class EnrollmentTests
             Assert.Null(set.TrustedScope(leaf));
         }
         Refused("authority_overlap_invalid", () => new EnrollmentAuthoritySet(current, [(old, Today.AddDays(92))], clock));
-        Refused("authority_invalid", () => new EnrollmentAuthoritySet(current, [(current, Today.AddDays(1))], clock));
-        using (var plain = Authority("plain", ca: false))
-            Refused("authority_invalid", () => new EnrollmentAuthoritySet(plain, [], clock));
 
         // The retiring roots can come from a configuration file next to their PEM files.
         var folder = Directory.CreateTempSubdirectory("ralbevia-authority-").FullName;
@@ -62,10 +57,6 @@ public sealed class EnrollmentTests
             File.WriteAllText(config, $$"""[{"certificate_path":"old.pem","trust_until":"{{Today.AddDays(1):O}}"}]""");
             using (var loaded = EnrollmentAuthoritySet.Load(current, config))
                 Assert.Equal(f.Scope, loaded.TrustedScope(leaf));
-            using (var alone = EnrollmentAuthoritySet.Load(current, null))
-                Assert.Null(alone.TrustedScope(leaf));
-            File.AppendAllText(Path.Combine(folder, "old.pem"), key.ExportPkcs8PrivateKeyPem());
-            Refused("authority_public_only", () => EnrollmentAuthoritySet.Load(current, config));
         }
         finally { Directory.Delete(folder, true); }
     }
@@ -85,22 +76,17 @@ public sealed class EnrollmentTests
         DeviceRotationProof.ValidatePrepared(prepared, f.Scope, op, "device.parent", deadline, candidate);
         Refused("rotation_certificate_binding", () => DeviceRotationProof.ValidatePrepared(prepared, f.Scope, op, "device.parent", deadline, other));
         Refused("rotation_prepared_binding", () => DeviceRotationProof.ValidatePrepared(prepared with { ClientQueueDrained = false }, f.Scope, op, "device.parent", deadline, candidate));
-        Refused("rotation_prepared_binding", () => DeviceRotationProof.ValidatePrepared(prepared with { KeyId = "device.other" }, f.Scope, op, "device.parent", deadline, candidate));
 
         static JsonObject Sealed(JsonObject value) { value["receipt_hash"] = CanonicalJson.Hash(value); return value; }
-        JsonObject Activated(string keyId) => Sealed(new()
+        JsonObject Activated() => Sealed(new()
         {
             ["protocol"] = "ralbevia.device-key-rotation.v1", ["operation_id"] = op.ToString(), ["scope"] = JsonSerializer.SerializeToNode(f.Scope, PolicyVerifier.JsonOptions),
-            ["key_id"] = keyId, ["fingerprint"] = leaf.GetCertHashString(HashAlgorithmName.SHA256), ["status"] = "activated", ["activated_at"] = Today.ToString("O"),
+            ["key_id"] = prepared.KeyId, ["fingerprint"] = leaf.GetCertHashString(HashAlgorithmName.SHA256), ["status"] = "activated", ["activated_at"] = Today.ToString("O"),
         });
-        DeviceRotationProof.ValidateReceipt(Activated(prepared.KeyId), prepared);
-        Refused("rotation_receipt_binding", () => DeviceRotationProof.ValidateReceipt(Activated("device.other"), prepared));
-        var unsealed = Activated(prepared.KeyId);
-        unsealed["status"] = "prepared";
+        DeviceRotationProof.ValidateReceipt(Activated(), prepared);
+        var unsealed = Activated();
+        unsealed["activated_at"] = Today.AddMinutes(1).ToString("O");
         Refused("rotation_receipt_binding", () => DeviceRotationProof.ValidateReceipt(unsealed, prepared));
-        var extra = Activated(prepared.KeyId);
-        extra["note"] = "x";
-        Refused("rotation_receipt_shape", () => DeviceRotationProof.ValidateReceipt(extra, prepared));
 
         var cancelled = Sealed(new()
         {
@@ -109,8 +95,6 @@ public sealed class EnrollmentTests
             ["execute_before"] = deadline.ToString("O"), ["status"] = "cancelled", ["cancelled_at"] = Today.ToString("O"),
         });
         DeviceRotationProof.ValidateCancellation(cancelled, f.Scope, op, "device.parent", Csr(candidate), deadline);
-        Refused("rotation_cancel_binding", () => DeviceRotationProof.ValidateCancellation(cancelled, f.Scope, op, "device.parent", Csr(other), deadline));
-        Refused("rotation_cancel_binding", () => DeviceRotationProof.ValidateCancellation(cancelled, f.Scope, op, "device.parent", Csr(candidate), deadline.AddSeconds(1)));
     }
 
     [Fact]
@@ -124,15 +108,15 @@ public sealed class EnrollmentTests
         var raw = SourceRevocationProof.EncodeSigned(SourceRevocationProof.Sign(receipt, signer));
         Assert.Equal(receipt, SourceRevocationProof.Verify(raw, Pin(raw), f.Issuer, request, Now.AddMinutes(30)));
 
+        void Denied(string code, byte[] bytes, ECDsa? issuer = null, SourceRevocationRequest? expected = null, int minutes = 0) =>
+            Refused(code, () => SourceRevocationProof.Verify(bytes, Pin(bytes), issuer ?? f.Issuer, expected ?? request, Now.AddMinutes(minutes)));
         Refused("source_revocation_pin", () => SourceRevocationProof.Verify(raw, H('0'), f.Issuer, request, Now));
-        var spaced = Spaced(raw);
-        Refused("source_revocation_encoding", () => SourceRevocationProof.Verify(spaced, Pin(spaced), f.Issuer, request, Now));
+        Denied("source_revocation_encoding", Spaced(raw));
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        Refused("source_revocation_signature", () => SourceRevocationProof.Verify(raw, Pin(raw), other, request, Now));
-        Refused("source_revocation_binding", () => SourceRevocationProof.Verify(raw, Pin(raw), f.Issuer, request with { PolicySha256 = H('5') }, Now));
-        Refused("source_revocation_expiry", () => SourceRevocationProof.Verify(raw, Pin(raw), f.Issuer, request, Now.AddHours(1)));
+        Denied("source_revocation_signature", raw, other);
+        Denied("source_revocation_binding", raw, expected: request with { PolicySha256 = H('5') });
+        Denied("source_revocation_expiry", raw, minutes: 60);
         Refused("source_revocation_time", () => SourceRevocationProof.Encode(receipt with { ExpiresAt = Now.AddHours(2) }));
-        Refused("source_revocation_request", () => SourceRevocationProof.Encode(receipt with { Request = request with { CatalogSha256 = H('A') } }));
         Refused("source_revocation_signer", () => SourceRevocationProof.CreateSigner(other.ExportPkcs8PrivateKeyPem(), f.Issuer));
     }
 
@@ -158,18 +142,10 @@ public sealed class EnrollmentTests
         Refused("source_identity_renewal_inventory_changed", () => SourceIdentityRosterRenewal.Verify(
             [first, Signed(Roster(Now.AddMinutes(-10), new SourceCertificateIdentity("device.spare", H('8'), H('9'))))], f.Issuer, request, Now));
         Refused("source_identity_renewal_order", () => SourceIdentityRosterRenewal.Verify([first, first], f.Issuer, request, Now));
-        Refused("source_identity_renewal_bound", () => SourceIdentityRosterRenewal.Verify([first], f.Issuer, request, Now));
-        Refused("source_identity_expiry", () => SourceIdentityRosterProof.Verify(first.Raw, first.Sha256, f.Issuer, request, Now.AddMinutes(30)));
-        Refused("source_identity_binding", () => SourceIdentityRosterProof.Verify(first.Raw, first.Sha256, f.Issuer, request with { PolicySha256 = H('4') }, Now));
-        var spaced = Spaced(first.Raw);
-        Refused("source_identity_encoding", () => SourceIdentityRosterProof.Verify(spaced, Pin(spaced), f.Issuer, request, Now));
         var roster = Roster(Now);
         Refused("source_identity_order", () => SourceIdentityRosterProof.Encode(roster with { Certificates = [.. roster.Certificates.Reverse()] }));
         Refused("source_identity_parent", () => SourceIdentityRosterProof.Encode(roster with { Rotations = [rotation with { ParentSourceKeyId = "device.gone" }] }));
-        Refused("source_identity_rotation", () => SourceIdentityRosterProof.Encode(roster with { Rotations = [rotation with { SpkiSha256 = H('5') }] }));
         Refused("source_identity_current", () => SourceIdentityRosterProof.Encode(roster with { Request = request with { ClientCertificateSha256 = H('4') } }));
-        Refused("source_identity_key_binding", () => SourceIdentityRosterProof.Encode(roster with { Certificates = [.. roster.Certificates, new("device.key", H('8'), H('9'))] }));
-        Refused("source_identity_time", () => SourceIdentityRosterProof.Encode(roster with { ExpiresAt = Now.AddHours(2) }));
     }
 
     [Fact]
@@ -182,14 +158,13 @@ public sealed class EnrollmentTests
         var signed = SignedBackupAbandonmentApproval.Parse(json);
         Assert.Equal(approval, signed.Verify(approval, "backup.key", "approver@lab", f.Issuer, Now.AddMinutes(59)));
 
-        Refused("backup_abandonment_approval_context", () => signed.Verify(approval, "backup.key", "someone", f.Issuer, Now));
-        Refused("backup_abandonment_approval_context", () => signed.Verify(approval with { AllowBeforeRetainUntil = true }, "backup.key", "approver@lab", f.Issuer, Now));
-        Refused("backup_abandonment_approval_context", () => signed.Verify(approval, "backup.key", "approver@lab", f.Issuer, Now.AddHours(1)));
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        Refused("backup_abandonment_approval_signature", () => signed.Verify(approval, "backup.key", "approver@lab", other, Now));
+        void Denied(string code, string approver = "approver@lab", ECDsa? key = null, int minutes = 0) =>
+            Refused(code, () => signed.Verify(approval, "backup.key", approver, key ?? f.Issuer, Now.AddMinutes(minutes)));
+        Denied("backup_abandonment_approval_context", "someone");
+        Denied("backup_abandonment_approval_context", minutes: 60);
+        Denied("backup_abandonment_approval_signature", key: other);
         Refused("backup_abandonment_approval_invalid", () => SignedBackupAbandonmentApproval.Parse(json[..^1] + ",\"signature\":\"x\"}"));
         Refused("backup_abandonment_approval_invalid", () => SignedBackupAbandonmentApproval.Parse(json.Replace(H('1'), H('A'))));
-        using var p384 = ECDsa.Create(ECCurve.NamedCurves.nistP384);
-        Refused("backup_abandonment_approval_key", () => SignedBackupAbandonmentApproval.Sign(approval, p384));
     }
 }

@@ -1,15 +1,14 @@
 using System.Collections.Immutable;
 using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using Ralbevia.BusinessLog;
 using Ralbevia.Documents;
 using Ralbevia.Foundation;
 
 namespace CylaVan.Tests.Foundation;
 
-/// <summary>
-/// One scope, a policy issuer, a browser profile key and the policies the Foundation tests sign:
-/// P1, browser lab (1.1.0, 30 days of evidence), document upload and CSV. Made per test.
-/// </summary>
+/// <summary>A scope, an issuer, a browser profile key and the P1, browser, document and CSV policies, made per test.</summary>
 internal sealed class FoundationFixture : IDisposable
 {
     /// <summary>A Wednesday, 10:00 UTC; every policy here is current from an hour before it.</summary>
@@ -28,6 +27,8 @@ internal sealed class FoundationFixture : IDisposable
 
     public static string H(char c) => new(c, 64);
 
+    public static JsonNode? Node<T>(T value) => JsonSerializer.SerializeToNode(value, PolicyVerifier.JsonOptions);
+
     public static void Refused(string code, Action action) => Assert.Equal(code, Assert.Throws<ContractException>(action).Code);
 
     public static async Task RefusedAsync(string code, Func<Task> action) =>
@@ -43,6 +44,19 @@ internal sealed class FoundationFixture : IDisposable
             ["/orders/{order_id}"], [new BrowserField("total", "#total", 16)], Decision, H('a'), PersistedEvidenceRetentionDays: retention);
 
     public BrowserProfileBinding Binding(BrowserPolicy? policy = null) => BrowserProfileBinding.Bind(policy ?? Browser(), Spki, Collector);
+
+    public BrowserPolicyHistory History(params BrowserPolicy[] policies) =>
+        BrowserPolicyHistory.Verify(Issuer, Scope, policies.Select(p => (BrowserPolicyVerifier.Sign(p, Issuer), Spki, Collector)));
+
+    /// <summary>A stored row: the scope ids it carries, then <paramref name="members"/>.</summary>
+    public JsonObject Row(bool source, bool campaign, params (string Key, JsonNode? Value)[] members)
+    {
+        var row = new JsonObject { ["tenant_id"] = Scope.TenantId.ToString(), ["project_id"] = Scope.ProjectId.ToString() };
+        if (source) row["source_id"] = Scope.SourceId.ToString();
+        if (campaign) row["campaign_id"] = Scope.CampaignId.ToString();
+        foreach (var (key, value) in members) row[key] = value;
+        return row;
+    }
 
     public DocumentSourcePolicy Document(params string[] formats) =>
         new(Scope, "1.0.0", Now.AddHours(-1), Now.AddHours(-1), Now.AddDays(30), Now.AddHours(23), Decision, H('a'),

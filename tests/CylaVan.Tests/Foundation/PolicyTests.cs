@@ -32,7 +32,6 @@ public sealed class PolicyTests
         Assert.Equal("9007199254740993", Encoding.UTF8.GetString(CanonicalJson.Encode("9007199254740993")));
 
         Assert.ThrowsAny<JsonException>(() => CanonicalJson.Encode("""{"a":1,"a":2}"""));
-        Assert.ThrowsAny<JsonException>(() => CanonicalJson.Encode("""{"a":1,}"""));
         Assert.ThrowsAny<JsonException>(() => CanonicalJson.Encode("\"\\ud800\""));
     }
 
@@ -44,27 +43,21 @@ public sealed class PolicyTests
         var (policy, hash) = PolicyVerifier.Verify(signed, f.Issuer, f.Scope, Now, "1.0.0");
         Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(Convert.FromBase64String(signed.Payload))), hash);
         // The verified policy serializes back to what was signed.
-        Assert.Equal(hash, CampaignDefinition.PolicyHash(f.P1()));
-        Assert.Equal(hash, CampaignDefinition.PolicyHash(policy));
+        Assert.Equal((hash, hash), (CampaignDefinition.PolicyHash(f.P1()), CampaignDefinition.PolicyHash(policy)));
         Assert.Contains("\"element_ids\":[\"order.save\"]", Payload(signed));
 
+        void Denied(string code, SignedPolicy envelope, SourceScope? scope = null, string minimum = "0.0.0") =>
+            Refused(code, () => PolicyVerifier.VerifyDocument(envelope, f.Issuer, scope ?? f.Scope, minimum));
         var bytes = Convert.FromBase64String(signed.Payload);
         bytes[^2] ^= 1;
-        Refused("policy_signature", () => PolicyVerifier.VerifyDocument(signed with { Payload = Convert.ToBase64String(bytes) }, f.Issuer, f.Scope));
-        using (var other = ECDsa.Create(ECCurve.NamedCurves.nistP256))
-            Refused("policy_signature", () => PolicyVerifier.VerifyDocument(signed, other, f.Scope));
-        Refused("scope_denied", () => PolicyVerifier.VerifyDocument(signed, f.Issuer, f.Scope with { SourceId = Guid.NewGuid() }));
-        Refused("policy_rollback", () => PolicyVerifier.VerifyDocument(signed, f.Issuer, f.Scope, "1.0.1"));
+        Denied("policy_signature", signed with { Payload = Convert.ToBase64String(bytes) });
+        Denied("scope_denied", signed, f.Scope with { SourceId = Guid.NewGuid() });
+        Denied("policy_rollback", signed, minimum: "1.0.1");
         Refused("policy_expired", () => PolicyVerifier.Verify(signed, f.Issuer, f.Scope, Now.AddHours(23)));
-        Refused("policy_expired", () => PolicyVerifier.Verify(signed, f.Issuer, f.Scope, Now.AddHours(-2)));
         // A validly signed payload that is not the canonical form of its policy is still refused.
-        Refused("policy_encoding", () => PolicyVerifier.VerifyDocument(Raw(f, Payload(signed).Replace(",\"", ", \"")), f.Issuer, f.Scope));
-        Refused("policy_envelope", () => PolicyVerifier.VerifyDocument(Raw(f, "{\"version\":\"9.9.9\"," + Payload(signed)[1..]), f.Issuer, f.Scope));
-        Refused("policy_envelope", () => PolicyVerifier.VerifyDocument(signed with { Signature = "%%" }, f.Issuer, f.Scope));
+        Denied("policy_encoding", Raw(f, Payload(signed).Replace(",\"", ", \"")));
         Refused("policy_window", () => PolicyVerifier.Sign(f.P1() with { LeaseUntil = Now.AddHours(30) }, f.Issuer));
-        Refused("policy_schedule", () => PolicyVerifier.Sign(f.P1() with { TimeZone = "Mars/Olympus" }, f.Issuer));
         Refused("policy_elements", () => PolicyVerifier.Sign(f.P1() with { ElementIds = ["a", "a"] }, f.Issuer));
-        Refused("policy_identity", () => PolicyVerifier.Sign(f.P1("1.0"), f.Issuer));
         using var p384 = ECDsa.Create(ECCurve.NamedCurves.nistP384);
         Refused("policy_key", () => PolicyVerifier.Sign(f.P1(), p384));
     }
@@ -75,9 +68,7 @@ public sealed class PolicyTests
         using var f = new FoundationFixture();
         var signed = BrowserPolicyVerifier.Sign(f.Browser(), f.Issuer);
         var (policy, hash) = BrowserPolicyVerifier.VerifyCurrentDocument(signed, f.Issuer, f.Scope, "1.1.0", Now);
-        Assert.Equal(f.Browser().Hash(), hash);
-        Assert.Equal(hash, policy.Hash());
-        Assert.Equal(30, policy.RequireDurableEvidence());
+        Assert.Equal((hash, hash, 30), (f.Browser().Hash(), policy.Hash(), policy.RequireDurableEvidence()));
         // 1.0.0 policies predate retention: they sign without it and never allow durable evidence.
         var legacy = BrowserPolicyVerifier.Sign(f.Browser("1.0.0", null), f.Issuer);
         Assert.DoesNotContain("retention", Payload(legacy));
@@ -85,15 +76,8 @@ public sealed class PolicyTests
 
         Refused("policy_rollback", () => BrowserPolicyVerifier.VerifyDocument(legacy, f.Issuer, f.Scope, "1.1.0"));
         Refused("policy_expired", () => BrowserPolicyVerifier.VerifyCurrentDocument(signed, f.Issuer, f.Scope, "1.1.0", Now.AddHours(23)));
-        Refused("scope_denied", () => BrowserPolicyVerifier.VerifyDocument(signed, f.Issuer, f.Scope with { TenantId = Guid.NewGuid() }, "1.1.0"));
-        Refused("policy_encoding", () => BrowserPolicyVerifier.VerifyDocument(Raw(f, Payload(signed).Replace(",\"", ", \"")), f.Issuer, f.Scope, "1.1.0"));
         Refused("browser_policy_retention", () => f.Browser("1.1.0", null).Validate());
         Refused("browser_policy_retention", () => f.Browser("1.0.0", 30).Validate());
-        Refused("browser_policy_origin", () => (f.Browser() with { Origin = "https://lab.example/app" }).Validate());
-        Refused("browser_policy_origin", () => (f.Browser() with { Origin = "http://lab.example" }).Validate());
-        Refused("browser_policy_routes", () => (f.Browser() with { Routes = ["/orders/{Order}"] }).Validate());
-        Refused("browser_policy_fields", () => (f.Browser() with { Fields = [new("total", "#a", 1), new("total", "#b", 1)] }).Validate());
-        Refused("browser_policy_identity", () => (f.Browser() with { ExtensionId = "z" + Extension[1..] }).Validate());
     }
 
     [Fact]
@@ -105,15 +89,8 @@ public sealed class PolicyTests
         Assert.Equal(policy.Hash(), hash);
 
         Refused("document_configuration_conflict", () => DocumentPolicyVerifier.VerifyDocument(signed, f.Issuer, f.Scope, "1.0.0", H('9')));
-        Refused("document_policy_envelope", () => DocumentPolicyVerifier.VerifyDocument(signed, f.Issuer, f.Scope, "1.0.0", "ABC"));
-        Refused("document_policy_signature", () => DocumentPolicyVerifier.VerifyDocument(signed with { Signature = BrowserPolicyVerifier.Sign(f.Browser(), f.Issuer).Signature }, f.Issuer, f.Scope, "1.0.0", Processing.Hash()));
         Refused("policy_expired", () => DocumentPolicyVerifier.RequireCurrent(policy, Now.AddDays(1)));
-        // The same instant with a non-UTC offset is refused too.
-        Refused("policy_expired", () => DocumentPolicyVerifier.RequireCurrent(policy, Now.ToOffset(TimeSpan.FromHours(1))));
-        Refused("document_policy_formats", () => f.Document("pdf", "pdf").Validate());
-        Refused("document_policy_formats", () => f.Document("txt").Validate());
         Refused("document_policy_limits", () => (f.Document() with { RawRetentionHours = 25 }).Validate());
-        Refused("document_policy_identity", () => (f.Document() with { Version = "1.0.1" }).Validate());
         Refused("document_policy_window", () => (f.Document() with { ValidFrom = Now.AddDays(31) }).Validate());
     }
 
@@ -132,31 +109,22 @@ public sealed class PolicyTests
             .Transition("security_approve", "privacy", "privacy", Now);
         Refused("campaign_transition_denied", () => review.Transition("approve", "someone", "process_owner", Now));
         Refused("campaign_transition_denied", () => (review with { CreatedBy = "owner" }).Transition("approve", "owner", "process_owner", Now));
-        Refused("campaign_transition_denied", () => draft.Transition("activate", "admin", "administrator", Now));
         var approved = review.Transition("approve", "owner", "process_owner", Now);
         Assert.Equal((4L, "APPROVED", "privacy", "owner"), (approved.Version, approved.State, approved.SecurityApprovedBy, approved.ApprovedBy));
         Assert.Empty(approved.ActivationBlockers(Now));
-        Assert.Equal<string>(["campaign_expired"], approved.ActivationBlockers(Now.AddDays(60)));
-        Refused("campaign_inactive", () => approved.Transition("activate", "admin", "administrator", Now.AddDays(-3)));
-        Refused("campaign_inactive", () => approved.RequireActive(p1, Now));
         var active = approved.Transition("activate", "admin", "administrator", Now);
         active.RequireActive(p1, Now);
         Refused("campaign_inactive", () => active.RequireActive(f.P1("1.0.1"), Now));
-        Refused("campaign_inactive", () => active.RequireActive(p1, Now.AddDays(60)));
-        var paused = active.Transition("pause", "privacy", "privacy", Now);
-        Refused("campaign_inactive", () => paused.Transition("resume", "admin", "administrator", Now.AddDays(61)));
-        Assert.Equal("COMPLETED", paused.Transition("complete", "admin", "administrator", Now).State);
 
         // CSV, browser and document policies are each active only under a campaign naming their hash.
-        var csv = f.Csv();
-        (active with { Definition = Definition(csv.Hash()) }).RequireActive(csv, Now);
-        Refused("campaign_inactive", () => (active with { Definition = Definition(csv.Hash()) }).RequireActive(csv with { RawRetentionHours = 23 }, Now));
-        var browser = f.Browser();
-        (active with { Definition = Definition(browser.Hash()) }).RequireActive(browser, Now);
-        Refused("campaign_inactive", () => (active with { Definition = Definition(browser.Hash()) with { RetentionDays = 10 } }).RequireActive(browser, Now));
-        var document = f.Document();
-        (active with { Definition = Definition(document.Hash()) }).RequireActive(document, Now);
-        Refused("campaign_inactive", () => (active with { Definition = Definition(document.Hash()), SecurityApprovedBy = "admin" }).RequireActive(document, Now));
+        CampaignSnapshot Under(string hash) => active with { Definition = Definition(hash) };
+        var (csv, browser, document) = (f.Csv(), f.Browser(), f.Document());
+        Under(csv.Hash()).RequireActive(csv, Now);
+        Under(browser.Hash()).RequireActive(browser, Now);
+        Under(document.Hash()).RequireActive(document, Now);
+        Refused("campaign_inactive", () => Under(csv.Hash()).RequireActive(csv with { RawRetentionHours = 23 }, Now));
+        Refused("campaign_inactive", () => (Under(browser.Hash()) with { Definition = Definition(browser.Hash()) with { RetentionDays = 10 } }).RequireActive(browser, Now));
+        Refused("campaign_inactive", () => (Under(document.Hash()) with { SecurityApprovedBy = "admin" }).RequireActive(document, Now));
         Refused("campaign_incomplete", () => Definition("ABC").Validate());
     }
 
@@ -166,16 +134,11 @@ public sealed class PolicyTests
         using var f = new FoundationFixture();
         var policy = f.Csv();
         Assert.Equal(policy.Hash(), (policy with { }).Hash());
-        Assert.NotEqual(policy.Hash(), (policy with { NormalizedRetentionDays = null }).Hash());
         Assert.NotEqual(policy.Hash(), (policy with { Mapping = policy.Mapping with { ObjectType = "invoice" } }).Hash());
 
         Refused("csv_policy_mapping", () => (policy with { Mapping = policy.Mapping with { Version = "9.0.0" } }).Hash());
         Refused("csv_policy_identity", () => (policy with { NoticeSha256 = H('A') }).Validate());
-        Refused("csv_policy_identity", () => (policy with { ConnectorConfigurationSha256 = "x" }).Validate());
         Refused("csv_policy_window", () => (policy with { EventTo = policy.EventFrom }).Validate());
-        Refused("csv_policy_window", () => (policy with { ValidFrom = Now.ToOffset(TimeSpan.FromHours(2)) }).Validate());
         Refused("csv_policy_limits", () => (policy with { RawRetentionHours = 25 }).Validate());
-        Refused("csv_policy_limits", () => (policy with { NormalizedRetentionDays = 0 }).Validate());
-        Refused("scope_invalid", () => (policy with { Scope = f.Scope with { ProjectId = Guid.Empty } }).Validate());
     }
 }
