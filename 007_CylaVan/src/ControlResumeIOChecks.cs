@@ -152,7 +152,7 @@ internal static class ControlResumeIOChecks {
         // Off Windows, each native entry point must throw PlatformNotSupportedException before
         // touching its null arguments.
         if (!OperatingSystem.IsWindows()) {
-            foreach (Action action in [
+            foreach (Action action in (Action[])[
                          () => NativeControlResumeIO.OpenWindows(null!, null!, null!, null!, null!, null!, null!, null!),
                          () => UninstallControlOperation.ResumeSignedWindows(null!, null!, null!, null!, null!, null!, null!, null!),
                          () => NativeControlCrashWindowsChecks.Run(null!, null!, 0, 0, false),

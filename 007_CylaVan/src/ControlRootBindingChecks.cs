@@ -160,7 +160,7 @@ internal static class ControlRootBindingChecks {
             } finally { Directory.Delete(id.Path, true); }
         });
         if (!OperatingSystem.IsWindows()) {
-            foreach (Action action in [
+            foreach (Action action in (Action[])[
                          () => NativeControlOperationIO.OpenPreparedWindows(null!, null!, null!, null!, null!, null!),
                          () => UninstallControlOperation.PrepareWindows(null!, null!, null!, null!, null!),
                          () => UninstallControlOperation.InspectPreparedWindows(null!, null!, null!, null!, null!, null!),

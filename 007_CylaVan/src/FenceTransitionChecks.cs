@@ -77,7 +77,7 @@ internal static class FenceTransitionChecks
             // Normalization folds the declared transitions back into the approved pre-fence
             // snapshot and the result must match it byte for byte, so any drift outside the fence
             // additions fails here.
-            byte[] normalized = UninstallFenceTransition.NormalizeWindowsObservation(
+            UninstallCombinedInventory normalized = UninstallFenceTransition.NormalizeWindowsObservation(
                 before2, value, selected ?? transitions);
             InstallationUninstallCurrentInventory.RequireSnapshotMatch(
                 before2, normalized);

@@ -72,7 +72,7 @@ internal static class IdentityCleanupPlanChecks
         // Certificates are sorted ordinally by hash before signing, so the signed roster content
         // does not depend on the order in which they were listed.
         var roster = new SourceIdentityRoster("cylavan.source-identity-roster.v1", request, false, "source-key",
-            [new SourceCertificateIdentity("source-key", thumb, spki), new SourceCertificateIdentity("source-key", oldThumb, spki)]
+            new[] { new SourceCertificateIdentity("source-key", thumb, spki), new SourceCertificateIdentity("source-key", oldThumb, spki) }
                 .OrderBy(c => c.CertificateSha256, StringComparer.Ordinal).ToArray(), [], now, now.AddMinutes(20), "REMOTE_RECORDED_IDENTITIES_NO_LOCAL_REMOVAL_GRANT");
         var signed = SourceIdentityRosterProof.EncodeSigned(SourceIdentityRosterProof.Sign(roster, issuer));
         // The roster is replaced by the value returned from Verify, so every later comparison uses

@@ -800,7 +800,7 @@ internal static class NativePackageCrashWindowsChecks
         // The descriptor's parent directory is leased for the child's lifetime, so CheckCurrent
         // can detect a replaced directory.
         using var parent = NativeDirectoryLease.AcquireWindows([Path.GetDirectoryName(descriptor)!]);
-        using var file = NativeInventoryFile.OpenWindows(descriptor, 1048576L, readOnly: false);
+        using var file = NativeInventoryFile.OpenWindows(descriptor, 1048576L, exclusive: false);
         // The opened descriptor must hash to the pin the parent passed on the command line.
         Require(file.Sha256 == pin, "fixture_package_child_descriptor_pin");
         using var stream = new MemoryStream();
@@ -885,7 +885,7 @@ internal static class NativePackageCrashWindowsChecks
                 using var record = NativeInventoryFile.OpenWindows(
                     Path.Combine(directory, "armed.json"),
                     1048576L,
-                    readOnly: false);
+                    exclusive: false);
                 NativeRotationOriginInventory.CheckOwnerWindows(record, owner);
                 secondCurrent();
                 // The removal result is bound to the step, the intents hash and the hash of the

@@ -213,10 +213,10 @@ internal static class NativePackageInventoryChecks
         // Each variant alters one field of the owner rule; any change to SID, rights, allow flag,
         // inheritance or propagation must be refused.
         foreach (var changed in new[] { rules[0] with { Sid = "S-1-1-0" },
-            rules[0] with { Rights = FileSystemRights.ReadData },
+            rules[0] with { Rights = (int)FileSystemRights.ReadData },
             rules[0] with { Allow = false },
-            rules[0] with { Inheritance = InheritanceFlags.ContainerInherit },
-            rules[0] with { Propagation = PropagationFlags.NoPropagateInherit } })
+            rules[0] with { Inheritance = (int)InheritanceFlags.ContainerInherit },
+            rules[0] with { Propagation = (int)PropagationFlags.NoPropagateInherit } })
             Require(() => UninstallPackageInventory.DirectoryAcl(owner, owner, true,
                 new[] { changed }),
                 "changed owner ACE shape denied: " + JsonSerializer.Serialize(changed));

@@ -508,10 +508,10 @@ using(var holder=Process.Start(holderStart)) {
         if(!OperatingSystem.IsWindows()) {
             var alias=Path.Combine(scratch,"policy-alias");
             Directory.CreateSymbolicLink(alias,scratch);
-            // "profile with{}" makes a copy, so changing PolicyPath here leaves the shared profile
+            // "profile with{...}" makes a copy, so changing PolicyPath here leaves the shared profile
             // untouched. The alias points back at scratch, so only the reparse-point ancestor
             // separates this path from the real one.
-            Expect(()=>{var aliasProfile=profile with{}; aliasProfile.PolicyPath=Path.Combine(alias,"policy.json");
+            Expect(()=>{var aliasProfile=profile with{PolicyPath=Path.Combine(alias,"policy.json")};
                 using var quiescent=UpdateQuiescenceLease.AcquireExisting(aliasProfile);},
                 "update_quiescence_reparse","symlink ancestor cannot establish quiescence");
             Directory.Delete(alias);

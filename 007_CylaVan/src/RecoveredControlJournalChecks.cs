@@ -63,7 +63,7 @@ internal static class RecoveredControlJournalChecks
             var complete=NativeRecoveredControlJournal.RecordsCore(plan,c with{RecordedOutcomes=plan.Steps.Length});
             // A fully recorded plan yields an ARM and an outcome per step, so 2×Steps records
             // ending with the last step's outcome.
-            Verify(complete.Length==2*plan.Steps.Length && complete[^1].Step==plan.Steps.Length && complete[^1].Outcome,"complete local markers still carry no native confirmation or whole completion");
+            Verify(complete.Length==2*plan.Steps.Length && complete[^1].sequence==plan.Steps.Length && complete[^1].outcome,"complete local markers still carry no native confirmation or whole completion");
             // A unique directory name keeps parallel runs apart; the finally block removes it
             // recursively.
             var root=Path.Combine(Path.GetTempPath(),"ralbevia-progressed-journal-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(root);

@@ -165,10 +165,10 @@ internal static class RollbackRecoveryChecks
             Phase = "completion",
             HandoffSha256 = handoffPin
         }), "completion requires independent resolution and prepared pins");
-        var bytes = InstallationRollbackRecovery.Encode(activation);
+        var activationBytes = InstallationRollbackRecovery.Encode(activation);
         // The closing brace is removed and a new property appended, so the document stays valid
         // JSON and only the unknown-member rule can reject it.
-        var unknown = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(bytes)[..^1] + ",\"Bypass\":true}");
+        var unknown = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(activationBytes)[..^1] + ",\"Bypass\":true}");
         Bad(() => InstallationRollbackRecovery.Decode(unknown, Hash(unknown)), "unknown recovery bypass property denied");
         // 1048577 bytes is one byte over 1 MiB; the hash argument is arbitrary because the size
         // limit must trigger first.
@@ -187,10 +187,10 @@ internal static class RollbackRecoveryChecks
         if (!OperatingSystem.IsWindows())
         {
             bool sealed1 = false, sealed2 = false;
-            try { InstallationRollbackRecovery.RecoverWindows("missing", Hash(bytes)); }
+            try { InstallationRollbackRecovery.RecoverWindows("missing", Hash(activationBytes)); }
             catch (PlatformNotSupportedException) { sealed1 = true; }
             Ok(sealed1, "native rollback recovery rejects Linux before path or IO");
-            try { RollbackRecoveryMode.OpenWindows("missing", Hash(bytes)); }
+            try { RollbackRecoveryMode.OpenWindows("missing", Hash(activationBytes)); }
             catch (PlatformNotSupportedException) { sealed2 = true; }
             Ok(sealed2, "sealed native rollback request holder cannot be manufactured on Linux");
             bool sealed3 = false;

@@ -32,7 +32,7 @@ internal static class SuccessorRecoveryChecks
         try
         {
             var binding = InstallationSetAttemptChecks.Fixture(root);
-            var activation = InstallationSetAttemptChecks.Activation(binding);
+            var activation = InstallationSetAttemptChecks.Activation(binding, 0);
             var state = Path.Combine(root, "state.sqlite");
             CylaVan.Installer.ProfileVersionStore.InitializeNew(state, activation.Previous);
             CylaVan.Installer.ProfileVersionStore.Commit(state, activation.Previous, activation.Current, activation.UpdateId, activation.BindingSha256, () => { });

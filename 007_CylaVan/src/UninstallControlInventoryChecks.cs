@@ -52,7 +52,7 @@ internal static class UninstallControlInventoryChecks
             // Copy the draft before replacing Members so flow.draft keeps its single member for
             // later checks.
             UninstallDraftRequest request = draft with { };
-            request.Members = [member, secondMember];
+            request = request with { Members = [member, secondMember] };
             // Both profiles share one PolicyPath while scopes and members differ, so planning must
             // reject instead of merging the two entries.
             UninstallControlInventory.Plan(request, [profile, second with { PolicyPath = profile.PolicyPath }], [journal, Path.Combine(secondParent, "acceptance.sqlite")]);

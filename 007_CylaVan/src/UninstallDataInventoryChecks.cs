@@ -93,7 +93,7 @@ internal static class UninstallDataInventoryChecks
             // Pending rows are cleared so that after the purge, four days on, only a retention gap
             // remains.
             Edit(file,"DELETE FROM pending");
-            using(var queue=new EncryptedQueue(file,key,scope,purgeExpired:true))
+            using(var queue=new EncryptedQueue(file,key,scope,requireExisting:true))
                 queue.PurgeExpired(now.AddDays(4));
             var gapped=Inspect(file);Assert(gapped.Events==0&&gapped.Pending==0&&gapped.Gaps==1,
                 "scope inspection authenticates expired-data retention gap without applying retention itself",checks);

@@ -176,7 +176,7 @@ internal static class CaptureResumeAuditStore
         }
         return history.ToArray();
     }
-    internal static CaptureResumeAudit RecoverEmptyReservation(string path, FileStream reservation, CompletedUpdatePause pause, ProfileVersion current, Action beforeCommit, Action? afterCommit = null)
+    internal static CaptureResumeAudit RecoverEmptyReservation(string path, FileStream reservation, CompletedUpdatePause pause, ProfileVersion current, Action before, Action? after = null)
     {
         var value = new CaptureResumeAudit("cylavan.capture-resume-audit.v1", Guid.NewGuid(), pause, current, Pin(pause), Prepared, "NONE");
         Validate(value);
@@ -185,7 +185,7 @@ internal static class CaptureResumeAuditStore
         Require(reservation.CanRead && !reservation.SafeFileHandle.IsClosed && reservation.Length == 0 && Path.GetFullPath(reservation.Name) == path, "resume_audit_expected_empty_reservation");
         // Called before the database is opened and again before commit, so a failure at either
         // point leaves no row behind.
-        beforeCommit();
+        before();
         using var db = Open(path, SqliteOpenMode.ReadWrite);
         using var tx = db.BeginTransaction(false);
         using (var journal = Command(db, tx, "PRAGMA journal_mode;")) { Require((string?)journal.ExecuteScalar() == "delete", "resume_audit_journal_mode"); }
@@ -199,9 +199,9 @@ internal static class CaptureResumeAuditStore
             insert.Parameters.AddWithValue("$json", JsonSerializer.Serialize(value));
             insert.ExecuteNonQuery();
         }
-        beforeCommit();
+        before();
         tx.Commit();
-        afterCommit?.Invoke();
+        after?.Invoke();
         return value;
     }
     internal static CaptureResumeAudit Prepare(string path, CompletedUpdatePause pause, ProfileVersion current, Action beforeCommit, Action? afterCommit = null)

@@ -22,7 +22,7 @@ public static class InstallationUninstall
     /// </summary>
     public static byte[] Encode(InstallationUninstallRequest request)
     {
-        Require(request is { Protocol: "cylavan.uninstall-request.v1", Members: not null } && request.UninstallId != Guid.Empty &&
+        Require(request is { Members: not null } && request.Protocol == (request.Inventory is null ? "cylavan.uninstall-request.v1" : "cylavan.uninstall-request.v2") && request.UninstallId != Guid.Empty &&
             request.InstallationId != Guid.Empty && Pin(request.CatalogSha256) && request.Members.All(m => m is { Runtime: not null }), "uninstall_request");
         InstallationUninstallDraft.Encode(Draft(request));
         var taken = new HashSet<string>(InstallationProfileCatalogStore.Paths) {

@@ -1,30 +1,17 @@
 using System.Diagnostics;
 using System.Globalization;
-using System.Reflection;
 using CylaVan.Windows;
 using Ralbevia.Foundation;
 
 namespace CylaVan.Tests.Enroll;
 
-/// <summary>Runs CylaVan.Enroll's entry point in-process, as the runtime starts it, with the console captured.</summary>
+/// <summary>Runs CylaVan.Enroll through ProgramRunner.</summary>
 public static class EnrollProgram
 {
-    /// <summary>The compiler's entry point around the async Main; Program is internal and Main private.</summary>
-    static readonly MethodInfo Entry = Assembly.Load("CylaVan.Enroll").EntryPoint!;
-
     public const string Usage = "Usage: CylaVan.Enroll https://host:port issuer-public.pem new-profile-directory";
 
-    public static (int Code, string Out, string Error) Run(string[] args, TextReader? input = null)
-    {
-        var (stdin, stdout, stderr) = (Console.In, Console.Out, Console.Error);
-        using var output = new StringWriter();
-        using var error = new StringWriter();
-        Console.SetIn(input ?? TextReader.Null);
-        Console.SetOut(output);
-        Console.SetError(error);
-        try { return ((int)Entry.Invoke(null, [args])!, output.ToString(), error.ToString()); }
-        finally { Console.SetIn(stdin); Console.SetOut(stdout); Console.SetError(stderr); }
-    }
+    public static (int Code, string Out, string Error) Run(string[] args, TextReader? input = null) =>
+        ProgramRunner.Run("CylaVan.Enroll", args, input);
 }
 
 /// <summary>
