@@ -121,7 +121,7 @@ public static class UninstallCleanupAttemptJournal
     }
 
     /// <summary>
-    /// Read-only recovery that trusts nothing stored: journal mode, the exact schema, storage
+    /// Read-only recovery that trusts nothing stored: the exact schema, storage
     /// classes and sizes are checked before the single row is compared with the expected binding's
     /// canonical bytes and pin. The file is never written.
     /// </summary>
