@@ -21,7 +21,7 @@ public static class QueueMemorySnapshot
         {
             DataSource = "queue.db",
             Vfs = vfs.Name,
-            Mode = SqliteOpenMode.ReadOnly,
+            Mode = SqliteOpenMode.ReadWrite,
             Pooling = false,
         };
         using var connection = new SqliteConnection(builder.ToString());

@@ -4,7 +4,7 @@ using CylaVan.Enroll;
 using CylaVan.Installer;
 using Ralbevia.Foundation;
 
-internal static class NativeLateControlCrashWindowsChecks {
+internal static partial class NativeLateControlCrashWindowsChecks {
     private static void Require(bool ok, string code) {
         if (!ok) {
             throw new InvalidDataException(code);

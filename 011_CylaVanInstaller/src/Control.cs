@@ -21,7 +21,7 @@ using System.Text.Json.Serialization;
 
 namespace CylaVan.Installer
 {
-    internal sealed record EnrollmentOriginBundleObservation(string ProfilePath, SourceScope Scope, InventoryDataFile Lock, EnrollmentOriginObservation[] Records, string Status);
+    internal sealed record EnrollmentOriginBundleObservation(string ProfilePath, SourceScope Scope, InventoryDataFile? Lock, EnrollmentOriginObservation[] Records, string Status);
 
     internal sealed record EnrollmentOriginDecoded(EnrollmentOriginJournal Journal, EnrollmentOriginValue Value);
 

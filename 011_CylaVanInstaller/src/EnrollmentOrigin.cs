@@ -39,9 +39,9 @@ internal sealed record EnrollmentOriginValue(
 	Guid OperationId,
 	string Phase,
 	string KeyName,
-	string SpkiSha256,
-	string SourceKeyId,
-	string CertificateSha256,
+	string? SpkiSha256,
+	string? SourceKeyId,
+	string? CertificateSha256,
 	string CanonicalPlaintextSha256,
 	string Status);
 

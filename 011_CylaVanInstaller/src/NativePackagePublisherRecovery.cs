@@ -120,6 +120,7 @@ internal sealed class NativePackagePublisherRecovery : IDisposable {
  /// that contain them. A second call does nothing.
  /// </summary>
  public void Dispose(){if(disposed)return;disposed=true;for(var index=owned.Count-1;index>=0;index--)owned[index].Dispose();}}
-sealed class NativePackageRemovalConfirmation(NativeUninstallCurrentInventory graph,PackageOperationStep step,string intents,string plan) {
- readonly NativeUninstallCurrentInventory graph=graph;internal readonly PackageOperationStep Step=step;internal readonly string IntentsSha256=intents,PlanSha256=plan;
+sealed class NativePackageRemovalConfirmation {
+ readonly NativeUninstallCurrentInventory graph;internal readonly PackageOperationStep Step;internal readonly string IntentsSha256,PlanSha256;
+ internal NativePackageRemovalConfirmation(NativeUninstallCurrentInventory graph,PackageOperationStep step,string intents,string plan){this.graph=graph;Step=step;IntentsSha256=intents;PlanSha256=plan;}
  internal void RequireWindows(PackageOperationStep step,string intents,string plan){if(!OperatingSystem.IsWindows())throw new PlatformNotSupportedException("package_confirmation_requires_native_windows");if(Step!=step||IntentsSha256!=intents||PlanSha256!=plan)throw new InvalidDataException("package_confirmation_binding");graph.RequirePackageConfirmationWindows(this);}}

@@ -32,7 +32,7 @@ internal static class UninstallDataContent
         }
         var lower = name.ToLowerInvariant();
         if (lower == "queue.db.ralbevia-quota-budget" || (lower.StartsWith("queue.db.ralbevia-quota-budget.", StringComparison.Ordinal) &&
-            Guid.TryParseExact(lower[26..], "N", out var tenant) && tenant != Guid.Empty))
+            Guid.TryParseExact(lower[31..], "N", out var tenant) && tenant != Guid.Empty))
         {
             var expected = JsonSerializer.SerializeToUtf8Bytes(
                 new QueueStorageBudget(2147483648L, 16777216L));
