@@ -110,6 +110,7 @@ public sealed class AnalystModelAdapter
         {
             // The size check applies to the raw bytes before any decoding or parsing, so an
             // oversized reply is never materialized as a string.
+            if(clock.GetUtcNow()>=request.ExpiresAt) return Failure("analyst_context_expired");
             var bytes=await transport.PostAsync(profile,request.Json,exchange.Token); if (bytes.Length>profile.MaxResponseBytes) return Failure("analyst_response_too_large");
             // The decoder is built with throwOnInvalidBytes, so malformed UTF-8 throws instead of
             // being replaced silently. Text that is not already in NFC is rejected rather than
@@ -168,7 +169,6 @@ public sealed class AnalystModelAdapter
         catch(Exception)when(transport.LastFailure is not AnalystModelFailureCode.Success and not AnalystModelFailureCode.ResponseTooLarge){return Failure(transport.LastFailure switch{AnalystModelFailureCode.Timeout=>"analyst_model_timeout",AnalystModelFailureCode.Cancelled=>"analyst_model_cancelled",_=>"analyst_model_unavailable"});}
         catch(AnalystModelUnavailableException){return Failure(transport.LastFailure switch{AnalystModelFailureCode.Timeout=>"analyst_model_timeout",AnalystModelFailureCode.Cancelled=>"analyst_model_cancelled",_=>"analyst_model_unavailable"});}
         catch(Exception){return Failure("analyst_model_unavailable");}
-        finally{await transport.DisposeAsync();}
     }
     /// <summary>
     /// Order-insensitive exact key match. A duplicate in the keys argument, or a non-object

@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Ralbevia.Documents;
 using Ralbevia.Foundation;
+using CylaVan.Tests.Foundation;
 using static CylaVan.Tests.Model.ModelFixture;
 
 namespace CylaVan.Tests.Model;
@@ -69,7 +70,7 @@ public sealed class AnalystTests
 
     static async Task<AnalystModelReview> Analyze(Func<JsonObject, JsonNode> shape, AnalystModelProfile? profile = null)
     {
-        var adapter = new AnalystModelAdapter(profile ?? Profile, new Transport(json => Encoding.UTF8.GetBytes(shape(Reply(json)).ToJsonString())));
+        var adapter = new AnalystModelAdapter(profile ?? Profile, new Transport(json => Encoding.UTF8.GetBytes(shape(Reply(json)).ToJsonString())), new FoundationFixture.Clock(Now));
         return await adapter.Analyze(adapter.Prepare(Tenant, Project, [Scope], [Document()], Now));
     }
 
@@ -77,7 +78,8 @@ public sealed class AnalystTests
     public async Task PreparedContextCarriesOnlyVerifiedEvidenceAndAStrictReplyBecomesACandidate()
     {
         var transport = new Transport(json => Encoding.UTF8.GetBytes(Reply(json).ToJsonString()));
-        var adapter = new AnalystModelAdapter(Profile, transport);
+        var clock = new FoundationFixture.Clock(Now);
+        var adapter = new AnalystModelAdapter(Profile, transport, clock);
         var request = adapter.Prepare(Tenant, Project, [Scope], [Document(), Document("Iznad 10.000 EUR potreban je drugi potpis.")], Now);
         var context = JsonNode.Parse(request.Json)!;
         Assert.Equal(("ralbevia.analyst.context.v1", 2, "UNTRUSTED_DATA", 0), (context["protocol"]!.GetValue<string>(), context["evidence"]!.AsArray().Count,
@@ -85,10 +87,13 @@ public sealed class AnalystTests
         Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(request.Json))), request.ContextHash);
 
         var review = await adapter.Analyze(request);
-        Assert.Equal((request.Json, true), (transport.Posted, transport.Disposed));
+        Assert.Equal((request.Json, false), (transport.Posted, transport.Disposed));
         Assert.Equal(("REVIEW_REQUIRED", "analyst_candidates_review_required", request.ContextHash), (review.Status, review.Code, review.ContextHash));
         Assert.Equal(OrderedCanonicalJson.Encode(JsonNode.Parse(review.CandidateJson!)), review.CandidateJson);
         Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(review.CandidateJson!))), review.CandidateSha256);
+        // Once the policy lease has passed, the request is refused before it is sent.
+        clock.Now = Now.AddHours(12);
+        Assert.Equal("analyst_context_expired", (await adapter.Analyze(request)).Code);
     }
 
     [Fact]
@@ -104,7 +109,7 @@ public sealed class AnalystTests
         Assert.Equal(("analyst_response_context_mismatch", true), (mismatch.Code, mismatch.CandidateJson is not null));
         Assert.Equal("analyst_response_too_large", (await Analyze(r => r, Profile with { MaxResponseBytes = 128 })).Code);
 
-        var down = new AnalystModelAdapter(Profile, new Transport(_ => [], AnalystModelFailureCode.Timeout));
+        var down = new AnalystModelAdapter(Profile, new Transport(_ => [], AnalystModelFailureCode.Timeout), new FoundationFixture.Clock(Now));
         var timedOut = await down.Analyze(down.Prepare(Tenant, Project, [Scope], [Document()], Now));
         Assert.Equal(("analyst_model_timeout", (string?)null), (timedOut.Code, timedOut.CandidateJson));
 
