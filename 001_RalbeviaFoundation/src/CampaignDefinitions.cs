@@ -101,7 +101,7 @@ public sealed record CampaignSnapshot(long Version, string State, CampaignDefini
         Definition.Validate();
         // No policy validation or lease check is made here. The application id comes from the
         // policy itself.
-        if (State!="ACTIVE" || now<Definition.StartsAt || now>=Definition.EndsAt || !Definition.Sources.Contains(policy.Scope.SourceId) || !Definition.Applications.Contains(policy.ApplicationId) ||
+        if (State!="ACTIVE" || now<Definition.StartsAt || now>=Definition.EndsAt || now<policy.ValidFrom || now>=policy.ValidUntil || !Definition.Sources.Contains(policy.Scope.SourceId) || !Definition.Applications.Contains(policy.ApplicationId) ||
             Definition.DecisionId!=policy.ActivationDecisionId || Definition.NoticeSha256!=policy.NoticeSha256 ||
             Definition.PolicySha256BySource[policy.Scope.SourceId]!=CampaignDefinition.PolicyHash(policy) ||
             policy.ValidFrom<Definition.StartsAt || policy.ValidUntil>Definition.EndsAt) throw new ContractException("campaign_inactive");

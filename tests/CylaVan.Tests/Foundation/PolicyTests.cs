@@ -115,6 +115,7 @@ public sealed class PolicyTests
         var active = approved.Transition("activate", "admin", "administrator", Now);
         active.RequireActive(p1, Now);
         Refused("campaign_inactive", () => active.RequireActive(f.P1("1.0.1"), Now));
+        Refused("campaign_inactive", () => active.RequireActive(p1, p1.ValidUntil));
 
         // CSV, browser and document policies are each active only under a campaign naming their hash.
         CampaignSnapshot Under(string hash) => active with { Definition = Definition(hash) };
