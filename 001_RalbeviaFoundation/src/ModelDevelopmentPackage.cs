@@ -86,7 +86,7 @@ public static class BasicForms
   {
    string id=f!["id"]!.GetValue<string>(),type=f["type"]!.GetValue<string>();
    if(!posted.TryGetValue("input."+id,out string? value))continue;
-   if(value=="" && !f["required"]!.GetValue<bool>() && type is "integer" or "boolean")continue;
+   if(value=="" && !f["required"]!.GetValue<bool>() && type is "integer" or "boolean" or "enum")continue;
    if(type=="integer"){if(!long.TryParse(value,NumberStyles.AllowLeadingSign,CultureInfo.InvariantCulture,out long number))throw new ArgumentException("Invalid integer");result[id]=number;}
    else if(type=="boolean"){if(value is not ("true" or "false"))throw new ArgumentException("Invalid boolean");result[id]=value=="true";}
    else result[id]=value;
