@@ -186,7 +186,7 @@ public static class ModelValueSchema
         ValidateDefinition(schema);
         // Result discarded: only run so a value that cannot be canonically encoded throws before
         // evaluation.
-        _ = CanonicalJson.Encode(value!.ToJsonString());
+        _ = CanonicalJson.Encode(value);
         var validator = JsonSchema.FromText(schema.ToJsonString());
         return validator.Evaluate(value).IsValid;
     }

@@ -101,6 +101,7 @@ public sealed class ModelPackageTests
         var reason = package["schemas"]![0]!["content"]!.AsObject();
         Assert.True(ModelValueSchema.Accepts(reason, JsonNode.Parse("""{"reason":"Provjera"}""")));
         Assert.False(ModelValueSchema.Accepts(reason, new JsonObject()));
+        Assert.False(ModelValueSchema.Accepts(reason, null));
         Assert.False(ModelValueSchema.Accepts(reason, JsonNode.Parse($$"""{"reason":"{{new string('x', 201)}}"}""")));
     }
 
