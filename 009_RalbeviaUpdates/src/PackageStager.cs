@@ -356,14 +356,23 @@ public static class PackageStager
             destination, "STAGED_PENDING_NATIVE_VERIFICATION", "NOT_GRANTED");
         if (Directory.Exists(destination)) { VerifyPublished(destination, files); return result; }
         var temporary = Path.Combine(Path.GetFullPath(storage), ".pending-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(temporary);
+        if (!OperatingSystem.IsWindows())
+            Directory.CreateDirectory(temporary, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        else Directory.CreateDirectory(temporary);
         try
         {
             foreach (var (relative, bytes) in files)
             {
                 var path = Path.Combine(temporary, relative.Replace('/', Path.DirectorySeparatorChar));
-                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                using var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                if (!OperatingSystem.IsWindows())
+                    Directory.CreateDirectory(Path.GetDirectoryName(path)!,
+                        UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+                else Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                using var output = new FileStream(path, new FileStreamOptions
+                {
+                    Mode = FileMode.CreateNew, Access = FileAccess.Write, Share = FileShare.None,
+                    UnixCreateMode = OperatingSystem.IsWindows() ? null : UnixFileMode.UserRead | UnixFileMode.UserWrite
+                });
                 output.Write(bytes); output.Flush(true);
             }
             afterFiles?.Invoke(); VerifyPublished(temporary, files);
