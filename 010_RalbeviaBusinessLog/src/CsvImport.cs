@@ -11,7 +11,7 @@ public static partial class CsvImport
 {
     public const int MaxBytes = 1_048_576, MaxRows = 5000, MaxFieldChars = 4096;
     private static readonly UTF8Encoding StrictUtf8 = new(false, true);
-    [GeneratedRegex(@"^[\p{L}\p{N}][\p{L}\p{N}._:/-]{0,127}$", RegexOptions.CultureInvariant)] private static partial Regex Identifier();
+    [GeneratedRegex(@"^[\p{L}\p{N}][\p{L}\p{N}._:/-]{0,127}\z", RegexOptions.CultureInvariant)] private static partial Regex Identifier();
     [GeneratedRegex(@"^[a-z][a-z0-9_.-]{0,63}$", RegexOptions.CultureInvariant)] private static partial Regex Vocabulary();
     [GeneratedRegex(@"^\d{4}-\d{2}-\d{2}T\d{2}:\d{2}:\d{2}(?:\.\d{1,7})?(?:Z|[+-]\d{2}:\d{2})$", RegexOptions.CultureInvariant)] private static partial Regex Timestamp();
     public static bool IsIdentifier(string value) => value is not null && Identifier().IsMatch(value);

@@ -38,6 +38,9 @@ public sealed class BusinessLogTests
         // The duplicate id only counts against a row that passed every other check.
         Assert.Equal(["3:activity_unmapped", "4:duplicate_event_id", "5:relationship_endpoint_missing"], result.Rejected.Select(r => $"{r.SourceLine}:{r.Code}"));
 
+        var quoted = CsvImport.ParseConfigured(Encoding.UTF8.GetBytes("id,order,step,at,customer,placed_by,total\r\n\"e4\n\",o-3,Paid,2026-03-01T12:00:00Z,,,2\r\n"), Mapping());
+        Assert.Equal("event_id_invalid", Assert.Single(quoted.Rejected).Code);
+
         Assert.Equal("header_mismatch", Assert.Throws<ImportException>(() => CsvImport.Parse("id,order\r\ne1,o\r\n"u8, Mapping())).Code);
         Assert.Equal("csv_syntax", Assert.Throws<ImportException>(() => CsvImport.Parse(Encoding.UTF8.GetBytes(Csv.Replace("\r\ne2", "\re2")), Mapping())).Code);
         Assert.Equal("encoding_invalid", Assert.Throws<ImportException>(() => CsvImport.Parse([0x69, 0xFF, 0x0A], Mapping())).Code);
