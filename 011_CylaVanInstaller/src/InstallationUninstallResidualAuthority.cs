@@ -160,6 +160,7 @@ public static class InstallationUninstallCurrentInventory
             // The observation is kept only between two verify calls.
             verify(); result = observation; verify();
         });
+        context.RequireCurrent();
         // If the callback never runs, result stays null and this throws.
         return result ?? throw new InvalidDataException("data_content_missing");
     }
