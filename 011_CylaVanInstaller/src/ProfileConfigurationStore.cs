@@ -57,6 +57,7 @@ internal static void InitializeNew(string path,ProfileUpdateConfiguration value,
  // empty file lets Open's existence check pass, and SQLite treats a zero-length file as a new
  // database.
  using(var fs=new FileStream(path,FileMode.CreateNew,FileAccess.Write,FileShare.None))fs.Flush(true);
+ try{
  // The file is restricted to the owner before any content is written into it.
  if(!OperatingSystem.IsWindows())File.SetUnixFileMode(path,UnixFileMode.UserRead|UnixFileMode.UserWrite);
  using var db=Open(path,SqliteOpenMode.ReadWrite);using var tx=db.BeginTransaction(false);
@@ -64,6 +65,8 @@ internal static void InitializeNew(string path,ProfileUpdateConfiguration value,
  using(var c=Command(db,tx,"INSERT INTO current_configuration VALUES(1,$json);")){c.Parameters.AddWithValue("$json",JsonSerializer.Serialize(value));c.ExecuteNonQuery();}
  // The hook runs before commit, so if it throws, the schema and the first value are rolled back.
  beforeCommit();tx.Commit();}
+ // The connection is disposed when the try block exits, so the created file can be removed.
+ catch{File.Delete(path);throw;}}
 internal static ProfileUpdateConfiguration Read(string path,SourceScope scope,string policyPath)
 {using var db=Open(path,SqliteOpenMode.ReadOnly);using var tx=db.BeginTransaction(true);Shape(db,tx);var v=Current(db,tx);Require(v.Current.Scope==scope&&v.Current.PolicyPath==policyPath,"configuration_scope");return v;}
 internal static ConfigurationHandoffReceipt InspectRecovery(string path,ConfigurationHandoffReceipt expected)
