@@ -78,4 +78,19 @@ public sealed class ApprovalTests
         Assert.Equal("uninstall_approval_operation", Refused(() => approval.RequireOperation(world.Request.UninstallId, InstallerFixture.C, InstallerFixture.E)));
         Assert.Equal("uninstall_approval_current", Refused(() => approval.RequireCurrent(profile, world.Configs[1], release, now)));
     }
+
+    [Fact]
+    public void Configuration_and_version_stores_refused_before_their_first_commit_can_be_initialized_again()
+    {
+        using var fixture = new InstallerFixture();
+        using var release = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var config = fixture.Uninstall(release).Configs[0];
+        var (configuration, state) = (fixture.Under("configuration.sqlite"), fixture.Under("state.sqlite"));
+        Assert.Throws<TimeoutException>(() => ProfileConfigurationStore.InitializeNew(configuration, config, () => throw new TimeoutException()));
+        Assert.Throws<TimeoutException>(() => ProfileVersionStore.InitializeNew(state, config.Current, () => throw new TimeoutException()));
+        ProfileConfigurationStore.InitializeNew(configuration, config, () => { });
+        ProfileVersionStore.InitializeNew(state, config.Current);
+        Assert.Equal(config, ProfileConfigurationStore.Read(configuration, config.Current.Scope, config.Current.PolicyPath));
+        Assert.Equal(config.Current, ProfileVersionStore.Read(state, config.Current.Scope, config.Current.PolicyPath));
+    }
 }
