@@ -5,9 +5,9 @@ namespace Ralbevia.Foundation;
 
 public static class BrowserControlBindings
 {
-    public static System.Text.Json.Nodes.JsonObject Intent(BrowserDeletionApproval state, string historyHash)
+    public static System.Text.Json.Nodes.JsonObject Intent(BrowserDeletionApproval approval, string historyHash)
     {
-        System.Text.Json.Nodes.JsonObject draft = state.IntentDraft(state.Scope, state.PolicyHash, state.PlanHash, state.MetadataHash, state.ChangedAt);
+        System.Text.Json.Nodes.JsonObject draft = approval.IntentDraft(approval.Scope, approval.PolicyHash, approval.PlanHash, approval.MetadataHash, approval.ChangedAt);
         System.Text.Json.Nodes.JsonObject result = new() { ["protocol"] = "ralbevia.browser.deletion.intent.v1", ["kind"] = "browser_observations", ["history_hash"] = historyHash };
         // The intent copies the draft values under their own keys and renames five of them, so its
         // hash depends on both the key names and the values.

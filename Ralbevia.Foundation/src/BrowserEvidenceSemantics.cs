@@ -83,15 +83,15 @@ public static class BrowserEvidenceSemantics
                 Require(rowsCopy[table]!.AsArray().Count == 0);
             }
             Require(IntegerZero(cutCopy["entry_count"]!));
-            var thirdGenesis = CanonicalJson.Hash(new JsonObject {
+            var genesisHash = CanonicalJson.Hash(new JsonObject {
                 ["protocol"] = "ralbevia.deletion.journal.v1", ["stream_id"] = stream.ToString()
             });
             // The head must equal the hash of the journal genesis object for this stream.
-            Require(head == thirdGenesis);
+            Require(head == genesisHash);
             var emptyCut = new JsonObject {
                 ["protocol"] = "ralbevia.browser.verified-journal-cut.v1",
                 ["scope"] = JsonSerializer.SerializeToNode(scope, PolicyVerifier.JsonOptions),
-                ["stream_id"] = stream.ToString(), ["head_hash"] = thirdGenesis,
+                ["stream_id"] = stream.ToString(), ["head_hash"] = genesisHash,
                 ["entry_count"] = 0, ["publications"] = new JsonArray(),
                 ["latest_controls"] = new JsonArray(), ["pending_intents"] = new JsonArray()
             };

@@ -73,12 +73,12 @@ public static class BusinessInstances
             .SelectMany(e => e!["relationships"]!.AsArray().Select(r => (r!["objectId"]!.GetValue<string>(), eventLookup[e!["id"]!.GetValue<string>()]))).ToLookup(static x => x.Item1, static x => x.Item2);
         foreach (var membership in memberships)
         {
-            var models = membership.Select(o => mapping[(o.SourceId, o.ObjectType)]).ToArray();
-            var binding = models[0];
+            var memberBindings = membership.Select(o => mapping[(o.SourceId, o.ObjectType)]).ToArray();
+            var binding = memberBindings[0];
             // Every member of one canonical object must map to the same model type, property
             // bindings and state binding. Differing bindings would give one instance two
             // incompatible shapes, so this throws a mapping conflict.
-            Require(models.All(b => EqualityContract(b) == EqualityContract(binding)), "business_instances_mapping_conflict");
+            Require(memberBindings.All(b => BindingShapeHash(b) == BindingShapeHash(binding)), "business_instances_mapping_conflict");
             var properties = new JsonObject();
             var values = new JsonArray();
             // OCEL object ids carry an "o:" prefix and event ids an "e:" prefix, both over the "N"
@@ -398,7 +398,7 @@ public static class BusinessInstances
     /// bindings. Source id and source type are excluded, so bindings from different sources can
     /// still match.
     /// </summary>
-    internal static string EqualityContract(BusinessTypeBinding b)
+    internal static string BindingShapeHash(BusinessTypeBinding b)
     {
         var node = JsonSerializer.SerializeToNode(new
         {

@@ -54,7 +54,7 @@ public static class BusinessOcel
         var attributes = new Dictionary<Guid, JsonArray>();
         var types = new Dictionary<string, JsonArray>();
         var proofs = new JsonArray();
-        var types2 = new Dictionary<(string Type, string Name), string>();
+        var dataTypes = new Dictionary<(string Type, string Name), string>();
         var conflicts = new Dictionary<(Guid Id, string Name, long Time), (BusinessObjectValue V,
             List<JsonObject> Events)>();
         foreach (var e in snapshot.Events)
@@ -79,9 +79,9 @@ public static class BusinessOcel
                 // Data types are fixed per object type and attribute, so one type cannot carry a
                 // name as text in one object and a number in another.
                 var key = (objects[id].ObjectType, name);
-                if (types2.TryGetValue(key, out var existing))
+                if (dataTypes.TryGetValue(key, out var existing))
                     Require(existing == v.DataType, "ocel_value_type_conflict");
-                else types2[key] = v.DataType;
+                else dataTypes[key] = v.DataType;
                 // Keying on UtcTicks makes the same instant given with different offsets one slot,
                 // so those values must agree too.
                 var ck = (id, name, ev.OccurredAtUtc.UtcTicks);
@@ -120,7 +120,7 @@ public static class BusinessOcel
                 ["events"] = Array(g.Value.Events.OrderBy(
                     p => S(p, "event_id"), StringComparer.Ordinal))});
         }
-        foreach (var d in types2.OrderBy(d => d.Key.Type, StringComparer.Ordinal)
+        foreach (var d in dataTypes.OrderBy(d => d.Key.Type, StringComparer.Ordinal)
             .ThenBy(d => d.Key.Name, StringComparer.Ordinal))
         {
             if (!types.TryGetValue(d.Key.Type, out var arr))

@@ -285,9 +285,9 @@ public sealed class EncryptedQueue : IDisposable
         // gives 8.
         if (expired.Count != 0) Run("INSERT INTO meta VALUES ('expired_count',$count) ON CONFLICT(name) DO UPDATE SET value=CAST(value AS INTEGER)+$count", tx, ("$count", expired.Count));
         // Returns true once no expired row is left. PurgeExpired keeps looping chunks until then.
-        var remaining = (long)Scalar("SELECT EXISTS(SELECT 1 FROM queue WHERE expires <= $now)", tx, ("$now", now.ToUnixTimeSeconds()))! == 0;
+        var drained = (long)Scalar("SELECT EXISTS(SELECT 1 FROM queue WHERE expires <= $now)", tx, ("$now", now.ToUnixTimeSeconds()))! == 0;
         tx.Commit();
-        return remaining;
+        return drained;
     }
     public void Acknowledge(JsonObject receipt, IReadOnlySet<string> submittedIds) {
         Events.ValidateReceipt(receipt);
@@ -307,7 +307,7 @@ public sealed class EncryptedQueue : IDisposable
     }
     public long RejectedCount => (long)Scalar("SELECT COUNT(*) FROM rejected")!;
     public JsonObject? PrepareBatch(string keyId, ECDsa sourceKey, DateTimeOffset now, CancellationToken cancellationToken = default) {
-        var encryptedCandidates = Peek(now, 500, cancellationToken);
+        var candidates = Peek(now, 500, cancellationToken);
         using var tx = db.BeginTransaction();
         using (var existing = Command("SELECT expires,payload FROM pending WHERE id=1", tx))
         using (var reader = existing.ExecuteReader()) {
@@ -324,16 +324,16 @@ public sealed class EncryptedQueue : IDisposable
                 } finally { CryptographicOperations.ZeroMemory(pendingPlain); }
             }
         }
-        if (encryptedCandidates.Count == 0) return null;
+        if (candidates.Count == 0) return null;
         var gaps = ReadGaps(tx); var events = new List<JsonObject>();
         var size = 0;
-        foreach (var event_ in encryptedCandidates) {
+        foreach (var event_ in candidates) {
             // A batch stops at the first event at or after an open gap in its session, so events
             // after a gap wait until the gap is receipted.
             if (gaps.Any(g => g.SessionId.ToString() == event_["session_id"]!.GetValue<string>() && g.FirstSequence <= event_["sequence"]!.GetValue<long>())) break;
             // A batch holds events of a single policy hash and at most 1 MiB of canonical JSON.
             // The first event always fits unless it alone exceeds 1 MiB.
-            if (event_["policy_sha256"]!.GetValue<string>() != encryptedCandidates[0]["policy_sha256"]!.GetValue<string>()) break;
+            if (event_["policy_sha256"]!.GetValue<string>() != candidates[0]["policy_sha256"]!.GetValue<string>()) break;
             var next = CanonicalJson.Encode(event_).Length;
             if (size + next > 1_048_576) break;
             events.Add(event_); size += next;

@@ -13,7 +13,7 @@ public static class Events
   full["$ref"]="#/components/schemas/BatchReceipt";
   return JsonSchema.FromText(full.ToJsonString());
  }
- public static void ValidateReceipt(JsonObject receipt){if(!ReceiptSchema.Evaluate((JsonNode)receipt,new EvaluationOptions{RequireFormatValidation=true}).IsValid)throw new ContractException("receipt_invalid");}
+ public static void ValidateReceipt(JsonObject receipt){if(!ReceiptSchema.Evaluate(receipt,new EvaluationOptions{RequireFormatValidation=true}).IsValid)throw new ContractException("receipt_invalid");}
  static string ReadResource(string name)
  {
   using var reader=new System.IO.StreamReader(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(name)!);return reader.ReadToEnd();

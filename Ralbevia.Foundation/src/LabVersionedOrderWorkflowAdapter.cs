@@ -515,11 +515,11 @@ public sealed class LabVersionedOrderWorkflowAdapter : IActionAdapter, IActionRe
             using (var read = Command(tx, "SELECT version,state FROM objects WHERE id=$1 AND model_hash=$2", id.ToString(), plan.Hash))
             using (var reader = read.ExecuteReader()) { if (!reader.Read()) throw new ContractException("scope_denied"); version = reader.GetInt64(0); observation = ModelPackage.Parse(reader.GetString(1)); }
             // The roles come from the action definition itself, not from the intent.
-            var envelope = new JsonObject { ["process_id"] = d["process_id"]!.DeepClone(), ["action_id"] = route.ActionId, ["actor_kind"] = d["actor_kind"]!.ToString() == "HUMAN" ? "HUMAN" : "AGENT", ["agent_id"] = d["agent_id"]?.DeepClone(), ["roles"] = action["allowed_roles"]!.DeepClone(), ["input"] = d["input"]!.DeepClone(), ["observation"] = observation.DeepClone() };
-            var execution = ModelActionPreflight.Evaluate(plan, envelope);
+            var evaluationInput = new JsonObject { ["process_id"] = d["process_id"]!.DeepClone(), ["action_id"] = route.ActionId, ["actor_kind"] = d["actor_kind"]!.ToString() == "HUMAN" ? "HUMAN" : "AGENT", ["agent_id"] = d["agent_id"]?.DeepClone(), ["roles"] = action["allowed_roles"]!.DeepClone(), ["input"] = d["input"]!.DeepClone(), ["observation"] = observation.DeepClone() };
+            var evaluation = ModelActionPreflight.Evaluate(plan, evaluationInput);
             // The intent applies only if the expected version matches, the stored Order.version
             // matches the row, the intent has not expired and preflight is READY.
-            var allow = version == expected && version < 9_007_199_254_740_991 && observation["properties"]?["Order.version"]?.GetValue<long>() == version && DateTimeOffset.ParseExact(d["expires_at"]!.ToString(), "O", CultureInfo.InvariantCulture) > DateTimeOffset.UtcNow && execution["outcome"]!.ToString() == "READY";
+            var allow = version == expected && version < 9_007_199_254_740_991 && observation["properties"]?["Order.version"]?.GetValue<long>() == version && DateTimeOffset.ParseExact(d["expires_at"]!.ToString(), "O", CultureInfo.InvariantCulture) > DateTimeOffset.UtcNow && evaluation["outcome"]!.ToString() == "READY";
             // Approve and reject need exactly one pending request made for the current version.
             // request_approval records it at version + 1, so it matches the version the object has
             // after the request.
@@ -529,7 +529,7 @@ public sealed class LabVersionedOrderWorkflowAdapter : IActionAdapter, IActionRe
             string? output = null;
             if (allow)
             {
-                var to = execution["to_state"]!.ToString(); var expectedState = route.ActionId switch { "order.request_approval" => "Order.REVIEW_PENDING", "order.reject" => "Order.REJECTED", _ => "Order.APPROVED" };
+                var to = evaluation["to_state"]!.ToString(); var expectedState = route.ActionId switch { "order.request_approval" => "Order.REVIEW_PENDING", "order.reject" => "Order.REJECTED", _ => "Order.APPROVED" };
                 // The preflight target state must be the fixed state for this action. Any other
                 // state aborts without saving an attempt.
                 if (to != expectedState) throw new ContractException("lab_adapter_transition");

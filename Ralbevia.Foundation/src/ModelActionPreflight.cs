@@ -34,20 +34,20 @@ public static class ModelActionPreflight {
     var elements = plan.Elements;
     Require(elements.TryGetValue(S(request, "process_id"), out var process) && S(process, "kind") == "ProcessDefinition", "action_test_reference");
     Require(elements.TryGetValue(S(request, "action_id"), out var action) && S(action, "kind") == "ActionDefinition", "action_test_reference");
-    var gov = process["config"]!; var ac = action["config"]!; var actionId = S(action, "id");
+    var processConfig = process["config"]!; var ac = action["config"]!; var actionId = S(action, "id");
     // Only transitions of this process whose action is this one are considered, ordered by id so
     // branch output is deterministic.
-    var transitions = Strings(gov["transitions"]!).Select(id => elements[id]!).Where(t => S(t["config"]!, "action") == actionId).OrderBy(t => S(t, "id"), StringComparer.Ordinal).ToArray();
+    var transitions = Strings(processConfig["transitions"]!).Select(id => elements[id]!).Where(t => S(t["config"]!, "action") == actionId).OrderBy(t => S(t, "id"), StringComparer.Ordinal).ToArray();
     Require(transitions.Length > 0, "action_test_reference");
     var reasons = new HashSet<string>(StringComparer.Ordinal); var missingReasons = new HashSet<string>(StringComparer.Ordinal);
-    var roleStatuses = elements.Values.Where(e => S(e, "kind") == "Permission" && S(e["config"]!, "operation") == "execute" && S(e["config"]!, "target") == actionId).Select(e => S(e["config"]!, "role")).ToHashSet(StringComparer.Ordinal);
+    var permittedRoles = elements.Values.Where(e => S(e, "kind") == "Permission" && S(e["config"]!, "operation") == "execute" && S(e["config"]!, "target") == actionId).Select(e => S(e["config"]!, "role")).ToHashSet(StringComparer.Ordinal);
     // A role counts only if the request holds it, the action allows it and some execute Permission
     // targets this action.
-    var candidateRoles = roles.Intersect(Strings(ac["allowed_roles"]!), StringComparer.Ordinal).Where(roleStatuses.Contains).ToHashSet(StringComparer.Ordinal);
+    var candidateRoles = roles.Intersect(Strings(ac["allowed_roles"]!), StringComparer.Ordinal).Where(permittedRoles.Contains).ToHashSet(StringComparer.Ordinal);
     if (agentActor) {
       // An agent must be a declared AgentDefinition, listed by the process and allowed this
       // action; otherwise the role set is left unreduced but agent_denied already forces DENIED.
-      if (!elements.TryGetValue(S(request, "agent_id"), out var ag) || S(ag, "kind") != "AgentDefinition" || !Strings(gov["agents"]!).Contains(S(request, "agent_id"), StringComparer.Ordinal) || !Strings(ag["config"]!["actions"]!).Contains(actionId, StringComparer.Ordinal)) reasons.Add("agent_denied");
+      if (!elements.TryGetValue(S(request, "agent_id"), out var ag) || S(ag, "kind") != "AgentDefinition" || !Strings(processConfig["agents"]!).Contains(S(request, "agent_id"), StringComparer.Ordinal) || !Strings(ag["config"]!["actions"]!).Contains(actionId, StringComparer.Ordinal)) reasons.Add("agent_denied");
       else candidateRoles.IntersectWith(Strings(ag["config"]!["roles"]!));
     }
     if (candidateRoles.Count == 0) reasons.Add("role_denied");
@@ -75,7 +75,7 @@ public static class ModelActionPreflight {
       if (invalid.Count > 0) reasons.Add("object_invalid");
       if (missing.Count > 0) missingReasons.Add("object_missing");
       var state = observation["state"]?.GetValue<string>();
-      bool knownState = state is not null && Strings(gov["states"]!).Contains(state, StringComparer.Ordinal);
+      bool knownState = state is not null && Strings(processConfig["states"]!).Contains(state, StringComparer.Ordinal);
       // A null state means not observed and gives UNKNOWN; a state outside the process's list is a
       // denial.
       if (state is null) missingReasons.Add("state_unknown");

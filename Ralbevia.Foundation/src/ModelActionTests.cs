@@ -45,7 +45,7 @@ public static class ModelActionTests
             ModelActionPreflight.Require(input["id"] is JsonValue jv && jv.TryGetValue<string>(out var caseId) && !string.IsNullOrWhiteSpace(caseId) && caseId.Length <= 128 && ids.Add(caseId), "action_test_schema");
             ModelActionPreflight.Require(input["test_id"] is JsonValue tv && tv.TryGetValue<string>(out var tid) && tests.ContainsKey(tid), "action_test_reference");
             var test = tests[ModelActionPreflight.S(input,"test_id")]; var tc = test["config"]!;
-            var candidate = plan.Elements[ModelActionPreflight.S(tc,"target")]["config"]!;
+            var actionConfig = plan.Elements[ModelActionPreflight.S(tc,"target")]["config"]!;
             // process_id and action_id come from the test definition, so fixtures cannot choose
             // which action is evaluated.
             var pre = new JsonObject { ["process_id"] = tc["process"]!.DeepClone(), ["action_id"] = tc["target"]!.DeepClone() };
@@ -55,7 +55,7 @@ public static class ModelActionTests
             // An output may only be supplied when preflight returns READY; otherwise the output
             // status stays NOT_RUN.
             ModelActionPreflight.Require(outcome == "READY" || input["output"] is null, "action_test_output_unexpected");
-            if (input["output"] is not null) outStatus = plan.Schemas[ModelActionPreflight.S(candidate,"output_schema")].Evaluate(input["output"]).IsValid ? "PASS" : "FAIL";
+            if (input["output"] is not null) outStatus = plan.Schemas[ModelActionPreflight.S(actionConfig,"output_schema")].Evaluate(input["output"]).IsValid ? "PASS" : "FAIL";
             var observed = new JsonObject { ["outcome"] = outcome, ["reasons"] = actual["reasons"]!.DeepClone(), ["transition_id"] = actual["transition_id"]?.DeepClone(), ["output_status"] = outStatus };
             ModelActionPreflight.Require(input["expected"] is JsonObject ex && ex.Select(p => p.Key).ToHashSet(StringComparer.Ordinal).SetEquals(["outcome","reasons","transition_id","output_status"]), "action_test_schema");
             var eo = input["expected"]!["outcome"]?.ToString(); ModelActionPreflight.Require(eo is "READY" or "DENIED" or "UNKNOWN" && input["expected"]!["output_status"]?.ToString() is "PASS" or "FAIL" or "NOT_RUN", "action_test_schema");
@@ -88,16 +88,16 @@ public static class ModelActionTests
         var gaps = new JsonArray();
         foreach (var test in tests.Values.OrderBy(t => ModelActionPreflight.S(t,"id"), StringComparer.Ordinal))
         {
-            var tc = test["config"]!; var action = plan.Elements[ModelActionPreflight.S(tc,"process")]["config"]!; var candidate = plan.Elements[ModelActionPreflight.S(tc,"target")]["config"]!;
+            var tc = test["config"]!; var processConfig = plan.Elements[ModelActionPreflight.S(tc,"process")]["config"]!; var actionConfig = plan.Elements[ModelActionPreflight.S(tc,"target")]["config"]!;
             // These labels apply to every action test; transition, rule and agent labels are added
             // below only where the model has them.
             var applicable = new HashSet<string>(["ready_valid_output", "ready_human", "role_denied", "input_invalid", "object_type_denied", "state_unknown", "output_invalid"], StringComparer.Ordinal);
-            var transitions = ModelActionPreflight.Strings(action["transitions"]).Select(t => plan.Elements[t]).Where(t => ModelActionPreflight.S(t["config"], "action") == ModelActionPreflight.S(tc,"target")).ToArray();
+            var transitions = ModelActionPreflight.Strings(processConfig["transitions"]).Select(t => plan.Elements[t]).Where(t => ModelActionPreflight.S(t["config"], "action") == ModelActionPreflight.S(tc,"target")).ToArray();
             foreach (var t in transitions) applicable.Add("transition:" + ModelActionPreflight.S(t,"id"));
-            if (ModelActionPreflight.Strings(candidate["precondition_rules"]).Length > 0 || transitions.Any(t => ModelActionPreflight.Strings(t["config"]!["rules"]).Length > 0)) { applicable.Add("rule_false"); applicable.Add("rule_unknown"); }
+            if (ModelActionPreflight.Strings(actionConfig["precondition_rules"]).Length > 0 || transitions.Any(t => ModelActionPreflight.Strings(t["config"]!["rules"]).Length > 0)) { applicable.Add("rule_false"); applicable.Add("rule_unknown"); }
             // An agent adds coverage labels only if it is listed on the process and also names the
             // target action.
-            foreach (var a in ModelActionPreflight.Strings(action["agents"]).Where(a => ModelActionPreflight.Strings(plan.Elements[a]["config"]!["actions"]).Contains(ModelActionPreflight.S(tc,"target"), StringComparer.Ordinal))) { applicable.Add("ready_agent:" + a); applicable.Add("agent_denied"); }
+            foreach (var a in ModelActionPreflight.Strings(processConfig["agents"]).Where(a => ModelActionPreflight.Strings(plan.Elements[a]["config"]!["actions"]).Contains(ModelActionPreflight.S(tc,"target"), StringComparer.Ordinal))) { applicable.Add("ready_agent:" + a); applicable.Add("agent_denied"); }
             foreach (var missing in applicable.Except(covered[ModelActionPreflight.S(test,"id")], StringComparer.Ordinal).Order(StringComparer.Ordinal)) gaps.Add(new JsonObject { ["test_id"] = ModelActionPreflight.S(test,"id"), ["action_id"] = tc["target"]!.DeepClone(), ["missing"] = missing });
         }
         // Every ActionDefinition without any test targeting it is listed as a gap with a null

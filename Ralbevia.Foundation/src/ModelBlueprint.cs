@@ -235,11 +235,11 @@ public static class ModelBlueprint
                     else
                     {
                         Text(config["aggregation_description"]!);
-                        foreach (var question in Ids(config["question_ids"]!))
+                        foreach (var questionId in Ids(config["question_ids"]!))
                         {
                             // A report answers only competency questions of the requirement's own process.
-                            Require(questions.TryGetValue(question, out var source) &&
-                                    S(source, "process") == S(requirementDefinition["config"]!, "process"),
+                            Require(questions.TryGetValue(questionId, out var question) &&
+                                    S(question, "process") == S(requirementDefinition["config"]!, "process"),
                                     "blueprint_question_reference");
                         }
                     }

@@ -64,7 +64,7 @@ public static class ModelCompatibility
         {
             required = Math.Max(required, severity);
             if (id is not null) seeds.Add(id);
-            changes.Add(new JsonObject { ["collection"] = collection, ["id"] = id, ["operation"] = before is null ? "added" : after is null ? "removed" : "modified", ["required_bump"] = Acc(severity), ["reason"] = reason, ["fields"] = Strings(Fields(before, after)), ["before"] = before?.DeepClone(), ["after"] = after?.DeepClone(), ["before_hash"] = before is null ? null : CanonicalJson.Hash(before), ["after_hash"] = after is null ? null : CanonicalJson.Hash(after) });
+            changes.Add(new JsonObject { ["collection"] = collection, ["id"] = id, ["operation"] = before is null ? "added" : after is null ? "removed" : "modified", ["required_bump"] = BumpName(severity), ["reason"] = reason, ["fields"] = Strings(Fields(before, after)), ["before"] = before?.DeepClone(), ["after"] = after?.DeepClone(), ["before_hash"] = before is null ? null : CanonicalJson.Hash(before), ["after_hash"] = after is null ? null : CanonicalJson.Hash(after) });
         }
         if (parent is not null)
         {
@@ -151,7 +151,7 @@ public static class ModelCompatibility
             // Only the parts that grew are compared, so 1.4.0 to 1.3.9 counts as PATCH. A minor
             // bump alone counts as MINOR even when the patch number falls.
             var declaredKind = after.Major > before.Major ? 3 : after.Minor > before.Minor ? 2 : 1;
-            declared = Acc(declaredKind);
+            declared = BumpName(declaredKind);
             policy = declaredKind >= required ? "PASS" : "FAIL";
             // Version.Build is -1 when the parent version has only two parts, so a patch bump from
             // 1.2 gives 1.2.0.
@@ -166,12 +166,12 @@ public static class ModelCompatibility
             if (minor > 999_999_999) { minor = 0; major++; }
             if (major <= 999_999_999) min = $"{major}.{minor}.{patch}";
         }
-        var report = new JsonObject { ["protocol"] = Version, ["tenant_id"] = package["tenant_id"]!.DeepClone(), ["project_id"] = package["project_id"]!.DeepClone(), ["model_id"] = package["model_id"]!.DeepClone(), ["model_hash"] = modelHash, ["parent_hash"] = package["parent_hash"]?.DeepClone(), ["version"] = package["version"]!.DeepClone(), ["parent_version"] = parent?["version"]?.DeepClone(), ["comparison_status"] = parent is null ? "BASELINE" : "COMPARED", ["required_bump"] = parent is null ? "NONE" : Acc(required), ["declared_bump"] = declared, ["minimum_version"] = min, ["version_policy_status"] = policy, ["changes"] = changes, ["affected_ids"] = Strings(affected), ["impact_ids"] = groups, ["declared_impact"] = package["impact"]!.DeepClone(), ["semantic_equivalence"] = "NOT_RUN", ["data_migration"] = "NOT_RUN", ["runtime_compatibility"] = "NOT_RUN", ["eligible_for_publication"] = false };
+        var report = new JsonObject { ["protocol"] = Version, ["tenant_id"] = package["tenant_id"]!.DeepClone(), ["project_id"] = package["project_id"]!.DeepClone(), ["model_id"] = package["model_id"]!.DeepClone(), ["model_hash"] = modelHash, ["parent_hash"] = package["parent_hash"]?.DeepClone(), ["version"] = package["version"]!.DeepClone(), ["parent_version"] = parent?["version"]?.DeepClone(), ["comparison_status"] = parent is null ? "BASELINE" : "COMPARED", ["required_bump"] = parent is null ? "NONE" : BumpName(required), ["declared_bump"] = declared, ["minimum_version"] = min, ["version_policy_status"] = policy, ["changes"] = changes, ["affected_ids"] = Strings(affected), ["impact_ids"] = groups, ["declared_impact"] = package["impact"]!.DeepClone(), ["semantic_equivalence"] = "NOT_RUN", ["data_migration"] = "NOT_RUN", ["runtime_compatibility"] = "NOT_RUN", ["eligible_for_publication"] = false };
         // The size limit is checked on the canonical encoding before report_hash is added.
         if (CanonicalJson.Encode(report).Length > 4_194_304) throw new ContractException("model_compatibility_size");
         // The hash covers every report field except report_hash itself.
         report["report_hash"] = CanonicalJson.Hash(report);
         return report;
     }
-    static string Acc(int value) => value == 3 ? "MAJOR" : value == 2 ? "MINOR" : "PATCH";
+    static string BumpName(int value) => value == 3 ? "MAJOR" : value == 2 ? "MINOR" : "PATCH";
 }

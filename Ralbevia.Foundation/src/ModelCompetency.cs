@@ -33,7 +33,7 @@ public static class ModelCompetency
  static JsonObject Copy(JsonNode n,params string[] fields){var o=new JsonObject();foreach(var f in fields)o[f]=n[f]?.DeepClone();return o;}
  static void Require(bool value,string code="competency_suite_invalid"){if(!value)throw new ContractException(code);}
  public static JsonObject Answers(JsonObject package,JsonObject parent=null)
- {var validation=ModelPackage.Validate(package,parent);
+ {var modelHash=ModelPackage.Validate(package,parent);
   package=(JsonObject)JsonNode.Parse(CanonicalJson.Encode(package))!;if(parent!=null)parent=(JsonObject)JsonNode.Parse(CanonicalJson.Encode(parent))!;
   // Only v2 and v3 models declare triggers, outputs, agents and structured requirements. v1 models
   // answer those categories as UNKNOWN.
@@ -70,10 +70,10 @@ public static class ModelCompetency
     case "attribute_authority":
     {var attributes=new JsonArray();
      foreach(var property in elements.Values.Where(e=>S(e,"kind")=="PropertyDefinition" && S(e["config"]!,"object_type")==objectType).OrderBy(e=>S(e,"id"),StringComparer.Ordinal))
-     {var id=S(property,"id");var authority=S(Config(id),"system_of_record");var rule=Config(authority);var maps=new JsonArray();
+     {var id=S(property,"id");var authority=S(Config(id),"system_of_record");var systemOfRecord=Config(authority);var maps=new JsonArray();
       foreach(var mapping in elements.Values.Where(m=>S(m,"kind")=="Mapping" && S(m["config"]!,"property")==id).OrderBy(m=>S(m,"id"),StringComparer.Ordinal))
       {var c=Copy(Config(S(mapping,"id")),"source","source_field","transform_version");c["id"]=S(mapping,"id");maps.Add(c);}
-      attributes.Add(new JsonObject{["property"]=id,["system_of_record"]=authority,["source"]=S(rule,"source"),["mappings"]=maps});}
+      attributes.Add(new JsonObject{["property"]=id,["system_of_record"]=authority,["source"]=S(systemOfRecord,"source"),["mappings"]=maps});}
      // An object type with no property definitions yields an empty list and an UNKNOWN answer, not
      // a failure.
      value=attributes;if(attributes.Count==0)errors.Add("attributes_not_declared");
@@ -124,7 +124,7 @@ public static class ModelCompetency
        foreach(var action in Strings(config["actions"]!).Where(available.Contains).Order(StringComparer.Ordinal))
        {var contract=Config(action);var authorized=new HashSet<string>(StringComparer.Ordinal);
         foreach(var permission in elements.Values.Where(e=>S(e,"kind")=="Permission" && S(e["config"]!,"operation")=="execute" && S(e["config"]!,"target")==action))
-         {var accessor=Config(S(permission,"id"));authorized.Add(S(accessor,"role"));}
+         {var permissionConfig=Config(S(permission,"id"));authorized.Add(S(permissionConfig,"role"));}
         // An agent's roles count for an action only if the action allows them and some execute
         // permission on that action names them.
         var roles=Strings(config["roles"]!).Intersect(Strings(contract["allowed_roles"]!),StringComparer.Ordinal).Where(authorized.Contains).ToArray();
@@ -177,7 +177,7 @@ public static class ModelCompetency
    budget+=CanonicalJson.Encode(answers[^1]).Length;Require(budget<=4194304,"competency_report_size");}
   // The evaluator version here reflects only the model version. ApplyEvidence and ApplyValidation
   // overwrite it with v3 or v4.
-  var result=new JsonObject{["protocol"]="ralbevia.competency.answers.v1",["evaluator_version"]=v2 ? VersionV2 : Version,["model_hash"]=validation,["answers"]=answers,["eligible_for_publication"]=false};
+  var result=new JsonObject{["protocol"]="ralbevia.competency.answers.v1",["evaluator_version"]=v2 ? VersionV2 : Version,["model_hash"]=modelHash,["answers"]=answers,["eligible_for_publication"]=false};
   Require(CanonicalJson.Encode(result).Length<=4194304,"competency_report_size");
   return result;
  }

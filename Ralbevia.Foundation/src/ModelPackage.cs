@@ -72,7 +72,7 @@ public static class ModelPackage
 
     private static string ValidateStructure(JsonObject package)
     {
-        var subsequent = false;
+        var approvedFlag = false;
         var canonical = CanonicalJson.Encode(package);
         if (canonical.Length > 1_048_576)
             throw new ContractException("model_size");
@@ -91,8 +91,8 @@ public static class ModelPackage
                     kindName != "Rule" ||
                     element["config"] is not JsonObject config ||
                     config["approved"] is not JsonValue approved ||
-                    !approved.TryGetValue<bool>(out subsequent) ||
-                    !subsequent)
+                    !approved.TryGetValue<bool>(out approvedFlag) ||
+                    !approvedFlag)
                     continue;
                 throw new ContractException(
                     "model_rule_approval_requires_decision",

@@ -78,7 +78,7 @@ public static class ModelPredicates
             // evaluated, so all missing inputs are collected.
             if (op is "all" or "any") { var values = n["args"]!.AsArray().Select(a => Eval(a!)).ToArray(); if (op == "all") return values.Any(v => v == false) ? false : values.Any(v => v is null) ? (bool?)null : true; return values.Any(v => v == true) ? true : values.Any(v => v is null) ? (bool?)null : false; }
             // The lifted ! operator maps null to null, so not(UNKNOWN) stays UNKNOWN.
-            if (op == "not") { bool? inner = Eval(n["arg"]!); return !inner; }
+            if (op == "not") { return !Eval(n["arg"]!); }
             if (op == "state_is") { if (observation["state"] is null) { unknown.Add("state"); return null; } return S(observation, "state") == S(n, "state"); }
             string property = S(n, "property"); var config = elements[property]["config"]!;
             // An absent property makes "present" plainly FALSE rather than unknown. Every other

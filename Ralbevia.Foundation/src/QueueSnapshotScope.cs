@@ -81,10 +81,10 @@ public static class QueueSnapshotScope
             "queue_snapshot_identity");
 
         // The working copy is wiped in the finally block; the caller's array is left untouched.
-        var ordinaryKey = key.ToArray();
+        var keyCopy = key.ToArray();
         try
         {
-            using var aes = new AesGcm(ordinaryKey, 16);
+            using var aes = new AesGcm(keyCopy, 16);
             long events = 0, pending = 0, gaps = 0, total = 0;
             // Record layout: 12-byte nonce, 16-byte tag, then ciphertext, so 28 bytes is the
             // minimum and a 65,564-byte record carries 65,536 bytes of plaintext.
@@ -189,6 +189,6 @@ public static class QueueSnapshotScope
                 "FULL_SCOPE_METADATA_AND_ALL_PRESENT_CIPHERTEXT_AUTHENTICATED_NO_REMOVAL_GRANT",
                 "NOT_GRANTED");
         }
-        finally { CryptographicOperations.ZeroMemory(ordinaryKey); }
+        finally { CryptographicOperations.ZeroMemory(keyCopy); }
     }
 }

@@ -24,7 +24,7 @@ public static class SourceIdentityRosterRenewal
         {
             // Each entry must hold between 1 byte and 1 MiB of raw data; a null entry or one with
             // empty or oversized data fails the whole chain.
-            if (chain[index] is not { Raw: { Length: > 0 and <= 1024 * 1024 } raw } evidence)
+            if (chain[index] is not { Raw: { Length: > 0 and <= SourceIdentityRosterProof.Maximum } raw } evidence)
                 throw new ContractException("source_identity_renewal_bound");
             // Copies the bytes so later changes to the caller's arrays cannot alter what gets
             // verified.

@@ -20,12 +20,12 @@ public static class VersionedModelInstanceMigration
         targetModel = ModelPackage.Parse(targetModel.ToJsonString());
         sourceParent = sourceParent is null ? null : ModelPackage.Parse(sourceParent.ToJsonString());
         snapshots = [.. snapshots];
-        JsonObject caller = ModelInstanceMigration.DryRun(
+        JsonObject dryRun = ModelInstanceMigration.DryRun(
             sourceModel, targetModel, proposal, snapshots, sourceParent);
-        JsonObject inner = caller["plan"]!["property_map"]!.AsObject();
+        JsonObject propertyMap = dryRun["plan"]!["property_map"]!.AsObject();
         Require(!string.IsNullOrWhiteSpace(sourceVersionProperty)
-            && inner[sourceVersionProperty] is JsonValue, "migration_version_counter");
-        string targetVersionProperty = inner[sourceVersionProperty]!.GetValue<string>();
+            && propertyMap[sourceVersionProperty] is JsonValue, "migration_version_counter");
+        string targetVersionProperty = propertyMap[sourceVersionProperty]!.GetValue<string>();
         // Both counters must be required unitless integers.
         foreach (JsonNode field in new[] { Field(sourceModel, sourceVersionProperty), Field(targetModel, targetVersionProperty) })
             Require(field["data_type"]?.ToString() == "integer" && field["required"]?.GetValue<bool>() == true
@@ -33,7 +33,7 @@ public static class VersionedModelInstanceMigration
         Dictionary<Guid, ActionObjectSnapshot> byId = snapshots.ToDictionary(s => s.ObjectId);
         // Promote exactly one already-observed version and leave every other
         // matched value unchanged. No durable receipt is introduced here.
-        foreach (JsonNode? node in caller["instances"]!.AsArray())
+        foreach (JsonNode? node in dryRun["instances"]!.AsArray())
         {
             JsonObject instance = node!.AsObject();
             ActionObjectSnapshot snapshot = byId[Guid.Parse(instance["object_id"]!.ToString())];
@@ -51,7 +51,7 @@ public static class VersionedModelInstanceMigration
             // The after hash is recomputed since the counter changed the after state.
             instance["after_hash"] = CanonicalJson.Hash(instance["after"]!);
         }
-        JsonObject innerPlan = caller["plan"]!.AsObject();
+        JsonObject innerPlan = dryRun["plan"]!.AsObject();
         innerPlan["protocol"] = "ralbevia.instance-migration-plan.v2";
         innerPlan["version_transition"] = new JsonObject
         {
@@ -61,12 +61,12 @@ public static class VersionedModelInstanceMigration
         };
         // The hash is recomputed after the v2 fields are added so it covers the version
         // transition.
-        caller["plan_hash"] = CanonicalJson.Hash(innerPlan);
-        caller["value_comparison"] = "EXACT_EXCEPT_DECLARED_VERSION_ADVANCE";
+        dryRun["plan_hash"] = CanonicalJson.Hash(innerPlan);
+        dryRun["value_comparison"] = "EXACT_EXCEPT_DECLARED_VERSION_ADVANCE";
         // The encoded plan and instances together are capped at 4 MiB.
-        Require(CanonicalJson.Encode(innerPlan).Length + CanonicalJson.Encode(caller["instances"]!).Length
+        Require(CanonicalJson.Encode(innerPlan).Length + CanonicalJson.Encode(dryRun["instances"]!).Length
             <= 4 * 1024 * 1024, "migration_plan_size");
-        return caller;
+        return dryRun;
     }
     internal static void Require(bool ok, string code = "migration_invalid")
     {

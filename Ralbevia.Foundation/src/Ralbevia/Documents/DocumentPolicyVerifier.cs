@@ -63,9 +63,7 @@ public static class DocumentPolicyVerifier
         {
             // Strict UTF-8 throws on invalid sequences instead of substituting replacement
             // characters, which would otherwise let two byte strings decode alike.
-            var utf8 = new UTF8Encoding(false, true);
-            var source = utf8.GetString(bytes);
-            CanonicalJson.Encode(source);
+            CanonicalJson.Encode(new UTF8Encoding(false, true).GetString(bytes));
             policy = JsonSerializer.Deserialize<DocumentSourcePolicy>(bytes, PolicyVerifier.JsonOptions)
                 ?? throw new ContractException("document_policy_envelope");
         }
