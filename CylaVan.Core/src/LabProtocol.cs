@@ -31,7 +31,7 @@ public static class LabProtocol
     {
         observation = null!;
         // Rejects oversized input before splitting, matching the 128-byte frame limit.
-        if (frame.Length > 128) return false;
+        if (frame.Length > PipeFrames.MaximumBytes) return false;
         string[] parts = frame.Split('|');
         if (parts.Length != 3 || !TryParse(parts[0], out LabSignal signal) || signal is not (LabSignal.Focus or LabSignal.Invoke)) return false;
         // NumberStyles.None rejects signs, spaces and separators, so only bare digits parse.

@@ -18,12 +18,12 @@ internal static class KeyRotationClient
     {
         try
         {
-            string profile = Path.GetFullPath(path);
+            string profilePath = Path.GetFullPath(path);
             // The locks are taken in a fixed order: profile, policy use, capture, uploader. They
             // are held until the method returns, so no collector or second rotation can touch the
             // queue or profile meanwhile.
-            using var profileLock = new FileStream(profile + ".renew.lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-            var original = CollectorProfile.Load(profile);
+            using var profileLock = new FileStream(profilePath + ".renew.lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            var original = CollectorProfile.Load(profilePath);
             using var useLock = new FileStream(original.PolicyPath + ".use.lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
             UninstallBarrier.RequireClear(original);
             string directory = UserStorage.DirectoryFor(original.Scope);
@@ -35,20 +35,20 @@ internal static class KeyRotationClient
             string journalPath = RotationBarrier.PathFor(original);
             // Entropy is derived from the full profile path. A journal copied next to another
             // profile cannot be unprotected there.
-            byte[] entropy = SHA256.HashData(Encoding.UTF8.GetBytes(profile));
+            byte[] entropy = SHA256.HashData(Encoding.UTF8.GetBytes(profilePath));
             Journal? journal = null;
             if (Path.Exists(journalPath))
             {
                 // The 256 KiB cap (262,144 bytes) is checked before reading the file into memory.
                 // The history copy below applies the same limit.
-                if (new FileInfo(journalPath).Length > 262_144) throw new ContractException("rotation_journal_size");
+                if (new FileInfo(journalPath).Length > RotationHistory.Maximum) throw new ContractException("rotation_journal_size");
                 byte[] protectedBytes = File.ReadAllBytes(journalPath);
                 byte[] plain = ProtectedData.Unprotect(protectedBytes, entropy, DataProtectionScope.CurrentUser);
                 try { journal = JsonSerializer.Deserialize<Journal>(plain, PolicyVerifier.JsonOptions) ?? throw new ContractException("rotation_journal"); }
                 finally { CryptographicOperations.ZeroMemory(plain); }
                 // A journal that decrypts must still name this profile and scope. An all-zero
                 // operation id is rejected.
-                if (journal.ProfilePath != profile || journal.Original.Scope != original.Scope || journal.OperationId == Guid.Empty) throw new ContractException("rotation_journal_binding");
+                if (journal.ProfilePath != profilePath || journal.Original.Scope != original.Scope || journal.OperationId == Guid.Empty) throw new ContractException("rotation_journal_binding");
                 // With no prepared certificate, no replacement can exist yet, so only the original
                 // profile is valid.
                 CollectorProfile expectedProfile = journal.Prepared is null ? journal.Original : Replacement(journal);
@@ -168,7 +168,7 @@ internal static class KeyRotationClient
                     // At least one minute must remain for prepare and activate, or the rotation is
                     // refused before any journal exists.
                     if (requested <= DateTimeOffset.UtcNow.AddMinutes(1)) throw new ContractException("rotation_parent_expiring");
-                    journal = new Journal(profile, original, Guid.NewGuid(), requested);
+                    journal = new Journal(profilePath, original, Guid.NewGuid(), requested);
                     // The journal is written only after the queue is drained. Every later step can
                     // therefore rely on an empty queue.
                     Save(journalPath, journal, entropy);
@@ -233,13 +233,13 @@ internal static class KeyRotationClient
                     DeviceRotationProof.ValidateReceipt(receipt, journal.Prepared);
                     journal = journal with { Receipt = receipt }; Save(journalPath, journal, entropy);
                 }
-                // Replacement must equal what line 45 expects on a later resume, or that run
-                // rejects the profile.
+                // Replacement must equal the expectedProfile that a later resume compares the
+                // loaded profile against, or that run rejects the profile.
                 var updated = Replacement(journal);
-                WriteAtomic(profile, JsonSerializer.SerializeToUtf8Bytes(updated, PolicyVerifier.JsonOptions));
+                WriteAtomic(profilePath, JsonSerializer.SerializeToUtf8Bytes(updated, PolicyVerifier.JsonOptions));
                 // The profile is reloaded and compared so that a write that did not round-trip
                 // stops before the journal is deleted.
-                if (CollectorProfile.Load(profile) != updated) throw new ContractException("rotation_profile_verify");
+                if (CollectorProfile.Load(profilePath) != updated) throw new ContractException("rotation_profile_verify");
                 PreserveFinalJournal(journalPath, journal, entropy, "completed");
                 // The active-key marker is written only after the history copy. The journal is
                 // deleted last, so a crash anywhere earlier resumes from the journal.
@@ -383,7 +383,7 @@ internal static class KeyRotationClient
         try
         {
             using var source = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-            if (source.Length is <= 0 or > 262_144) throw new ContractException("rotation_journal_size");
+            if (source.Length is <= 0 or > RotationHistory.Maximum) throw new ContractException("rotation_journal_size");
             var current = new byte[checked((int)source.Length)];
             source.ReadExactly(current);
             byte[] final = RotationHistory.Preserve(path, journal.OperationId, outcome, current, ciphertext =>

@@ -39,8 +39,8 @@ internal static class PolicyUpdateClient
             }
             // Holding both queue locks keeps capture and upload out while the queue is drained and
             // the policy swapped.
-            using var captureMutex = new FileStream(Path.Combine(directory, "capture.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-            using var publisherMutex = new FileStream(Path.Combine(directory, "uploader.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            using var captureLock = new FileStream(Path.Combine(directory, "capture.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            using var uploaderLock = new FileStream(Path.Combine(directory, "uploader.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
             using var issuer = profile.OpenIssuer();
             var current = PolicyVerifier.VerifyDocument(profile.ReadPolicy(), issuer, profile.Scope);
             using var certificate = profile.OpenClientCertificate();

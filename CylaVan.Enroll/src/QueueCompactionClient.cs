@@ -30,8 +30,8 @@ internal static class QueueCompactionClient
             QueueRetentionSweep.RequirePlainPath(Path.Combine(directory, "queue-key.dpapi"), false);
             foreach (var child in Directory.EnumerateFiles(directory))
                 QueueRetentionSweep.RequirePlainPath(child, false);
-            using var captureMutex = new FileStream(Path.Combine(directory, "capture.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-            using var publisherMutex = new FileStream(Path.Combine(directory, "uploader.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            using var captureLock = new FileStream(Path.Combine(directory, "capture.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            using var uploaderLock = new FileStream(Path.Combine(directory, "uploader.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
             // LoadExistingKey is used here, unlike drain and policy, so this command never creates
             // a key.
             var key = UserStorage.LoadExistingKey(directory, profile.Scope);

@@ -22,8 +22,8 @@ internal static class QueueDrainClient
             using var useLock = new FileStream(profile.PolicyPath + ".use.lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
             RotationBarrier.RequireClear(profile);
             var directory = UserStorage.DirectoryFor(profile.Scope);
-            using var captureMutex = new FileStream(Path.Combine(directory, "capture.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-            using var publisherMutex = new FileStream(Path.Combine(directory, "uploader.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            using var captureLock = new FileStream(Path.Combine(directory, "capture.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            using var uploaderLock = new FileStream(Path.Combine(directory, "uploader.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
             // Key bytes are wiped right after the queue opens, whether or not opening succeeded.
             var userKey = UserStorage.LoadOrCreateKey(directory, profile.Scope);
             EncryptedQueue queue;

@@ -30,7 +30,7 @@ public sealed class UpdateQuiescenceLease : IDisposable
         // sibling and the ancestor walk refer to the same location the caller named.
         if (!Path.IsPathFullyQualified(policy) || Path.GetFullPath(policy) != policy) throw new ContractException("update_quiescence_path");
         var barrier = UpdateBarrier.PathFor(profile);
-        var marker = policy + ".use.lock";
+        var useLockPath = policy + ".use.lock";
         FileStream? use = null;
         FileStream? markerHeld = null;
         try
@@ -41,18 +41,18 @@ public sealed class UpdateQuiescenceLease : IDisposable
                  directory is not null; directory = directory.Parent)
                 if ((directory.Attributes & FileAttributes.ReparsePoint) != 0) throw new ContractException("update_quiescence_reparse");
             RequireRegular(barrier);
-            RequireRegular(marker);
+            RequireRegular(useLockPath);
             // The barrier is opened read-only with FileShare.Read: other readers can still hold
             // it, but no one can write or delete it while this handle lives.
             markerHeld = new FileStream(barrier, FileMode.Open, FileAccess.Read,
                 FileShare.Read);
             // FileShare.None makes the use lock exclusive; a second lease, in this process or
             // another, fails here with an IOException.
-            use = new FileStream(marker, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+            use = new FileStream(useLockPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
             // Checked again after opening so that a swap to a directory or reparse point between
             // the first check and the open is caught.
             RequireRegular(barrier);
-            RequireRegular(marker);
+            RequireRegular(useLockPath);
             return new UpdateQuiescenceLease(policy, use, markerHeld);
         }
         catch { use?.Dispose(); markerHeld?.Dispose(); throw; }

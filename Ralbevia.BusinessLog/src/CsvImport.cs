@@ -217,7 +217,7 @@ public static partial class CsvImport
             }
             relationships = [.. values];
         }
-        BusinessObjectValue[] values4 = null;
+        BusinessObjectValue[] objectValues = null;
         if (reason is null && mapping.ValueColumns is not null)
         {
             var references = new Dictionary<string, BusinessObjectReference>(StringComparer.Ordinal) { [mapping.ObjectIdColumn] = new(mapping.ObjectIdColumn, mapping.ObjectType, fields[objectColumn]) };
@@ -232,7 +232,7 @@ public static partial class CsvImport
                 if (!references.TryGetValue(column.ObjectColumn, out var owner)) { reason = "object_value_endpoint_missing"; break; }
                 values.Add(new(column.Column, owner.ObjectType, owner.ObjectId, column.Name, column.DataType, normalized, raw));
             }
-            values4 = [.. values];
+            objectValues = [.. values];
         }
         // The event id is only recorded for rows that pass every other check, so a rejected row
         // does not block a later row with the same id.
@@ -240,7 +240,7 @@ public static partial class CsvImport
         if (reason is not null) { rejected.Add(new(line, reason, rowHash)); return; }
         // The stored instant is UTC while the original text and the offset in minutes are kept,
         // for example "+05:30" gives 330.
-        events.Add(new(fields[eventColumn], mapping.ObjectType, fields[objectColumn], type, time.ToUniversalTime(), fields[timestamp], (int)time.Offset.TotalMinutes, line, rowHash, related, relationships, values4));
+        events.Add(new(fields[eventColumn], mapping.ObjectType, fields[objectColumn], type, time.ToUniversalTime(), fields[timestamp], (int)time.Offset.TotalMinutes, line, rowHash, related, relationships, objectValues));
     }
     public static string MappingHash(CsvMapping mapping)
     {

@@ -23,7 +23,7 @@ public static class JsonImport
     {
         CsvImport.ValidateMapping(mapping);
         if (mapping.InputFormat != "json-array") throw new ImportException("input_format_invalid");
-        if (bytes.Length > 1_048_576 || bytes.Length == 0) throw new ImportException("file_size");
+        if (bytes.Length > CsvImport.MaxBytes || bytes.Length == 0) throw new ImportException("file_size");
         // The file fingerprint covers the raw bytes as supplied, so it includes any byte order
         // mark that is stripped below.
         var hash = Convert.ToHexStringLower(SHA256.HashData(bytes));
@@ -38,7 +38,7 @@ public static class JsonImport
             // here and is reported as json_syntax.
             using var doc = JsonDocument.Parse(text, new JsonDocumentOptions { MaxDepth = 4 });
             if (doc.RootElement.ValueKind != JsonValueKind.Array) throw new ImportException("json_root");
-            if (doc.RootElement.GetArrayLength() > 5000) throw new ImportException("row_limit");
+            if (doc.RootElement.GetArrayLength() > CsvImport.MaxRows) throw new ImportException("row_limit");
             var columns = CsvImport.Columns(mapping);
             var optional = (mapping.RelatedColumns ?? System.Array.Empty<CsvObjectColumn>()).Where(c => !c.Required).Select(c => c.Column)
                 .Concat((mapping.RelationshipColumns ?? System.Array.Empty<CsvRelationshipColumn>()).Select(c => c.Column))
@@ -67,7 +67,7 @@ public static class JsonImport
                     if (!columns.Contains(property.Name, StringComparer.Ordinal)) throw new ImportException("json_fields");
                     if (property.Value.ValueKind != JsonValueKind.String) { nonString = true; continue; }
                     var value = property.Value.GetString()!;
-                    if (value.Length > 4096) throw new ImportException("field_limit");
+                    if (value.Length > CsvImport.MaxFieldChars) throw new ImportException("field_limit");
                     values.Add(property.Name, value);
                 }
                 // Missing optional columns are allowed and become empty strings, so Normalize

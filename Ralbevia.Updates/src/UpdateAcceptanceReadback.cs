@@ -21,8 +21,7 @@ namespace Ralbevia.Updates
   public static FreshUpdateAcceptance ReadFreshExisting(string path,Guid id,string manifestPin,string receiptPin,byte[] raw,byte[] signature,byte[] package,ECDsa trustedKey,UpdateContext configured,Guid tenantId,Guid projectId,Guid campaignId,Guid sourceId,string profilePolicySha256,DateTimeOffset now)
   {
    long started=Stopwatch.GetTimestamp(); Require(configured.TenantId==tenantId&&configured.ProjectId==projectId&&configured.CampaignId==campaignId&&configured.SourceId==sourceId&&configured.PolicySha256==profilePolicySha256,"update_install_profile_binding");
-   int n=raw.Length;
-   Require(n>0&&n<=65536&&signature.Length==64,"update_size");
+   Require(raw.Length>0&&raw.Length<=65536&&signature.Length==64,"update_size");
    // These are private copies, so the caller cannot change the bytes between verification and the
    // hash checks.
    byte[] manifest=raw.ToArray(),sig=signature.ToArray(),bytes=package.ToArray();
