@@ -104,17 +104,17 @@ internal static class NativeCngKeyOwnerAcl
                 if(actualLength!=descriptorLength)throw new InvalidDataException("cng_owner_descriptor_changed");
                 // Advisory ACEs are retained, but no access bit, missing DACL or
                 // ownership predicate is trusted by itself.
-                object raw=new RawSecurityDescriptor(descriptor,0);
+                var sd=new RawSecurityDescriptor(descriptor,0);
                 // The parsed length must equal the buffer, so trailing bytes cannot ride along
                 // under the hash that pins this descriptor.
-                if(raw is not RawSecurityDescriptor sd ||sd.BinaryLength!=descriptor.Length
+                if(sd.BinaryLength!=descriptor.Length
                     || (sd.ControlFlags & ControlFlags.SelfRelative)==0)
                     throw new InvalidDataException("cng_owner_descriptor_encoding");
                 string? owner=sd.Owner?.Value;
                 var acl=sd.DiscretionaryAcl;
                 if(acl is not null && acl.Count>128)throw new InvalidDataException("cng_owner_acl_bound");
                 var rules=acl?.Cast<GenericAce>().Select(a=>
-                    (a as CommonAce) is {} ca
+                    a is CommonAce ca
                         ? new CngKeyAclRule((byte)a.AceType,(byte)a.AceFlags,(uint)ca.AccessMask,
                             ca.SecurityIdentifier.Value,ca.IsCallback)
                         : new CngKeyAclRule((byte)a.AceType,(byte)a.AceFlags,0,null,true))

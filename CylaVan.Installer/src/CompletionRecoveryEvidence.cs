@@ -19,9 +19,9 @@ internal sealed class CompletionRecoveryEvidence:IDisposable
   try
   {first=NativeCaptureResume.HoldRegular(
     InstallationSetMarkerResolution.OutputPath(request.Resolution.Handoff),
-    12582912,FileAccess.Read,FileShare.Read,false);
+    InstallationSetMarkerResolution.MaximumReceipt,FileAccess.Read,FileShare.Read,false);
    second=NativeCaptureResume.HoldRegular(InstallationSetCompletion.OutputPaths(request.Resolution
-    .Handoff)[0],16777216,FileAccess.Read,FileShare.Read,false);
+    .Handoff)[0],InstallationSetCompletion.MaximumReceipt,FileAccess.Read,FileShare.Read,false);
    // The expected completion bytes are rebuilt from the receipt with the paused-capture prepared
    // state; the file on disk must match exactly.
    var result=new CompletionRecoveryEvidence(first,second,
@@ -32,8 +32,8 @@ internal sealed class CompletionRecoveryEvidence:IDisposable
   catch{second?.Dispose();first?.Dispose();throw;}}
  internal void RequireCurrent()
  {if(disposed)throw new InvalidDataException("completion_recovery_evidence_released");
-  BoundedFileReadback.RequireHeld(resolution,resolutionBytes,12582912);
-  BoundedFileReadback.RequireHeld(prepared,preparedBytes,16777216);}
+  BoundedFileReadback.RequireHeld(resolution,resolutionBytes,InstallationSetMarkerResolution.MaximumReceipt);
+  BoundedFileReadback.RequireHeld(prepared,preparedBytes,InstallationSetCompletion.MaximumReceipt);}
  /// <summary>
  /// Rejects evidence from another attempt: the pin, the serialized binding bytes and the journal
  /// path must all match.

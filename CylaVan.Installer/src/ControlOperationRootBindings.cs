@@ -32,18 +32,18 @@ internal static class ControlOperationRootBindings
         // Volume takes 16 lowercase hex characters and file id 32; uppercase hex fails the check.
         Require(Hex(directory.Volume, 16) && Hex(directory.FileId, 32) && !string.IsNullOrWhiteSpace(owner) && owner.Length <= 256, "control_root_identity_owner_format");
         return JsonSerializer.SerializeToUtf8Bytes(new ControlOperationRootBinding(
-            /* Schema */ "cylavan.control-operation-root-binding.v1",
+            /* Protocol */ "cylavan.control-operation-root-binding.v1",
             /* RequestSha256 */ requestPin,
-            /* ManifestSha256 */ manifestPin,
-            /* ManifestEnvelopeSha256 */ UninstallPackagePhase.Hash(intents),
-            /* CanonicalPlanSha256 */ UninstallPackagePhase.Hash(UninstallControlOperation.PlanBytes(intents)),
+            /* TrustManifestSha256 */ manifestPin,
+            /* IntentsSha256 */ UninstallPackagePhase.Hash(intents),
+            /* PlanSha256 */ UninstallPackagePhase.Hash(UninstallControlOperation.PlanBytes(intents)),
             /* Directory */ directory,
-            /* SavedResumeStoreOwner */ owner,
-            /* SavedCanonicalDescriptorSha256 */ descriptor,
-            /* ProtectedDirectoryDescriptorMode */ "ROOT_IDENTITY_BINDING_REQUIRES_SEPARATELY_TRUSTED_PIN",
-            /* EnrollmentGrantSha256 */ "NOT_GRANTED",
-            /* AttestedExecutableIdentity */ "NOT_CONFIRMED",
-            /* PinnedCanonicalPackageSha256 */ "NOT_GRANTED"));
+            /* OwnerSid */ owner,
+            /* SecurityDescriptorSha256 */ descriptor,
+            /* Status */ "ROOT_IDENTITY_BINDING_REQUIRES_SEPARATELY_TRUSTED_PIN",
+            /* RemovalAuthorization */ "NOT_GRANTED",
+            /* UninstallCompletion */ "NOT_CONFIRMED",
+            /* CaptureAuthorization */ "NOT_GRANTED"));
     }
 
     /// <summary>Decodes only an original UTF-8 binding against its separately trusted anchor and exact current root.</summary>

@@ -31,13 +31,13 @@ internal sealed class InstallationCatalogLease:IDisposable
   {
    WindowsPrivateDirectory.Validate(versionsRoot,ownerSid);
    use=NativeCaptureResume.HoldRegular(InstallationProfileCatalogStore.LockPath(versionsRoot),4096,exclusive?FileAccess.ReadWrite:FileAccess.Read,exclusive?FileShare.None:FileShare.Read,false);
-   catalog=NativeCaptureResume.HoldRegular(InstallationProfileCatalogStore.PathFor(versionsRoot),1048576,FileAccess.Read,FileShare.Read,false);
+   catalog=NativeCaptureResume.HoldRegular(InstallationProfileCatalogStore.PathFor(versionsRoot),InstallationProfileCatalogStore.MaximumBytes,FileAccess.Read,FileShare.Read,false);
    // The checked cast throws on a catalog over int.MaxValue bytes rather than allocating a
    // truncated buffer.
    byte[] bytes=new byte[checked((int)catalog.Length)];catalog.ReadExactly(bytes);
-   InstallationProfileCatalog profiles=InstallationProfileCatalogStore.Decode(bytes,versionsRoot,ownerSid);
-   registry=NativeCaptureResume.HoldRegular(InstallationActiveAttemptStore.RegistryPath(versionsRoot),4096,FileAccess.Read,FileShare.Read,false);
-   var lease=new InstallationCatalogLease(directories,catalog,use,registry,bytes,profiles);
+   InstallationProfileCatalog decoded=InstallationProfileCatalogStore.Decode(bytes,versionsRoot,ownerSid);
+   registry=NativeCaptureResume.HoldRegular(InstallationActiveAttemptStore.RegistryPath(versionsRoot),InstallationActiveAttemptStore.RegistryMaximum,FileAccess.Read,FileShare.Read,false);
+   var lease=new InstallationCatalogLease(directories,catalog,use,registry,bytes,decoded);
    // The lease owns every handle once it is built, so from here on a failure must dispose the
    // lease, not the loose streams, or they would be closed twice.
    try{if(exclusive&&InstallationActiveAttemptStore.HasActive(versionsRoot))lease.HoldActive();lease.RequireCurrent();return lease;}catch{lease.Dispose();throw;}
@@ -90,7 +90,7 @@ internal sealed class InstallationCatalogLease:IDisposable
  void HoldActive()
  {
   FileStream? stream=null;
-  try{stream=NativeCaptureResume.HoldRegular(InstallationActiveAttemptStore.ActivePath(Value.VersionsRoot),65536,FileAccess.Read,FileShare.Read,false);
+  try{stream=NativeCaptureResume.HoldRegular(InstallationActiveAttemptStore.ActivePath(Value.VersionsRoot),InstallationActiveAttemptStore.ActiveMaximum,FileAccess.Read,FileShare.Read,false);
    InstallationActiveAttempt bound=InstallationActiveAttemptStore.Read(stream,Value);active=stream;activeBinding=bound;
   }catch{stream?.Dispose();throw;}
  }
@@ -124,8 +124,8 @@ internal sealed class InstallationCatalogLease:IDisposable
   if(!OperatingSystem.IsWindows())throw new PlatformNotSupportedException("installation_clear_requires_native_windows");RequireActive(binding,journal);InstallationProfileCatalogStore.Require(!activeClearing,"installation_clear_phase");
   // The handle is closed before deletion so the delete can open the file itself; expected bytes
   // and identity make sure it removes only that same file.
-  byte[] expected=InstallationActiveAttemptStore.Encode(activeBinding!,Value);NativeMarkerIdentity identity=NativeBoundMarkerDelete.RegularIdentityWindows(active!.SafeFileHandle,false,64*1024);active.Dispose();active=null;activeClearing=true;
-  using(NativeBoundMarkerDelete delete=NativeBoundMarkerDelete.OpenRegularWindows(InstallationActiveAttemptStore.ActivePath(Value.VersionsRoot),expected,identity,64*1024))
+  byte[] expected=InstallationActiveAttemptStore.Encode(activeBinding!,Value);NativeMarkerIdentity identity=NativeBoundMarkerDelete.RegularIdentityWindows(active!.SafeFileHandle,false,InstallationActiveAttemptStore.ActiveMaximum);active.Dispose();active=null;activeClearing=true;
+  using(NativeBoundMarkerDelete delete=NativeBoundMarkerDelete.OpenRegularWindows(InstallationActiveAttemptStore.ActivePath(Value.VersionsRoot),expected,identity,InstallationActiveAttemptStore.ActiveMaximum))
    delete.DeleteWindows(()=>{RequireClearPhase(binding,journal,false);checkAllPaused(false);});
   // activeCleared is set only after the store confirms nothing is active, so a failed delete
   // leaves the lease stuck in the clearing phase.

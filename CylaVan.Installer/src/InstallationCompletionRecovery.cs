@@ -70,11 +70,11 @@ public static class InstallationCompletionRecovery
         // expected pin.
         if (!NativeCaptureResume.Present(path)) InstallationSetCompletion.WriteNew(path, value, fresh);
         InstallationSetCompletion.Inspect(path, Pin(bytes));
-        using var file = NativeCaptureResume.HoldRegular(path, 16 * 1024 * 1024);
+        using var file = NativeCaptureResume.HoldRegular(path, InstallationSetCompletion.MaximumReceipt);
         // Readback is repeated around the freshness callback so the held file still matches after
         // the locks are rechecked.
-        BoundedFileReadback.RequireHeld(file, bytes, 16 * 1024 * 1024); fresh();
-        BoundedFileReadback.RequireHeld(file, bytes, 16 * 1024 * 1024); InstallationSetCompletion.Inspect(path, Pin(bytes));
+        BoundedFileReadback.RequireHeld(file, bytes, InstallationSetCompletion.MaximumReceipt); fresh();
+        BoundedFileReadback.RequireHeld(file, bytes, InstallationSetCompletion.MaximumReceipt); InstallationSetCompletion.Inspect(path, Pin(bytes));
     }
     internal static void RequireOutputAliases(InstallationCompletionRecoveryRequest request, InstallationSetHandoffReceipt handoff, string documentPath)
     {
@@ -109,11 +109,11 @@ public static class InstallationCompletionRecovery
             string resolutionPath = InstallationSetMarkerResolution.OutputPath(request.Handoff);
             // The resolution file is held open for the whole recovery so later readbacks compare
             // the same file.
-            using var resolutionFile = NativeCaptureResume.HoldRegular(resolutionPath, 12 * 1024 * 1024);
+            using var resolutionFile = NativeCaptureResume.HoldRegular(resolutionPath, InstallationSetMarkerResolution.MaximumReceipt);
             InstallationSetResolutionReceipt resolution = InstallationSetMarkerResolution.Inspect(resolutionPath, completion.ResolutionSha256);
             RequireResolution(completion, resolution, mode);
             byte[] resolutionBytes = InstallationSetMarkerResolution.Encode(resolution);
-            void CheckResolution() { checkInputs(); BoundedFileReadback.RequireHeld(resolutionFile, resolutionBytes, 12 * 1024 * 1024); }
+            void CheckResolution() { checkInputs(); BoundedFileReadback.RequireHeld(resolutionFile, resolutionBytes, InstallationSetMarkerResolution.MaximumReceipt); }
             CheckResolution();
             // Order is prepared record first, final second; a final without prepared means the
             // sequence was broken and recovery stops.
@@ -135,10 +135,10 @@ public static class InstallationCompletionRecovery
             CheckFinalLocked();
             InstallationSetResolutionReceipt submitted = group.Complete(); Require(InstallationSetMarkerResolution.Encode(submitted).AsSpan().SequenceEqual(resolutionBytes), "completion_recovery_actual_resolution");
             InstallationSetCompletionReceipt final = InstallationSetCompletion.Create(submitted, "GLOBAL_ATTEMPT_CLEARED_CAPTURE_PAUSED");
-            using FileStream? existing = NativeCaptureResume.Present(outputs[1]) ? NativeCaptureResume.HoldRegular(outputs[1], 16 * 1024 * 1024) : null;
+            using FileStream? existing = NativeCaptureResume.Present(outputs[1]) ? NativeCaptureResume.HoldRegular(outputs[1], InstallationSetCompletion.MaximumReceipt) : null;
             // A final record can already exist only after the global attempt was cleared, and it
             // must match the final computed now.
-            if (existing != null) { Require(group.GlobalCleared, "completion_recovery_premature_final"); BoundedFileReadback.RequireHeld(existing, InstallationSetCompletion.Encode(final), 16 * 1024 * 1024); CheckFinalLocked(); }
+            if (existing != null) { Require(group.GlobalCleared, "completion_recovery_premature_final"); BoundedFileReadback.RequireHeld(existing, InstallationSetCompletion.Encode(final), InstallationSetCompletion.MaximumReceipt); CheckFinalLocked(); }
             // The final record is written only after the global clear succeeds, under the same
             // locks checked by CheckFinalLocked.
             group.ClearForCompletionWindows(CheckFinalLocked);

@@ -205,10 +205,10 @@ public static class InstallationHandoffRecovery
                     UpdateCapturePause.PendingResumePathFor(profile), profile.PolicyPath + ".resume.sqlite" }) protectedPaths.Add(path);
                 var releasePublic = Read(hold(NativeCaptureResume.HoldRegular(entry.ReleasePublicKeyPath, 4096,
                     FileAccess.Read, FileShare.Read, false)), 4096);
-                var release = hold(ECDsa.Create()); release.ImportSubjectPublicKeyInfo(releasePublic, out var released);
+                var release = hold(ECDsa.Create()); release.ImportSubjectPublicKeyInfo(releasePublic, out var consumed);
                 // The key must occupy the whole file with no trailing bytes, and its pin must
                 // equal the release key recorded in the original configuration.
-                Require(released == releasePublic.Length && ProfileConfigurationStore.PublicKeyPin(release) == configuration.Previous.ReleaseKeySha256,
+                Require(consumed == releasePublic.Length && ProfileConfigurationStore.PublicKeyPin(release) == configuration.Previous.ReleaseKeySha256,
                     "handoff_recovery_release_authority");
                 hold(NativeCaptureResume.HoldRegular(profile.IssuerPublicKeyPath, 16_384, FileAccess.Read, FileShare.Read, false));
                 var issuer = hold(profile.OpenIssuer());
@@ -285,7 +285,7 @@ public static class InstallationHandoffRecovery
                 var receipt = new InstallationSetHandoffReceipt("cylavan.installation-set-handoff.v1",
                     recovery.SetBindingSha256, recorded, recordedMembers, "HANDOFF_RECORDED_CAPTURE_PAUSED", "NOT_GRANTED");
                 BoundedFileReadback.RequireHeld(hold(NativeCaptureResume.HoldRegular(recovery.Handoff.ReceiptPath,
-                    8_388_608, FileAccess.Read, FileShare.Read, false)), InstallationSetupHandoff.EncodeReceipt(receipt), 8_388_608);
+                    InstallationSetupHandoff.MaximumReceipt, FileAccess.Read, FileShare.Read, false)), InstallationSetupHandoff.EncodeReceipt(receipt), InstallationSetupHandoff.MaximumReceipt);
                 revalidate(); published.RequireCurrent();
             }
             // Successor journals are created or recovered for every member before any
@@ -303,7 +303,7 @@ public static class InstallationHandoffRecovery
             // Re-checks each promoted member's configuration, launchable state and successor
             // journal; it runs during receipt write recovery and again after the receipt is read
             // back.
-            void crash()
+            void checkPromoted()
             {
                 revalidate(); published.RequireCurrent();
                 foreach (var entry in completedMembers)
@@ -335,15 +335,15 @@ public static class InstallationHandoffRecovery
                 recovery.SetBindingSha256, installation, requireActive: true);
             var completed = new InstallationSetHandoffReceipt("cylavan.installation-set-handoff.v1",
                 recovery.SetBindingSha256, completedRecorded, completedMembers.ToArray(), "HANDOFF_RECORDED_CAPTURE_PAUSED", "NOT_GRANTED");
-            InstallationSetupHandoff.WriteOrRecover(recovery.Handoff.ReceiptPath, completed, crash);
-            var receiptFile = hold(NativeCaptureResume.HoldRegular(recovery.Handoff.ReceiptPath, 8_388_608,
+            InstallationSetupHandoff.WriteOrRecover(recovery.Handoff.ReceiptPath, completed, checkPromoted);
+            var receiptFile = hold(NativeCaptureResume.HoldRegular(recovery.Handoff.ReceiptPath, InstallationSetupHandoff.MaximumReceipt,
                 FileAccess.Read, FileShare.Read, false));
-            var receiptBytes = Read(receiptFile, 8_388_608);
-            crash();
+            var receiptBytes = Read(receiptFile, InstallationSetupHandoff.MaximumReceipt);
+            checkPromoted();
             // The receipt on disk must be exactly the encoding of the receipt built here, and the
             // held handle must still hold those bytes before it is inspected by its hash.
             Require(receiptBytes.AsSpan().SequenceEqual(InstallationSetupHandoff.EncodeReceipt(completed)), "handoff_recovery_receipt_changed");
-            BoundedFileReadback.RequireHeld(receiptFile, receiptBytes, 8_388_608);
+            BoundedFileReadback.RequireHeld(receiptFile, receiptBytes, InstallationSetupHandoff.MaximumReceipt);
             return InstallationSetupHandoff.Inspect(recovery.Handoff.ReceiptPath,
                 Convert.ToHexStringLower(SHA256.HashData(receiptBytes)));
         }

@@ -39,10 +39,9 @@ public static class InstallationResolutionRecovery
 
     internal static InstallationResolutionRecoveryRequest Decode(byte[] bytes, string pin)
     {
-        int size = bytes.Length;
         // Size and pin are checked before any parsing, so unpinned or oversized bytes never reach
         // the deserializer. An empty document is rejected even if the pin happens to match it.
-        Require(size is > 0 and <= 1_048_576 &&
+        Require(bytes.Length is > 0 and <= 1_048_576 &&
             Convert.ToHexStringLower(SHA256.HashData(bytes)) == pin, "resolution_recovery_document");
         InstallationResolutionRecoveryRequest request = JsonSerializer.Deserialize<InstallationResolutionRecoveryRequest>(bytes, Json)
             ?? throw new InvalidDataException("resolution_recovery_protocol");
@@ -85,13 +84,13 @@ public static class InstallationResolutionRecovery
             InstallationSetMarkerResolution.WriteNew(path, receipt, fresh);
         string digest = Convert.ToHexStringLower(SHA256.HashData(bytes));
         InstallationSetMarkerResolution.Inspect(path, digest);
-        using FileStream held = NativeCaptureResume.HoldRegular(path, 12_582_912,
+        using FileStream held = NativeCaptureResume.HoldRegular(path, InstallationSetMarkerResolution.MaximumReceipt,
             FileAccess.Read, FileShare.Read);
         // The held content is compared before and after the callback, so a change made while the
         // callback runs is detected.
-        BoundedFileReadback.RequireHeld(held, bytes, 12_582_912);
+        BoundedFileReadback.RequireHeld(held, bytes, InstallationSetMarkerResolution.MaximumReceipt);
         fresh();
-        BoundedFileReadback.RequireHeld(held, bytes, 12_582_912);
+        BoundedFileReadback.RequireHeld(held, bytes, InstallationSetMarkerResolution.MaximumReceipt);
         InstallationSetMarkerResolution.Inspect(path, digest);
     }
 
@@ -138,14 +137,14 @@ public static class InstallationResolutionRecovery
             CheckCurrent();
             // Validate a retained output's exact digest while all inputs are retained.
             using FileStream? existing = NativeCaptureResume.Present(output) ? NativeCaptureResume.HoldRegular(output,
-                12_582_912, FileAccess.Read, FileShare.Read) : null;
+                InstallationSetMarkerResolution.MaximumReceipt, FileAccess.Read, FileShare.Read) : null;
             // A receipt left by an earlier run must match what the lease reports as complete
             // before any member is resolved again.
             if (existing is not null)
             {
                 InstallationSetResolutionReceipt replayed = group.Complete();
                 BoundedFileReadback.RequireHeld(existing, InstallationSetMarkerResolution.Encode(replayed),
-                    12_582_912);
+                    InstallationSetMarkerResolution.MaximumReceipt);
                 CheckCurrent();
             }
 
@@ -216,9 +215,9 @@ public static class InstallationResolutionRecovery
 
             // The output receipt must never overwrite the recovery document.
             Require(!InstallationProfileCatalogStore.Paths.Equals(output, documentPath), "resolution_recovery_alias");
-            FileStream handoffFile = Track(NativeCaptureResume.HoldRegular(request.Handoff.ReceiptPath, 8_388_608,
+            FileStream handoffFile = Track(NativeCaptureResume.HoldRegular(request.Handoff.ReceiptPath, InstallationSetupHandoff.MaximumReceipt,
                 FileAccess.Read, FileShare.Read));
-            byte[] handoffBytes = Read(handoffFile, 8_388_608);
+            byte[] handoffBytes = Read(handoffFile, InstallationSetupHandoff.MaximumReceipt);
             // The handoff is inspected against the pinned digest; its bytes stay held so Check can
             // detect later changes.
             InstallationSetHandoffReceipt handoff = InstallationSetupHandoff.Inspect(request.Handoff.ReceiptPath,
@@ -295,7 +294,7 @@ public static class InstallationResolutionRecovery
                 // between steps.
                 mode?.RequireCurrent();
                 BoundedFileReadback.RequireHeld(contentGuardDocument, raw, 1_048_576);
-                BoundedFileReadback.RequireHeld(handoffFile, handoffBytes, 8_388_608);
+                BoundedFileReadback.RequireHeld(handoffFile, handoffBytes, InstallationSetupHandoff.MaximumReceipt);
                 foreach (NativeDirectoryLease lease in dirs) lease.RequireCurrentWindows();
                 foreach (string path in parents)
                     WindowsPrivateDirectory.Validate(path, update.OwnerSid);

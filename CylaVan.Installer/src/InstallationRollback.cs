@@ -65,12 +65,12 @@ internal sealed class RollbackRecoveryMode : IDisposable {
    if(new[]{request.Rollback.Handoff.ReceiptPath,InstallationSetMarkerResolution.OutputPath(request.Rollback.Handoff)}.Concat(InstallationSetCompletion.OutputPaths(request.Rollback.Handoff)).Concat(request.Rollback.Handoff.Handoffs.Select(h=>h.NextJournalPath)).Contains(path,InstallationProfileCatalogStore.Paths))throw new InvalidDataException("rollback_recovery_alias");
    foreach(var approval in request.Rollback.Approvals) {
     if(InstallationProfileCatalogStore.Paths.Equals(approval.ApprovalPath,path)||InstallationProfileCatalogStore.Paths.Equals(approval.SignaturePath,path))throw new InvalidDataException("rollback_recovery_alias");
-    FileStream body=NativeCaptureResume.HoldRegular(approval.ApprovalPath,65_536,FileAccess.Read,FileShare.Read,false); mode.resources.Add(body); byte[] body0=Read(body,65_536);
-    FileStream signature=NativeCaptureResume.HoldRegular(approval.SignaturePath,64,FileAccess.Read,FileShare.Read,false); mode.resources.Add(signature); byte[] signature0=Read(signature,64);
+    FileStream body=NativeCaptureResume.HoldRegular(approval.ApprovalPath,65_536,FileAccess.Read,FileShare.Read,false); mode.resources.Add(body); byte[] bodyBytes=Read(body,65_536);
+    FileStream signature=NativeCaptureResume.HoldRegular(approval.SignaturePath,64,FileAccess.Read,FileShare.Read,false); mode.resources.Add(signature); byte[] signatureBytes=Read(signature,64);
     // The signature is exactly 64 bytes, and the body must hash to the pin recorded in the
     // already-pinned document. This ties each approval file to the request.
-    if(signature0.Length!=64||InstallationCompletionRecovery.Pin(body0)!=approval.ApprovalSha256)throw new InvalidDataException("rollback_recovery_approval_pin");
-    mode.approvals.Add(new(approval,body,body0,signature,signature0));
+    if(signatureBytes.Length!=64||InstallationCompletionRecovery.Pin(bodyBytes)!=approval.ApprovalSha256)throw new InvalidDataException("rollback_recovery_approval_pin");
+    mode.approvals.Add(new(approval,body,bodyBytes,signature,signatureBytes));
    }
    mode.RequireCurrent(); return mode;
   }catch{if(mode is null)file.Dispose();else mode.Dispose();throw;}

@@ -52,7 +52,7 @@ public sealed class InstallationSetLease : IDisposable
         InstallationProfileCatalogStore.Require(
             inputs.Select(p => p.JournalPath).Distinct(InstallationProfileCatalogStore.Paths)
                 .Count() == inputs.Count, "installation_set_journals");
-        long package = 0;
+        long totalPackageBytes = 0;
         foreach (var input in inputs)
         {
             InstallationProfileCatalogStore.PathValue(input.JournalPath);
@@ -62,9 +62,9 @@ public sealed class InstallationSetLease : IDisposable
             // The running total is checked so a sum of large packages throws instead of wrapping,
             // and the whole set is capped at 1 GiB; for example, three 400 MiB packages fail on
             // the third.
-            checked { package += input.Package!.Length; }
+            checked { totalPackageBytes += input.Package!.Length; }
             InstallationProfileCatalogStore.Require(
-                package <= 1024L * 1024 * 1024, "installation_set_budget");
+                totalPackageBytes <= 1024L * 1024 * 1024, "installation_set_budget");
         }
     }
 
@@ -167,10 +167,10 @@ public sealed class InstallationSetLease : IDisposable
             attempts.Select(p => p.ProfilePath).ToArray());
         // Members are emitted in canonical path order so the resulting binding does not depend on
         // the order the caller supplied.
-        var members = catalog.Value.Profiles.OrderBy(
+        var profiles = catalog.Value.Profiles.OrderBy(
             p => p.ProfilePath, InstallationProfileCatalogStore.Paths).ToArray();
-        var screens = new List<InstallationSetAttemptMember>();
-        foreach (var profile in members)
+        var attemptMembers = new List<InstallationSetAttemptMember>();
+        foreach (var profile in profiles)
         {
             // Single throws if a profile path matches zero or several pointers;
             // RequireExactMembers above has already required one-to-one coverage.
@@ -183,17 +183,17 @@ public sealed class InstallationSetLease : IDisposable
                 InstallationAttemptJournal.InspectRecovery(
                     pointer.AttemptJournal, pointer.AttemptSha256, profile.Scope).Binding == binding,
                 "installation_set_attempt_member");
-            screens.Add(new InstallationSetAttemptMember(
+            attemptMembers.Add(new InstallationSetAttemptMember(
                 profile, binding, pointer.AttemptJournal, pointer.AttemptSha256));
         }
         var value = catalog.Value;
-        // The registry hash is taken over the encoded catalog together with versions root and
+        // The catalog hash is taken over the encoded catalog together with versions root and
         // owner, so a change to any of them yields a different identity.
-        string registrySha256 = Convert.ToHexStringLower(SHA256.HashData(
+        string catalogSha256 = Convert.ToHexStringLower(SHA256.HashData(
             InstallationProfileCatalogStore.Encode(value, VersionsRoot, OwnerSid)));
         var result = new InstallationSetAttemptBinding(
             "cylavan.installation-set-attempt.v1", attemptId, catalog.Value.InstallationId,
-            registrySha256, VersionsRoot, OwnerSid, value.Profiles.ToArray(), screens.ToArray());
+            catalogSha256, VersionsRoot, OwnerSid, value.Profiles.ToArray(), attemptMembers.ToArray());
         InstallationSetAttemptJournal.Validate(result);
         // Checked again after the journal reads so the returned binding reflects a set that was
         // still current at the end.

@@ -139,11 +139,11 @@ public static class InstallationSetupCoordinator{
     // The configuration must point at the same current version as the state file, and that version
     // must live directly under the versions root in a folder named by its package hash.
     Require(config.Current==state&&state.Directory==Path.Combine(request.VersionsRoot,state.PackageSha256),"setup_configuration_parent");
-    var releasePin=Read(Keep(NativeCaptureResume.HoldRegular(member.ReleasePublicKeyPath,4096,FileAccess.Read,FileShare.Read,false)),4096);
-    var publicKey=Keep(ECDsa.Create());publicKey.ImportSubjectPublicKeyInfo(releasePin,out var read);
-    // The key must take up the whole pin file, with no trailing bytes, and its pin must match the
+    var releaseKeyBytes=Read(Keep(NativeCaptureResume.HoldRegular(member.ReleasePublicKeyPath,4096,FileAccess.Read,FileShare.Read,false)),4096);
+    var publicKey=Keep(ECDsa.Create());publicKey.ImportSubjectPublicKeyInfo(releaseKeyBytes,out var read);
+    // The key must take up the whole key file, with no trailing bytes, and its pin must match the
     // one the configuration trusts.
-    Require(read==releasePin.Length&&ProfileConfigurationStore.PublicKeyPin(publicKey)==config.ReleaseKeySha256,"setup_release_authority");
+    Require(read==releaseKeyBytes.Length&&ProfileConfigurationStore.PublicKeyPin(publicKey)==config.ReleaseKeySha256,"setup_release_authority");
     Keep(NativeCaptureResume.HoldRegular(profile.IssuerPublicKeyPath,16_384,FileAccess.Read,FileShare.Read,false));
     var issuer=Keep(profile.OpenIssuer());
     var manifest=Read(Keep(NativeCaptureResume.HoldRegular(member.ManifestPath,65_536,FileAccess.Read,FileShare.Read,false)),65_536);
@@ -154,11 +154,11 @@ public static class InstallationSetupCoordinator{
     SignedRollbackApproval? rollbackProposal=null;UpdateContext verificationContext=config.Context;
     if(rollbackRequest is not null){
      var approval=rollbackRequest.Approvals.Single(a=>a.ProfilePath==member.ProfilePath);
-     var ctxPaths=new[]{documentPath,config.JournalPath,profile.PolicyPath,profile.IssuerPublicKeyPath,profile.PolicyPath+".use.lock",UpdateBarrier.PathFor(profile),UpdateCapturePause.PathFor(profile),UpdateCapturePause.PendingResumePathFor(profile),profile.PolicyPath+".resume.sqlite"};
+     var forbidden=new[]{documentPath,config.JournalPath,profile.PolicyPath,profile.IssuerPublicKeyPath,profile.PolicyPath+".use.lock",UpdateBarrier.PathFor(profile),UpdateCapturePause.PathFor(profile),UpdateCapturePause.PendingResumePathFor(profile),profile.PolicyPath+".resume.sqlite"};
      // Approval files may not alias the document, the journal or any per-profile lock, pause,
      // barrier or resume file. Otherwise an approval could be read from a file the workflow itself
      // writes.
-     Require(!ctxPaths.Contains(approval.ApprovalPath,InstallationProfileCatalogStore.Paths)&&!ctxPaths.Contains(approval.SignaturePath,InstallationProfileCatalogStore.Paths),"rollback_request_alias");
+     Require(!forbidden.Contains(approval.ApprovalPath,InstallationProfileCatalogStore.Paths)&&!forbidden.Contains(approval.SignaturePath,InstallationProfileCatalogStore.Paths),"rollback_request_alias");
      var approvalJson=Read(Keep(NativeCaptureResume.HoldRegular(approval.ApprovalPath,65_536,FileAccess.Read,FileShare.Read,false)),65_536);
      var approvalSignature=Read(Keep(NativeCaptureResume.HoldRegular(approval.SignaturePath,64,FileAccess.Read,FileShare.Read,false)),64);
      Require(Convert.ToHexStringLower(SHA256.HashData(approvalJson))==approval.ApprovalSha256,"rollback_request_pin");
@@ -253,11 +253,11 @@ public static class InstallationSetupCoordinator{
      InstallationSetupHandoff.WriteNew(handoffRequest.ReceiptPath,receipt,RequireAfterParent);
      // The receipt is held open and read back after writing. Its hash drives the inspection, and
      // its bytes must equal the in-memory encoding, so a change after the write is caught.
-     var heldReceipt=Keep(NativeCaptureResume.HoldRegular(handoffRequest.ReceiptPath,8_388_608,FileAccess.Read,FileShare.Read,false));var receiptBytes=Read(heldReceipt,8_388_608);RequireAfterParent();
+     var heldReceipt=Keep(NativeCaptureResume.HoldRegular(handoffRequest.ReceiptPath,InstallationSetupHandoff.MaximumReceipt,FileAccess.Read,FileShare.Read,false));var receiptBytes=Read(heldReceipt,InstallationSetupHandoff.MaximumReceipt);RequireAfterParent();
      var storedReceipt=InstallationSetupHandoff.Inspect(handoffRequest.ReceiptPath,Convert.ToHexStringLower(SHA256.HashData(receiptBytes)));
      Require(receiptBytes.AsSpan().SequenceEqual(InstallationSetupHandoff.EncodeReceipt(receipt)),"setup_handoff_receipt_changed");handoffReceipt=storedReceipt;
      if(resolveMarkers){
-      var resolution=Keep(InstallationSetResolutionLease.BeginWindows(installation,request.SetAttemptJournal,setAttempt.BindingSha256,storedReceipt,()=>{published.RequireHeldFiles();BoundedFileReadback.RequireHeld(heldReceipt,receiptBytes,8_388_608);
+      var resolution=Keep(InstallationSetResolutionLease.BeginWindows(installation,request.SetAttemptJournal,setAttempt.BindingSha256,storedReceipt,()=>{published.RequireHeldFiles();BoundedFileReadback.RequireHeld(heldReceipt,receiptBytes,InstallationSetupHandoff.MaximumReceipt);
         foreach(var entry in completed)
         {
             ProfileConfigurationStore.InspectRecovery(entry.ConfigurationPath,entry.Receipt);
@@ -269,7 +269,7 @@ public static class InstallationSetupCoordinator{
         foreach(var p in parents)WindowsPrivateDirectory.Validate(p,request.OwnerSid);}));
       foreach(var bound in pendingReceipt.Binding.Members){var requestMember=request.Members.Single(m=>InstallationProfileCatalogStore.Paths.Equals(m.ProfilePath,bound.Profile.ProfilePath));resolution.ResolveNextWindows(requestMember.StatePath,request.PublisherCertificateSha256);}
       var pendingResolution=resolution.Complete();InstallationSetMarkerResolution.WriteNew(resolutionPath!,pendingResolution,resolution.RequireCurrent);
-      var heldResolution=Keep(NativeCaptureResume.HoldRegular(resolutionPath!,12_582_912,FileAccess.Read,FileShare.Read,false));var resolvedBytes=Read(heldResolution,12_582_912);resolution.RequireCurrent();
+      var heldResolution=Keep(NativeCaptureResume.HoldRegular(resolutionPath!,InstallationSetMarkerResolution.MaximumReceipt,FileAccess.Read,FileShare.Read,false));var resolvedBytes=Read(heldResolution,InstallationSetMarkerResolution.MaximumReceipt);resolution.RequireCurrent();
       Require(resolvedBytes.AsSpan().SequenceEqual(InstallationSetMarkerResolution.Encode(pendingResolution)),"setup_resolution_receipt_changed");
       resolutionReceipt=InstallationSetMarkerResolution.Inspect(resolutionPath!,Convert.ToHexStringLower(SHA256.HashData(resolvedBytes)));
       if(completeGlobal){
@@ -277,11 +277,11 @@ public static class InstallationSetupCoordinator{
        // attempt is cleared, and a final record is written after. Both earlier receipts must still
        // be unchanged while clearing.
        var prepared=InstallationSetCompletion.Create(resolutionReceipt,"PREPARED_GLOBAL_CLEAR_CAPTURE_PAUSED");InstallationSetCompletion.WriteNew(completionPaths[0],prepared,resolution.RequireCurrent);
-       var heldPrepared=Keep(NativeCaptureResume.HoldRegular(completionPaths[0],16_777_216,FileAccess.Read,FileShare.Read,false));var preparedBytes=Read(heldPrepared,16_777_216);
+       var heldPrepared=Keep(NativeCaptureResume.HoldRegular(completionPaths[0],InstallationSetCompletion.MaximumReceipt,FileAccess.Read,FileShare.Read,false));var preparedBytes=Read(heldPrepared,InstallationSetCompletion.MaximumReceipt);
        Require(preparedBytes.AsSpan().SequenceEqual(InstallationSetCompletion.Encode(prepared)),"setup_completion_prepared_changed");
-       resolution.ClearGlobalWindows(()=>{BoundedFileReadback.RequireHeld(heldResolution,resolvedBytes,12_582_912);BoundedFileReadback.RequireHeld(heldPrepared,preparedBytes,16_777_216);});
-       var cleared=InstallationSetCompletion.Create(resolutionReceipt,"GLOBAL_ATTEMPT_CLEARED_CAPTURE_PAUSED");InstallationSetCompletion.WriteNew(completionPaths[1],cleared,()=>{resolution.RequireClearedWindows();BoundedFileReadback.RequireHeld(heldResolution,resolvedBytes,12_582_912);BoundedFileReadback.RequireHeld(heldPrepared,preparedBytes,16_777_216);});
-       var heldCompletion=Keep(NativeCaptureResume.HoldRegular(completionPaths[1],16_777_216,FileAccess.Read,FileShare.Read,false));var finalBytes=Read(heldCompletion,16_777_216);resolution.RequireClearedWindows();BoundedFileReadback.RequireHeld(heldResolution,resolvedBytes,12_582_912);BoundedFileReadback.RequireHeld(heldPrepared,preparedBytes,16_777_216);Require(finalBytes.AsSpan().SequenceEqual(InstallationSetCompletion.Encode(cleared)),"setup_completion_final_changed");
+       resolution.ClearGlobalWindows(()=>{BoundedFileReadback.RequireHeld(heldResolution,resolvedBytes,InstallationSetMarkerResolution.MaximumReceipt);BoundedFileReadback.RequireHeld(heldPrepared,preparedBytes,InstallationSetCompletion.MaximumReceipt);});
+       var cleared=InstallationSetCompletion.Create(resolutionReceipt,"GLOBAL_ATTEMPT_CLEARED_CAPTURE_PAUSED");InstallationSetCompletion.WriteNew(completionPaths[1],cleared,()=>{resolution.RequireClearedWindows();BoundedFileReadback.RequireHeld(heldResolution,resolvedBytes,InstallationSetMarkerResolution.MaximumReceipt);BoundedFileReadback.RequireHeld(heldPrepared,preparedBytes,InstallationSetCompletion.MaximumReceipt);});
+       var heldCompletion=Keep(NativeCaptureResume.HoldRegular(completionPaths[1],InstallationSetCompletion.MaximumReceipt,FileAccess.Read,FileShare.Read,false));var finalBytes=Read(heldCompletion,InstallationSetCompletion.MaximumReceipt);resolution.RequireClearedWindows();BoundedFileReadback.RequireHeld(heldResolution,resolvedBytes,InstallationSetMarkerResolution.MaximumReceipt);BoundedFileReadback.RequireHeld(heldPrepared,preparedBytes,InstallationSetCompletion.MaximumReceipt);Require(finalBytes.AsSpan().SequenceEqual(InstallationSetCompletion.Encode(cleared)),"setup_completion_final_changed");
        completionReceipt=InstallationSetCompletion.Inspect(completionPaths[1],Convert.ToHexStringLower(SHA256.HashData(finalBytes)));
       }
      }

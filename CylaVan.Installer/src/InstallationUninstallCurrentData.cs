@@ -48,9 +48,8 @@ internal sealed class NativeRecoveredDataFrame : IDisposable
         UninstallDataInventoryObservation original, BatchDataRemovalPlan batch)
     {
         UninstallSingleDataRemoval.EncodeBatchPlan(batch);
-        var profileCount = original.Profiles.Length;
         // Allows 1 to 64 profiles whose source paths are distinct under the catalog path comparer.
-        Require(profileCount is > 0 and <= 64 && original.Profiles.Select(
+        Require(original.Profiles.Length is > 0 and <= 64 && original.Profiles.Select(
             static p => p.SourcePath).Distinct(InstallationProfileCatalogStore.Paths).Count() ==
             original.Profiles.Length, "current_data_sources_unique");
         // Every file in every session must appear in exactly one of Selected or Preserved. The

@@ -43,7 +43,7 @@ public static class InstallationUninstallDataInventory
         // one to three non-inherited allow rules, one per SID, drawn from the owner, SYSTEM and
         // Administrators and always including the owner, each granting the rights value 2032127.
         Require(actualOwner == owner && canonical && rules.Count is >= 1 and <= 3 && rules.Any(r => r.Sid == owner) && rules.Select(r => r.Sid).Distinct(StringComparer.Ordinal).Count() == rules.Count &&
-            rules.All(r => allowed.Contains(r.Sid) && r.Allow && r.Rights == 2032127 && r.Inheritance == 0 && r.Propagation == 0), "data_inventory_private_file");
+            rules.All(r => allowed.Contains(r.Sid) && r.Allow && r.Rights == WindowsPrivateDirectory.FullControlMask && r.Inheritance == 0 && r.Propagation == 0), "data_inventory_private_file");
     }
     private static void OwnerWindows(string path, string sid, bool file = false) {
         if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("data_inventory_requires_native_windows");

@@ -33,7 +33,7 @@ internal sealed class NativeRecoveredPublisherInputs : IDisposable
         {
             identity=journal==null?NativeRecoveredIdentityFrame.OpenWindows(recoveryDirectory,requestPin,manifestPin):NativeRecoveredIdentityFrame.OpenResidualWindows(recoveryDirectory,requestPin,manifestPin,journal);
             var material=identity.PackageMaterialWindows();
-            var destination=InstallationProfileCatalogStore.PathValue(publisherDirectory);
+            InstallationProfileCatalogStore.PathValue(publisherDirectory);
             // The publisher folder must lie outside every observed namespace, package,
             // other-version, profile and recovery folder, so copies cannot be confused with the
             // files they recover.

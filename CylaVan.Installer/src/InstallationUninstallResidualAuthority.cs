@@ -19,11 +19,11 @@ internal static class UninstallCoreControl
         // length and the same order.
         if (profiles.Count != request.Members.Length) throw new InvalidDataException("core_control_members");
         var result = new List<CoreControlExpectation> {
-            A(InstallationProfileCatalogStore.PathFor(request.VersionsRoot), "INSTALLATION_CATALOG", [],
+            Expect(InstallationProfileCatalogStore.PathFor(request.VersionsRoot), "INSTALLATION_CATALOG", [],
                 InstallationProfileCatalogStore.Encode(catalog, request.VersionsRoot, request.OwnerSid), false),
-            A(InstallationProfileCatalogStore.LockPath(request.VersionsRoot), "INSTALLATION_CATALOG_LOCK", [],
+            Expect(InstallationProfileCatalogStore.LockPath(request.VersionsRoot), "INSTALLATION_CATALOG_LOCK", [],
                 InstallationProfileCatalogStore.LockBytes(catalog), false),
-            A(InstallationActiveAttemptStore.RegistryPath(request.VersionsRoot), "INSTALLATION_REGISTRY", [],
+            Expect(InstallationActiveAttemptStore.RegistryPath(request.VersionsRoot), "INSTALLATION_REGISTRY", [],
                 InstallationActiveAttemptStore.RegistryBytes(catalog), false)
         };
         for (int i = 0; i < profiles.Count; i++) {
@@ -38,9 +38,9 @@ internal static class UninstallCoreControl
                 null, registered.ProfileSha256));
             // Use and maintenance locks are expected to be empty, but they are flagged opaque, so
             // Match tolerates other content in them.
-            result.Add(A(profile.PolicyPath + ".use.lock", "P1_USE_LOCK", [profile.Scope], [], true));
-            result.Add(A(member.ProfilePath + ".renew.lock", "PROFILE_MAINTENANCE_LOCK", [profile.Scope], [], true));
-            result.Add(A(profile.PolicyPath + ".active-key", "ACTIVE_KEY_EPOCH", [profile.Scope],
+            result.Add(Expect(profile.PolicyPath + ".use.lock", "P1_USE_LOCK", [profile.Scope], [], true));
+            result.Add(Expect(member.ProfilePath + ".renew.lock", "PROFILE_MAINTENANCE_LOCK", [profile.Scope], [], true));
+            result.Add(Expect(profile.PolicyPath + ".active-key", "ACTIVE_KEY_EPOCH", [profile.Scope],
                 System.Text.Encoding.UTF8.GetBytes(profile.SourceKeyId), false));
         }
         // Two expectations resolving to the same path under the catalog's path comparer would let
@@ -54,7 +54,7 @@ internal static class UninstallCoreControl
     /// Records the exact length and lowercase hex SHA-256 of the expected bytes; a 3-byte source
     /// gives Bytes 3.
     /// </summary>
-    private static CoreControlExpectation A(string path, string role, SourceScope[] scopes,
+    private static CoreControlExpectation Expect(string path, string role, SourceScope[] scopes,
         byte[] raw, bool opaque = false)
         => new(path, role, scopes, raw.LongLength, Convert.ToHexStringLower(
             System.Security.Cryptography.SHA256.HashData(raw)), opaque);

@@ -20,7 +20,7 @@ public sealed record UninstallCleanupAttemptBinding(
     /// <summary>
     /// Profile count of an attempt that grants cleanup for a single registered profile.
     /// </summary>
-    internal const int PermissionGrant = 1;
+    internal const int SingleProfile = 1;
 }
 
 /// <summary>

@@ -153,9 +153,8 @@ internal sealed class NativeControlPinStore : IDisposable
         using var identity = WindowsIdentity.GetCurrent();
         var userValue = identity.User?.Value;
         Require(userValue != null, "control_pin_store_current_owner");
-        var owner = userValue;
         var store = new NativeControlPinStore(directory, requestPin, manifestPin,
-            journalDirectory, owner, publicKey, trustedSignerPin);
+            journalDirectory, userValue, publicKey, trustedSignerPin);
         try
         {
             store.lease = NativeDirectoryLease.AcquireWindows(new[] { directory });
@@ -178,7 +177,7 @@ internal sealed class NativeControlPinStore : IDisposable
         WindowsPrivateDirectory.Validate(directory, owner);
         checkpoint = NativeInventoryFile.OpenWindows(
             Path.Combine(directory, "checkpoint.json"),
-            2097152L, false);
+            SignedControlPinCheckpoints.MaximumBytes, false);
         owned.Add(checkpoint);
         signature = NativeInventoryFile.OpenWindows(
             Path.Combine(directory, "signature.bin"),

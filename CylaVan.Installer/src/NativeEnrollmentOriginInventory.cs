@@ -40,8 +40,8 @@ sealed class NativeEnrollmentOriginInventory : IDisposable
               throw new InvalidDataException("enrollment_origin_members");
             for(int index=0;index<profiles.Count;index++)
               {
-                string profile=draft.Members[index].ProfilePath,
-                  directory=Path.GetDirectoryName(profile)!;
+                string profilePath=draft.Members[index].ProfilePath,
+                  directory=Path.GetDirectoryName(profilePath)!;
                 // The lease is acquired before the directory is validated or listed. It stays held
                 // until Dispose, so later checks see the same directory.
                 NativeDirectoryLease lease=NativeDirectoryLease.AcquireWindows(directory);
@@ -61,16 +61,16 @@ sealed class NativeEnrollmentOriginInventory : IDisposable
                   profiles[index].OpenIssuer();
                 foreach(string name in names)
                   {
-                    string domain=EnrollmentOriginInventory.Name(directory,name);
+                    string phase=EnrollmentOriginInventory.Name(directory,name);
                     // Each file is capped at 262144 bytes. The last argument marks the lock file,
                     // which is opened differently from the data records.
                     NativeInventoryFile file=NativeInventoryFile.OpenWindows(name,
-                      262144L,
-                      domain=="lock");
+                      EnrollmentOriginInventory.Maximum,
+                      phase=="lock");
                     inventory.held.Add(file);
                     inventory.files.Add(file);
                     NativeRotationOriginInventory.CheckOwnerWindows(file,draft.OwnerSid);
-                    if(domain=="lock")
+                    if(phase=="lock")
                       {
                         // The lock must be empty. Only its identity is kept, as proof that the
                         // lock was present.
@@ -92,7 +92,7 @@ sealed class NativeEnrollmentOriginInventory : IDisposable
                     try
                       {
                         EnrollmentOriginDecoded value=
-                          EnrollmentOriginInventory.Inspect(plain,name,profile,
+                          EnrollmentOriginInventory.Inspect(plain,name,profilePath,
                           draft.OwnerSid,profiles[index],issuer,rosters[index]);
                         decoded.Add(value);
                         records.Add(new EnrollmentOriginObservation(value.Value,
@@ -110,7 +110,7 @@ sealed class NativeEnrollmentOriginInventory : IDisposable
                 if(records.Count==0&&lockIdentity!=null)
                   set="LOCK_WITHOUT_INTENT_NO_KEY_OR_REMOTE_ASSERTION";
                 inventory.observations.Add(new EnrollmentOriginBundleObservation(
-                  profile,profiles[index].Scope,lockIdentity,
+                  profilePath,profiles[index].Scope,lockIdentity,
                   records.ToArray(),set));
               }
             // Everything observed during the walk is checked once more before the inventory is

@@ -144,7 +144,7 @@ sealed class NativeLateControlRenewal : IDisposable
     internal static void CurrentDocumentCore(byte[] raw, string pin,
         LateControlRenewalAnchors expected, SourceScope scope, DateTimeOffset now)
     {
-        Require(raw is { Length: > 0 and <= 16384 } &&
+        Require(raw is { Length: > 0 and <= UninstallLateControlRenewal.Maximum } &&
             UninstallPackagePhase.Hash(raw) == pin, "late_control_native_current_document_pin");
         LateControlRenewalDocument document = JsonSerializer.Deserialize<LateControlRenewalDocument>(
             raw, SourceRevocationProof.Json) ?? throw new InvalidDataException(
@@ -204,7 +204,7 @@ sealed class NativeLateControlRenewal : IDisposable
             NamespaceCore(self.directory, namespacePaths);
             foreach (RecoveryRenewalMemberInput member in self.inputs.Members)
             {
-                self.HoldWindows(member.DocumentPath, 16384);
+                self.HoldWindows(member.DocumentPath, UninstallLateControlRenewal.Maximum);
                 self.HoldWindows(member.SignaturePath, 64);
                 self.HoldWindows(member.ApprovalPath, 65536);
                 self.HoldWindows(member.ApprovalSignaturePath, 64);

@@ -126,11 +126,11 @@ internal sealed class NativePackageResidualJournal : IDisposable
         using var recovery = NativeControlRecovery.OpenWindows(context, exactIntents, controlPins, recoveryDirectory, Validate, create, graph.ControlRecoveryRostersWindows(this));
         var observation = recovery.ObserveWindows();
         var batchPath = Path.Combine(dataOperationDirectory, "batch.json");
-        var testimonyPath = Path.Combine(dataOperationDirectory, "data-phase.json");
-        context.RequireIdentityInputPaths([batchPath, testimonyPath]);
+        var dataPhasePath = Path.Combine(dataOperationDirectory, "data-phase.json");
+        context.RequireIdentityInputPaths([batchPath, dataPhasePath]);
         using var dataParent = NativeDirectoryLease.AcquireWindows([dataOperationDirectory]);
         using var batchFile = NativeInventoryFile.OpenWindows(batchPath, 1048576L, false);
-        using var dataPhaseFile = NativeInventoryFile.OpenWindows(testimonyPath, 1048576L, false);
+        using var dataPhaseFile = NativeInventoryFile.OpenWindows(dataPhasePath, 1048576L, false);
         void ValidateWithData()
         {
             Validate();

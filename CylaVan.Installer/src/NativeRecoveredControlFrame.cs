@@ -128,8 +128,8 @@ internal sealed partial class NativeRecoveredControlFrame : IDisposable
             copies=NativeRecoveredControlInputs.OpenWindows(trust,recoveryDirectory);
             RecoveredControlTrustObservation observation=InstallationUninstallRecoveredVerification.VerifyHeldWindows(trust,copies,recoveryDirectory);
             // Exactly one plan copy must be of kind CONTROL_INTENTS; Single throws otherwise.
-            var ordinal=trust.Plan.Copies.Single(c=>c.Kind=="CONTROL_INTENTS");
-            var document=NativeRecoveredControlInputs.IntentsCore(trust.ReadWindows(ordinal.Original.Path),trust.Request);
+            var intent=trust.Plan.Copies.Single(c=>c.Kind=="CONTROL_INTENTS");
+            var document=NativeRecoveredControlInputs.IntentsCore(trust.ReadWindows(intent.Original.Path),trust.Request);
             var files=ShapeCore(document);
             result=new NativeRecoveredControlFrame(recoveryDirectory,trust,copies,document){verified=observation};
             // From here on the frame's owned list holds trust and copies, and disposing the frame

@@ -81,7 +81,7 @@ internal sealed class NativeRecoveredPackageFrame:IDisposable
             foreach(var r in dirs) {InstallationProfileCatalogStore.PathValue(r);Require(paths.Add(r),"current_package_preserved_unique");}
             foreach(var f in tree.Files)
             {
-                InstallationProfileCatalogStore.PathValue(f.Path);Require(paths.Add(f.Path)&&f.Bytes>=0&&f.Bytes<=1073741824L,
+                InstallationProfileCatalogStore.PathValue(f.Path);Require(paths.Add(f.Path)&&f.Bytes>=0&&f.Bytes<=VersionTreeNamespace.MaximumFileBytes,
                     "current_package_preserved_file_bound_unique");checked{bytes+=f.Bytes;}
             }
             foreach(var ns in tree.Namespaces)
@@ -106,7 +106,7 @@ internal sealed class NativeRecoveredPackageFrame:IDisposable
         }
         // The total preserved size may not exceed 2 GiB, the same limit later passed to the
         // namespace capture.
-        Require(count<=4096&&bytes<=2147483648L,"current_package_preserved_graph_budget");
+        Require(count<=VersionTreeNamespace.MaximumEntries&&bytes<=VersionTreeNamespace.MaximumTreeBytes,"current_package_preserved_graph_budget");
     }
     /// <summary>Each current package directory holds only its expected child directories and every selected file is absent.</summary>
     internal static void NamespaceCore(InventoryPackageObservation package)
@@ -137,14 +137,14 @@ internal sealed class NativeRecoveredPackageFrame:IDisposable
             // From here the frame owns the publisher inputs; clearing the local stops the catch
             // block from disposing them a second time.
             frame=new(publishers,tuple.Item1,inventory,requestPin,tuple.Item4);publishers=null;
-            foreach(var first in inventory.CurrentPackages.SelectMany(p=>p.Directories.Concat(p.ArchiveDirectories))
+            foreach(var directory in inventory.CurrentPackages.SelectMany(p=>p.Directories.Concat(p.ArchiveDirectories))
                 .Concat(inventory.OtherVersionTrees.SelectMany(t=>t.Directories)))
             {
                 // Each directory gets its own lease, covering package, archive and preserved
                 // directories alike, and is added to the owned list right away so that a later
                 // failure releases it.
-                var lease=NativeDirectoryLease.AcquireWindows([first.Directory.Path]);frame.owned.Add(lease);
-                frame.directories.Add((first,lease));
+                var lease=NativeDirectoryLease.AcquireWindows([directory.Directory.Path]);frame.owned.Add(lease);
+                frame.directories.Add((directory,lease));
             }
             foreach(var expected in inventory.OtherVersionTrees.SelectMany(t=>t.Files))
             {
@@ -178,7 +178,7 @@ internal sealed class NativeRecoveredPackageFrame:IDisposable
         foreach(var package in original.CurrentPackages) NamespaceCore(package);
         // The preserved trees are captured again from disk with the same limits and must match the
         // recorded namespaces exactly.
-        foreach(var tree in original.OtherVersionTrees)Same(VersionTreeNamespace.Capture(tree.Root,4096,2147483648L).Directories,
+        foreach(var tree in original.OtherVersionTrees)Same(VersionTreeNamespace.Capture(tree.Root,VersionTreeNamespace.MaximumEntries,VersionTreeNamespace.MaximumTreeBytes).Directories,
             tree.Namespaces,"current_package_actual_preserved_namespaces");
     }
     internal NativeRecoveredControlFrame ControlFrame=>publishers.ControlFrame;

@@ -111,7 +111,7 @@ internal static partial class NativeResidualDataInventory
                             ancestor = Path.GetDirectoryName(ancestor) ?? throw new InvalidDataException("residual_inventory_ancestor");
                         }
                     }
-                    dtp(ancestor, privateAcl: false);
+                    LeaseDirectory(ancestor, privateAcl: false);
                     missingSources.Add(source);
                     continue;
                 }
@@ -119,7 +119,7 @@ internal static partial class NativeResidualDataInventory
                 {
                     throw new InvalidDataException("residual_inventory_original_status");
                 }
-                dtp(source);
+                LeaseDirectory(source);
                 // Session paths are sorted with the same comparer as BoundedDirectory's result so
                 // the two sequences can be compared element by element.
                 string[] sessionPaths = profile.Sessions.Select(s => s.Path).Order(InstallationProfileCatalogStore.Paths).ToArray();
@@ -135,7 +135,7 @@ internal static partial class NativeResidualDataInventory
                     {
                         throw new InvalidDataException("residual_inventory_session_path");
                     }
-                    dtp(session.Path);
+                    LeaseDirectory(session.Path);
                     var allowed = new List<string>();
                     foreach(var file in session.Files)
                     {
@@ -203,7 +203,7 @@ internal static partial class NativeResidualDataInventory
             // Re-checks once before handing out the observation, so the caller starts from a
             // verified state; the same check is given to the caller to run around each removal
             // step, and runs once more after the caller returns.
-            dtq();
+            Current();
             var observation = new ResidualDataRecoveryObservation(
                 "cylavan.residual-data-observation.v1",
                 files.Count,
@@ -212,8 +212,8 @@ internal static partial class NativeResidualDataInventory
                 "NOT_GRANTED",
                 "NOT_CONFIRMED",
                 "NOT_GRANTED");
-            consume(observation, dtq, files.AsReadOnly(), confirmed);
-            dtq();
+            consume(observation, Current, files.AsReadOnly(), confirmed);
+            Current();
         }
         finally
         {
@@ -229,8 +229,8 @@ internal static partial class NativeResidualDataInventory
             }
         }
 
-        // Each directory is leased before its ACL is validated; both checks repeat in dtq.
-        void dtp(string path, bool privateAcl = true)
+        // Each directory is leased before its ACL is validated; both checks repeat in Current.
+        void LeaseDirectory(string path, bool privateAcl = true)
         {
             directories.Add((path, NativeDirectoryLease.AcquireWindows(new[] { path }), privateAcl));
             if(privateAcl)
@@ -238,7 +238,7 @@ internal static partial class NativeResidualDataInventory
                 WindowsPrivateDirectory.Validate(path, context.Request.OwnerSid);
             }
         }
-        void dtq()
+        void Current()
         {
             // Files already confirmed removed are skipped for the handle check but still take part
             // in the namespace and absence checks below.

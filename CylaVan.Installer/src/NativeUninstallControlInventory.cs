@@ -182,9 +182,8 @@ internal sealed class NativeUninstallControlInventory : IDisposable {
                     if (!byPath.TryGetValue(path, out var borrowed)) {
                         // A registered package archive is borrowed from the package source when
                         // one exists. Otherwise it is opened here and becomes owned.
-                        var pre = binding.Role == "REGISTERED_PACKAGE_NOT_VERIFIED"
+                        borrowed = binding.Role == "REGISTERED_PACKAGE_NOT_VERIFIED"
                             ? packageSource?.BorrowRegisteredArchiveWindows(draft, path) : null;
-                        borrowed = pre;
                         if (borrowed == null) {
                             borrowed = NativeInventoryFile.OpenWindows(path, binding.Maximum);
                             value.owned.Add(borrowed);
@@ -194,16 +193,16 @@ internal sealed class NativeUninstallControlInventory : IDisposable {
                     NativeRotationOriginInventory.CheckOwnerWindows(borrowed,
                         draft.Request.OwnerSid);
                     value.files.Add(borrowed);
-                    var ring = binding.Role is "HELD_ROTATION_ORIGIN"
+                    var originHolder = binding.Role is "HELD_ROTATION_ORIGIN"
                         or "HELD_ENROLLMENT_ORIGIN";
                     var row = new InventoryControlFile(borrowed.Observation, binding.Role,
-                        binding.Scopes, ring ? "VERIFIED_BY_SIBLING_ORIGIN_HOLDER"
+                        binding.Scopes, originHolder ? "VERIFIED_BY_SIBLING_ORIGIN_HOLDER"
                             : "RAW_FILE_OBSERVATION_SEMANTIC_CLEANUP_BINDING_REQUIRED",
                         "NOT_GRANTED");
                     // Core control verification, when it returns a result, overrides the default
                     // label.
                     row = row with { SemanticVerification =
-                        draft.VerifyCoreControlWindows(row) ?? (ring
+                        draft.VerifyCoreControlWindows(row) ?? (originHolder
                             ? "VERIFIED_BY_SIBLING_ORIGIN_HOLDER"
                             : "RAW_FILE_OBSERVATION_SEMANTIC_CLEANUP_BINDING_REQUIRED") };
                     borrowed.RequireCurrentWindows();

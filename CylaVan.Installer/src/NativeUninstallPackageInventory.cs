@@ -211,8 +211,8 @@ internal sealed class NativeUninstallPackageInventory : IDisposable
                     observedPackage.Directories, observedPackage.Files,
                     observedPackage.Signatures));
             }
-            var directoryQuota = 4096;
-            long byteQuota = 2147483648L;
+            var directoryQuota = VersionTreeNamespace.MaximumEntries;
+            long byteQuota = VersionTreeNamespace.MaximumTreeBytes;
             foreach (var treeRoot in original.OtherVersionTrees)
             {
                 var tree = VersionTreeNamespace.Capture(treeRoot.Root,
@@ -233,7 +233,7 @@ internal sealed class NativeUninstallPackageInventory : IDisposable
                 }
                 var files = tree.Directories.SelectMany(d => d.Entries)
                     .Where(e => !e.Directory).Select(e =>
-                        result.Hold(e.Path, 1_073_741_824L).Observation)
+                        result.Hold(e.Path, VersionTreeNamespace.MaximumFileBytes).Observation)
                     .ToArray();
                 var observedTree = new InventoryOtherVersionTree(treeRoot.Root,
                     [.. leasedDirectories], files, tree.Directories,
@@ -526,8 +526,8 @@ internal sealed class NativeUninstallPackageInventory : IDisposable
                     archiveDirectories, directories, [.. physical],
                     [.. authenticode]));
             }
-            var directoryQuota = 4096;
-            long byteQuota = 2147483648L;
+            var directoryQuota = VersionTreeNamespace.MaximumEntries;
+            long byteQuota = VersionTreeNamespace.MaximumTreeBytes;
             // Other version trees are the root's directories that are not planned package
             // directories. Plain files at the root are left out here.
             foreach (var treeRoot in result.rootNames.Where(path =>
@@ -553,7 +553,7 @@ internal sealed class NativeUninstallPackageInventory : IDisposable
                 var files = tree.Directories.SelectMany(d => d.Entries)
                     .Where(e => !e.Directory).Select(e =>
                     {
-                        var file = result.Hold(e.Path, 1_073_741_824L);
+                        var file = result.Hold(e.Path, VersionTreeNamespace.MaximumFileBytes);
                         Require(file.Observation.Bytes == e.Bytes,
                             "version_tree_file_changed");
                         return file.Observation;
@@ -639,8 +639,8 @@ internal sealed class NativeUninstallPackageInventory : IDisposable
             "package_inventory_released");
         draft.RequireCurrent();
         rootLease!.RequireCurrentWindows();
-        foreach (var arm in directoryLeases)
-            arm.RequireCurrentWindows();
+        foreach (var lease in directoryLeases)
+            lease.RequireCurrentWindows();
         WindowsPrivateDirectory.Validate(draft.Request.VersionsRoot,
             draft.Request.OwnerSid);
         // Removed or absent paths are taken out of the expected root listing and out of the

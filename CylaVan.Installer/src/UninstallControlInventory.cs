@@ -12,10 +12,10 @@ internal static class UninstallControlInventory
         // The dictionary uses the catalog path comparer, so paths differing only in ways that
         // comparer ignores land on one binding.
         Dictionary<string, InventoryControlBinding> paths = new(InstallationProfileCatalogStore.Paths);
-        Add(InstallationProfileCatalogStore.PathFor(draft.VersionsRoot), "INSTALLATION_CATALOG", null, true, 1048576);
+        Add(InstallationProfileCatalogStore.PathFor(draft.VersionsRoot), "INSTALLATION_CATALOG", null, true, InstallationProfileCatalogStore.MaximumBytes);
         Add(InstallationProfileCatalogStore.LockPath(draft.VersionsRoot), "INSTALLATION_CATALOG_LOCK", null, true, 4096);
-        Add(InstallationActiveAttemptStore.RegistryPath(draft.VersionsRoot), "INSTALLATION_REGISTRY", null, true, 4096);
-        Add(InstallationActiveAttemptStore.ActivePath(draft.VersionsRoot), "INSTALLATION_ACTIVE_MARKER", null, false, 65536);
+        Add(InstallationActiveAttemptStore.RegistryPath(draft.VersionsRoot), "INSTALLATION_REGISTRY", null, true, InstallationActiveAttemptStore.RegistryMaximum);
+        Add(InstallationActiveAttemptStore.ActivePath(draft.VersionsRoot), "INSTALLATION_ACTIVE_MARKER", null, false, InstallationActiveAttemptStore.ActiveMaximum);
         Add(InstallationUninstallFenceStore.PathFor(draft.VersionsRoot), "INSTALLATION_UNINSTALL_FENCE", null, false, 1048576);
         for (int i = 0; i < profiles.Count; i++)
         {
@@ -73,12 +73,12 @@ internal static class UninstallControlInventory
         foreach (CollectorProfile p in profiles)
         {
             if (path.StartsWith(p.PolicyPath + ".rotation-pending.", StringComparison.Ordinal))
-            { _ = RotationOriginInventory.Name(p.PolicyPath, path); return new InventoryControlBinding(path, "HELD_ROTATION_ORIGIN", [p.Scope], false, 262144); }
+            { _ = RotationOriginInventory.Name(p.PolicyPath, path); return new InventoryControlBinding(path, "HELD_ROTATION_ORIGIN", [p.Scope], false, RotationOriginInventory.Maximum); }
             // Enrollment origins are matched only in the directory of this profile's
             // REGISTERED_PROFILE binding. Single throws unless exactly one such binding carries
             // the scope.
             if (InstallationProfileCatalogStore.Paths.Equals(Path.GetDirectoryName(path), Path.GetDirectoryName(bindings.Single(b => b.Role == "REGISTERED_PROFILE" && b.Scopes.Contains(p.Scope)).Path)) && Path.GetFileName(path).StartsWith("enrollment-origin", StringComparison.Ordinal))
-            { _ = EnrollmentOriginInventory.Name(Path.GetDirectoryName(path)!, path); return new InventoryControlBinding(path, "HELD_ENROLLMENT_ORIGIN", [p.Scope], false, 262144); }
+            { _ = EnrollmentOriginInventory.Name(Path.GetDirectoryName(path)!, path); return new InventoryControlBinding(path, "HELD_ENROLLMENT_ORIGIN", [p.Scope], false, EnrollmentOriginInventory.Maximum); }
         }
         // A sidecar is any file named after a binding plus a dot, or a SQLite binding plus -wal,
         // -shm or -journal. The dot-prefix test ignores case only on Windows.

@@ -24,7 +24,7 @@ public static class UninstallControlOperation
         // Intents must be non-empty and at most 1 MiB (1048576 bytes) before parsing. The same
         // limit applies again to the serialized plan.
         Require(intents.Length > 0 && intents.Length <= 1048576, "control_operation_intents_bound");
-        var i = JsonSerializer.Deserialize<ControlRemovalIntents>((ReadOnlySpan<byte>)intents) ?? throw new InvalidDataException("control_operation_intents");
+        var i = JsonSerializer.Deserialize<ControlRemovalIntents>(intents) ?? throw new InvalidDataException("control_operation_intents");
         // The intents must round-trip byte for byte through the serializer. Whitespace, key order
         // or escaping that differs from the serializer's own output is rejected. This keeps the
         // plan hash a function of a single accepted encoding.

@@ -101,7 +101,7 @@ internal static class CopiedControlReplay
 
         // The catalog is capped at 1 MiB (1 << 20) and must itself be an inventoried row marked as
         // not granting removal.
-        var catalog = InstallationProfileCatalogStore.Decode(Bytes(Exact(InstallationProfileCatalogStore.PathFor(request.VersionsRoot), "INSTALLATION_CATALOG"), 1 << 20), request.VersionsRoot, request.OwnerSid);
+        var catalog = InstallationProfileCatalogStore.Decode(Bytes(Exact(InstallationProfileCatalogStore.PathFor(request.VersionsRoot), "INSTALLATION_CATALOG"), InstallationProfileCatalogStore.MaximumBytes), request.VersionsRoot, request.OwnerSid);
         InstallationUninstallDraft.RequireRegistered(request, catalog);
         CollectorProfile ProfileAt(InstalledCollectorContext member) => ProfileCore(Bytes(Exact(member.ProfilePath, "REGISTERED_PROFILE"), 32768), member.ProfilePath);
         var profiles = request.Members.Select(ProfileAt).ToArray();
@@ -172,16 +172,16 @@ internal static class CopiedControlReplay
             {
                 Require(held.Scopes.SequenceEqual([profile.Scope]) && held.SemanticVerification == "VERIFIED_BY_SIBLING_ORIGIN_HOLDER" && held.RemovalAuthorization == "NOT_GRANTED", "copied_control_origin_scope");
                 var enrollment = held.Role == "HELD_ENROLLMENT_ORIGIN";
-                var acl = Bytes(held, 262144);
+                var content = Bytes(held, 262144);
                 // The enrollment lock is not encrypted, so it is not passed to decrypt.
                 if (enrollment && EnrollmentOriginInventory.Name(Path.GetDirectoryName(member.ProfilePath), held.File.Path) == "lock")
                 {
                     // The original lock must be zero bytes and appear only once.
-                    Require(acl.Length == 0 && !copiedEnrollmentLock, "copied_control_enrollment_lock");
+                    Require(content.Length == 0 && !copiedEnrollmentLock, "copied_control_enrollment_lock");
                     copiedEnrollmentLock = true;
                     continue;
                 }
-                var plain = decrypt(acl, member.ProfilePath, enrollment);
+                var plain = decrypt(content, member.ProfilePath, enrollment);
                 try
                 {
                     if (enrollment)

@@ -119,11 +119,11 @@ internal sealed class UninstallEvidenceLease : IDisposable
             else
             {
                 lease.uninstallFence = NativeCaptureResume.HoldRegular(
-                    InstallationUninstallFenceStore.PathFor(request.VersionsRoot), 4096,
+                    InstallationUninstallFenceStore.PathFor(request.VersionsRoot), InstallationUninstallFenceStore.Maximum,
                     FileAccess.Read, FileShare.Read);
                 lease.resources.Add(lease.uninstallFence);
-                var fenceBytes = Read(lease.uninstallFence, 4096);
-                lease.held.Add(new HeldFile(lease.uninstallFence, fenceBytes, 4096));
+                var fenceBytes = Read(lease.uninstallFence, InstallationUninstallFenceStore.Maximum);
+                lease.held.Add(new HeldFile(lease.uninstallFence, fenceBytes, InstallationUninstallFenceStore.Maximum));
                 // The fence's contents must match this request and this catalog. A fence left by a
                 // different uninstall stops recovery.
                 InstallationUninstallFenceStore.Read(lease.uninstallFence, request, lease.catalog.Value);
@@ -307,11 +307,11 @@ internal sealed class UninstallEvidenceLease : IDisposable
         // taken stops the process before any fence exists.
         InstallationUninstallFenceStore.CreateCore(Request, catalog!.Value);
         uninstallFence = NativeCaptureResume.HoldRegular(
-            InstallationUninstallFenceStore.PathFor(Request.VersionsRoot), 4096,
+            InstallationUninstallFenceStore.PathFor(Request.VersionsRoot), InstallationUninstallFenceStore.Maximum,
             FileAccess.Read, FileShare.Read);
         resources.Add(uninstallFence);
-        var fenceBytes = Read(uninstallFence, 4096);
-        held.Add(new HeldFile(uninstallFence, fenceBytes, 4096));
+        var fenceBytes = Read(uninstallFence, InstallationUninstallFenceStore.Maximum);
+        held.Add(new HeldFile(uninstallFence, fenceBytes, InstallationUninstallFenceStore.Maximum));
         RequireCurrent(DateTimeOffset.UtcNow);
         EnsureProfileFencesWindows();
     }
@@ -588,8 +588,8 @@ internal sealed class UninstallEvidenceLease : IDisposable
                 liveRequest.InstallationId, liveRequest.CatalogSha256, recovered.Profile.Scope,
                 recovered.Configuration.Context.PolicySha256, recovered.Profile.SourceKeyId,
                 recovered.Profile.ClientCertificateSha256.ToLowerInvariant());
-            var acl = recovered.Profile with { IssuerPublicKeyPath = copiedPath(recovered.Profile.IssuerPublicKeyPath) };
-            using var copiedIssuer = acl.OpenIssuer();
+            var copiedProfile = recovered.Profile with { IssuerPublicKeyPath = copiedPath(recovered.Profile.IssuerPublicKeyPath) };
+            using var copiedIssuer = copiedProfile.OpenIssuer();
             // In renewed mode the roster is verified as of its own issue time, so an older
             // original roster is not judged by the current clock.
             var rosterTime = renewalState is null ? DateTimeOffset.UtcNow :

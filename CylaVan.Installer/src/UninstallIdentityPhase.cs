@@ -36,9 +36,9 @@ public static class UninstallIdentityPhase
   foreach(IdentityOperationStep step in UninstallIdentityOperation.PlanCore(intents).Steps){
    // A step that has absence.json is hashed from that file and tagged as absence. Any other step
    // is read from outcome.json, so each step contributes exactly one of the two.
-   string stepDir=UninstallIdentityOperation.StepDirectory(directory,step.Sequence);bool todo=File.Exists(Path.Combine(stepDir,"absence.json"));
-   Add(Encoding.ASCII.GetBytes(step.Sequence.ToString(System.Globalization.CultureInfo.InvariantCulture)));Add(Encoding.ASCII.GetBytes(todo?"ABSENCE_NOT_REMOVAL_PROOF":"LOCAL_OUTCOME_NOT_FRESH_NATIVE_PROOF"));
-   Add(UninstallSingleDataRemoval.Read(Path.Combine(stepDir,"armed.json")));Add(UninstallSingleDataRemoval.Read(Path.Combine(stepDir,todo?"absence.json":"outcome.json")));
+   string stepDir=UninstallIdentityOperation.StepDirectory(directory,step.Sequence);bool absent=File.Exists(Path.Combine(stepDir,"absence.json"));
+   Add(Encoding.ASCII.GetBytes(step.Sequence.ToString(System.Globalization.CultureInfo.InvariantCulture)));Add(Encoding.ASCII.GetBytes(absent?"ABSENCE_NOT_REMOVAL_PROOF":"LOCAL_OUTCOME_NOT_FRESH_NATIVE_PROOF"));
+   Add(UninstallSingleDataRemoval.Read(Path.Combine(stepDir,"armed.json")));Add(UninstallSingleDataRemoval.Read(Path.Combine(stepDir,absent?"absence.json":"outcome.json")));
   }
   // A third inspection after hashing makes sure no step file changed while its evidence was being
   // read. If it did, the phase fails instead of sealing a mixed snapshot.

@@ -103,14 +103,14 @@ internal static class UninstallPackageInventory
                                      IReadOnlyList<CollectorDirectoryAclRule> rules)
     {
         var allowed = UserPrivateDirectory.RulesFor(expectedOwner).Select(r => r.Sid).ToHashSet(StringComparer.Ordinal);
-        const int ok = 0x1f01ff;
         // Requires the expected owner, a canonical ACL, 1 to 3 rules including one for the owner,
         // no repeated SIDs, and only allowed SIDs with allow entries carrying these exact rights
         // and inheritance values.
         Require(actualOwner == expectedOwner && canonical && rules.Count is > 0 and <= 3 &&
                 rules.Any(r => r.Sid == expectedOwner) &&
                 rules.Select(r => r.Sid).Distinct(StringComparer.Ordinal).Count() == rules.Count &&
-                rules.All(r => allowed.Contains(r.Sid) && r.Allow && r.Rights == ok && r.Inheritance == 3 && r.Propagation == 0),
+                rules.All(r => allowed.Contains(r.Sid) && r.Allow && r.Rights == WindowsPrivateDirectory.FullControlMask &&
+                    r.Inheritance == WindowsPrivateDirectory.ChildInheritanceMask && r.Propagation == 0),
                 "package_inventory_directory_owner_acl");
     }
 }

@@ -75,7 +75,7 @@ public static class UninstallSingleDataRemoval{
  internal static BatchRemovalRecoveryObservation InspectBatchRecoveryCore(string directory,BatchDataRemovalPlan plan,Action current){
   // The entry must not be a reparse point, and it must be a directory exactly when a directory is
   // expected.
-  void Ordinary(string path,bool @in){var a=File.GetAttributes(path);if((a&FileAttributes.ReparsePoint)!=0||((a&FileAttributes.Directory)!=0)!=@in)throw new InvalidDataException("batch_recovery_entry_kind");}
+  void Ordinary(string path,bool expectDirectory){var a=File.GetAttributes(path);if((a&FileAttributes.ReparsePoint)!=0||((a&FileAttributes.Directory)!=0)!=expectDirectory)throw new InvalidDataException("batch_recovery_entry_kind");}
   current();Ordinary(directory,true);Ordinary(Path.Combine(directory,"batch.json"),false);ReadBatchPlanCore(directory,plan);
   // The listing is capped at one more entry than the highest legal count. That count is every
   // selected step plus batch.json and data-phase.json. Reading the extra entry is enough to detect

@@ -24,7 +24,7 @@ internal static class BatchRecoveryChecks
         var binding = new UninstallCleanupAttemptBinding(
             "cylavan.uninstall-cleanup-attempt-binding.v1", Guid.NewGuid(), Guid.NewGuid(),
             new('a', 64), new('b', 64), new('c', 64), new('d', 64), "S-1-5-21-101-102-103-1001",
-            UninstallCleanupAttemptBinding.PermissionGrant);
+            UninstallCleanupAttemptBinding.SingleProfile);
         // Three files whose last field is the index as 32 hex digits, so each entry differs and
         // plan order maps step N to files[N-1].
         var files = Enumerable.Range(1, 3)
