@@ -120,8 +120,9 @@ internal static class BatchDataRemovalChecks
             {
                 UninstallSingleDataRemoval.WriteBatchPlanCore(interrupted, plan, () =>
                 {
-                    // Cancelling on the second flush must still leave a readable plan. Line 114
-                    // throws and fails the probe otherwise, and no outcome.json may appear.
+                    // Cancelling on the second flush must still leave a readable plan. The
+                    // ReadBatchPlanCore call after the catch throws and fails the probe otherwise,
+                    // and no outcome.json may appear.
                     if (++calls == 2) throw new OperationCanceledException();
                 });
             }

@@ -65,10 +65,10 @@ static class CaptureResumeChecks
                 File.WriteAllBytes(lockPath, []);
                 using (var existing = NativeCaptureResume.HoldRegular(lockPath, 4096, FileAccess.ReadWrite, FileShare.None, true))
                     Ensure(existing.Length == 0, "existing empty use lock remains valid and is never rewritten");
-                var emptyPolicyAccepted = false;
+                var emptyPolicyRejected = false;
                 try { using (NativeCaptureResume.HoldRegular(lockPath, 4096, FileAccess.Read, FileShare.Read, false)) { } }
-                catch (InvalidDataException ex) when (ex.Message == "capture_resume_bound") { emptyPolicyAccepted = true; }
-                Ensure(emptyPolicyAccepted, "empty metadata cannot be treated as a valid signed policy or pause");
+                catch (InvalidDataException ex) when (ex.Message == "capture_resume_bound") { emptyPolicyRejected = true; }
+                Ensure(emptyPolicyRejected, "empty metadata cannot be treated as a valid signed policy or pause");
                 var missingLock = Path.Combine(root, "missing.use.lock");
                 var missingRejected = false;
                 // Holding a missing lock must throw FileNotFoundException, and the check after it

@@ -40,7 +40,7 @@ internal static class ConfigurationHistoryRecoveryChecks
             }).ToArray();
             var (path, expected) = models[0];
             string Digest(string p) => Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(p)));
-            void Causal(string copy, string sql, params (string Name, object Value)[] parameters)
+            void ExecuteSql(string copy, string sql, params (string Name, object Value)[] parameters)
             {
                 using var con = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = copy, Mode = SqliteOpenMode.ReadWrite, Pooling = false }.ToString());
                 con.Open();
@@ -85,13 +85,13 @@ internal static class ConfigurationHistoryRecoveryChecks
             }
             Check(fresh == 2 && Digest(path) == promoted, "retry rechecks both members and does not rewrite already promoted member");
             var successorBefore = Digest(expected.Current.JournalPath);
-            var fresh2 = false;
+            var refused = false;
             try
             {
                 ProfileConfigurationStore.Commit(path, recoveredOne.Previous, expected.Current, expected.UpdateId, expected.BindingSha256, key, () => throw new OperationCanceledException(), null);
             }
-            catch (OperationCanceledException) { fresh2 = true; }
-            Check(fresh2 && Digest(path) == promoted && Digest(expected.Current.JournalPath) == successorBefore, "recovered predecessor never bypasses fresh callback refusal or changes successor bytes");
+            catch (OperationCanceledException) { refused = true; }
+            Check(refused && Digest(path) == promoted && Digest(expected.Current.JournalPath) == successorBefore, "recovered predecessor never bypasses fresh callback refusal or changes successor bytes");
 
             // Caller pins only compare with the authenticated independently
             // bound receipt. Ambiguity and every forged replacement are denied.
@@ -104,7 +104,7 @@ internal static class ConfigurationHistoryRecoveryChecks
             Deny(() => ProfileConfigurationStore.ReadRecovery(path, expected.Previous.Current with { Directory = Path.Combine(root, "wrong-parent") }, expected.Current.Current, expected.UpdateId, expected.BindingSha256), "configuration_recovery_versions", "actual history must match independently bound original version");
             Deny(() => ProfileConfigurationStore.ReadRecovery(path, expected.Previous.Current, expected.Current.Current with { Sequence = expected.Current.Current.Sequence + 1 }, expected.UpdateId, expected.BindingSha256), "configuration_recovery_versions", "actual history must match independently bound target sequence");
 
-            void Deny2(string name, Action<string>? mutation, string code, string label)
+            void DenyOnMutatedCopy(string name, Action<string>? mutation, string code, string label)
             {
                 var copy = Path.Combine(root, name + ".sqlite");
                 File.Copy(path, copy);
@@ -113,20 +113,20 @@ internal static class ConfigurationHistoryRecoveryChecks
                 Deny(() => ProfileConfigurationStore.ReadRecovery(copy, expected.Previous.Current, expected.Current.Current, expected.UpdateId, expected.BindingSha256), code, label);
                 Check(Digest(copy) == contentDigest, label + " preserves bytes");
             }
-            Deny2("missing-history", p => Causal(p, "DELETE FROM promoted;"), "configuration_recovery_current", "target pointer without durable history is refused");
-            Deny2("stale-current", p => Causal(p, "UPDATE current_configuration SET value_json=$json;", ("$json", JsonSerializer.Serialize(expected.Previous))), "configuration_recovery_current", "committed receipt with stale current configuration is refused");
-            Deny2("wrong-status", p => Causal(p, "UPDATE promoted SET receipt_json=$json;", ("$json", JsonSerializer.Serialize(expected with { Status = "CAPTURE_RUNNING" }))), "configuration_recovery_binding", "history cannot grant capture authorization");
-            Deny2("null-parent", p => Causal(p, "UPDATE promoted SET receipt_json=$json;", ("$json", JsonSerializer.Serialize(expected with { Previous = null! }))), "configuration_state", "stored null predecessor is refused");
-            Deny2("wrong-key", p => Causal(p, "UPDATE promoted SET receipt_json=$json;", ("$json", JsonSerializer.Serialize(expected with { Previous = expected.Previous with { ReleaseKeySha256 = new string('f', 64) } }))), "configuration_target", "history cannot change release key across handoff");
-            Deny2("wrong-ring", p => Causal(p, "UPDATE promoted SET receipt_json=$json;", ("$json", JsonSerializer.Serialize(expected with { Previous = expected.Previous with { Context = expected.Previous.Context with { Ring = "pilot" } } }))), "configuration_target", "history cannot change release ring across handoff");
-            Deny2("wrong-policy-pin", p => Causal(p, "UPDATE promoted SET receipt_json=$json;", ("$json", JsonSerializer.Serialize(expected with { Previous = expected.Previous with { Context = expected.Previous.Context with { PolicySha256 = new string('f', 64) } } }))), "configuration_target", "history cannot change approved policy commitment across handoff");
-            Deny2("wrong-key-id", p => Causal(p, "UPDATE promoted SET receipt_json=$json;", ("$json", JsonSerializer.Serialize(expected with { Previous = expected.Previous with { Context = expected.Previous.Context with { TrustedKeyId = "other-release" } } }))), "configuration_target", "history cannot change trusted release key ID across handoff");
-            Deny2("same-journal", p => Causal(p, "UPDATE promoted SET receipt_json=$json;", ("$json", JsonSerializer.Serialize(expected with { Previous = expected.Previous with { JournalPath = expected.Current.JournalPath } }))), "configuration_target", "history cannot reuse old acceptance journal as successor");
-            Deny2("extra-field", p => Causal(p, "UPDATE promoted SET receipt_json=json_set(receipt_json,'$.Unexpected',1);"), "configuration_recovery_binding", "unknown receipt field fails exact canonical readback");
-            Deny2("oversized", p => Causal(p, "UPDATE promoted SET receipt_json=$json;", ("$json", new string('x', 64 * 1024 + 1))), "configuration_receipt_bound", "oversized history is refused before materialization");
-            Deny2("extra-schema", p => Causal(p, "CREATE TABLE extra(value TEXT);"), "configuration_schema", "unexpected SQLite schema is refused");
-            Deny2("stored-wrong-id", p => Causal(p, "UPDATE promoted SET receipt_json=$json;", ("$json", JsonSerializer.Serialize(expected with { UpdateId = Guid.NewGuid() }))), "configuration_recovery_binding", "receipt ID must equal durable row and requested attempt ID");
-            Deny2("stored-wrong-pin", p => Causal(p, "UPDATE promoted SET receipt_json=$json;", ("$json", JsonSerializer.Serialize(expected with { BindingSha256 = new string('f', 64) }))), "configuration_recovery_binding", "receipt pin must equal durable row and independently supplied attempt pin");
+            DenyOnMutatedCopy("missing-history", p => ExecuteSql(p, "DELETE FROM promoted;"), "configuration_recovery_current", "target pointer without durable history is refused");
+            DenyOnMutatedCopy("stale-current", p => ExecuteSql(p, "UPDATE current_configuration SET value_json=$json;", ("$json", JsonSerializer.Serialize(expected.Previous))), "configuration_recovery_current", "committed receipt with stale current configuration is refused");
+            DenyOnMutatedCopy("wrong-status", p => ExecuteSql(p, "UPDATE promoted SET receipt_json=$json;", ("$json", JsonSerializer.Serialize(expected with { Status = "CAPTURE_RUNNING" }))), "configuration_recovery_binding", "history cannot grant capture authorization");
+            DenyOnMutatedCopy("null-parent", p => ExecuteSql(p, "UPDATE promoted SET receipt_json=$json;", ("$json", JsonSerializer.Serialize(expected with { Previous = null! }))), "configuration_state", "stored null predecessor is refused");
+            DenyOnMutatedCopy("wrong-key", p => ExecuteSql(p, "UPDATE promoted SET receipt_json=$json;", ("$json", JsonSerializer.Serialize(expected with { Previous = expected.Previous with { ReleaseKeySha256 = new string('f', 64) } }))), "configuration_target", "history cannot change release key across handoff");
+            DenyOnMutatedCopy("wrong-ring", p => ExecuteSql(p, "UPDATE promoted SET receipt_json=$json;", ("$json", JsonSerializer.Serialize(expected with { Previous = expected.Previous with { Context = expected.Previous.Context with { Ring = "pilot" } } }))), "configuration_target", "history cannot change release ring across handoff");
+            DenyOnMutatedCopy("wrong-policy-pin", p => ExecuteSql(p, "UPDATE promoted SET receipt_json=$json;", ("$json", JsonSerializer.Serialize(expected with { Previous = expected.Previous with { Context = expected.Previous.Context with { PolicySha256 = new string('f', 64) } } }))), "configuration_target", "history cannot change approved policy commitment across handoff");
+            DenyOnMutatedCopy("wrong-key-id", p => ExecuteSql(p, "UPDATE promoted SET receipt_json=$json;", ("$json", JsonSerializer.Serialize(expected with { Previous = expected.Previous with { Context = expected.Previous.Context with { TrustedKeyId = "other-release" } } }))), "configuration_target", "history cannot change trusted release key ID across handoff");
+            DenyOnMutatedCopy("same-journal", p => ExecuteSql(p, "UPDATE promoted SET receipt_json=$json;", ("$json", JsonSerializer.Serialize(expected with { Previous = expected.Previous with { JournalPath = expected.Current.JournalPath } }))), "configuration_target", "history cannot reuse old acceptance journal as successor");
+            DenyOnMutatedCopy("extra-field", p => ExecuteSql(p, "UPDATE promoted SET receipt_json=json_set(receipt_json,'$.Unexpected',1);"), "configuration_recovery_binding", "unknown receipt field fails exact canonical readback");
+            DenyOnMutatedCopy("oversized", p => ExecuteSql(p, "UPDATE promoted SET receipt_json=$json;", ("$json", new string('x', 64 * 1024 + 1))), "configuration_receipt_bound", "oversized history is refused before materialization");
+            DenyOnMutatedCopy("extra-schema", p => ExecuteSql(p, "CREATE TABLE extra(value TEXT);"), "configuration_schema", "unexpected SQLite schema is refused");
+            DenyOnMutatedCopy("stored-wrong-id", p => ExecuteSql(p, "UPDATE promoted SET receipt_json=$json;", ("$json", JsonSerializer.Serialize(expected with { UpdateId = Guid.NewGuid() }))), "configuration_recovery_binding", "receipt ID must equal durable row and requested attempt ID");
+            DenyOnMutatedCopy("stored-wrong-pin", p => ExecuteSql(p, "UPDATE promoted SET receipt_json=$json;", ("$json", JsonSerializer.Serialize(expected with { BindingSha256 = new string('f', 64) }))), "configuration_recovery_binding", "receipt pin must equal durable row and independently supplied attempt pin");
             Check(Digest(path) == promoted, "all recovery denials preserve original accepted database");
 
             // Real child processes kill the outer .NET SQLite transaction in

@@ -164,7 +164,7 @@ internal static class ControlRecoveryChecks
                 catch (TargetInvocationException error) when (error.InnerException is PlatformNotSupportedException) { thrown = true; }
                 Check(thrown, "native API rejects Linux before reading paths " + method.Name);
             }
-            var factory = false;
+            var factoryRefused = false;
             try
             {
                 // Null arguments show that the platform check comes before any argument
@@ -172,8 +172,8 @@ internal static class ControlRecoveryChecks
                 NativeControlRecovery.OpenWindows(null!, null!, null!, null!, null!, false,
                     null!);
             }
-            catch (PlatformNotSupportedException) { factory = true; }
-            Check(factory, "private native recovery factory rejects Linux before inputs");
+            catch (PlatformNotSupportedException) { factoryRefused = true; }
+            Check(factoryRefused, "private native recovery factory rejects Linux before inputs");
         }
 
         return new

@@ -65,12 +65,12 @@ static class CopiedControlReplayChecks {
             Reject(() => CopiedControlReplay.ProfileCore(new byte[32 * 1024 + 1], profilePath), "oversized copied profile denied");
             var policy = new P1Policy(scope, "1.0.0", now.AddDays(-4), now.AddDays(-4), now.AddDays(-3), now.AddDays(-3), "UTC", 0, 24, Enum.GetValues<DayOfWeek>().ToImmutableArray(), "ralbevia.lab", ["order.save"], Guid.NewGuid(), new string('b', 64), "P1");
             SignedPolicy signedPolicy = PolicyVerifier.Sign(policy, signer);
-            string issuer = PolicyVerifier.VerifyDocument(signedPolicy, signer, scope, "0.0.0").PolicySha256;
+            string policyPin = PolicyVerifier.VerifyDocument(signedPolicy, signer, scope, "0.0.0").PolicySha256;
             var ctx = new InstalledCollectorContext(profilePath, Path.Combine(original, "state.sqlite"), secureRoot, Path.Combine(original, "package.zip"), "S-1-5-21-101-102-103-1001", new string('b', 64), Path.Combine(original, "config.sqlite"));
-            var catalog = new InstallationProfileCatalog("cylavan.installation-profiles.v1", Guid.NewGuid(), secureRoot, "S-1-5-21-101-102-103-1001", [new RegisteredInstallationProfile(scope, profilePath, profile.PolicyPath, Hex(profileBytes))]);
+            var catalog = new InstallationProfileCatalog("cylavan.installation-profiles.v1", Guid.NewGuid(), secureRoot, "S-1-5-21-101-102-103-1001", [new RegisteredInstallationProfile(scope, profilePath, profile.PolicyPath, Sha256Hex(profileBytes))]);
             var request = new UninstallDraftRequest("cylavan.uninstall-draft-request.v1", Guid.NewGuid(), catalog.InstallationId, secureRoot, "S-1-5-21-101-102-103-1001", InstallationActiveAttemptStore.CatalogPin(catalog), [ctx]);
-            var tokenRequest = new SourceIdentityRosterRequest("cylavan.source-identity-roster-request.v1", request.UninstallId, request.InstallationId, request.CatalogSha256, scope, issuer, stored.SourceKeyId, stored.ClientCertificateSha256);
-            var roster = new SourceIdentityRoster("cylavan.source-identity-roster.v1", tokenRequest, true, stored.SourceKeyId, [new SourceCertificateIdentity(stored.SourceKeyId, stored.ClientCertificateSha256, new string('c', 64))], [], now.AddMinutes(-1), now.AddMinutes(20), "REMOTE_RECORDED_IDENTITIES_NO_LOCAL_REMOVAL_GRANT");
+            var rosterRequest = new SourceIdentityRosterRequest("cylavan.source-identity-roster-request.v1", request.UninstallId, request.InstallationId, request.CatalogSha256, scope, policyPin, stored.SourceKeyId, stored.ClientCertificateSha256);
+            var roster = new SourceIdentityRoster("cylavan.source-identity-roster.v1", rosterRequest, true, stored.SourceKeyId, [new SourceCertificateIdentity(stored.SourceKeyId, stored.ClientCertificateSha256, new string('c', 64))], [], now.AddMinutes(-1), now.AddMinutes(20), "REMOTE_RECORDED_IDENTITIES_NO_LOCAL_REMOVAL_GRANT");
             // Start from the store's fixed path map; Add then extends it with one entry per copied
             // source.
             var paths = new Dictionary<string, string>(InstallationProfileCatalogStore.Paths);
@@ -79,7 +79,7 @@ static class CopiedControlReplayChecks {
             // Each source path maps to a numbered copy under the scratch root. Its inventory row
             // records length and SHA-256 so replay can check the copy against them. paths.Add
             // throws on a repeated source, so each source can be added only once.
-            InventoryControlFile Add(string source,string role,SourceScope[] scopes,byte[] bytes,string semantic){string path=Path.Combine(root,"copy-"+serial++);File.WriteAllBytes(path,bytes);paths.Add(source,path);var row=new InventoryControlFile(new InventoryDataFile(source,bytes.LongLength,Hex(bytes),"SYNTHETIC_NO_NATIVE_VOLUME","SYNTHETIC_ID_"+serial),role,scopes,semantic,"NOT_GRANTED");rows.Add(row);return row;}
+            InventoryControlFile Add(string source,string role,SourceScope[] scopes,byte[] bytes,string semantic){string path=Path.Combine(root,"copy-"+serial++);File.WriteAllBytes(path,bytes);paths.Add(source,path);var row=new InventoryControlFile(new InventoryDataFile(source,bytes.LongLength,Sha256Hex(bytes),"SYNTHETIC_NO_NATIVE_VOLUME","SYNTHETIC_ID_"+serial),role,scopes,semantic,"NOT_GRANTED");rows.Add(row);return row;}
             string PathMap(string source)=>paths[source];
             Add(InstallationProfileCatalogStore.PathFor(secureRoot),"INSTALLATION_CATALOG",[],InstallationProfileCatalogStore.Encode(catalog,secureRoot,"S-1-5-21-101-102-103-1001"),"CORE_CONTROL_CONTENT_BOUND_TO_LIVE_INSTALLATION_NO_REMOVAL_GRANT");
             Add(InstallationProfileCatalogStore.LockPath(secureRoot),"INSTALLATION_CATALOG_LOCK",[],InstallationProfileCatalogStore.LockBytes(catalog),"CORE_CONTROL_CONTENT_BOUND_TO_LIVE_INSTALLATION_NO_REMOVAL_GRANT");
@@ -88,7 +88,7 @@ static class CopiedControlReplayChecks {
             Add(profile.PolicyPath,"P1_POLICY",[scope],JsonSerializer.SerializeToUtf8Bytes(signedPolicy,PolicyVerifier.JsonOptions),"CORE_CONTROL_CONTENT_BOUND_TO_LIVE_INSTALLATION_NO_REMOVAL_GRANT");
             Add(profile.IssuerPublicKeyPath,"P1_ISSUER",[scope],Encoding.UTF8.GetBytes(signer.ExportSubjectPublicKeyInfoPem()),"CORE_CONTROL_CONTENT_BOUND_TO_LIVE_INSTALLATION_NO_REMOVAL_GRANT");
             var active = new ProfileVersion("cylavan.profile-version.v1", scope, profile.PolicyPath, new string('d', 64), "1.0.0", 10, Path.Combine(secureRoot, "initial"));
-            var origin = new UpdateContext(scope.TenantId, scope.ProjectId, scope.CampaignId, scope.SourceId, issuer, active.PackageSha256, new Version(1, 0, 0), 10, "lab", "synthetic-release", null);
+            var origin = new UpdateContext(scope.TenantId, scope.ProjectId, scope.CampaignId, scope.SourceId, policyPin, active.PackageSha256, new Version(1, 0, 0), 10, "lab", "synthetic-release", null);
             var configuration = new ProfileUpdateConfiguration("cylavan.update-configuration.v1", active, Path.Combine(original, "journal.sqlite"), ProfileConfigurationStore.PublicKeyPin(receiver), origin, "CONFIGURED_CAPTURE_PAUSED");
             string seedState = Path.Combine(root, "state-copy.sqlite"), seedConfiguration = Path.Combine(root, "config-copy.sqlite"), seedResume = Path.Combine(root, "resume-copy.sqlite");
             ProfileVersionStore.InitializeNew(seedState,active);
@@ -117,9 +117,9 @@ static class CopiedControlReplayChecks {
             // be absent; the Unprotect stub hands back its own buffer copies, and each must read
             // all zeros once replay returns.
             Ok(!Directory.Exists(original)&&plaintexts.All(p=>p.All(b=>b==0)),"replay opens no original directory and zeroes origin plaintext after use");
-            var beforeReplay = paths.Values.ToDictionary(p => p, p => Hex(File.ReadAllBytes(p)));
+            var beforeReplay = paths.Values.ToDictionary(p => p, p => Sha256Hex(File.ReadAllBytes(p)));
             Replay();
-            Ok(beforeReplay.All(p => Hex(File.ReadAllBytes(p.Key)) == p.Value), "typed replay preserves every copied file byte");
+            Ok(beforeReplay.All(p => Sha256Hex(File.ReadAllBytes(p.Key)) == p.Value), "typed replay preserves every copied file byte");
             // Dropping only the lock row must fail, even though the enrollment intent is still
             // present.
             Reject(()=>Replay(rows.Where(r=>r!=lockRow).ToArray()),"missing copied enrollment lock denied");
@@ -138,7 +138,7 @@ static class CopiedControlReplayChecks {
             // This re-records the length and SHA-256 of a copy after the test changes it on
             // purpose, and can also swap its semantic class. Without it every later replay would
             // fail the byte check instead of exercising the new state.
-            void ReseriesSource(string source,string? semantic=null){int at=rows.FindIndex(r=>r.File.Path==source);byte[] raw=File.ReadAllBytes(PathMap(source));rows[at]=rows[at] with{File=rows[at].File with{Bytes=raw.LongLength,Sha256=Hex(raw)},SemanticVerification=semantic??rows[at].SemanticVerification};}
+            void RerecordSource(string source,string? semantic=null){int at=rows.FindIndex(r=>r.File.Path==source);byte[] raw=File.ReadAllBytes(PathMap(source));rows[at]=rows[at] with{File=rows[at].File with{Bytes=raw.LongLength,Sha256=Sha256Hex(raw)},SemanticVerification=semantic??rows[at].SemanticVerification};}
             // The roster matches in every field except a fresh source id, so only the scope
             // mismatch can cause the refusal.
             var foreignRoster=roster with { Request = roster.Request with { Scope = scope with { SourceId=Guid.NewGuid() } } };
@@ -148,25 +148,25 @@ static class CopiedControlReplayChecks {
             // else. The sequence goes from 10 to 11, matching the target version.
             var targetConfig=configuration with{Current=target,Context=configuration.Context with{CurrentVersion=new Version(1,1,0),LastSequence=11,CurrentPackageSha256=target.PackageSha256},JournalPath=Path.Combine(root,"new-journal.sqlite")};
             UpdateAcceptanceJournal.Initialize(targetConfig.JournalPath,targetConfig.Context,receiver);
-            var transaction=Guid.NewGuid();string nonceHex=new string('f',64);
-            // State and configuration commit the same transaction id and nonce, so the copied
+            var transaction=Guid.NewGuid();string bindingPin=new string('f',64);
+            // State and configuration commit the same transaction id and binding pin, so the copied
             // stores stay correlated for replay.
-            ProfileVersionStore.Commit(PathMap(ctx.StatePath),active,target,transaction,nonceHex,()=>{},null);
-            var receipt=ProfileConfigurationStore.Commit(PathMap(ctx.ConfigurationPath),configuration,targetConfig,transaction,nonceHex,receiver,()=>{},null);
-            ProfileVersionStore.VerifyCompletion(PathMap(ctx.StatePath),active,target,transaction,nonceHex,()=>{},null);
+            ProfileVersionStore.Commit(PathMap(ctx.StatePath),active,target,transaction,bindingPin,()=>{},null);
+            var receipt=ProfileConfigurationStore.Commit(PathMap(ctx.ConfigurationPath),configuration,targetConfig,transaction,bindingPin,receiver,()=>{},null);
+            ProfileVersionStore.VerifyCompletion(PathMap(ctx.StatePath),active,target,transaction,bindingPin,()=>{},null);
             var paused=UninstallResumeHistory.Pause(receipt);
             var activation=CaptureResumeAuditStore.Prepare(PathMap(resumeRow.File.Path),paused,target,()=>{},null);
             // The commits above rewrote the state, configuration and resume copies, so their rows
             // are re-recorded here. The resume store is now classed as incomplete recovery,
             // because it is prepared but not verified.
-            ReseriesSource(ctx.StatePath);ReseriesSource(ctx.ConfigurationPath);ReseriesSource(resumeRow.File.Path,"INCOMPLETE_RESUME_RECOVERY_NO_CLEANUP_MEMBERSHIP");
+            RerecordSource(ctx.StatePath);RerecordSource(ctx.ConfigurationPath);RerecordSource(resumeRow.File.Path,"INCOMPLETE_RESUME_RECOVERY_NO_CLEANUP_MEMBERSHIP");
             InventoryControlFile pauseRow=Add(profile.PolicyPath+".update-paused","PROFILE_LIFECYCLE_MARKER",[scope],PauseMarkerStore.Encode(paused),"CURRENT_UPDATE_PAUSE_BOUND_TO_PROMOTION_NO_REMOVAL_GRANT");
             var recovered=Replay().Single();
             Ok(recovered.Configuration==targetConfig&&recovered.PauseMarkers==1&&recovered.ResumeStores==1,"copied actual promotion pause and prepared resume stay incomplete without cleanup grant");
             CaptureResumeAuditStore.Verify(PathMap(resumeRow.File.Path),activation,()=>{},null);
             // After Verify the resume store counts as canonical history again. Only then does the
             // replay expect exactly one correlated promotion.
-            ReseriesSource(resumeRow.File.Path,"CANONICAL_RESUME_HISTORY_BOUND_TO_PROMOTIONS_NO_REMOVAL_GRANT");
+            RerecordSource(resumeRow.File.Path,"CANONICAL_RESUME_HISTORY_BOUND_TO_PROMOTIONS_NO_REMOVAL_GRANT");
             Ok(Replay().Single().Promotions.Length==1,"verified copied resume correlates with complete copied activation promotion and pause");
             // The pause marker bytes on disk are unchanged, and only the recorded hash is wrong.
             // Refusal shows that the row metadata must match the exact copied bytes.
@@ -185,5 +185,5 @@ static class CopiedControlReplayChecks {
     /// SHA-256 of the content as 64 lowercase hex characters, the same form the inventory rows
     /// record.
     /// </summary>
-    internal static string Hex(byte[] raw)=>Convert.ToHexStringLower(SHA256.HashData(raw));
+    internal static string Sha256Hex(byte[] raw)=>Convert.ToHexStringLower(SHA256.HashData(raw));
 }

@@ -94,11 +94,11 @@ internal static class CurrentRecoveredDataChecks
             Directory.Delete(files[0].Path);
             // This extra name sits beside the preserved files and must be removed before the next
             // check.
-            var acl = Path.Combine(session, "foreign");
-            File.WriteAllBytes(acl, []);
+            var foreign = Path.Combine(session, "foreign");
+            File.WriteAllBytes(foreign, []);
             pass(denies(() => NativeRecoveredDataFrame.NamespaceCore(session,
                 [.. plan.Preserved.Select(f => f.Path)], false)), "extra actual session file denied");
-            File.Delete(acl);
+            File.Delete(foreign);
             string keep = plan.Preserved[0].Path;
             File.Delete(keep);
             pass(denies(() => NativeRecoveredDataFrame.NamespaceCore(session,

@@ -43,10 +43,10 @@ internal static class CurrentRecoveredPackageChecks
                     Files = new[] { SymbolicFile(Path.Combine(ui, "UI.exe"), 3) },
                     Archives = new[] { SymbolicFile(Path.Combine(root, "current.zip"), 3) },
                     ArchiveDirectories = new[] { SymbolicDirectory(root) } };
-                // The snapshot of the preserved tree is taken with limits of 4096 and 2147483648
-                // (2 GiB). Later checks compare the tree against this snapshot.
+                // The snapshot of the preserved tree is taken at the namespace maximums (4096
+                // entries, 2 GiB). Later checks compare the tree against this snapshot.
                 VersionTreeSnapshot namespaceSnapshot = VersionTreeNamespace.Capture(other,
-                    4096, 2147483648L);
+                    VersionTreeNamespace.MaximumEntries, VersionTreeNamespace.MaximumTreeBytes);
                 InventoryOtherVersionTree tree = seed.OtherVersionTrees[0] with {
                     Root = other, Directories = new[] { SymbolicDirectory(other) },
                     Files = new[] { SymbolicFile(preserved, 3) },

@@ -230,12 +230,12 @@ internal static class DataPhaseChecks
             ).SelectedFiles == 0, "zero selection preserves all originals and records no removals");
             if (!OperatingSystem.IsWindows())
             {
-                bool fail = false;
+                bool refused = false;
                 // On non-Windows, null arguments are passed on purpose. The platform refusal must
                 // come before any argument or evidence access.
                 try { UninstallSingleDataRemoval.SealDataPhaseWindows(null, null, null, null, null); }
-                catch (PlatformNotSupportedException) { fail = true; }
-                Ok(fail, "native phase sealing refuses Linux before evidence access");
+                catch (PlatformNotSupportedException) { refused = true; }
+                Ok(refused, "native phase sealing refuses Linux before evidence access");
             }
             // Nothing above is expected to delete the synthetic originals. They must all still
             // read "data".

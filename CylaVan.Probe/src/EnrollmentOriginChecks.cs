@@ -69,9 +69,9 @@ static class EnrollmentOriginChecks
             "ralbevia.lab", ImmutableArray.Create("order.save"), Guid.NewGuid(), new string('a', 64), "P1"), key);
         // The certificate reuses the CSR's key, so its public key matches the request. The foreign
         // certificate further down is meant to fail exactly that match.
-        using var chain = new CertificateRequest("CN=RALBEVIA enrollment request", request,
+        using var certificate = new CertificateRequest("CN=RALBEVIA enrollment request", request,
             HashAlgorithmName.SHA256).CreateSelfSigned(now.AddMinutes(-1), now.AddHours(1));
-        var result = new EnrollmentOriginResult(scope, chain.ExportCertificatePem(), "device.test", policy);
+        var result = new EnrollmentOriginResult(scope, certificate.ExportCertificatePem(), "device.test", policy);
         var issued = requested with { Phase = "issued", Result = result };
         Check(EnrollmentOrigin.Encode(issued).Length > intentBytes.Length,
             "verified P1 and matching certificate checkpoint accepted");

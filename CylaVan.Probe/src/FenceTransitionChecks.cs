@@ -69,24 +69,24 @@ internal static class FenceTransitionChecks
                         .Order(InstallationProfileCatalogStore.Paths).ToArray() }).ToArray(),
             MissingOptional = []
         };
-        UninstallCombinedInventory observed2 = pre with { Identity = pre.Identity with { Controls = fenced } };
-        void local(UninstallCombinedInventory value,
+        UninstallCombinedInventory fencedInventory = pre with { Identity = pre.Identity with { Controls = fenced } };
+        void RequireNormalizedMatch(UninstallCombinedInventory value,
             InventoryFenceTransition[]? selected = null, byte[]? before = null)
         {
-            byte[] before2 = before ?? raw;
+            byte[] approvedBytes = before ?? raw;
             // Normalization folds the declared transitions back into the approved pre-fence
             // snapshot and the result must match it byte for byte, so any drift outside the fence
             // additions fails here.
             UninstallCombinedInventory normalized = UninstallFenceTransition.NormalizeWindowsObservation(
-                before2, value, selected ?? transitions);
+                approvedBytes, value, selected ?? transitions);
             InstallationUninstallCurrentInventory.RequireSnapshotMatch(
-                before2, normalized);
+                approvedBytes, normalized);
         }
 
         // Running twice on the same input checks that normalization is deterministic and leaves no
         // state between calls.
-        local(observed2);
-        local(observed2);
+        RequireNormalizedMatch(fencedInventory);
+        RequireNormalizedMatch(fencedInventory);
         check(true, "bound global and empty per-profile fence additions normalize deterministically without grants");
 
         // Each corruption round-trips the fenced inventory through JSON so one field can be
@@ -94,12 +94,12 @@ internal static class FenceTransitionChecks
         void corrupt(Action<JsonObject> mutate, string label)
         {
             JsonObject n = JsonNode.Parse(
-                UninstallFullCleanupDraft.InventoryBytes(observed2))!.AsObject();
+                UninstallFullCleanupDraft.InventoryBytes(fencedInventory))!.AsObject();
             mutate(n);
             UninstallCombinedInventory changed =
                 JsonSerializer.Deserialize<UninstallCombinedInventory>(
                     n.ToJsonString())!;
-            deny(() => local(changed), label);
+            deny(() => RequireNormalizedMatch(changed), label);
         }
         corrupt(n => n["OwnerSid"] = "other", "post-fence owner drift denied");
         corrupt(n => n["Data"]!["Profiles"]![0]!["Status"] = "changed",
@@ -144,16 +144,16 @@ internal static class FenceTransitionChecks
         corrupt(n => n["Identity"]!["Controls"]!["MissingOptional"]!.AsArray().Add(
             JsonSerializer.SerializeToNode(bindings[0])),
             "fence cannot remain missing optional after addition");
-        deny(() => local(observed2, []), "empty transition set denied");
-        deny(() => local(observed2, transitions.Skip(1).ToArray()), "omitted fence binding denied");
-        deny(() => local(observed2, transitions.Concat([transitions[0]]).ToArray()), "duplicate fence binding denied");
+        deny(() => RequireNormalizedMatch(fencedInventory, []), "empty transition set denied");
+        deny(() => RequireNormalizedMatch(fencedInventory, transitions.Skip(1).ToArray()), "omitted fence binding denied");
+        deny(() => RequireNormalizedMatch(fencedInventory, transitions.Concat([transitions[0]]).ToArray()), "duplicate fence binding denied");
         // Changing the required flag, the size maximum or the expected hash of a single binding
         // must each break the match with the observed file.
         foreach (InventoryFenceTransition bad in new[] { transitions[0] with {
             Binding = bindings[0] with { Required = true } }, transitions[0] with {
             Binding = bindings[0] with { Maximum = 4_096 } },
             transitions[0] with { Sha256 = new string('e',64) } })
-            deny(() => local(observed2,
+            deny(() => RequireNormalizedMatch(fencedInventory,
                 new[] { bad }.Concat(transitions.Skip(1)).ToArray()),
                 "altered expected binding or hash denied");
         // Only per-profile bindings carry one scope, so this picks a profile marker; giving it one
@@ -161,16 +161,16 @@ internal static class FenceTransitionChecks
         int idx = Array.FindIndex(transitions, t => t.Binding.Scopes.Length == 1);
         InventoryFenceTransition[] nonempty = transitions.ToArray();
         nonempty[idx] = nonempty[idx] with { Bytes = 1 };
-        deny(() => local(observed2, nonempty), "nonempty profile stop token denied");
+        deny(() => RequireNormalizedMatch(fencedInventory, nonempty), "nonempty profile stop token denied");
         // Passing the already fenced bytes as the prior approval must fail: normalization only
         // accepts a pre-fence snapshot, so an approval taken after the markers appeared cannot be
         // replayed.
-        deny(() => local(observed2, null, UninstallFullCleanupDraft.InventoryBytes(observed2)),
+        deny(() => RequireNormalizedMatch(fencedInventory, null, UninstallFullCleanupDraft.InventoryBytes(fencedInventory)),
             "already fenced approval cannot be treated as pre-fence approval");
         // A one-byte array over the 1,048,576-byte fence maximum (1,048,577 bytes) stands in for
         // an approved snapshot and must be refused, so the size bound is checked on the approval
         // bytes themselves.
-        deny(() => local(observed2, null, new byte[1_048_577]),
+        deny(() => RequireNormalizedMatch(fencedInventory, null, new byte[1_048_577]),
             "approved snapshot bound enforced");
         // Off Windows the inspection entry points must throw PlatformNotSupportedException before
         // touching their null arguments; any other outcome, including a null dereference, fails

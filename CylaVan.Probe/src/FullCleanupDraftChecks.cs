@@ -106,10 +106,7 @@ internal static class FullCleanupDraftChecks
             verifySignedApproval(i, item.CanonicalBytes);
             check(true, "v2 combined inventory and actual data match for profile " + i);
             byte[] changed = full.InventoryCanonicalBytes.ToArray();
-            // bad refers to the same array as changed, so flipping the last bit here mutates the
-            // bytes that the deny below passes in.
-            byte[] bad = changed;
-            bad[bad.Length - 1] ^= 1;
+            changed[^1] ^= 1;
             deny(() => manifest.RequireInventoryMatch(changed),
                 "any complete inventory byte mutation invalidates profile pin");
             deny(() => manifest.RequireInventoryMatch([]),

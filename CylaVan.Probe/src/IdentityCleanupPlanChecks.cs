@@ -286,17 +286,17 @@ internal static class IdentityCleanupPlanChecks
         {
             Origin = rotation.Origin with { Outcome = "completed" },
         }]), null, [canceled]), "completed rotation cannot replace issuer-confirmed cancellation");
-        var id = new InventoryProfileData(scope, Path.Combine(root, "source-not-provisioned"),
+        var profileData = new InventoryProfileData(scope, Path.Combine(root, "source-not-provisioned"),
             "SOURCE_STORAGE_NOT_PROVISIONED_AT_OBSERVATION", []);
         var dataObserved = new UninstallDataInventoryObservation("cylavan.uninstall-data-inventory-observation.v1", request.InstallationId,
-            request.UninstallId, [id], "DATA_SNAPSHOT_OBSERVED_CLEANUP_MANIFEST_AND_IDENTITY_NOT_AUTHORIZED",
+            request.UninstallId, [profileData], "DATA_SNAPSHOT_OBSERVED_CLEANUP_MANIFEST_AND_IDENTITY_NOT_AUTHORIZED",
             "NOT_GRANTED", "NOT_GRANTED",
             "NOT_GRANTED");
         // The manifest names the current source key id and thumbprint. The full envelope compares
         // these with the identity plan, as the bad-manifest loop below tests.
         var manifest = new UninstallCleanupManifestDocument("cylavan.uninstall-cleanup-manifest.v1", request.InstallationId,
             request.UninstallId, request.CatalogSha256, "S-1-5-21-101-102-103-1001", scope, request.PolicySha256,
-            new string('9', 64), "1.0.0", 11, "lab", "release.key", request.SourceKeyId, thumb, id,
+            new string('9', 64), "1.0.0", 11, "lab", "release.key", request.SourceKeyId, thumb, profileData,
             "REMOVE_ALL_LOCAL_PROFILE_DATA", "REVOKE_REMOTE_REMOVE_LOCAL_CERTIFICATE_AND_KEY",
             "REMOVE_MANAGED_INSTALLATION_AFTER_ALL_PROFILE_DATA_IDENTITIES_VERIFIED", null);
         var manifestBytes = UninstallCleanupManifest.Encode(manifest);

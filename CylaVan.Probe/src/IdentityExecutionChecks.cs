@@ -93,15 +93,15 @@ internal static class IdentityExecutionChecks {
                 // Null and zero arguments show the platform check runs before any argument is
                 // used.
                 if (!System.OperatingSystem.IsWindows()) {
-                    foreach (System.Action denied in new System.Action[] {
+                    foreach (System.Action nativeCall in new System.Action[] {
                         () => CylaVan.Installer.UninstallIdentityOperation.ApplyWindows(null, null, null, null, null, null, null),
                         () => CylaVan.Installer.UninstallIdentityOperation.ConfirmWindows(null, null, 0, null, () => { }),
                         () => new CylaVan.Installer.NativeIdentityRemovalConfirmation(null, plan.Steps[0], plan.IntentsSha256).RequireWindows(plan.Steps[0], plan.IntentsSha256),
                         () => CylaVan.Installer.NativeIdentitySnapshot.OpenWindows(true),
                     }) {
-                        bool denied_ = false;
-                        try { denied(); } catch (System.PlatformNotSupportedException) { denied_ = true; }
-                        Check(denied_, "native mutation and confirmation deny Linux before paths or interop");
+                        bool denied = false;
+                        try { nativeCall(); } catch (System.PlatformNotSupportedException) { denied = true; }
+                        Check(denied, "native mutation and confirmation deny Linux before paths or interop");
                     }
                 }
             } finally { System.IO.Directory.Delete(root, true); }

@@ -30,7 +30,7 @@ internal static class IdentityIntentChecks
         using var source = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         // The roster is signed with this second key, not the source key, so the source key and the
         // roster signature come from different keys.
-        using var extra = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var rosterIssuer = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var scope = new SourceScope(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
         var op = Guid.NewGuid();
         var name = "RALBEVIA-" + op.ToString("N");
@@ -49,15 +49,15 @@ internal static class IdentityIntentChecks
             0,
             "PERSISTED_PUBLIC_KEY_OBSERVED_NO_OWNERSHIP_GRANT", ownerAcl);
         var selectedCertificateIdentity = new NativeCertificateIdentity(thumb, spki, commonName, CngProvider.MicrosoftSoftwareKeyStorageProvider.Provider, name, 0, 0, 0);
-        var intentRequest = new SourceIdentityRosterRequest("cylavan.source-identity-roster-request.v1", Guid.NewGuid(), Guid.NewGuid(), new string('b', 64), scope, new string('c', 64), "source-key", thumb);
-        var rosterValue = new SourceIdentityRoster("cylavan.source-identity-roster.v1", intentRequest, false,
+        var rosterRequest = new SourceIdentityRosterRequest("cylavan.source-identity-roster-request.v1", Guid.NewGuid(), Guid.NewGuid(), new string('b', 64), scope, new string('c', 64), "source-key", thumb);
+        var rosterValue = new SourceIdentityRoster("cylavan.source-identity-roster.v1", rosterRequest, false,
             "source-key", [new("source-key", thumb, spki)], [], notBefore, notBefore.AddMinutes(20),
             "REMOTE_RECORDED_IDENTITIES_NO_LOCAL_REMOVAL_GRANT");
-        var signedRoster = SourceIdentityRosterProof.EncodeSigned(SourceIdentityRosterProof.Sign(rosterValue, extra));
+        var signedRoster = SourceIdentityRosterProof.EncodeSigned(SourceIdentityRosterProof.Sign(rosterValue, rosterIssuer));
         // The roster is verified with the same request and time it was signed for, and the
         // verified value replaces the unsigned one.
-        rosterValue = SourceIdentityRosterProof.Verify(signedRoster, Sha(signedRoster), extra, intentRequest, notBefore);
-        var rosterRequest = new UninstallIdentityInventoryRequest("cylavan.uninstall-identity-inventory-request.v1",
+        rosterValue = SourceIdentityRosterProof.Verify(signedRoster, Sha(signedRoster), rosterIssuer, rosterRequest, notBefore);
+        var inventoryRequest = new UninstallIdentityInventoryRequest("cylavan.uninstall-identity-inventory-request.v1",
             Path.Combine(root, "draft.json"), new string('d', 64), [new(scope, Path.Combine(root, "roster.json"), Sha(signedRoster))]);
         var origin = new EnrollmentOriginBundleObservation(Path.Combine(root, "profile.json"), scope, null,
             new[] { "intent", "csr", "issued", "completed" }.Select(phase => new EnrollmentOriginObservation(new(scope, op, phase, name,
@@ -74,15 +74,15 @@ internal static class IdentityIntentChecks
         var foreignKey = new NativeKeyIdentity(new NativeKeyDescriptor("foreign-rsa", "RSA", 0, 0), null, null, null, null, "OTHER_ALGORITHM_NOT_OPENED_NO_AUTHORITY", null);
         var foreignCertificate = new NativeCertificateIdentity(new string('2', 64), null, "foreign", null, null, 0, 0, 0);
         var observation = new UninstallIdentityInventoryObservation("cylavan.uninstall-identity-inventory-observation.v8",
-            intentRequest.InstallationId, intentRequest.UninstallId, intentRequest.CatalogSha256,
+            rosterRequest.InstallationId, rosterRequest.UninstallId, rosterRequest.CatalogSha256,
             IdentityInventoryReconciliation.Observe([selectedKey, foreignKey], [selectedCertificateIdentity, foreignCertificate], [rosterValue]), [], [origin],
-            new("cylavan.uninstall-control-inventory-observation.v1", intentRequest.InstallationId, intentRequest.UninstallId, intentRequest.CatalogSha256, [], [], [], [], [], [], "SYNTHETIC", "NOT_GRANTED"),
+            new("cylavan.uninstall-control-inventory-observation.v1", rosterRequest.InstallationId, rosterRequest.UninstallId, rosterRequest.CatalogSha256, [], [], [], [], [], [], "SYNTHETIC", "NOT_GRANTED"),
             new("cylavan.uninstall-package-inventory-observation.v2", [], [], [], "SYNTHETIC", "NOT_GRANTED"), "NOT_GRANTED", "NOT_GRANTED");
-        var membershipPlan = UninstallIdentityCleanupPlan.Create(observation, rosterRequest, [rosterValue], owner);
+        var membershipPlan = UninstallIdentityCleanupPlan.Create(observation, inventoryRequest, [rosterValue], owner);
         var dataCheckpoint = new UninstallDataInventoryObservation("cylavan.uninstall-data-inventory-observation.v1",
-            intentRequest.InstallationId, intentRequest.UninstallId, [], "SYNTHETIC", "NOT_GRANTED", "NOT_GRANTED", "NOT_GRANTED");
+            rosterRequest.InstallationId, rosterRequest.UninstallId, [], "SYNTHETIC", "NOT_GRANTED", "NOT_GRANTED", "NOT_GRANTED");
         var approved = new UninstallCombinedInventory("cylavan.uninstall-combined-inventory.v2", owner, observation, dataCheckpoint, membershipPlan);
-        var binding = new UninstallCleanupAttemptBinding("cylavan.uninstall-cleanup-attempt-binding.v1", intentRequest.InstallationId, intentRequest.UninstallId, intentRequest.CatalogSha256,
+        var binding = new UninstallCleanupAttemptBinding("cylavan.uninstall-cleanup-attempt-binding.v1", rosterRequest.InstallationId, rosterRequest.UninstallId, rosterRequest.CatalogSha256,
             new string('c', 64), new string('d', 64), new string('e', 64), owner, 1);
         var document = UninstallIdentityIntents.CreateCore(approved, binding, "synthetic checkpoint no native proof"u8.ToArray());
         try
@@ -93,18 +93,18 @@ internal static class IdentityIntentChecks
             // The membership plan hash is taken over its default JsonSerializer bytes, so the
             // check breaks if that serialization changes.
             Assert(document.DataPhaseSha256 == Sha("synthetic checkpoint no native proof"u8.ToArray()) && document.MembershipPlanSha256 == Sha(JsonSerializer.SerializeToUtf8Bytes(membershipPlan)), "intent document binds exact data checkpoint and signed-membership proposal");
-            var calls = 0; Action sync = () => calls++;
-            var document1 = UninstallIdentityIntents.WriteCore(output, document, sync);
+            var calls = 0;
+            var documentBytes = UninstallIdentityIntents.WriteCore(output, document, () => calls++);
             // Three sync callbacks per write are expected, and readback must match the returned
             // canonical bytes exactly.
-            Assert(calls == 3 && UninstallIdentityIntents.ReadCore(output, document).AsSpan().SequenceEqual(document1), "CreateNew flushed intentions have exact canonical readback");
+            Assert(calls == 3 && UninstallIdentityIntents.ReadCore(output, document).AsSpan().SequenceEqual(documentBytes), "CreateNew flushed intentions have exact canonical readback");
             Assert(document.RemovalAuthorization == "NOT_GRANTED" && document.UninstallCompletion == "NOT_CONFIRMED" && document.Keys.All(k => k.Status == "IDENTITY_INTENT_PENDING_NOT_REMOVED"), "intentions cannot become native removal confirmations");
             var retryRejected = false;
             // A second write to an existing path has to raise IOException and leave the first
             // file's bytes untouched.
             try { UninstallIdentityIntents.WriteCore(output, document, () => { }); }
             catch (IOException) { retryRejected = true; }
-            Assert(retryRejected && File.ReadAllBytes(output).AsSpan().SequenceEqual(document1), "retry cannot overwrite original identity intent plan");
+            Assert(retryRejected && File.ReadAllBytes(output).AsSpan().SequenceEqual(documentBytes), "retry cannot overwrite original identity intent plan");
             // These variants differ from the stored file in hash, operation or candidate lists, so
             // ReadCore must reject them when comparing against it.
             foreach (var forged in new[] {
@@ -136,18 +136,18 @@ internal static class IdentityIntentChecks
             // after so later checks start from valid content.
             File.AppendAllText(output, " ");
             Deny(() => UninstallIdentityIntents.ReadCore(output, document), "noncanonical identity intent bytes rejected");
-            File.WriteAllBytes(output, document1);
+            File.WriteAllBytes(output, documentBytes);
             // One byte over 1 MiB (1048577) exercises the size cap on read.
             File.WriteAllBytes(output, new byte[1048577]);
             Deny(() => UninstallIdentityIntents.ReadCore(output, document), "oversized identity intent bytes rejected");
-            File.WriteAllBytes(output, document1);
+            File.WriteAllBytes(output, documentBytes);
             var interrupted = Path.Combine(root, "interrupted.json"); int afterData = 0;
             var interruptedAttempt = false;
             // Throwing on the second sync simulates a lost response after the data was flushed.
             // The file must still read back as the complete original plan.
             try { UninstallIdentityIntents.WriteCore(interrupted, document, () => { if (++afterData == 2) throw new OperationCanceledException(); }); }
             catch (OperationCanceledException) { interruptedAttempt = true; }
-            Assert(interruptedAttempt && UninstallIdentityIntents.ReadCore(interrupted, document).AsSpan().SequenceEqual(document1), "lost response after identity plan flush leaves original pending intentions");
+            Assert(interruptedAttempt && UninstallIdentityIntents.ReadCore(interrupted, document).AsSpan().SequenceEqual(documentBytes), "lost response after identity plan flush leaves original pending intentions");
             Deny(() => UninstallIdentityIntents.CreateCore(approved, binding with { UninstallId = Guid.NewGuid() }, []), "foreign binding cannot derive actual candidate plan");
             // On other platforms both native entry points must throw PlatformNotSupportedException
             // before touching their null arguments. On Windows this step is skipped.

@@ -10,9 +10,9 @@ static class IdentityOperationChecks
 {
     internal static object Run()
     {
-        // x records a passing label or throws with it; any failed check aborts the whole probe, so
-        // Checks lists only passed labels in order.
-        var checks=new List<string>();void x(bool ok,string label){if(!ok)throw new Exception(label);checks.Add(label);}
+        // Check records a passing label or throws with it; any failed check aborts the whole
+        // probe, so Checks lists only passed labels in order.
+        var checks=new List<string>();void Check(bool ok,string label){if(!ok)throw new Exception(label);checks.Add(label);}
         void denies(Action run,string label){
             // Only InvalidDataException counts as a refusal; any other exception escapes, and a
             // call that returns normally fails the check.
@@ -32,11 +32,11 @@ static class IdentityOperationChecks
             try
             {
                 IdentityOperationPlan plan=UninstallIdentityOperation.PlanCore(intents);
-                x(plan.Steps.Length==2&&plan.Steps[0].Kind=="CERTIFICATE"&&plan.Steps[1].Kind=="CNG_KEY"&&
+                Check(plan.Steps.Length==2&&plan.Steps[0].Kind=="CERTIFICATE"&&plan.Steps[1].Kind=="CNG_KEY"&&
                   plan.Steps.Select(s=>s.Sequence).SequenceEqual([1,2]),"certificate precedes referenced private key in deterministic one-based order");
-                x(plan.IntentsSha256==Convert.ToHexStringLower(SHA256.HashData(UninstallIdentityIntents.EncodeCore(intents))),
+                Check(plan.IntentsSha256==Convert.ToHexStringLower(SHA256.HashData(UninstallIdentityIntents.EncodeCore(intents))),
                     "operation plan commits exact original intention bytes");
-                x(plan.Steps[0].OriginalTupleSha256==Convert.ToHexStringLower(SHA256.HashData(
+                Check(plan.Steps[0].OriginalTupleSha256==Convert.ToHexStringLower(SHA256.HashData(
                         JsonSerializer.SerializeToUtf8Bytes(intents.Certificates[0])))&&
                   plan.Steps[1].OriginalTupleSha256==Convert.ToHexStringLower(SHA256.HashData(
                         JsonSerializer.SerializeToUtf8Bytes(intents.Keys[0]))),
@@ -46,12 +46,12 @@ static class IdentityOperationChecks
                 IdentityOperationObservation prepared=UninstallIdentityOperation.InspectCore(root,intents,static()=>{});
                 // The callback counts liveness rechecks; at least five calls shows Prepare
                 // re-verified evidence repeatedly while writing and reading back the plan.
-                x(calls>=5&&prepared.PlannedSteps==2&&prepared.InterruptedStep is null&&prepared.Status=="PLAN_RECORDED_NOTHING_REMOVED",
+                Check(calls>=5&&prepared.PlannedSteps==2&&prepared.InterruptedStep is null&&prepared.Status=="PLAN_RECORDED_NOTHING_REMOVED",
                     "flushed CreateNew plan exact readback before execution");
                 // Snapshot used to prove a refused retry left the plan byte-identical.
                 byte[] originalPlan=File.ReadAllBytes(operationPath);
                 denies(()=>UninstallIdentityOperation.PrepareCore(root,intents,static()=>{}),"retry cannot overwrite operation plan");
-                x(File.ReadAllBytes(operationPath).AsSpan().SequenceEqual(originalPlan),"retry retains exact original operation bytes");
+                Check(File.ReadAllBytes(operationPath).AsSpan().SequenceEqual(originalPlan),"retry retains exact original operation bytes");
                 // Each variant alters one bound field of the intents; inspection against any of
                 // them must fail, not reinterpret the existing journal.
                 foreach(var changed in new[]{intents with{DataPhaseSha256=new string('f',64)},
@@ -60,10 +60,7 @@ static class IdentityOperationChecks
                     intents with{PreservedKeys=["another-foreign"]},
                     intents with{Keys=[intents.Keys[0] with{Key=intents.Keys[0].Key with{UniqueName="replacement-native-unique"}}]},
                     intents with{Certificates=[intents.Certificates[0] with{Certificate=intents.Certificates[0].Certificate with{SimpleName="replacement-context"}}]}}) {
-                    // Copy into a local so each lambda captures its own candidate rather than the
-                    // loop variable.
-                    IdentityRemovalIntents candidate=changed;
-                    denies(()=>UninstallIdentityOperation.InspectCore(root,candidate,static()=>{}),
+                    denies(()=>UninstallIdentityOperation.InspectCore(root,changed,static()=>{}),
                         "changed checkpoint binding candidate or preserved namespace denies recovery");
                 }
                 // Sequences are one-based and bounded by the plan: 0 and 3 fall outside a two-step
@@ -74,7 +71,7 @@ static class IdentityOperationChecks
                 UninstallIdentityOperation.ArmCore(root,intents,1,static()=>{});
                 byte[] armedBytes=File.ReadAllBytes(armed);
                 IdentityOperationObservation armedObservation=UninstallIdentityOperation.InspectCore(root,intents,static()=>{});
-                x(armedObservation.InterruptedStep==1&&armedObservation.Status=="ARMED_NOT_REMOVED_RECOVERY_REQUIRED"&&
+                Check(armedObservation.InterruptedStep==1&&armedObservation.Status=="ARMED_NOT_REMOVED_RECOVERY_REQUIRED"&&
                   armedObservation.RemovalAuthorization=="NOT_GRANTED"&&armedObservation.UninstallCompletion=="NOT_CONFIRMED",
                     "armed journal never claims removal or grants a native capability");
                 // A second arm of step 1 must fail rather than replace the recorded armed bytes.
@@ -96,17 +93,17 @@ static class IdentityOperationChecks
                 // With the armed file gone but the step directory present, inspection reports a
                 // distinct created-not-armed state.
                 File.Delete(armed);
-                x(UninstallIdentityOperation.InspectCore(root,intents,static()=>{}).Status==
+                Check(UninstallIdentityOperation.InspectCore(root,intents,static()=>{}).Status==
                   "STEP_CREATED_NOT_ARMED_RECOVERY_REQUIRED","crash after child creation distinguished from armed mutation");
                 Directory.Delete(child);
                 // OperationCanceledException from the liveness callback propagates unchanged
                 // instead of being converted to InvalidDataException.
                 bool expired=false;try{UninstallIdentityOperation.InspectCore(root,intents,static()=>throw new OperationCanceledException());}catch(OperationCanceledException){expired=true;}
-                x(expired,"expired live evidence prevents journal inspection");
-                int phase=0;
+                Check(expired,"expired live evidence prevents journal inspection");
+                int rechecks=0;
                 // The callback mutates the root only on its second call, so the change lands
                 // between the first and a later recheck.
-                denies(()=>UninstallIdentityOperation.InspectCore(root,intents,()=>{if(++phase==2)File.WriteAllText(Path.Combine(root,"unknown"),"changed");}),
+                denies(()=>UninstallIdentityOperation.InspectCore(root,intents,()=>{if(++rechecks==2)File.WriteAllText(Path.Combine(root,"unknown"),"changed");}),
                     "namespace change during fresh evidence recheck rejected");
                 File.Delete(Path.Combine(root,"unknown"));
                 // 1048577 bytes is one past 1 MiB; the plan is expected to be refused on size.
@@ -128,11 +125,11 @@ static class IdentityOperationChecks
                     File.Delete(operationPath);File.Move(target,operationPath);
                 }
                 string lost=Path.Combine(root,"lost");Directory.CreateDirectory(lost);
-                phase=0;bool lostResponse=false;
+                rechecks=0;bool lostResponse=false;
                 // Cancellation on the second recheck simulates a caller losing the response after
                 // the plan was already flushed.
-                try{UninstallIdentityOperation.PrepareCore(lost,intents,()=>{if(++phase==2)throw new OperationCanceledException();});}catch(OperationCanceledException){lostResponse=true;}
-                x(lostResponse&&UninstallIdentityOperation.InspectCore(lost,intents,static()=>{}).Status==
+                try{UninstallIdentityOperation.PrepareCore(lost,intents,()=>{if(++rechecks==2)throw new OperationCanceledException();});}catch(OperationCanceledException){lostResponse=true;}
+                Check(lostResponse&&UninstallIdentityOperation.InspectCore(lost,intents,static()=>{}).Status==
                     "PLAN_RECORDED_NOTHING_REMOVED","lost response after flush retains inspectable original plan");
                 Directory.Delete(lost,true);
                 // No keys or certificates; preserved entries are kept, so the plan has zero
@@ -140,7 +137,7 @@ static class IdentityOperationChecks
                 IdentityRemovalIntents empty=intents with{Keys=Array.Empty<IdentityKeyIntent>(),Certificates=Array.Empty<IdentityCertificateIntent>()};
                 string noSteps=Path.Combine(root,"empty");Directory.CreateDirectory(noSteps);
                 UninstallIdentityOperation.PrepareCore(noSteps,empty,static()=>{});
-                x(UninstallIdentityOperation.InspectCore(noSteps,empty,static()=>{}).PlannedSteps==0,
+                Check(UninstallIdentityOperation.InspectCore(noSteps,empty,static()=>{}).PlannedSteps==0,
                     "preserved-only identity inventory yields zero destructive steps");
                 Directory.CreateDirectory(Path.Combine(noSteps,"00000001"));
                 denies(()=>UninstallIdentityOperation.InspectCore(noSteps,empty,static()=>{}),"zero-step plan cannot admit an armed child");
@@ -150,7 +147,7 @@ static class IdentityOperationChecks
                     // Null arguments show the platform check runs before any argument or path is
                     // touched.
                     try{if(!inspect)UninstallIdentityOperation.InspectWindows(null,null,null,null,null,null,null);else UninstallIdentityOperation.PrepareWindows(null,null,null,null,null,null,null);}catch(PlatformNotSupportedException){unsupported=true;}
-                    x(unsupported,"Windows operation path denies Linux before evidence access");
+                    Check(unsupported,"Windows operation path denies Linux before evidence access");
                 }
             }
             finally{Directory.Delete(root,true);}

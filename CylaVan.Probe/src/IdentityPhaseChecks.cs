@@ -10,7 +10,7 @@ static class IdentityPhaseChecks
     internal static object Run()
     {
         var checks=new List<string>();
-        void x(bool ok,string label){if(!ok)throw new Exception(label);checks.Add(label);}
+        void Check(bool ok,string label){if(!ok)throw new Exception(label);checks.Add(label);}
         void denies(Action action,string label)
         {try{action();}catch(InvalidDataException){checks.Add(label);return;}
             throw new Exception(label);}
@@ -39,18 +39,18 @@ static class IdentityPhaseChecks
                 byte[] expected=UninstallIdentityPhase.ExpectedCore(root,intents,progress,()=>calls++);
                 IdentityPhaseRecord record=JsonSerializer.Deserialize<IdentityPhaseRecord>(expected)!;
                 // Seven or more rechecks confirms derivation revalidated live evidence throughout.
-                x(calls>=7&&record.RecordedOutcomes==1&&record.ReconciledAbsences==1,
+                Check(calls>=7&&record.RecordedOutcomes==1&&record.ReconciledAbsences==1,
                     "mixed complete prefix binds outcome separately from absence");
-                x(record.IntentsSha256==Convert.ToHexStringLower(SHA256.HashData(
+                Check(record.IntentsSha256==Convert.ToHexStringLower(SHA256.HashData(
                         UninstallIdentityIntents.EncodeCore(intents)))&&
                   record.DataPhaseSha256==intents.DataPhaseSha256&&
                   record.PlanSha256==progress.PlanSha256,
                     "original exact intentions data phase and plan pinned");
-                x(record.RemovalAuthorization=="NOT_GRANTED"&&record.UninstallCompletion=="NOT_CONFIRMED"&&
+                Check(record.RemovalAuthorization=="NOT_GRANTED"&&record.UninstallCompletion=="NOT_CONFIRMED"&&
                   record.CaptureAuthorization=="NOT_GRANTED",
                     "integrity checkpoint cannot grant native removal or whole completion");
                 // A second derivation with the same inputs must give identical bytes.
-                x(expected.AsSpan().SequenceEqual(UninstallIdentityPhase.ExpectedCore(root,intents,progress,static()=>{})),
+                Check(expected.AsSpan().SequenceEqual(UninstallIdentityPhase.ExpectedCore(root,intents,progress,static()=>{})),
                     "checkpoint deterministic exact canonical bytes");
                 // Each variant changes one observation field; sealing must recheck every field,
                 // not trust the caller's observation.
@@ -67,14 +67,14 @@ static class IdentityPhaseChecks
                 denies(()=>UninstallIdentityPhase.ExpectedCore(root,intents,progress,static()=>{}),"altered terminal raw evidence denied");
                 File.WriteAllBytes(absence,saved);
                 bool expired=false;try{UninstallIdentityPhase.ExpectedCore(root,intents,progress,static()=>throw new OperationCanceledException());}catch(OperationCanceledException){expired=true;}
-                x(expired,"lost live evidence prevents checkpoint derivation");
+                Check(expired,"lost live evidence prevents checkpoint derivation");
                 File.Delete(absence);
                 // Replacing step 1's absence with an outcome must change the checkpoint bytes, so
                 // the two terminal kinds are not interchangeable.
                 File.WriteAllBytes(Path.Combine(root,"00000001","outcome.json"),UninstallIdentityOperation.OutcomeBytes(intents,1));
                 IdentityOperationObservation recoveredKind=UninstallIdentityOperation.InspectCore(root,intents,static()=>{});
                 byte[] recoveredExpected=UninstallIdentityPhase.ExpectedCore(root,intents,recoveredKind,static()=>{});
-                x(!recoveredExpected.AsSpan().SequenceEqual(expected),
+                Check(!recoveredExpected.AsSpan().SequenceEqual(expected),
                     "changing absence into local outcome changes evidence commitment");
                 IdentityRemovalIntents empty=intents with{Keys=Array.Empty<IdentityKeyIntent>(),Certificates=Array.Empty<IdentityCertificateIntent>()};
                 string emptyRoot=Path.Combine(root,"empty");Directory.CreateDirectory(emptyRoot);
@@ -84,7 +84,7 @@ static class IdentityPhaseChecks
                     UninstallIdentityPhase.ExpectedCore(emptyRoot,empty,emptyObservation,static()=>{}))!;
                 // An empty selection still yields a checkpoint, with zero counts and no recorded
                 // outcomes.
-                x(emptyRecord.SelectedKeys==0&&emptyRecord.SelectedCertificates==0&&
+                Check(emptyRecord.SelectedKeys==0&&emptyRecord.SelectedCertificates==0&&
                   emptyRecord.RecordedOutcomes==0,
                     "zero selected identities checkpoint admits preserved-only plan without mutation");
             }
@@ -97,7 +97,7 @@ static class IdentityPhaseChecks
             try{if(!seal)UninstallIdentityPhase.SealWindows(null,null,null,null,null,null,null,null);
                 else UninstallIdentityPhase.SealRenewedWindows(null,null,null,null,null,null);}
             catch(PlatformNotSupportedException){unsupported=true;}
-            x(unsupported,"native checkpoint rejects non Windows before paths "+seal);
+            Check(unsupported,"native checkpoint rejects non Windows before paths "+seal);
         }
         return new{ProbeOutcome="IDENTITY_PHASE_COMPONENT_PASS",Checks=checks,
             NativeCommitmentVerifier="NOT_RUN",CryptographicBinding="SYNTHETIC_NO_NATIVE_PROOF",

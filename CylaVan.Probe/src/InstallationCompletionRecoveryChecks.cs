@@ -310,7 +310,7 @@ internal static class InstallationCompletionRecoveryChecks
             }
             // The prepared bytes are saved first. The file is then replaced by a final receipt and
             // by an empty file, and restored here so later steps see the real prepared witness.
-            var finalBytes = File.ReadAllBytes(outputs[0]);
+            var preparedBytes = File.ReadAllBytes(outputs[0]);
             File.WriteAllBytes(outputs[0], InstallationSetCompletion.Encode(
                 InstallationSetCompletion.Create(
                     resolution, "GLOBAL_ATTEMPT_CLEARED_CAPTURE_PAUSED")));
@@ -319,7 +319,7 @@ internal static class InstallationCompletionRecoveryChecks
             File.WriteAllBytes(outputs[0], []);
             Catches(() => CompletionRecoveryEvidence.Hold(
                 request, resolution), "empty prepared witness cannot admit recovered clear");
-            File.WriteAllBytes(outputs[0], finalBytes);
+            File.WriteAllBytes(outputs[0], preparedBytes);
             foreach (var entry in decisiveHandoff.Members)
             {
                 ProfileConfigurationStore.InspectRecovery(

@@ -15,8 +15,8 @@ internal static class InstallationProfileSetChecks
     {
         var checks = new List<string>();
         var root = Path.Combine(Path.GetTempPath(), "ralbevia-installation-catalog-fixture");
-        // Encode and Decode both take this owner SID, and line 72 depends on its value differing
-        // from the encoded one.
+        // Encode and Decode both take this owner SID. The wrong-configured-owner check decodes
+        // with owner + "1", so it depends on that value differing from the encoded one.
         var owner = "S-1-5-21-1-2-3-1001";
 
         // Every label in checks means its condition held. The first false condition aborts the run
@@ -126,8 +126,8 @@ internal static class InstallationProfileSetChecks
         var context = new UpdateContext(profileA.Scope.TenantId, profileA.Scope.ProjectId, profileA.Scope.CampaignId, profileA.Scope.SourceId,
             new string('a', 64), new string('b', 64), new Version(1, 0, 0), 1, "lab", "release", null);
         // The journal sits next to each profile file, so different profiles get different journal
-        // paths by default. Line 111 overrides this to force sharing. The same key serves both
-        // signing slots.
+        // paths by default. The shared-acceptance-journal check below overrides this to force
+        // sharing. The same key serves both signing slots.
         PendingProfileInstallation Input(RegisteredInstallationProfile profile) => new(profile.ProfilePath,
             Path.Combine(Path.GetDirectoryName(profile.ProfilePath)!, "acceptance.sqlite"), Guid.NewGuid(), new string('a', 64), new string('b', 64),
             [1], new byte[64], [1], key, key, context, null);

@@ -50,7 +50,7 @@ static class InstallationProfileSetWindowsChecks
             {
                 ["protocol"] = "cylavan.update.v1", ["update_id"] = offeredUpdateId.ToString("D"), ["action"] = "update", ["tenant_id"] = scope.TenantId.ToString("D"), ["project_id"] = scope.ProjectId.ToString("D"),
                 ["campaign_id"] = scope.CampaignId.ToString("D"), ["source_id"] = scope.SourceId.ToString("D"), ["policy_sha256"] = identity, ["from_package_sha256"] = current.CurrentPackageSha256,
-                ["package_sha256"] = Hex(installBytes), ["package_bytes"] = installBytes.Length, ["target_version"] = "2.0.0", ["sequence"] = 11L, ["ring"] = "lab", ["key_id"] = "fixture-release",
+                ["package_sha256"] = Sha256Hex(installBytes), ["package_bytes"] = installBytes.Length, ["target_version"] = "2.0.0", ["sequence"] = 11L, ["ring"] = "lab", ["key_id"] = "fixture-release",
                 ["issued_at"] = Timestamp(now.AddMinutes(-1)), ["expires_at"] = Timestamp(now.AddHours(1))
             });
             // The same key signs the offer and seeds the acceptance journal, so acceptance checks
@@ -59,24 +59,24 @@ static class InstallationProfileSetWindowsChecks
             var journal = Path.Combine(location, "acceptance.sqlite"); UpdateAcceptanceJournal.Initialize(journal, current, signer);
             // The stored result is the SHA-256 of the serialized acceptance, so the marker and the
             // set input bind the same digest.
-            string offeredResult = Hex(JsonSerializer.SerializeToUtf8Bytes(UpdateAcceptanceJournal.Accept(journal, unsigned, unsignedSignature, installBytes, signer, current, now)));
+            string offeredResult = Sha256Hex(JsonSerializer.SerializeToUtf8Bytes(UpdateAcceptanceJournal.Accept(journal, unsigned, unsignedSignature, installBytes, signer, current, now)));
             // Writes the pending-intent marker that the set lease requires, bound to the accepted
             // offer's id, the hash of the unsigned offer, the acceptance result, the policy
             // identity and the package hash.
-            File.WriteAllBytes(UpdateBarrier.PathFor(profile), PendingInstallationLease.EncodePendingIntent(offeredUpdateId, Hex(unsigned), offeredResult, identity, Hex(installBytes)));
+            File.WriteAllBytes(UpdateBarrier.PathFor(profile), PendingInstallationLease.EncodePendingIntent(offeredUpdateId, Sha256Hex(unsigned), offeredResult, identity, Sha256Hex(installBytes)));
             profiles.Add(profile);
-            entries.Add(new(scope, profilePath, profile.PolicyPath, Hex(profileBytes)));
-            inputs.Add(new(profilePath, journal, offeredUpdateId, Hex(unsigned), offeredResult, unsigned, unsignedSignature, installBytes, signer, issuer, current));
+            entries.Add(new(scope, profilePath, profile.PolicyPath, Sha256Hex(profileBytes)));
+            inputs.Add(new(profilePath, journal, offeredUpdateId, Sha256Hex(unsigned), offeredResult, unsigned, unsignedSignature, installBytes, signer, issuer, current));
         }
         InstallationProfileCatalogStore.InitializeNewWindows(new InstallationProfileCatalog("cylavan.installation-profiles.v1", Guid.NewGuid(), versions, owner, entries.ToArray()));
-        Operation(true, "explicit catalog initialization verifies two signed P1 profiles with actual private Windows DACLs");
+        Check(true, "explicit catalog initialization verifies two signed P1 profiles with actual private Windows DACLs");
         var catalogPath = InstallationProfileCatalogStore.PathFor(versions);
         byte[] before = File.ReadAllBytes(catalogPath);
         // The runtime reader is held only for the duration of this using, so the next acquisition
         // runs after it has been disposed.
         using (InstallationProfileAdmission.AcquireRuntimeWindows(versions, owner, entries[0].ProfilePath))
             Denied(() => { using var _ = InstallationSetLease.AcquireExistingWindows(versions, owner, inputs, now); }, "actual runtime catalog reader blocks installation set with Windows sharing32");
-        Operation(true, "runtime reader releases before next acquisition");
+        Check(true, "runtime reader releases before next acquisition");
         // A read handle sharing only Read conflicts with any writer, so the set must fail on the
         // second member after it has already taken the first.
         using (var heldLock = new FileStream(profiles[1].PolicyPath + ".use.lock", FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -84,11 +84,11 @@ static class InstallationProfileSetWindowsChecks
         // Opening with FileShare.None succeeds only if no handle to the first use lock is still
         // open, so this shows the failed set acquisition released it.
         using (var releaseProbe = new FileStream(profiles[0].PolicyPath + ".use.lock", FileMode.Open, FileAccess.ReadWrite, FileShare.None))
-            Operation(true, "failure on second member releases first member's actual Windows use lock");
+            Check(true, "failure on second member releases first member's actual Windows use lock");
         using (var group = InstallationSetLease.AcquireExistingWindows(versions, owner, inputs, now))
         {
             group.RequireCurrent();
-            Operation(group.ProfileCount == 2 && group.InstallAuthorization == "NOT_GRANTED", "all registered profiles hold independent fresh signed approval/policy/marker leases without install grant");
+            Check(group.ProfileCount == 2 && group.InstallAuthorization == "NOT_GRANTED", "all registered profiles hold independent fresh signed approval/policy/marker leases without install grant");
             var memberAttempts = new List<InstallationMemberAttemptPointer>();
             foreach (var entry in entries)
             {
@@ -98,16 +98,16 @@ static class InstallationProfileSetWindowsChecks
             }
             var setJournalPath = Path.Combine(versions, "set-attempt.sqlite");
             var setReceipt = InstallationSetAttemptJournal.BeginNewWindows(setJournalPath, group, Guid.NewGuid(), memberAttempts);
-            Operation(setReceipt.Status == "PREPARED_NOT_INSTALLED" && setReceipt.Members.Length == 2 && setReceipt.InstallAuthorization == "NOT_GRANTED",
+            Check(setReceipt.Status == "PREPARED_NOT_INSTALLED" && setReceipt.Members.Length == 2 && setReceipt.InstallAuthorization == "NOT_GRANTED",
                 "actual Windows set journal initialization binds both signed approved profiles without binary evidence or install grant");
-            Operation(InstallationSetAttemptJournal.RequireWindows(setJournalPath, setReceipt.BindingSha256, group).Status == "PREPARED_NOT_INSTALLED",
+            Check(InstallationSetAttemptJournal.RequireWindows(setJournalPath, setReceipt.BindingSha256, group).Status == "PREPARED_NOT_INSTALLED",
                 "native set journal readback revalidates catalog, all approvals and independent attempt journals");
             // The publisher call is expected to throw with installation_set_attempt_required; any
             // other outcome leaves the flag false and fails the check.
             bool legacyOverloadClosed = false;
             try { using (NativeVersionPublisher.PublishWindows(group, group.Member(entries[0].Scope), "missing", "pin", "missing", versions, owner, "pin")) { } }
             catch (InvalidDataException exception) when (exception.Message == "installation_set_attempt_required") { legacyOverloadClosed = true; }
-            Operation(legacyOverloadClosed, "group-only legacy publisher overload cannot bypass durable set journal");
+            Check(legacyOverloadClosed, "group-only legacy publisher overload cannot bypass durable set journal");
             Denied(() => { using var _ = InstallationProfileAdmission.AcquireRuntimeWindows(versions, owner, entries[0].ProfilePath); }, "held set blocks first runtime admission with Windows sharing32");
             Denied(() => { using var _ = InstallationProfileAdmission.AcquireRuntimeWindows(versions, owner, entries[1].ProfilePath); }, "held set blocks second runtime admission with Windows sharing32");
             foreach (var entry in entries)
@@ -122,13 +122,13 @@ static class InstallationProfileSetWindowsChecks
         bool postGroupRuntimeClosed = false;
         try { using var _ = InstallationProfileAdmission.AcquireRuntimeWindows(versions, owner, entries[1].ProfilePath); }
         catch (InvalidDataException exception) when (exception.Message == "installation_active_attempt") { postGroupRuntimeClosed = true; }
-        Operation(postGroupRuntimeClosed, "after group disposal durable active attempt still blocks runtime admission");
-        Operation(InstallationActiveAttemptStore.InspectWindows(versions, owner) is not null,
+        Check(postGroupRuntimeClosed, "after group disposal durable active attempt still blocks runtime admission");
+        Check(InstallationActiveAttemptStore.InspectWindows(versions, owner) is not null,
             "native read-only active attempt inspection survives released group lease without resume");
         // Compares against the bytes read before any lock test, proving that no denied attempt
         // changed the catalog.
-        Operation(File.ReadAllBytes(catalogPath).AsSpan().SequenceEqual(before), "all denied operations preserve exact catalog bytes");
-        Operation(profiles.All(p => File.Exists(UpdateBarrier.PathFor(p))), "both approved pending markers remain; no binary mutation or resume");
+        Check(File.ReadAllBytes(catalogPath).AsSpan().SequenceEqual(before), "all denied operations preserve exact catalog bytes");
+        Check(profiles.All(p => File.Exists(UpdateBarrier.PathFor(p))), "both approved pending markers remain; no binary mutation or resume");
         return new { Command = "NATIVE_REGISTERED_PROFILE_SET_LEASE_PASS", Checks = checks, Upgrade = "ACTUAL_WINDOWS_ONLY", ServiceInstall = "NOT_RUN", MsiService = "NOT_RUN", CleanRebootService = "NOT_RUN", TwoArtifactHardwarePair = "NOT_RUN", ReleasePublication = "NONE" };
         }
         finally
@@ -137,7 +137,7 @@ static class InstallationProfileSetWindowsChecks
             // with the private root.
             Directory.Delete(root, true);
         }
-        void Operation(bool ok, string label)
+        void Check(bool ok, string label)
         {
             // The first failed check throws with its label, so the returned list holds only checks
             // that passed.
@@ -182,8 +182,7 @@ static class InstallationProfileSetWindowsChecks
     static string Timestamp(DateTimeOffset value) => value.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'");
 
     /// <summary>
-    /// Despite the name, this returns the lowercase hex SHA-256 digest of the bytes, not the bytes
-    /// themselves, e.g. 64 characters for any input.
+    /// Lowercase hex SHA-256 digest of the bytes, 64 characters for any input.
     /// </summary>
-    static string Hex(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
+    static string Sha256Hex(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
 }

@@ -39,13 +39,13 @@ internal static class InstallationSetCompletionChecks
                     "actual valid two-profile handoff exceeds old pause helper4KiB limit");
                 Throws(() => PauseMarkerStore.RequireHeld(held, handoffBytes),
                     "previous helper reproduces native handoff byte-bound rejection");
-                BoundedFileReadback.RequireHeld(held, handoffBytes, 8 * 1024 * 1024);
+                BoundedFileReadback.RequireHeld(held, handoffBytes, InstallationSetupHandoff.MaximumReceipt);
                 Require(true,
                     "bounded metadata readback accepts exact held valid handoff above4KiB");
                 // Flipping the low bit of the last byte keeps the length the same, so only a
                 // content comparison can catch the change, not a size check.
                 var wrong = handoffBytes.ToArray(); wrong[^1] ^= 1;
-                Throws(() => BoundedFileReadback.RequireHeld(held, wrong, 8 * 1024 * 1024),
+                Throws(() => BoundedFileReadback.RequireHeld(held, wrong, InstallationSetupHandoff.MaximumReceipt),
                     "same-length handoff tampering denied");
                 Throws(() => BoundedFileReadback.RequireHeld(held, handoffBytes, 4096),
                     "explicit smaller metadata bound still denies oversized bytes");

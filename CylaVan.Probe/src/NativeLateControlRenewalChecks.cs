@@ -161,10 +161,10 @@ static class NativeLateControlRenewalChecks
             });
             // The originals are read into memory before they are deleted, so the finally block can
             // always put them back.
-            var held = f.Profile.PolicyPath;
-            var issuerHeld = f.Profile.IssuerPublicKeyPath;
-            var policyBytes = File.ReadAllBytes(held);
-            var issuerBytes = File.ReadAllBytes(issuerHeld);
+            var policyPath = f.Profile.PolicyPath;
+            var issuerPath = f.Profile.IssuerPublicKeyPath;
+            var policyBytes = File.ReadAllBytes(policyPath);
+            var issuerBytes = File.ReadAllBytes(issuerPath);
             // Isolate the supplied profile while retaining independently
             // pinned, copied trust documents. A genuine historical observation
             // can still verify after those original paths are unavailable,
@@ -173,14 +173,14 @@ static class NativeLateControlRenewalChecks
             {
                 // With the original policy and issuer key deleted, verification can only succeed
                 // through FetchHistorical, which returns the captured public key and policy.
-                File.Delete(held);
-                File.Delete(issuerHeld);
+                File.Delete(policyPath);
+                File.Delete(issuerPath);
                 var observed = FetchDocument(historical);
                 var renewed = UninstallLateControlRenewal.VerifyCore(raw, Sha(raw), signature, f.Release,
                     f.Profile, f.Configuration, anchors, Sha(f.Original.Approval), Sha(f.Original.Revocation), Sha(f.Original.Roster),
                     f.Original, fresh, at, FetchHistorical);
                 Check(observed.RemovalAuthorization == "NOT_GRANTED" && renewed.NativeGraphAdmission == "NOT_ADMITTED" &&
-                    !File.Exists(held) && !File.Exists(issuerHeld),
+                    !File.Exists(policyPath) && !File.Exists(issuerPath),
                     "actual historical and fresh P256 closures verify from copied trust while original issuer and policy files are absent");
                 // A 64-byte zero signature has the size of a P-256 fixed-field signature, so the
                 // refusal comes from verification and not from a length check.
@@ -199,8 +199,8 @@ static class NativeLateControlRenewalChecks
             {
                 // Restoring here keeps the fixture intact for the namespace checks below, even if
                 // one of the checks above failed.
-                File.WriteAllBytes(held, policyBytes);
-                File.WriteAllBytes(issuerHeld, issuerBytes);
+                File.WriteAllBytes(policyPath, policyBytes);
+                File.WriteAllBytes(issuerPath, issuerBytes);
             }
             var directory = Path.Combine(Path.GetDirectoryName(f.Profile.PolicyPath)!, "late-private");
             Directory.CreateDirectory(directory);

@@ -45,14 +45,14 @@ internal static class NativeLateControlResumeExpiryWindowsChecks
         var local = NativeLateControlCrashWindowsChecks.BoundaryCore(original);
         // The completed prefix is one past the prior outcomes. For example, with PriorOutcomes 2
         // and selected 7, the prefix is 3 and 4 steps remain.
-        var priorOffline = local.PriorOutcomes + 1;
+        var completedPrefix = local.PriorOutcomes + 1;
         // Requires at least one step after the completed prefix, so the expiry lands between steps
         // rather than after the last one. The plan is also capped at 4096 steps.
-        Require(selected > priorOffline && selected <= 4096, "fixture_mid_expiry_requires_remaining_original_plan");
+        Require(selected > completedPrefix && selected <= 4096, "fixture_mid_expiry_requires_remaining_original_plan");
         return new MidResumeExpiryShape(
-            priorOffline,
+            completedPrefix,
             local.Reconciled,
-            selected - priorOffline);
+            selected - completedPrefix);
     }
 
     internal static void ReceiptCore(

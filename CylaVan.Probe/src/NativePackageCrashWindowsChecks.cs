@@ -605,7 +605,7 @@ internal static class NativePackageCrashWindowsChecks
         using var controlOperationKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var operationPublicKey = controlOperationKey.ExportSubjectPublicKeyInfo();
         var expectedPublicKeyHash = UninstallPackagePhase.Hash(operationPublicKey);
-        var operationPin = controlRecoveryPath + ".control-pin-store";
+        var pinStoreDirectory = controlRecoveryPath + ".control-pin-store";
         var operationPath = controlRecoveryPath + ".control-operation";
         var signedPreparation = UninstallControlOperation.PrepareSignedWindows(
             controlRecoveryPath,
@@ -613,7 +613,7 @@ internal static class NativePackageCrashWindowsChecks
             input.Pin,
             controlRecovery.TrustCapture.ManifestSha256,
             operationPath,
-            operationPin,
+            pinStoreDirectory,
             controlOperationKey,
             expectedPublicKeyHash);
         var preparation = signedPreparation.Preparation;
@@ -623,7 +623,7 @@ internal static class NativePackageCrashWindowsChecks
             input.Pin,
             controlRecovery.TrustCapture.ManifestSha256,
             operationPath,
-            operationPin,
+            pinStoreDirectory,
             operationPublicKey,
             expectedPublicKeyHash);
         // Before removal, the armed graph is checked with a count of delete holders plus preserved
@@ -634,7 +634,7 @@ internal static class NativePackageCrashWindowsChecks
             input.Pin,
             controlRecovery.TrustCapture.ManifestSha256,
             operationPath,
-            operationPin,
+            pinStoreDirectory,
             operationPublicKey,
             expectedPublicKeyHash,
             handoff.ActualDeleteHolders + handoff.PreservedDeferredControls);
@@ -644,7 +644,7 @@ internal static class NativePackageCrashWindowsChecks
             input.Pin,
             controlRecovery.TrustCapture.ManifestSha256,
             operationPath,
-            operationPin,
+            pinStoreDirectory,
             operationPublicKey,
             expectedPublicKeyHash);
         // Before any removal, the signed journal has no outcomes, no interrupted step and exactly
@@ -666,7 +666,7 @@ internal static class NativePackageCrashWindowsChecks
             input.Pin,
             controlRecovery.TrustCapture.ManifestSha256,
             operationPath,
-            operationPin,
+            pinStoreDirectory,
             operationPublicKey,
             expectedPublicKeyHash);
         var preparationReopened = UninstallControlOperation.InspectPreparedWindows(
@@ -699,7 +699,7 @@ internal static class NativePackageCrashWindowsChecks
             input.Pin,
             controlRecovery.TrustCapture.ManifestSha256,
             operationPath,
-            operationPin,
+            pinStoreDirectory,
             operationPublicKey,
             expectedPublicKeyHash);
         // Exactly the candidate copies are removed. Even after removal, no removal, completion or
@@ -716,7 +716,7 @@ internal static class NativePackageCrashWindowsChecks
             input.Pin,
             controlRecovery.TrustCapture.ManifestSha256,
             operationPath,
-            operationPin,
+            pinStoreDirectory,
             operationPublicKey,
             expectedPublicKeyHash);
         // Each removed control adds two held records and one step directory on top of the 2 base
@@ -735,7 +735,7 @@ internal static class NativePackageCrashWindowsChecks
             input.Pin,
             controlRecovery.TrustCapture.ManifestSha256,
             operationPath,
-            operationPin,
+            pinStoreDirectory,
             operationPublicKey,
             expectedPublicKeyHash);
         // The residual view must count one absence per removed control. Only the deferred controls
@@ -754,7 +754,7 @@ internal static class NativePackageCrashWindowsChecks
             input.Pin,
             controlRecovery.TrustCapture.ManifestSha256,
             operationPath,
-            operationPin,
+            pinStoreDirectory,
             operationPublicKey,
             expectedPublicKeyHash);
         // Once the removal is complete, the handoff must report zero delete holders. It must not

@@ -69,7 +69,7 @@ internal static class NativeRenewalChecks
         // Sixty-four members is the largest roster accepted, and its encoding has to fit within 1
         // MiB (1048576 bytes), the same limit the decoder enforces.
         var extended = valid with { Members = Enumerable.Range(0, 64).Select(i => Member(Scope(), i)).ToArray() };
-        Require(InstallationUninstallRenewal.EncodeCore(extended).Length <= 1048576, "bounded 64 member manifest supported");
+        Require(InstallationUninstallRenewal.EncodeCore(extended).Length <= InstallationUninstallRenewal.Maximum, "bounded 64 member manifest supported");
         var versionRoot = Under("versions");
         var currentPolicyPath = Under("protected/policy.json");
         var context = new InstalledCollectorContext(
@@ -108,7 +108,7 @@ internal static class NativeRenewalChecks
         ExpectReject(() => InstallationUninstallRenewal.DecodeCore(unknown, Hash(unknown), valid.RequestSha256), "unknown destructive manifest field rejected");
         // This buffer is exactly one byte over the limit, and its zero content would not parse, so
         // the rejection has to come from the size check.
-        var oversized = new byte[1048577];
+        var oversized = new byte[InstallationUninstallRenewal.Maximum + 1];
         ExpectReject(() => InstallationUninstallRenewal.DecodeCore(oversized, Hash(oversized), valid.RequestSha256), "oversized manifest rejected before parsing");
         ExpectReject(() => InstallationUninstallRenewal.DecodeCore(Array.Empty<byte>(), new string('0', 64), valid.RequestSha256), "empty manifest rejected");
         // With no public constructor, a lease can only come from the native opener and cannot be

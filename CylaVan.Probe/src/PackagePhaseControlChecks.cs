@@ -27,16 +27,16 @@ internal static class PackagePhaseControlChecks{
     // Each altered observation must be refused. c.Count in the label tells apart failures that
     // share the same text.
     foreach(var bad in new[]{progress with{Protocol="foreign"},progress with{InterruptedStep=1},progress with{RecordedOutcomes=0},progress with{ReconciledAbsences=-1},progress with{PlannedFiles=1},progress with{PlanSha256=new('f',64)},progress with{Status="COMPLETE"},progress with{UninstallCompletion="CONFIRMED"}})CheckRejected(()=>UninstallPackagePhase.RequireCompleteCore(raw,packages,bad),"invalid terminal observation refused "+c.Count);
-    var dir2=UninstallPackageOperation.StepDirectory(root,1);var absence=File.ReadAllBytes(Path.Combine(dir2,"absence.json"));
+    var firstStepDir=UninstallPackageOperation.StepDirectory(root,1);var absence=File.ReadAllBytes(Path.Combine(firstStepDir,"absence.json"));
     // A single appended newline must be enough for rejection, since the checkpoint binds the exact
     // evidence bytes.
-    File.AppendAllText(Path.Combine(dir2,"absence.json"),"\n");CheckRejected(()=>UninstallPackagePhase.ExpectedCore(root,raw,packages,progress,()=>{}),"changed terminal evidence rejected");
+    File.AppendAllText(Path.Combine(firstStepDir,"absence.json"),"\n");CheckRejected(()=>UninstallPackagePhase.ExpectedCore(root,raw,packages,progress,()=>{}),"changed terminal evidence rejected");
     // The original bytes go back first, then step 1's absence is swapped for an outcome. Both
     // forms are accepted, but they must give different commitments.
-    File.WriteAllBytes(Path.Combine(dir2,"absence.json"),absence);File.Delete(Path.Combine(dir2,"absence.json"));File.WriteAllBytes(Path.Combine(dir2,"outcome.json"),UninstallPackageOperation.OutcomeBytes(raw,packages,1));var replacement=UninstallPackagePhase.ExpectedCore(root,raw,packages,Observe(),()=>{});Check(!replacement.AsSpan().SequenceEqual(expected),"replacing absence with local outcome changes exact phase commitment");
+    File.WriteAllBytes(Path.Combine(firstStepDir,"absence.json"),absence);File.Delete(Path.Combine(firstStepDir,"absence.json"));File.WriteAllBytes(Path.Combine(firstStepDir,"outcome.json"),UninstallPackageOperation.OutcomeBytes(raw,packages,1));var replacement=UninstallPackagePhase.ExpectedCore(root,raw,packages,Observe(),()=>{});Check(!replacement.AsSpan().SequenceEqual(expected),"replacing absence with local outcome changes exact phase commitment");
     // This restores the original absence so the later control checks run against the same evidence
     // that produced the expected checkpoint.
-    File.Delete(Path.Combine(dir2,"outcome.json"));File.WriteAllBytes(Path.Combine(dir2,"absence.json"),absence);
+    File.Delete(Path.Combine(firstStepDir,"outcome.json"));File.WriteAllBytes(Path.Combine(firstStepDir,"absence.json"),absence);
     // Every row lives directly under controlRoot and takes its index in the name, so paths are
     // unique and grouping yields one namespace.
     var rows=new List<InventoryControlFile>();var controlRoot=Path.Combine(root,"symbolic-controls");Func<string,string,SourceScope[],InventoryControlFile> row=(role,semantic,members)=>new InventoryControlFile(new InventoryDataFile(Path.Combine(controlRoot,role+"-"+rows.Count),0,new('a',64),"SYNTHETIC_VOLUME_NO_NATIVE_PROOF","SYNTHETIC_ID_"+rows.Count),role,members,semantic,"NOT_GRANTED");

@@ -177,14 +177,14 @@ internal static class PendingInstallationChecks
             var missing = Path.Combine(root, "released.sqlite");
             Expect(() => InstallationAttemptJournal.BeginNew(missing, released), "update_install_session_released", "released preparation cannot create attempt");
             Assert(!File.Exists(missing), "released preparation refusal creates no reservation file");
-            foreach (var acl in new[] { "before", "after" })
+            foreach (var checkpoint in new[] { "before", "after" })
             {
-                var fixture = Path.Combine(root, "crash-" + acl);
+                var fixture = Path.Combine(root, "crash-" + checkpoint);
                 ProcessStartInfo start = new(Environment.ProcessPath!) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
                 // When the host is the dotnet launcher rather than an apphost, the assembly path
                 // has to be passed first so the child runs this probe and not dotnet itself.
                 if (Path.GetFileNameWithoutExtension(Environment.ProcessPath!) == "dotnet") start.ArgumentList.Add(Assembly.GetExecutingAssembly().Location);
-                start.ArgumentList.Add("--attempt-crash"); start.ArgumentList.Add(fixture); start.ArgumentList.Add(acl);
+                start.ArgumentList.Add("--attempt-crash"); start.ArgumentList.Add(fixture); start.ArgumentList.Add(checkpoint);
                 using (var process = Process.Start(start)!)
                 {
                     // The 20 second wait bounds a hung child; the finally kills the whole process
@@ -195,13 +195,13 @@ internal static class PendingInstallationChecks
                     // Any output on either stream means the child got past the checkpoint or
                     // failed some other way, so both streams must be empty and the exit code must
                     // match the checkpoint that was asked for.
-                    Assert(process.ExitCode == (acl == "before" ? 71 : 72) && process.StandardError.ReadToEnd().Length == 0 && process.StandardOutput.ReadToEnd().Length == 0, "actual separate process terminated " + acl + " attempt COMMIT at expected checkpoint");
+                    Assert(process.ExitCode == (checkpoint == "before" ? 71 : 72) && process.StandardError.ReadToEnd().Length == 0 && process.StandardOutput.ReadToEnd().Length == 0, "actual separate process terminated " + checkpoint + " attempt COMMIT at expected checkpoint");
                     using var document = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(fixture, "recovery.json")));
                     var pin = document.RootElement.GetProperty("pin").GetString()!;
                     var fixtureScope = JsonSerializer.Deserialize<SourceScope>(document.RootElement.GetProperty("scope"))!;
                     var fixtureAttempt = Path.Combine(fixture, "attempt.sqlite");
                     var before = Hex(File.ReadAllBytes(fixtureAttempt));
-                    if (acl == "after")
+                    if (checkpoint == "after")
                     {
                         // Exit 72 happens after COMMIT but before the caller sees the result, so
                         // the attempt row is durable and reopening with the saved pin must report
@@ -218,8 +218,8 @@ internal static class PendingInstallationChecks
                         try { InstallationAttemptJournal.InspectRecovery(fixtureAttempt, pin, fixtureScope); } catch (InvalidDataException) { missingAfterBefore = true; } catch (SqliteException) { missingAfterBefore = true; }
                         Assert(missingAfterBefore, "process exit before real COMMIT cannot become committed or installed state");
                     }
-                    Assert(Hex(File.ReadAllBytes(fixtureAttempt)) == before, "read-only crash inspection preserves " + acl + " attempt database bytes");
-                    Assert(File.Exists(Path.Combine(fixture, "policy.json.update-pending")), "crash " + acl + " COMMIT preserves collection pause marker");
+                    Assert(Hex(File.ReadAllBytes(fixtureAttempt)) == before, "read-only crash inspection preserves " + checkpoint + " attempt database bytes");
+                    Assert(File.Exists(Path.Combine(fixture, "policy.json.update-pending")), "crash " + checkpoint + " COMMIT preserves collection pause marker");
                 }
             }
             var changedAttempt = Path.Combine(root, "changed-active.sqlite");
@@ -253,10 +253,10 @@ internal static class PendingInstallationChecks
             var shortNow = DateTimeOffset.UtcNow;
             // The expiry here is about two seconds ahead, so a lease acquired now is valid and
             // must become expired while it is still held.
-            var shortIssued = shortNow.AddSeconds(2);
+            var shortExpires = shortNow.AddSeconds(2);
             raw = JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object?>
             {
-                ["protocol"] = "cylavan.update.v1", ["update_id"] = id.ToString("D"), ["action"] = "update", ["tenant_id"] = scope.TenantId.ToString("D"), ["project_id"] = scope.ProjectId.ToString("D"), ["campaign_id"] = scope.CampaignId.ToString("D"), ["source_id"] = scope.SourceId.ToString("D"), ["policy_sha256"] = pSha, ["from_package_sha256"] = ctx.CurrentPackageSha256, ["package_sha256"] = Hex(payload), ["package_bytes"] = payload.Length, ["target_version"] = "1.1.0", ["sequence"] = 11, ["ring"] = "lab", ["key_id"] = ctx.TrustedKeyId, ["issued_at"] = Ts(shortNow.AddMinutes(-1)), ["expires_at"] = Ts(shortIssued)
+                ["protocol"] = "cylavan.update.v1", ["update_id"] = id.ToString("D"), ["action"] = "update", ["tenant_id"] = scope.TenantId.ToString("D"), ["project_id"] = scope.ProjectId.ToString("D"), ["campaign_id"] = scope.CampaignId.ToString("D"), ["source_id"] = scope.SourceId.ToString("D"), ["policy_sha256"] = pSha, ["from_package_sha256"] = ctx.CurrentPackageSha256, ["package_sha256"] = Hex(payload), ["package_bytes"] = payload.Length, ["target_version"] = "1.1.0", ["sequence"] = 11, ["ring"] = "lab", ["key_id"] = ctx.TrustedKeyId, ["issued_at"] = Ts(shortNow.AddMinutes(-1)), ["expires_at"] = Ts(shortExpires)
             });
             sig = release.SignData(raw, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
             var shortJournal = Path.Combine(root, "short.sqlite");
@@ -268,7 +268,7 @@ internal static class PendingInstallationChecks
             File.WriteAllBytes(marker, shortIntent);
             using (var lease = PendingInstallationLease.AcquireExisting(profile, shortJournal, id, shortManifest, shortReceipt, raw, sig, payload, release, issuer, ctx, DateTimeOffset.UtcNow))
             {
-                while (DateTimeOffset.UtcNow <= shortIssued.AddMilliseconds(100)) Thread.Sleep(20);
+                while (DateTimeOffset.UtcNow <= shortExpires.AddMilliseconds(100)) Thread.Sleep(20);
                 Expect(lease.RequireCurrent, "update_expiry", "actual elapsed approval expiry rejects an already-held composed session");
                 // After expiry the cached approval is cleared, but disposing the lease must leave
                 // the marker bytes as they were, so collection stays paused.

@@ -270,12 +270,12 @@ internal static class PublisherRecoveryChecks
         // touching their arguments, which is why null arguments are passed.
         if (!OperatingSystem.IsWindows())
         {
-            foreach (bool open in new[] { false, true })
+            foreach (bool ensure in new[] { false, true })
             {
                 bool refused = false;
                 try
                 {
-                    using var _ = open
+                    using var _ = ensure
                         ? NativePackagePublisherRecovery.EnsureWindows(
                             null!, null!, null!, null!, null!, null!)
                         : NativePackagePublisherRecovery.OpenWindows(
@@ -286,7 +286,7 @@ internal static class PublisherRecoveryChecks
                     refused = true;
                 }
                 Require(refused, "actual recovery factory rejects Linux " +
-                    "before context and paths " + open);
+                    "before context and paths " + ensure);
             }
         }
         // With no public constructors the type cannot be created directly, only through its own

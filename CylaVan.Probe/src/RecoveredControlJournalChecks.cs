@@ -37,7 +37,7 @@ internal static class RecoveredControlJournalChecks
             catch(InvalidDataException){checks.Add(label);return;}
             throw new Exception(label);
         }
-        void Check(byte[] intents,UninstallControlInventoryObservation containedAuth)
+        void Check(byte[] intents,UninstallControlInventoryObservation controls)
         {
             var plan=UninstallControlOperation.PlanCore(intents);
             // At least two steps are needed because the prefix cases below reference step 2.

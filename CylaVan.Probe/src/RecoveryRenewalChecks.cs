@@ -94,12 +94,12 @@ internal static class RecoveryRenewalChecks
             var rosterRequest = new SourceIdentityRosterRequest("cylavan.source-identity-roster-request.v1",
                 binding.UninstallId, binding.InstallationId, binding.CatalogSha256, scope, policySha,
                 profile.SourceKeyId, profile.ClientCertificateSha256);
-            var oldOriginalRoster = new SourceIdentityRoster("cylavan.source-identity-roster.v1", rosterRequest,
+            var oldRoster = new SourceIdentityRoster("cylavan.source-identity-roster.v1", rosterRequest,
                 false, profile.SourceKeyId, [new SourceCertificateIdentity(profile.SourceKeyId, profile.ClientCertificateSha256, new string('5', 64))],
                 [], originalTime, originalTime.AddMinutes(20), "REMOTE_RECORDED_IDENTITIES_NO_LOCAL_REMOVAL_GRANT");
             // The renewed roster differs from the original only by SourceRevoked becoming true and
             // by its time window.
-            var originalRoster = oldOriginalRoster with { SourceRevoked = true, IssuedAt = freshTime, ExpiresAt = now.AddMinutes(20) };
+            var renewedRoster = oldRoster with { SourceRevoked = true, IssuedAt = freshTime, ExpiresAt = now.AddMinutes(20) };
             var oldApprovalDocument = new UninstallApprovalDocument("cylavan.uninstall-approval.v1",
                 Guid.NewGuid(), binding.InstallationId, binding.CatalogSha256, binding.UninstallId, scope,
                 policySha, artifactSha, "1.0.0", 11, "lab", "release.key", profile.SourceKeyId,
@@ -107,12 +107,12 @@ internal static class RecoveryRenewalChecks
                 "REMOVE_ALL_LOCAL_PROFILE_DATA", "REVOKE_REMOTE_REMOVE_LOCAL_CERTIFICATE_AND_KEY",
                 originalTime, originalTime.AddMinutes(20));
             var revocationRaw = Rev(oldRevocationReceipt);
-            var rosterRaw = Roster(oldOriginalRoster);
+            var rosterRaw = Roster(oldRoster);
             // The original approval is re-pinned to the hash of the actual encoded revocation
             // bytes. Without this, the original evidence would fail its own pin.
             var oldApprovalDocument_Pinned = oldApprovalDocument with { RevocationReceiptSha256 = Sha256(revocationRaw) };
             var revocationRawFresh = Rev(revocationReceipt);
-            var rosterRawFresh = Roster(originalRoster);
+            var rosterRawFresh = Roster(renewedRoster);
             // The renewed approval needs a new ApprovalId and a fresh window, and it pins the
             // fresh revocation bytes. Reusing the old id is rejected further down.
             var approvalDocument = oldApprovalDocument_Pinned with { ApprovalId = Guid.NewGuid(),
@@ -236,9 +236,9 @@ internal static class RecoveryRenewalChecks
             }
             SourceIdentityRoster[] badRosters =
             [
-                originalRoster with { SourceRevoked = false },
-                originalRoster with { Certificates = [originalRoster.Certificates[0] with { SpkiSha256 = new string('9', 64) }] },
-                originalRoster with { Rotations = [new SourceRotationIdentity(Guid.NewGuid(), profile.SourceKeyId, null,
+                renewedRoster with { SourceRevoked = false },
+                renewedRoster with { Certificates = [renewedRoster.Certificates[0] with { SpkiSha256 = new string('9', 64) }] },
+                renewedRoster with { Rotations = [new SourceRotationIdentity(Guid.NewGuid(), profile.SourceKeyId, null,
                     new string('9', 64), null, "cancelled_without_certificate")] }
             ];
             foreach (var badRoster in badRosters)
@@ -250,7 +250,7 @@ internal static class RecoveryRenewalChecks
             }
             // The roster is signed by a key other than the one stored at
             // profile.IssuerPublicKeyPath.
-            var badIssuer = renewed with { Roster = Roster(originalRoster, other) };
+            var badIssuer = renewed with { Roster = Roster(renewedRoster, other) };
             Reject(() => Observe(doc with { RenewedRosterSha256 = Sha256(badIssuer.Roster) }, fresh: badIssuer), "issuer must match actual profile public trust");
             // Now plus twenty-one minutes goes past the fresh evidence expiry of now plus twenty.
             Reject(() => Observe(doc with { ExpiresAt = now.AddMinutes(21) }), "bundle cannot outlive any fresh evidence");

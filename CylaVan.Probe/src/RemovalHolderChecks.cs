@@ -18,7 +18,7 @@ internal static class RemovalHolderChecks
                 // Both the shared and the exclusive admission modes must throw
                 // PlatformNotSupportedException. The byte comparison proves the file was not
                 // truncated or rewritten.
-                foreach (var expectedShape in new[] { false, true })
+                foreach (var exclusive in new[] { false, true })
                 {
                     var rejected = false;
                     try
@@ -26,7 +26,7 @@ internal static class RemovalHolderChecks
                         // If the open succeeds, disposing the handle happens before the rejected
                         // flag is tested, and the test then fails.
                         using var file = NativeRemovalInventoryFile.OpenWindows(
-                            path, 1024, "S-1-5-21-101-102-103-1001", expectedShape);
+                            path, 1024, "S-1-5-21-101-102-103-1001", exclusive);
                     }
                     catch (PlatformNotSupportedException)
                     {

@@ -44,8 +44,8 @@ internal static class ResidualDataChecks
         Expect(partition.Absent.Length == 1, "last ARMED original may still be present");
         partition = NativeResidualDataInventory.ReconcileCore(plan, interrupted, files[2..]);
         Expect(partition.Absent.Length == 2, "last ARMED original may be absent without manufactured outcome");
-        var empty = Make(3);
-        partition = NativeResidualDataInventory.ReconcileCore(plan, empty, [files[3]]);
+        var complete = Make(3);
+        partition = NativeResidualDataInventory.ReconcileCore(plan, complete, [files[3]]);
         Expect(partition.Absent.Length == 3 && partition.Present.SequenceEqual([files[3]]), "complete selected prefix retains preserved original");
         var emptyMissing = Make(1, 2, "STEP_CREATED_NOT_ARMED_RECOVERY_REQUIRED");
         NativeResidualDataInventory.ReconcileCore(plan, emptyMissing, files[1..]);
@@ -88,7 +88,7 @@ internal static class ResidualDataChecks
             "SYNTHETIC","NOT_GRANTED"), [], [], controls, package, "NOT_GRANTED","NOT_GRANTED");
         var data = new UninstallDataInventoryObservation("cylavan.uninstall-data-inventory-observation.v1",
             cleanup.InstallationId, cleanup.UninstallId, [], "SYNTHETIC", "NOT_GRANTED", "NOT_GRANTED", "NOT_GRANTED");
-        var original = new UninstallCombinedInventory("cylavan.uninstall-combined-inventory.v2", cleanup.OwnerSid, identity, data, (IdentityCleanupPlan?)null);
+        var original = new UninstallCombinedInventory("cylavan.uninstall-combined-inventory.v2", cleanup.OwnerSid, identity, data, null);
         // Only the data status differs, so this must not throw: the non-data match ignores the
         // data section, which is checked separately.
         InstallationUninstallCurrentInventory.RequireNonDataSnapshotMatch(original,
@@ -116,7 +116,7 @@ internal static class ResidualDataChecks
         if (!OperatingSystem.IsWindows())
         {
             var refused = false;
-            try { UninstallSingleDataRemoval.InspectResidualWindows((string)null!,(string)null!,(string)null!,(string)null!,(string)null!); }
+            try { UninstallSingleDataRemoval.InspectResidualWindows(null!,null!,null!,null!,null!); }
             catch (PlatformNotSupportedException) { refused = true; }
             Expect(refused, "native residual inspection refuses Linux before caller path access");
         }

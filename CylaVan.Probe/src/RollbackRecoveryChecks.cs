@@ -220,7 +220,6 @@ internal static class RollbackRecoveryChecks
         foreach (var phase in new[] { "after_witness", "after_fixture_old_unlink", "after_fixture_new_pause" })
         {
             File.WriteAllBytes(pausePath, oldPause);
-            var witnessPath = handoverPath;
             var psi = new ProcessStartInfo(Environment.ProcessPath!)
             {
                 UseShellExecute = false,
@@ -245,7 +244,7 @@ internal static class RollbackRecoveryChecks
                 "actual signed recovery fixture child exit79 at " + phase);
             // The witness is durable before the crash and remains exact independently of whether
             // the later old-pause unlink or replacement create committed.
-            using (var held = PauseMarkerStore.HoldExisting(witnessPath, nextBytes))
+            using (var held = PauseMarkerStore.HoldExisting(handoverPath, nextBytes))
                 PauseMarkerStore.RequireHeld(held, nextBytes);
             Ok(true, "durable exact handover witness survives " + phase);
             Ok(File.ReadAllBytes(pendingPath).AsSpan().SequenceEqual(pendingBytes),

@@ -145,14 +145,14 @@ static class RosterRenewalChecks
         TypedRejection(() => Verify([b]), "singleton is not renewal");
         // Sixty-five entries is one more than the 64-link chain accepted below, so this fixes the
         // upper bound on chain length.
-        TypedRejection(() => Verify([.. Enumerable.Repeat(b, 65)]), "oversized chain rejected");
+        TypedRejection(() => Verify([.. Enumerable.Repeat(b, SourceIdentityRosterRenewal.MaximumChainLength + 1)]), "oversized chain rejected");
         TypedRejection(() => Verify([a, new SourceIdentityRosterEvidence([], b.Sha256)]), "empty evidence rejected");
         // Same instant as the accepted case but with a +01:00 offset, so rejection turns on the
         // offset alone.
         TypedRejection(() => Verify([a, b], t.AddMinutes(25).ToOffset(TimeSpan.FromHours(1))), "non UTC observation rejected");
         // Sixty-four links, each issued 15 minutes after the last and living 20, so each successor
         // starts 5 minutes before its predecessor expires.
-        var d = Enumerable.Range(0, 64)
+        var d = Enumerable.Range(0, SourceIdentityRosterRenewal.MaximumChainLength)
             .Select(i => Evidence(original with {
                 IssuedAt = t.AddMinutes(i * 15),
                 ExpiresAt = t.AddMinutes(i * 15 + 20),

@@ -34,7 +34,7 @@ internal static class RotationOriginChecks
         var certSha = cert.GetCertHashString(HashAlgorithmName.SHA256).ToLowerInvariant();
         var keyId = "device." + scope.SourceId.ToString("N") + ".r." + op.ToString("N");
         var prepared = new DeviceRotationPrepared(scope, op, profile.SourceKeyId, keyId, cert.ExportCertificatePem(), cert.ExportCertificatePem(), deadline, true);
-        const string rosterName = "REMOTE_RECORDED_IDENTITIES_NO_LOCAL_REMOVAL_GRANT";
+        const string rosterStatus = "REMOTE_RECORDED_IDENTITIES_NO_LOCAL_REMOVAL_GRANT";
         var entries = new[]
         {
             new SourceCertificateIdentity(profile.SourceKeyId, profile.ClientCertificateSha256, Convert.ToHexStringLower(SHA256.HashData(parentKey.ExportSubjectPublicKeyInfo()))),
@@ -47,7 +47,7 @@ internal static class RotationOriginChecks
         // Each value is 64 hex characters, the length of a SHA-256 hex digest.
         var requestHash = new string('b', 64);
         var request = new SourceIdentityRosterRequest("cylavan.source-identity-roster-request.v1", Guid.NewGuid(), Guid.NewGuid(), requestHash, scope, new string('c', 64), profile.SourceKeyId, profile.ClientCertificateSha256);
-        var roster = new SourceIdentityRoster("cylavan.source-identity-roster.v1", request, false, profile.SourceKeyId, entries, rotations, now.AddMinutes(-1), now.AddMinutes(20), rosterName);
+        var roster = new SourceIdentityRoster("cylavan.source-identity-roster.v1", request, false, profile.SourceKeyId, entries, rotations, now.AddMinutes(-1), now.AddMinutes(20), rosterStatus);
         var bytes = SourceIdentityRosterProof.EncodeSigned(SourceIdentityRosterProof.Sign(roster, signerKey));
         // From here on, roster is the copy returned by verification of the signed bytes, checked
         // against the request, the digest of those bytes and the current time.
@@ -140,7 +140,7 @@ internal static class RotationOriginChecks
         Deny(() => CylaVan.Installer.RotationOriginInventory.Inspect(JsonSerializer.SerializeToUtf8Bytes(extra), ArchivePath("completed"), profilePath, profile, roster), "caller verified flag cannot replace native origin proof");
         // 262145 bytes is 256 KiB plus one. The all-zero buffer is not valid JSON either, but the
         // rule being checked is that size is rejected before decoding.
-        Deny(() => CylaVan.Installer.RotationOriginInventory.Inspect(new byte[262145], ArchivePath("completed"), profilePath, profile, roster), "plaintext bound enforced before decoding");
+        Deny(() => CylaVan.Installer.RotationOriginInventory.Inspect(new byte[CylaVan.Installer.RotationOriginInventory.Maximum + 1], ArchivePath("completed"), profilePath, profile, roster), "plaintext bound enforced before decoding");
         // Only off Windows does the try block run, so on Windows this probe skips the
         // native-holder case and the check count is one lower. OpenWindows is called with a null
         // draft and empty lists, so passing requires a PlatformNotSupportedException before those

@@ -84,12 +84,12 @@ internal static partial class SignedProfileHistoryChecks
                 if (rollback) manifest["rollback_approval_sha256"] = activeContext.RollbackApprovalSha256;
                 byte[] m = JsonSerializer.SerializeToUtf8Bytes(manifest);
                 byte[] s = release.SignData(m, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-                // signed is the SHA-256 of the serialized acceptance result. The binding and the
-                // full readback both compare against it.
-                string signed = Sha(JsonSerializer.SerializeToUtf8Bytes(UpdateAcceptanceJournal.Accept(config.JournalPath, m, s, package, release, activeContext, at)));
+                // receiptPin is the SHA-256 of the serialized acceptance result. The binding and
+                // the full readback both compare against it.
+                string receiptPin = Sha(JsonSerializer.SerializeToUtf8Bytes(UpdateAcceptanceJournal.Accept(config.JournalPath, m, s, package, release, activeContext, at)));
                 var next = config.Current with { PackageSha256 = Sha(package), Version = version, Sequence = 11 + turn,
                     Directory = Path.Combine(root, "package-" + turn) };
-                var binding = new InstallationAttemptBinding("cylavan.installation-attempt-binding.v1", id, Sha(m), signed,
+                var binding = new InstallationAttemptBinding("cylavan.installation-attempt-binding.v1", id, Sha(m), receiptPin,
                     source, context.PolicySha256, config.Current.PackageSha256, config.Current.Version,
                     next.PackageSha256, next.Version, next.Sequence, rollback ? "rollback" : "update", "lab",
                     context.TrustedKeyId, config.ReleaseKeySha256);
@@ -114,7 +114,7 @@ internal static partial class SignedProfileHistoryChecks
                 {
                     // The full-package readback runs only for forward updates. Its receipt must
                     // equal the signature-only readback exactly.
-                    var full = UpdateAcceptanceReadback.ReadExisting(config.JournalPath, id, Sha(m), signed, package, release, config.Context);
+                    var full = UpdateAcceptanceReadback.ReadExisting(config.JournalPath, id, Sha(m), receiptPin, package, release, config.Context);
                     Expect(full.Receipt == historical.Receipt && full.ReceiptSha256 == historical.ReceiptSha256, "existing full-package readback remains identical " + turn, ref checks);
                 }
                 pairs.Add(pair); original.Add(historical); config = nextConfig;

@@ -158,9 +158,9 @@ internal static class SignedRollbackChecks
             File.WriteAllBytes(InstallationProfileCatalogStore.PathFor(versions),
                 preUpdateCatalogBytes);
             InstallationActiveAttemptStore.CreateRegistryCore(preUpdateCatalog);
-            string pinnedCatalogForChildren =
+            string catalogPin =
                 InstallationActiveAttemptStore.CatalogPin(preUpdateCatalog);
-            Guid childInstallationForChildren = Guid.NewGuid();
+            Guid attemptId = Guid.NewGuid();
             var granted = new List<SignedRollbackApproval>();
             var documents = new List<RollbackApprovalDocument>();
             var pending = new List<PendingProfileInstallation>();
@@ -179,8 +179,8 @@ internal static class SignedRollbackChecks
                 var doc = new RollbackApprovalDocument(
                     "cylavan.rollback-approval.v1", Guid.NewGuid(),
                     preUpdateCatalog.InstallationId,
-                    pinnedCatalogForChildren,
-                    childInstallationForChildren,
+                    catalogPin,
+                    attemptId,
                     childUpdateId,
                     profile.Scope, context.PolicySha256, fromPin, "2.0.0", 10,
                     targetPin, "1.0.0", 11, "lab", context.TrustedKeyId,
@@ -196,7 +196,7 @@ internal static class SignedRollbackChecks
                 granted.Add(approval);
                 documents.Add(doc);
                 approval.RequireInstallation(preUpdateCatalog);
-                approval.RequireAttempt(childInstallationForChildren);
+                approval.RequireAttempt(attemptId);
                 Check(approval.AuthorizedContext.RollbackApprovalSha256 == Hash(body)
                     && approval.InstallAuthorization == "NOT_GRANTED",
                     $"actual separate P256 approval binds profile and grants no install {i}");
@@ -619,9 +619,9 @@ internal static class SignedRollbackChecks
                 File.WriteAllBytes(Path.Combine(profileDirectory, "approval.json"), body);
                 File.WriteAllBytes(Path.Combine(profileDirectory, "approval.sig"), detached);
             }
-            var attempts = new InstallationSetAttemptBinding("cylavan.installation-set-attempt.v1", childInstallationForChildren,
+            var attempts = new InstallationSetAttemptBinding("cylavan.installation-set-attempt.v1", attemptId,
                 preUpdateCatalog.InstallationId,
-                pinnedCatalogForChildren,
+                catalogPin,
                 versions, preUpdateCatalog.OwnerSid,
                 preUpdateCatalog.Profiles, attemptMembers.ToArray());
             string group = Path.Combine(directory, "group.sqlite");
@@ -649,7 +649,7 @@ internal static class SignedRollbackChecks
             string packageFile = Path.Combine(directory, "package.zip");
             File.WriteAllBytes(packageFile, payload);
             var request = new InstallationSetupRequest(
-                "cylavan.setup-request.v1", childInstallationForChildren,
+                "cylavan.setup-request.v1", attemptId,
                 versions, preUpdateCatalog.OwnerSid,
                 new('a', 64), packageFile, targetPin, group, setup.ToArray());
             var plan = new InstallationSetupHandoffRequest(

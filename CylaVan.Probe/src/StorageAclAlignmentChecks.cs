@@ -42,7 +42,7 @@ internal static class StorageAclAlignmentChecks
         checks.Add("actual native consumer rule contract accepts producer plan");
         // 0x1F01FF is the full-access mask. Inheritance 3 with propagation 0 is required for every
         // rule, and all must be explicit allows.
-        Ok(plan.All(r => r.Rights == 0x1F01FF && r.Allow && !r.Inherited && r.Inheritance == 3 && r.Propagation == 0),
+        Ok(plan.All(r => r.Rights == WindowsPrivateDirectory.FullControlMask && r.Allow && !r.Inherited && r.Inheritance == WindowsPrivateDirectory.ChildInheritanceMask && r.Propagation == 0),
             "rights and inheritable allow flags match independent consumer contract");
         // Keeping only the owner's rule drops SYSTEM and Administrators, and the consumer must
         // refuse that.
@@ -59,7 +59,7 @@ internal static class StorageAclAlignmentChecks
         Bad(() => WindowsPrivateDirectory.VerifyRuleContract(owner, owner, owner, true, false, rules),
             "noncanonical ACL rejected");
         Bad(() => WindowsPrivateDirectory.VerifyRuleContract(owner, owner, owner, true, true,
-            rules.Append(new StorageAclRule("S-1-1-0", 0x1F01FF, true, false, 3, 0)).ToArray()),
+            rules.Append(new StorageAclRule("S-1-1-0", WindowsPrivateDirectory.FullControlMask, true, false, WindowsPrivateDirectory.ChildInheritanceMask, 0)).ToArray()),
             "extra Everyone principal cannot be accepted");
         // Each variant weakens one field of the first rule only, while the remaining rules stay
         // intact.
@@ -96,10 +96,10 @@ internal static class StorageAclAlignmentChecks
         {
             // A GUID-named temp path lets the check prove that a refused create left no directory
             // behind.
-            var lease = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ralbevia-acl-must-not-create-" + Guid.NewGuid().ToString("N"));
+            var missingDirectory = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ralbevia-acl-must-not-create-" + Guid.NewGuid().ToString("N"));
             try
             {
-                UserPrivateDirectory.CreateWindows(lease, false);
+                UserPrivateDirectory.CreateWindows(missingDirectory, false);
                 // Reaching this line means no platform exception was thrown, which fails the run.
                 throw new Exception("guard");
             }
@@ -107,7 +107,7 @@ internal static class StorageAclAlignmentChecks
             {
                 checks.Add("Windows directory creation guard before filesystem mutation");
             }
-            Ok(!System.IO.Directory.Exists(lease), "Linux native denial leaves no directory");
+            Ok(!System.IO.Directory.Exists(missingDirectory), "Linux native denial leaves no directory");
             try
             {
                 // A null path must still produce PlatformNotSupportedException, showing the

@@ -41,7 +41,7 @@ internal static class SuccessorJournalLeaseChecks
         Func<string> hash = () => Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(path)));
         // Runs this same executable as a writer child and returns its exit code; under the dotnet
         // host the assembly path must come first so the child runs this program.
-        Func<int> blocked = () => {
+        Func<int> runWriter = () => {
             var start = new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             if (Path.GetFileNameWithoutExtension(Environment.ProcessPath!) == "dotnet") start.ArgumentList.Add(System.Reflection.Assembly.GetExecutingAssembly().Location);
             start.ArgumentList.Add("--successor-writer"); start.ArgumentList.Add(root);
@@ -71,7 +71,7 @@ internal static class SuccessorJournalLeaseChecks
             {
                 ok(held.Readback.Sequence == 11 && held.Readback.InstallAuthorization == "NOT_GRANTED", "held initialized readback is exact and confers no installation grant");
                 held.RequireCurrent(); ok(true, "held readback revalidates original file bytes without closing another POSIX descriptor");
-                ok(blocked() == 75, "actual second process cannot commit SQL mutation while successor lease is held");
+                ok(runWriter() == 75, "actual second process cannot commit SQL mutation while successor lease is held");
                 held.RequireCurrent(); ok(true, "held successor remains valid after blocked writer rollback");
             }
             finally { held.Dispose(); }
@@ -81,7 +81,7 @@ internal static class SuccessorJournalLeaseChecks
             fails(() => held.RequireCurrent(), "update_bootstrap_released", "disposed lease cannot authorize a later mutation boundary");
             // Once released, the same child write succeeds, which is why the following fresh
             // readback must refuse the changed sequence.
-            ok(blocked() == 0, "actual same child writer can commit after successor lease is disposed");
+            ok(runWriter() == 0, "actual same child writer can commit after successor lease is disposed");
             fails(anchor, "update_bootstrap_anchor", "fresh readback refuses successor changed after release");
 
             // The supported initialized pointer path commits while the held successor remains exact.
@@ -103,7 +103,7 @@ internal static class SuccessorJournalLeaseChecks
             var beforeCommit = false; var afterCommit = false;
             // The two callbacks run the child writer at the pre-COMMIT and post-COMMIT points;
             // both must see it blocked.
-            CylaVan.Installer.ProfileConfigurationStore.Commit(configPath, oldConfig, pointed, Guid.NewGuid(), new string('d', 64), key, () => beforeCommit = blocked() == 75, () => afterCommit = blocked() == 75);
+            CylaVan.Installer.ProfileConfigurationStore.Commit(configPath, oldConfig, pointed, Guid.NewGuid(), new string('d', 64), key, () => beforeCommit = runWriter() == 75, () => afterCommit = runWriter() == 75);
             ok(beforeCommit && afterCommit, "actual configuration COMMIT holds successor against child writer before COMMIT and through post-COMMIT response");
             ok(CylaVan.Installer.ProfileConfigurationStore.Read(configPath, scope, version.PolicyPath) == pointed, "held-journal promotion still commits exact paused configuration pointer");
 
@@ -116,7 +116,7 @@ internal static class SuccessorJournalLeaseChecks
                     // Reading the file opens and closes a separate descriptor, which on POSIX can
                     // drop SQLite locks held by this process.
                     File.ReadAllBytes(path);
-                    ok(blocked() == 0, "POSIX raw descriptor close can release SQLite locks and is not native exclusion proof");
+                    ok(runWriter() == 0, "POSIX raw descriptor close can release SQLite locks and is not native exclusion proof");
                     fails(() => heldAgain.RequireCurrent(), "update_bootstrap_changed", "revalidation refuses file mutation after external POSIX descriptor closed");
                 }
             }
@@ -125,7 +125,7 @@ internal static class SuccessorJournalLeaseChecks
             fails(wrongAnchor, "update_bootstrap_anchor", "wrong trusted anchor refuses held factory");
             // After a refused factory the child must be able to write, showing no transaction or
             // handle was left open.
-            ok(blocked() == 0, "failed held factory releases both SQL transaction and file handle");
+            ok(runWriter() == 0, "failed held factory releases both SQL transaction and file handle");
             var large = Path.Combine(root, "oversized.sqlite");
             // SetLength creates a file one byte over 1 MiB (1,048,577 bytes) without writing
             // content.

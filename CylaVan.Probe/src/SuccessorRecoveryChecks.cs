@@ -37,8 +37,8 @@ internal static class SuccessorRecoveryChecks
             CylaVan.Installer.ProfileVersionStore.InitializeNew(state, activation.Previous);
             CylaVan.Installer.ProfileVersionStore.Commit(state, activation.Previous, activation.Current, activation.UpdateId, activation.BindingSha256, () => { });
 
-            // Covered golden defect: this prerequisite current-activation readback must
-            // fail today and become launchable only after verified completion.
+            // An activated but unverified state must not be launchable; it becomes launchable only
+            // after verified completion.
             Fails(() => CylaVan.Installer.ProfileVersionStore.ReadLaunchable(state, activation.Current.Scope, activation.Current.PolicyPath), "reproduced existing handoff bug: activated state is not launchable before verified completion");
             var verifiedFresh = 0;
             // The counter proves the freshness callback was consulted during verification.

@@ -79,7 +79,7 @@ internal static class UninstallApprovalChecks
             var now = DateTimeOffset.UtcNow;
             // Both profiles share tenant, project and campaign and differ only in source ID. This
             // way the cross-profile checks isolate the source dimension.
-            var first = Guid.NewGuid(); var project = Guid.NewGuid(); var campaign = Guid.NewGuid();
+            var tenant = Guid.NewGuid(); var project = Guid.NewGuid(); var campaign = Guid.NewGuid();
             var uninstallId = Guid.NewGuid();
             var versions = Path.Combine(root, "versions");
             Directory.CreateDirectory(versions);
@@ -99,7 +99,7 @@ internal static class UninstallApprovalChecks
             {
                 var directory = Path.Combine(root, ordinal.ToString());
                 Directory.CreateDirectory(directory);
-                var scope = new SourceScope(first, project, campaign, Guid.NewGuid());
+                var scope = new SourceScope(tenant, project, campaign, Guid.NewGuid());
                 var profile = new CollectorProfile(
                     "ralbevia.synthetic-lab.v1", scope,
                     Path.Combine(directory, "policy.json"),
@@ -135,18 +135,18 @@ internal static class UninstallApprovalChecks
                 profiles.Add(loaded);
                 var policySha256 = PolicyVerifier.VerifyDocument(
                     profile.ReadPolicy(), issuer, scope, "0.0.0").Item2;
-                var release = new UpdateContext(
+                var context = new UpdateContext(
                     scope.TenantId, scope.ProjectId, scope.CampaignId, scope.SourceId,
                     policySha256, packageSha, new Version(1, 0, 0), 11, "lab",
                     "release.key", null);
                 var journal = Path.Combine(directory, "acceptance.sqlite");
-                UpdateAcceptanceJournal.Initialize(journal, release, key);
+                UpdateAcceptanceJournal.Initialize(journal, context, key);
                 var profileVersion = new ProfileVersion(
                     "cylavan.profile-version.v1", scope, profile.PolicyPath,
                     packageSha, "1.0.0", 11, Path.Combine(versions, packageSha));
                 var configValue = new ProfileUpdateConfiguration(
                     "cylavan.update-configuration.v1", profileVersion, journal,
-                    ProfileConfigurationStore.PublicKeyPin(key), release,
+                    ProfileConfigurationStore.PublicKeyPin(key), context,
                     "CONFIGURED_CAPTURE_PAUSED");
                 var configPath = Path.Combine(directory, "configuration.sqlite");
                 // The empty callback is passed straight through, and the stored configuration is
@@ -167,7 +167,7 @@ internal static class UninstallApprovalChecks
             File.WriteAllBytes(InstallationProfileCatalogStore.PathFor(versions), catalogBytes);
             // Every approval, manifest, receipt and request carries this catalog pin, so changing
             // the registered roster invalidates all of them.
-            var attemptPin = InstallationActiveAttemptStore.CatalogPin(catalog);
+            var catalogPin = InstallationActiveAttemptStore.CatalogPin(catalog);
             var members = new List<UninstallProfileInput>();
             for (var ordinal = 0; ordinal < 2; ordinal++)
             {
@@ -191,7 +191,7 @@ internal static class UninstallApprovalChecks
                         Array.Empty<InventoryDataSession>());
                     var cleanupValue = new UninstallCleanupManifestDocument(
                         "cylavan.uninstall-cleanup-manifest.v1", catalog.InstallationId, uninstallId,
-                        attemptPin, catalog.OwnerSid, profile.Scope,
+                        catalogPin, catalog.OwnerSid, profile.Scope,
                         config.Context.PolicySha256, config.Current.PackageSha256,
                         config.Current.Version, config.Context.LastSequence,
                         config.Context.Ring, config.Context.TrustedKeyId,
@@ -203,7 +203,7 @@ internal static class UninstallApprovalChecks
                     cleanupBytes = UninstallCleanupManifest.Encode(cleanupValue);
                     var revocation = new SourceRevocationRequest(
                         "cylavan.source-revocation-request.v1", uninstallId,
-                        catalog.InstallationId, attemptPin, profile.Scope,
+                        catalog.InstallationId, catalogPin, profile.Scope,
                         config.Context.PolicySha256, profile.SourceKeyId,
                         profile.ClientCertificateSha256.ToLowerInvariant(), Hash(cleanupBytes));
                     var receipt = SourceRevocationProof.Sign(new SourceRevocationReceipt(
@@ -218,7 +218,7 @@ internal static class UninstallApprovalChecks
                 var revocationPin = Hash(revocationBytes);
                 var value = new UninstallApprovalDocument(
                     "cylavan.uninstall-approval.v1", Guid.NewGuid(),
-                    catalog.InstallationId, attemptPin, uninstallId, profile.Scope,
+                    catalog.InstallationId, catalogPin, uninstallId, profile.Scope,
                     config.Context.PolicySha256, packageSha, "1.0.0", 11,
                     "lab", "release.key", profile.SourceKeyId,
                     profile.ClientCertificateSha256, cleanupPin, revocationPin,
@@ -250,19 +250,19 @@ internal static class UninstallApprovalChecks
                 {
                     // The saved copies hold the original bytes. The caller's buffers are then
                     // flipped to prove the verified object kept its own snapshots.
-                    var badRaw = raw.ToArray();
-                    var badSignature = signature.ToArray();
+                    var savedRaw = raw.ToArray();
+                    var savedSignature = signature.ToArray();
                     raw[0] ^= 1;
                     signature[0] ^= 1;
                     verified.RequireFresh(now);
                     // The hash must still match the unflipped bytes. If Verify had kept references
                     // to the caller's arrays, this check would fail.
-                    Check(verified.ApprovalSha256 == Hash(badRaw),
+                    Check(verified.ApprovalSha256 == Hash(savedRaw),
                         "verified uninstall intent owns independent immutable body and signature snapshots");
                     // The buffers are restored before the negative checks, so each of those checks
                     // changes exactly one thing.
-                    badRaw.CopyTo(raw, 0);
-                    badSignature.CopyTo(signature, 0);
+                    savedRaw.CopyTo(raw, 0);
+                    savedSignature.CopyTo(signature, 0);
                     var corrupt = signature.ToArray(); corrupt[0] ^= 1;
                     Throws(() => SignedUninstallApproval.Verify(raw, corrupt, key, profile, config, now), "modified detached uninstall signature denied");
                     Throws(() => SignedUninstallApproval.Verify(raw, signature, other, profile, config, now), "untrusted signing key denied");
@@ -367,7 +367,7 @@ internal static class UninstallApprovalChecks
             }
             var request = new InstallationUninstallRequest(
                 "cylavan.uninstall-request.v1", uninstallId, catalog.InstallationId,
-                versions, catalog.OwnerSid, attemptPin, members.ToArray());
+                versions, catalog.OwnerSid, catalogPin, members.ToArray());
             var encoded = InstallationUninstall.Encode(request);
             // Decode takes the expected SHA-256 of the exact transport bytes. Any re-serialization
             // or tampering changes the hash.

@@ -117,8 +117,8 @@ internal static class UninstallCleanupManifestChecks
             }
             if (cleanupAdmission)
             {
-                var legacyJson = manifests.ToArray();
-                var accepted = verified(legacyJson);
+                var legacyManifests = manifests.ToArray();
+                var accepted = verified(legacyManifests);
                 check(true, "canonical legacy manifests with real signatures bind current profiles before fence reservation");
                 var pin = new string('d', 64);
                 var fullDocument = (CylaVan.Installer.UninstallCleanupManifestDocument d) => d with
@@ -126,36 +126,36 @@ internal static class UninstallCleanupManifestChecks
                     Protocol = "cylavan.uninstall-cleanup-manifest.v2",
                     InstallationInventorySha256 = pin
                 };
-                var full = legacyJson.Select(fullDocument).ToArray();
+                var full = legacyManifests.Select(fullDocument).ToArray();
                 check(verified(full).All(m => m.DataDeletionAuthorization == "NOT_GRANTED" && m.IdentityRemovalAuthorization == "NOT_GRANTED"), "all-profile v2 common inventory admission grants no removal authority");
                 var changed = full.ToArray();
                 changed[1] = changed[1] with { InstallationInventorySha256 = new string('e', 64) };
                 deny(() => verified(changed), "individually valid signed approvals for different combined inventories denied");
-                deny(() => verified([full[0], legacyJson[1]]), "mixed data-only and combined manifests cannot fence one installation");
+                deny(() => verified([full[0], legacyManifests[1]]), "mixed data-only and combined manifests cannot fence one installation");
                 var wrongIdentities = new[]
                 {
-                    legacyJson[0] with { InstallationId = Guid.NewGuid() },
-                    legacyJson[0] with { UninstallId = Guid.NewGuid() },
-                    legacyJson[0] with { CatalogSha256 = new string('e', 64) },
-                    legacyJson[0] with { OwnerSid = "S-1-5-21-999" },
-                    legacyJson[0] with { PolicySha256 = new string('e', 64) },
-                    legacyJson[0] with { PackageSha256 = new string('e', 64) },
-                    legacyJson[0] with { Version = "2.0.0" },
-                    legacyJson[0] with { LastSequence = 12 },
-                    legacyJson[0] with { Ring = "pilot" },
-                    legacyJson[0] with { TrustedKeyId = "different.release" },
-                    legacyJson[0] with { SourceKeyId = "different.source" },
-                    legacyJson[0] with { ClientCertificateSha256 = new string('e', 64) }
+                    legacyManifests[0] with { InstallationId = Guid.NewGuid() },
+                    legacyManifests[0] with { UninstallId = Guid.NewGuid() },
+                    legacyManifests[0] with { CatalogSha256 = new string('e', 64) },
+                    legacyManifests[0] with { OwnerSid = "S-1-5-21-999" },
+                    legacyManifests[0] with { PolicySha256 = new string('e', 64) },
+                    legacyManifests[0] with { PackageSha256 = new string('e', 64) },
+                    legacyManifests[0] with { Version = "2.0.0" },
+                    legacyManifests[0] with { LastSequence = 12 },
+                    legacyManifests[0] with { Ring = "pilot" },
+                    legacyManifests[0] with { TrustedKeyId = "different.release" },
+                    legacyManifests[0] with { SourceKeyId = "different.source" },
+                    legacyManifests[0] with { ClientCertificateSha256 = new string('e', 64) }
                 };
                 foreach (var modified in wrongIdentities)
-                    deny(() => verified([modified, legacyJson[1]]), "valid signatures cannot admit stale or foreign manifest field: " + (modified == legacyJson[0] ? "unchanged" : "binding"));
-                deny(() => verified([legacyJson[0] with { Scope = profiles[1].Scope, Data = data[1] }, legacyJson[1]]), "signed foreign scope and data denied before native fence");
+                    deny(() => verified([modified, legacyManifests[1]]), "valid signatures cannot admit stale or foreign manifest field: " + (modified == legacyManifests[0] ? "unchanged" : "binding"));
+                deny(() => verified([legacyManifests[0] with { Scope = profiles[1].Scope, Data = data[1] }, legacyManifests[1]]), "signed foreign scope and data denied before native fence");
                 foreach (var wrongManifest in new[]
                 {
-                    legacyJson[1] with { InstallationId = Guid.NewGuid() },
-                    legacyJson[1] with { UninstallId = Guid.NewGuid() },
-                    legacyJson[1] with { CatalogSha256 = new string('e', 64) },
-                    legacyJson[1] with { OwnerSid = "S-1-5-21-999" }
+                    legacyManifests[1] with { InstallationId = Guid.NewGuid() },
+                    legacyManifests[1] with { UninstallId = Guid.NewGuid() },
+                    legacyManifests[1] with { CatalogSha256 = new string('e', 64) },
+                    legacyManifests[1] with { OwnerSid = "S-1-5-21-999" }
                 })
                 {
                     var raw = CylaVan.Installer.UninstallCleanupManifest.Encode(wrongManifest);
@@ -165,7 +165,7 @@ internal static class UninstallCleanupManifestChecks
                 deny(() => CylaVan.Installer.UninstallCleanupManifest.RequireCommonInventory([accepted[0], accepted[0]]), "duplicate cleanup scope denied");
                 deny(() => CylaVan.Installer.UninstallCleanupManifest.RequireCommonInventory([accepted[0], null!]), "null manifest member denied");
                 deny(() => CylaVan.Installer.UninstallCleanupManifest.RequireCommonInventory(Enumerable.Repeat(accepted[0], 65).ToArray()), "manifest member bound enforced");
-                var trailingSpace = CylaVan.Installer.UninstallCleanupManifest.Encode(legacyJson[0]);
+                var trailingSpace = CylaVan.Installer.UninstallCleanupManifest.Encode(legacyManifests[0]);
                 byte[][] malformedManifests = ["{\"remove_all\":true}"u8.ToArray(), [.. trailingSpace, (byte)' ']];
                 foreach (var malformed in malformedManifests)
                 {
@@ -173,7 +173,7 @@ internal static class UninstallCleanupManifestChecks
                     CylaVan.Installer.InstallationUninstallEvidence.Verify(signed.Request, signed.Input, profiles[0], configs[0], catalog, signed.Approval, release, signed.Receipt, now);
                     deny(() => CylaVan.Installer.UninstallCleanupManifest.Decode(malformed, signed.Input.CleanupManifestSha256), "actual signed opaque or noncanonical cleanup bytes denied by admission");
                 }
-                var bound = @bind(0, CylaVan.Installer.UninstallCleanupManifest.Encode(legacyJson[0]));
+                var bound = @bind(0, CylaVan.Installer.UninstallCleanupManifest.Encode(legacyManifests[0]));
                 deny(() => accepted[0].RequireCurrentBinding(bound.Request, bound.Input, profiles[0] with { SourceKeyId = "later.rotation" }, configs[0]), "revalidation rejects profile identity changed after admission");
                 deny(() => accepted[0].RequireCurrentBinding(bound.Request, bound.Input, profiles[0], configs[0] with { Current = configs[0].Current with { Version = "2.0.0" } }), "revalidation rejects current durable package state changed after admission");
                 var admissionFile = data[0].Sessions[0].Files[0];

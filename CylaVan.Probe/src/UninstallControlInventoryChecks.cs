@@ -51,8 +51,7 @@ internal static class UninstallControlInventoryChecks
         {
             // Copy the draft before replacing Members so flow.draft keeps its single member for
             // later checks.
-            UninstallDraftRequest request = draft with { };
-            request = request with { Members = [member, secondMember] };
+            var request = draft with { Members = [member, secondMember] };
             // Both profiles share one PolicyPath while scopes and members differ, so planning must
             // reject instead of merging the two entries.
             UninstallControlInventory.Plan(request, [profile, second with { PolicyPath = profile.PolicyPath }], [journal, Path.Combine(secondParent, "acceptance.sqlite")]);
@@ -194,7 +193,7 @@ internal static class UninstallControlInventoryChecks
             // Runs only off Windows: passing a null stream proves the platform guard throws
             // PlatformNotSupportedException before the stream is touched; reaching the body throws
             // "guard" and fails the run.
-            try { using (NativeInventoryFile.BorrowWindows((FileStream)null!, "relative", 0)) { throw new Exception("guard"); } }
+            try { using (NativeInventoryFile.BorrowWindows(null!, "relative", 0)) { throw new Exception("guard"); } }
             catch (PlatformNotSupportedException) { flow.checks.Add("native borrowed FileId guard before stream dereference or I/O"); }
             // Same ordering check for the holder: all-null arguments mean any dereference before
             // the platform guard would surface as a different exception and fail.

@@ -19,7 +19,7 @@ internal static class UninstallCoreControlChecks
         string root=Path.Combine(Path.GetTempPath(),"ralbevia-core-control-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(root);
         try
         {
-            string state=Path.Combine(root,"versions");Directory.CreateDirectory(state);
+            string versions=Path.Combine(root,"versions");Directory.CreateDirectory(versions);
             var profiles=new List<CollectorProfile>();var contexts=new List<InstalledCollectorContext>();var records=new List<RegisteredInstallationProfile>();
             // The catalog store's own paths are seeded first, so each expectation path later has
             // producer bytes to write.
@@ -34,7 +34,7 @@ internal static class UninstallCoreControlChecks
                 string profilePath=Path.Combine(dir,"profile.json");
                 byte[] profileBytes=JsonSerializer.SerializeToUtf8Bytes(profile,PolicyVerifier.JsonOptions);File.WriteAllBytes(profilePath,profileBytes);
                 profiles.Add(CollectorProfile.Load(profilePath));
-                contexts.Add(new(profilePath,Path.Combine(dir,"state.sqlite"),state,Path.Combine(dir,"package.zip"),
+                contexts.Add(new(profilePath,Path.Combine(dir,"state.sqlite"),versions,Path.Combine(dir,"package.zip"),
                     "S-1-5-21-101-102-103-1001",new string('b',64),Path.Combine(dir,"config.sqlite")));
                 // The catalog registration pins each profile by the SHA-256 of the exact bytes
                 // written to disk.
@@ -45,13 +45,13 @@ internal static class UninstallCoreControlChecks
                 contents.Add(profile.PolicyPath+".active-key",System.Text.Encoding.UTF8.GetBytes(profile.SourceKeyId));
             }
             var catalog=new InstallationProfileCatalog("cylavan.installation-profiles.v1",
-                Guid.NewGuid(),state,"S-1-5-21-101-102-103-1001",records.ToArray());
-            contents.Add(InstallationProfileCatalogStore.PathFor(state),
-                InstallationProfileCatalogStore.Encode(catalog,state,"S-1-5-21-101-102-103-1001"));
-            contents.Add(InstallationProfileCatalogStore.LockPath(state),InstallationProfileCatalogStore.LockBytes(catalog));
-            contents.Add(InstallationActiveAttemptStore.RegistryPath(state),InstallationActiveAttemptStore.RegistryBytes(catalog));
+                Guid.NewGuid(),versions,"S-1-5-21-101-102-103-1001",records.ToArray());
+            contents.Add(InstallationProfileCatalogStore.PathFor(versions),
+                InstallationProfileCatalogStore.Encode(catalog,versions,"S-1-5-21-101-102-103-1001"));
+            contents.Add(InstallationProfileCatalogStore.LockPath(versions),InstallationProfileCatalogStore.LockBytes(catalog));
+            contents.Add(InstallationActiveAttemptStore.RegistryPath(versions),InstallationActiveAttemptStore.RegistryBytes(catalog));
             var draft=new UninstallDraftRequest("cylavan.uninstall-draft-request.v1",Guid.NewGuid(),catalog.InstallationId,
-                state,"S-1-5-21-101-102-103-1001",InstallationActiveAttemptStore.CatalogPin(catalog),contexts.ToArray());
+                versions,"S-1-5-21-101-102-103-1001",InstallationActiveAttemptStore.CatalogPin(catalog),contexts.ToArray());
             var expected=UninstallCoreControl.Expected(draft,catalog,profiles);
             // With two profiles there are eleven expectations: four per profile plus three
             // installation-wide ones with no scopes.
@@ -108,7 +108,7 @@ internal static class UninstallCoreControlChecks
             // return fails the run.
             if(!OperatingSystem.IsWindows())
             {
-                try{NativeUninstallInventoryContext.FromDraftWindows((UninstallDraftLease)null!);throw new Exception("guard missing");}
+                try{NativeUninstallInventoryContext.FromDraftWindows(null!);throw new Exception("guard missing");}
                 catch(PlatformNotSupportedException){Assert(true,
                     "private native context refuses Linux before actual holder access",checks);}
             }

@@ -93,7 +93,7 @@ internal static class UninstallFenceChecks {
         // "Force" field, or a duplicate "Profiles" key placed before "Protocol".
         byte[][] corrupt = new[] {
             Array.Empty<byte>(), bytes.Concat(new byte[] { 0x20 }).ToArray(),
-            "{}"u8.ToArray(), new byte[4097],
+            "{}"u8.ToArray(), new byte[InstallationUninstallFenceStore.Maximum + 1],
             Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(bytes)[..^1] + ",\"Force\":true}"),
             Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(bytes).Replace("\"Protocol\":", "\"Profiles\":2,\"Protocol\":",
                                                                          StringComparison.Ordinal))

@@ -14,11 +14,11 @@ internal static class UninstallProfileHistoryChecks {
         Directory.CreateDirectory(dir);
         try {
             HistoryFixture fixture = new HistoryFixture(); using ECDsa key = ECDsa.Create(ECCurve.NamedCurves.nistP256); SourceScope scope = new(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
-            ProfileVersion iv = new("cylavan.profile-version.v1", scope, Path.Combine(dir, "policy.json"), new string('a', 64), "1.0.0", 10, Path.Combine(dir, "package-a"));
-            UpdateContext context = new(scope.TenantId, scope.ProjectId, scope.CampaignId, scope.SourceId, new string('b', 64), iv.PackageSha256, Version.Parse(iv.Version), 10L, "lab", "synthetic-release");
-            fixture.initial = new("cylavan.update-configuration.v1", iv, Path.Combine(dir, "initial-journal.sqlite"), ProfileConfigurationStore.PublicKeyPin(key), context, "CONFIGURED_CAPTURE_PAUSED");
+            ProfileVersion initialVersion = new("cylavan.profile-version.v1", scope, Path.Combine(dir, "policy.json"), new string('a', 64), "1.0.0", 10, Path.Combine(dir, "package-a"));
+            UpdateContext context = new(scope.TenantId, scope.ProjectId, scope.CampaignId, scope.SourceId, new string('b', 64), initialVersion.PackageSha256, Version.Parse(initialVersion.Version), 10L, "lab", "synthetic-release");
+            fixture.initial = new("cylavan.update-configuration.v1", initialVersion, Path.Combine(dir, "initial-journal.sqlite"), ProfileConfigurationStore.PublicKeyPin(key), context, "CONFIGURED_CAPTURE_PAUSED");
             fixture.state = Path.Combine(dir, "version.sqlite"); fixture.config = Path.Combine(dir, "configuration.sqlite");
-            ProfileVersionStore.InitializeNew(fixture.state, iv); ProfileConfigurationStore.InitializeNew(fixture.config, fixture.initial, () => { });
+            ProfileVersionStore.InitializeNew(fixture.state, initialVersion); ProfileConfigurationStore.InitializeNew(fixture.config, fixture.initial, () => { });
             // Before any update, both stores hold only their bootstrap state. Verification must
             // pass with no receipts at all.
             fixture.Verify(fixture.initial); Require(true, "real SQLite empty bootstrap history has no invented receipt", ref log);
@@ -27,15 +27,15 @@ internal static class UninstallProfileHistoryChecks {
                 // Sequence rises 11, 12, 13. Only the third step (i == 2) reuses the initial hash
                 // and version, so the history ends on the starting package. The first two steps
                 // use all-'c' and all-'d' hashes.
-                TransitionStep step = new(); step.fixture = fixture; ProfileVersion v = step.fixture.current.Current with { PackageSha256 = i == 2 ? iv.PackageSha256 : new string((char)('c' + i), 64), Version = i == 2 ? iv.Version : $"1.{i + 1}.0", Sequence = 11 + i, Directory = Path.Combine(dir, "package-" + i) }; step.target = step.fixture.current with { Current = v, JournalPath = Path.Combine(dir, "journal-" + i + ".sqlite"), Context = step.fixture.current.Context with { CurrentPackageSha256 = v.PackageSha256, CurrentVersion = Version.Parse(v.Version), LastSequence = v.Sequence } };
-                Guid update = Guid.NewGuid(); string release = new((char)('1' + i), 64);
+                TransitionStep step = new(); step.fixture = fixture; ProfileVersion v = step.fixture.current.Current with { PackageSha256 = i == 2 ? initialVersion.PackageSha256 : new string((char)('c' + i), 64), Version = i == 2 ? initialVersion.Version : $"1.{i + 1}.0", Sequence = 11 + i, Directory = Path.Combine(dir, "package-" + i) }; step.target = step.fixture.current with { Current = v, JournalPath = Path.Combine(dir, "journal-" + i + ".sqlite"), Context = step.fixture.current.Context with { CurrentPackageSha256 = v.PackageSha256, CurrentVersion = Version.Parse(v.Version), LastSequence = v.Sequence } };
+                Guid update = Guid.NewGuid(); string bindingPin = new((char)('1' + i), 64);
                 UpdateAcceptanceJournal.Initialize(step.target.JournalPath, step.target.Context, key);
-                ProfileVersionStore.Commit(step.fixture.state, step.fixture.current.Current, v, update, release, () => { }); receipts.Add(ProfileConfigurationStore.Commit(step.fixture.config, step.fixture.current, step.target, update, release, key, () => { }));
+                ProfileVersionStore.Commit(step.fixture.state, step.fixture.current.Current, v, update, bindingPin, () => { }); receipts.Add(ProfileConfigurationStore.Commit(step.fixture.config, step.fixture.current, step.target, update, bindingPin, key, () => { }));
                 // The activation has been committed but not yet completed, so verifying against
                 // the target must fail. This shows that cleanup does not accept a half-finished
                 // transition.
                 RequireDenied(step.VerifyTarget, "unfinished activation completion blocks cleanup history", ref log);
-                ProfileVersionStore.VerifyCompletion(step.fixture.state, step.fixture.current.Current, v, update, release, () => { });
+                ProfileVersionStore.VerifyCompletion(step.fixture.state, step.fixture.current.Current, v, update, bindingPin, () => { });
                 step.fixture.current = step.target; step.fixture.Verify(step.fixture.current);
             }
             // The hashes are taken before verification and compared after it. Any write made by

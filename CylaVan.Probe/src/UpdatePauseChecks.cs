@@ -36,7 +36,7 @@ internal static class UpdatePauseChecks{
   bool before=false,after=false;PauseMarkerStore.Prepare(path,pause,()=>before=true,()=>after=true);Req(before&&after,"pause publication performs explicit pre-write and post-flush revalidation");
   // While the exact bytes are held, a write-open from this same process must fail with
   // IOException.
-  var expected=PauseMarkerStore.Encode(pause);var expectedSha=Sha(path);using(var held=PauseMarkerStore.HoldExisting(path,expected)){Req(held.Length==expected.Length,"held pause readback binds exact scoped update and configuration receipt bytes");bool writeOpen=false;try{using(new FileStream(path,FileMode.Open,FileAccess.Write,FileShare.ReadWrite)){}}catch(IOException){writeOpen=true;}Req(writeOpen,"held pause denies cooperating write-open");}
+  var expected=PauseMarkerStore.Encode(pause);var expectedSha=Sha(path);using(var held=PauseMarkerStore.HoldExisting(path,expected)){Req(held.Length==expected.Length,"held pause readback binds exact scoped update and configuration receipt bytes");bool writeDenied=false;try{using(new FileStream(path,FileMode.Open,FileAccess.Write,FileShare.ReadWrite)){}}catch(IOException){writeDenied=true;}Req(writeDenied,"held pause denies cooperating write-open");}
   Throws(()=>UpdateCapturePause.RequireClear(profile),"update_capture_paused","durable pause independently blocks capture");
   // Both the pending marker and the pause exist here, and the expected code is update_pending, so
   // the marker is checked first.

@@ -16,7 +16,7 @@ internal static class VersionTreeNamespaceChecks
             System.IO.File.WriteAllText(file, "SYNTHETIC");
             // 4096 entries and 2147483648 bytes are the widest budgets Capture accepts; one more
             // of either is refused below with version_tree_budget.
-            var capturedTree = CylaVan.Installer.VersionTreeNamespace.Capture(targetRoot, 4096, 2147483648L);
+            var capturedTree = CylaVan.Installer.VersionTreeNamespace.Capture(targetRoot, CylaVan.Installer.VersionTreeNamespace.MaximumEntries, CylaVan.Installer.VersionTreeNamespace.MaximumTreeBytes);
             // The five entries are the root, empty, empty/nested, bin and bin/payload. Four of
             // them are directories, and the nine bytes are the length of "SYNTHETIC".
             Check(capturedTree.Entries == 5 && capturedTree.Directories.Length == 4 && capturedTree.FileBytes == 9, "actual nested unknown tree includes root, empty directories and file sizes", checks);
@@ -68,16 +68,16 @@ internal static class VersionTreeNamespaceChecks
 
             // The tree holds five entries, so a budget of four fails. The count includes the root
             // and both empty directories.
-            CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(targetRoot, 4, 2147483648L), "version_tree_entries", "entry budget counts empty directories and root", checks);
+            CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(targetRoot, 4, CylaVan.Installer.VersionTreeNamespace.MaximumTreeBytes), "version_tree_entries", "entry budget counts empty directories and root", checks);
             // The nine bytes of payload exceed a budget of eight, and the byte total is checked
             // from sizes before any content is read.
-            CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(targetRoot, 4096, 8L), "version_tree_bytes", "total byte budget enforced before native file reads", checks);
+            CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(targetRoot, CylaVan.Installer.VersionTreeNamespace.MaximumEntries, 8L), "version_tree_bytes", "total byte budget enforced before native file reads", checks);
             // Budgets outside 1..4096 entries or 0..2147483648 bytes fail up front with
             // version_tree_budget instead of producing a truncated tree.
-            CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(targetRoot, 0, 2147483648L), "version_tree_budget", "zero entry budget cannot silently return partial tree", checks);
-            CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(targetRoot, 4097, 2147483648L), "version_tree_budget", "caller cannot widen maximum entry budget", checks);
-            CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(targetRoot, 4096, -1L), "version_tree_budget", "negative byte budget refused", checks);
-            CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(targetRoot, 4096, 2147483649L), "version_tree_budget", "caller cannot widen total byte budget", checks);
+            CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(targetRoot, 0, CylaVan.Installer.VersionTreeNamespace.MaximumTreeBytes), "version_tree_budget", "zero entry budget cannot silently return partial tree", checks);
+            CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(targetRoot, CylaVan.Installer.VersionTreeNamespace.MaximumEntries + 1, CylaVan.Installer.VersionTreeNamespace.MaximumTreeBytes), "version_tree_budget", "caller cannot widen maximum entry budget", checks);
+            CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(targetRoot, CylaVan.Installer.VersionTreeNamespace.MaximumEntries, -1L), "version_tree_budget", "negative byte budget refused", checks);
+            CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(targetRoot, CylaVan.Installer.VersionTreeNamespace.MaximumEntries, CylaVan.Installer.VersionTreeNamespace.MaximumTreeBytes + 1), "version_tree_budget", "caller cannot widen total byte budget", checks);
             string rootOnly = System.IO.Path.Combine(actualRoot, "empty");
             System.IO.Directory.CreateDirectory(rootOnly);
             // The narrowest budget that can succeed is one entry for the root and zero bytes.
@@ -93,22 +93,22 @@ internal static class VersionTreeNamespaceChecks
             // tests the count without deep nesting.
             for (int i = 0; i < 4095; i++)
                 System.IO.File.WriteAllBytes(System.IO.Path.Combine(wide, "f" + i.ToString()), System.ReadOnlySpan<byte>.Empty);
-            Check(CylaVan.Installer.VersionTreeNamespace.Capture(wide, 4096, 2147483648L).Entries == 4096, "exact global 4096-entry boundary accepted without recursion", checks);
+            Check(CylaVan.Installer.VersionTreeNamespace.Capture(wide, CylaVan.Installer.VersionTreeNamespace.MaximumEntries, CylaVan.Installer.VersionTreeNamespace.MaximumTreeBytes).Entries == 4096, "exact global 4096-entry boundary accepted without recursion", checks);
             System.IO.File.WriteAllBytes(System.IO.Path.Combine(wide, "overflow"), System.ReadOnlySpan<byte>.Empty);
-            CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(wide, 4096, 2147483648L), "version_tree_entries", "4097th actual entry refused without partial evidence", checks);
+            CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(wide, CylaVan.Installer.VersionTreeNamespace.MaximumEntries, CylaVan.Installer.VersionTreeNamespace.MaximumTreeBytes), "version_tree_entries", "4097th actual entry refused without partial evidence", checks);
 
             string deep = System.IO.Path.Combine(actualRoot, "deep");
             System.IO.Directory.CreateDirectory(deep);
             string deepAtBoundary = deep;
             // 99 nested directories plus the deep root give 100 directories, which is the largest
             // depth Capture accepts.
-            for (int i = 0; i < 99; i++)
+            for (int i = 0; i < CylaVan.Installer.VersionTreeNamespace.MaximumDepth; i++)
                 deepAtBoundary = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(deepAtBoundary, "d")).FullName;
-            Check(CylaVan.Installer.VersionTreeNamespace.Capture(deep, 4096, 2147483648L).Directories.Length == 100, "99 nested directory levels captured iteratively including empty leaf", checks);
+            Check(CylaVan.Installer.VersionTreeNamespace.Capture(deep, CylaVan.Installer.VersionTreeNamespace.MaximumEntries, CylaVan.Installer.VersionTreeNamespace.MaximumTreeBytes).Directories.Length == 100, "99 nested directory levels captured iteratively including empty leaf", checks);
             // One more level goes past the depth limit. This probe directory is removed straight
             // away so the rest of the tree stays valid.
             string depthProbe = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(deepAtBoundary, "d")).FullName;
-            CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(deep, 4096, 2147483648L), "version_tree_depth", "100th nested level refused including empty directories", checks);
+            CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(deep, CylaVan.Installer.VersionTreeNamespace.MaximumEntries, CylaVan.Installer.VersionTreeNamespace.MaximumTreeBytes), "version_tree_depth", "100th nested level refused including empty directories", checks);
             System.IO.Directory.Delete(depthProbe);
             // Symbolic links and sparse files are only exercised off Windows, where creating them
             // needs no extra privilege.
@@ -118,25 +118,25 @@ internal static class VersionTreeNamespaceChecks
                 System.IO.Directory.CreateSymbolicLink(symlink, actualRoot);
                 // The finally block deletes only the link, never its target, so later checks still
                 // see the real tree.
-                try { CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(targetRoot, 4096, 2147483648L), "version_tree_reparse", "actual child directory symlink refused before traversal", checks); }
+                try { CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(targetRoot, CylaVan.Installer.VersionTreeNamespace.MaximumEntries, CylaVan.Installer.VersionTreeNamespace.MaximumTreeBytes), "version_tree_reparse", "actual child directory symlink refused before traversal", checks); }
                 finally { System.IO.Directory.Delete(symlink); }
                 string linkedRoot = System.IO.Path.Combine(actualRoot, "linked-root");
                 System.IO.Directory.CreateSymbolicLink(linkedRoot, targetRoot);
-                try { CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(linkedRoot, 4096, 2147483648L), "version_tree_reparse", "actual reparse root refused before traversal", checks); }
+                try { CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(linkedRoot, CylaVan.Installer.VersionTreeNamespace.MaximumEntries, CylaVan.Installer.VersionTreeNamespace.MaximumTreeBytes), "version_tree_reparse", "actual reparse root refused before traversal", checks); }
                 finally { System.IO.Directory.Delete(linkedRoot); }
                 string linkedParent = System.IO.Path.Combine(actualRoot, "linked-parent");
                 System.IO.Directory.CreateSymbolicLink(linkedParent, actualRoot);
                 // Here the root itself is a plain directory, but it is reached through a linked
                 // ancestor, so every component of the path has to be checked.
-                try { CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(System.IO.Path.Combine(linkedParent, "opaque-version"), 4096, 2147483648L), "version_tree_reparse", "actual reparse ancestor refused before traversal", checks); }
+                try { CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(System.IO.Path.Combine(linkedParent, "opaque-version"), CylaVan.Installer.VersionTreeNamespace.MaximumEntries, CylaVan.Installer.VersionTreeNamespace.MaximumTreeBytes), "version_tree_reparse", "actual reparse ancestor refused before traversal", checks); }
                 finally { System.IO.Directory.Delete(linkedParent); }
                 string sparse = System.IO.Path.Combine(rootOnly, "sparse");
                 using (var fs = new System.IO.FileStream(sparse, System.IO.FileMode.CreateNew, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None))
                 {
                     // SetLength creates a sparse file of 1 GiB plus one byte (1073741825) without
                     // writing data, so the refusal has to come from the reported size.
-                    fs.SetLength((1L << 30) + 1);
-                    CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(rootOnly, 4096, 2147483648L), "version_tree_bytes", "actual sparse file above one GiB refused without hashing content", checks);
+                    fs.SetLength(CylaVan.Installer.VersionTreeNamespace.MaximumFileBytes + 1);
+                    CheckThrows(() => CylaVan.Installer.VersionTreeNamespace.Capture(rootOnly, CylaVan.Installer.VersionTreeNamespace.MaximumEntries, CylaVan.Installer.VersionTreeNamespace.MaximumTreeBytes), "version_tree_bytes", "actual sparse file above one GiB refused without hashing content", checks);
                     bool linuxRootUnsupported = false;
                     // Passing null on a non-Windows host must end in
                     // PlatformNotSupportedException, proving no success path exists there.

@@ -48,7 +48,7 @@ internal static class NativeRecoveryRenewedWindowsChecks
         var inventory = JsonSerializer.Deserialize<UninstallCombinedInventory>(File.ReadAllBytes(request.Inventory.Path)) ?? throw new InvalidDataException("fixture_renewal_original_inventory");
         var members = new List<RecoveryRenewalMemberInput>();
         DateTimeOffset now = DateTimeOffset.UtcNow;
-        string Path2(int index, string suffix) => Path.Combine(directory, "member-" + index + suffix);
+        string MemberPath(int index, string suffix) => Path.Combine(directory, "member-" + index + suffix);
         foreach (UninstallProfileInput old in request.Members)
         {
             int index = members.Count;
@@ -83,12 +83,12 @@ internal static class NativeRecoveryRenewedWindowsChecks
                 ApprovalId = Guid.NewGuid(), RevocationReceiptSha256 = Hash(receipt),
                 IssuedAt = issued, ExpiresAt = expires
             });
-            string approvalPath = Path2(index, "-approval.json");
-            string approvalSignature = Path2(index, "-approval.sig");
-            string revocationPath = Path2(index, "-revocation.json");
-            string rosterPath = Path2(index, "-roster.json");
-            string renewalPath = Path2(index, "-renewal.json");
-            string renewalSignature = Path2(index, "-renewal.sig");
+            string approvalPath = MemberPath(index, "-approval.json");
+            string approvalSignature = MemberPath(index, "-approval.sig");
+            string revocationPath = MemberPath(index, "-revocation.json");
+            string rosterPath = MemberPath(index, "-roster.json");
+            string renewalPath = MemberPath(index, "-renewal.json");
+            string renewalSignature = MemberPath(index, "-renewal.sig");
             Write(approvalPath, approvalBytes);
             Write(approvalSignature, release.SignData(approvalBytes, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
             Write(revocationPath, receipt);

@@ -130,10 +130,10 @@ internal static class InstallationSetupHandoffChecks {
             Denied(()=>InstallationSetupHandoff.EncodeReceipt(value with{Members=[completed[0],wrong]}),"successor release authority substitution denied");
             wrong=completed[1] with{Receipt=completed[1].Receipt with{Current=completed[1].Receipt.Current with{JournalPath=completed[0].Receipt.Current.JournalPath}}};
             Denied(()=>InstallationSetupHandoff.EncodeReceipt(value with{Members=[completed[0],wrong]}),"cross-profile successor journal reuse denied");
-            byte[][] unsafeFresh=[
+            byte[][] alteredReceipts=[
                 [.. receipt,(byte)0x20],
                 Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(receipt).Replace("\"Protocol\":","\"Extra\":true,\"Protocol\":",StringComparison.Ordinal))];
-            foreach(var altered in unsafeFresh){
+            foreach(var altered in alteredReceipts){
                 // The file name uses the current check count so each altered copy gets its own
                 // path.
                 string bad=Path.Combine(root,$"altered-{checks.Count}.json");
