@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace Ralbevia.Foundation;
 
-/// <summary>Total deterministic SESK v3 Boolean evaluator for reviewed predicate artifacts.</summary>
+/// <summary>Total deterministic strong Kleene (K3) three-valued Boolean evaluator for reviewed predicate artifacts.</summary>
 public static class ModelPredicates
 {
     public const string Version = "ralbevia.predicate.v1";
