@@ -73,6 +73,12 @@ public static class PackageStager
         if (!OperatingSystem.IsWindows()) Require(File.GetUnixFileMode(storage) ==
             (UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute), "staging_storage_mode");
     }
+    // Staged directories are created owner-only (0700) where Unix modes apply.
+    static void CreatePrivateDirectory(string path)
+    {
+        if (OperatingSystem.IsWindows()) Directory.CreateDirectory(path);
+        else Directory.CreateDirectory(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+    }
     static void VerifyPublished(string directory, Dictionary<string, byte[]> files)
     {
         RealDirectory(directory);
@@ -118,17 +124,14 @@ public static class PackageStager
         // Files are staged under a random hidden name and made visible by one directory move, so
         // the destination never holds a partial package.
         var temporary = Path.Combine(storage, ".pending-" + Guid.NewGuid().ToString("N"));
-        if (!OperatingSystem.IsWindows())
-            Directory.CreateDirectory(temporary, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        CreatePrivateDirectory(temporary);
         try
         {
             foreach (var (relative, bytes) in files)
             {
                 token.ThrowIfCancellationRequested();
                 var path = Path.Combine(temporary, relative.Replace('/', Path.DirectorySeparatorChar));
-                if (!OperatingSystem.IsWindows())
-                    Directory.CreateDirectory(Path.GetDirectoryName(path)!,
-                        UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+                CreatePrivateDirectory(Path.GetDirectoryName(path)!);
                 await using var output = new FileStream(path, new FileStreamOptions
                 {
                     // Permissions are fixed at creation without process-global umask mutation.
@@ -356,18 +359,13 @@ public static class PackageStager
             destination, "STAGED_PENDING_NATIVE_VERIFICATION", "NOT_GRANTED");
         if (Directory.Exists(destination)) { VerifyPublished(destination, files); return result; }
         var temporary = Path.Combine(Path.GetFullPath(storage), ".pending-" + Guid.NewGuid().ToString("N"));
-        if (!OperatingSystem.IsWindows())
-            Directory.CreateDirectory(temporary, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        else Directory.CreateDirectory(temporary);
+        CreatePrivateDirectory(temporary);
         try
         {
             foreach (var (relative, bytes) in files)
             {
                 var path = Path.Combine(temporary, relative.Replace('/', Path.DirectorySeparatorChar));
-                if (!OperatingSystem.IsWindows())
-                    Directory.CreateDirectory(Path.GetDirectoryName(path)!,
-                        UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-                else Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                CreatePrivateDirectory(Path.GetDirectoryName(path)!);
                 using var output = new FileStream(path, new FileStreamOptions
                 {
                     Mode = FileMode.CreateNew, Access = FileAccess.Write, Share = FileShare.None,
