@@ -106,14 +106,14 @@ public static class ModelActionPreflight {
     // Any hard denial outranks a missing fact: a request that both fails a role check and lacks a
     // state reports DENIED, and UNKNOWN appears only when nothing was denied.
     var outcome = reasons.Count > 0 ? "DENIED" : missingReasons.Count > 0 ? "UNKNOWN" : "READY";
-    var result2 = new JsonObject { ["protocol"] = Version, ["model_hash"] = plan.Hash, ["request_hash"] = CanonicalJson.Hash(request), ["process_id"] = S(process, "id"), ["action_id"] = actionId, ["action_version"] = ac["version"]!.DeepClone(), ["outcome"] = outcome, ["reasons"] = Array(reasons.Concat(missingReasons)) };
+    var preflight = new JsonObject { ["protocol"] = Version, ["model_hash"] = plan.Hash, ["request_hash"] = CanonicalJson.Hash(request), ["process_id"] = S(process, "id"), ["action_id"] = actionId, ["action_version"] = ac["version"]!.DeepClone(), ["outcome"] = outcome, ["reasons"] = Array(reasons.Concat(missingReasons)) };
     // Transition and target state are reported only for READY; otherwise both are null even if a
     // single branch was TRUE.
-    result2["transition_id"] = outcome == "READY" ? target : null; result2["to_state"] = outcome == "READY" ? targetState : null; result2["candidate_roles"] = Array(candidateRoles);
-    result2["missing_properties"] = Array(missing); result2["invalid_properties"] = Array(invalid); result2["branches"] = branches; result2["rules"] = new JsonArray(evaluations.OrderBy(e => e.Key, StringComparer.Ordinal).Select(e => (JsonNode)e.Value).ToArray());
+    preflight["transition_id"] = outcome == "READY" ? target : null; preflight["to_state"] = outcome == "READY" ? targetState : null; preflight["candidate_roles"] = Array(candidateRoles);
+    preflight["missing_properties"] = Array(missing); preflight["invalid_properties"] = Array(invalid); preflight["branches"] = branches; preflight["rules"] = new JsonArray(evaluations.OrderBy(e => e.Key, StringComparer.Ordinal).Select(e => (JsonNode)e.Value).ToArray());
     // Preflight never authorises: runtime and intent checks are marked NOT_RUN and
     // execution_authorized is always false.
-    result2["human_approval_required"] = ac["human_approval_required"]!.DeepClone(); result2["runtime_authorization"] = "NOT_RUN"; result2["intent_approval"] = "NOT_RUN"; result2["execution_authorized"] = false;
-    Require(CanonicalJson.Encode(result2).Length <= 4194304, "action_tests_size"); return result2;
+    preflight["human_approval_required"] = ac["human_approval_required"]!.DeepClone(); preflight["runtime_authorization"] = "NOT_RUN"; preflight["intent_approval"] = "NOT_RUN"; preflight["execution_authorized"] = false;
+    Require(CanonicalJson.Encode(preflight).Length <= 4194304, "action_tests_size"); return preflight;
   }
 }
